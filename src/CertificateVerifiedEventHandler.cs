@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void CertificateVerifiedEventHandler(object sender, CertificateVerifiedEventArgs e);
+}

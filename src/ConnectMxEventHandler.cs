@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void ConnectMxEventHandler(object sender, ConnectMxEventArgs e);
+}

@@ -1,0 +1,386 @@
+using Expand.Net.ZLib;
+using System;
+using System.IO;
+
+namespace Expand.Net
+{
+    /// <summary>
+    /// GZipInflateStream 总结:
+    /// 写入GZip压缩数据，解压后输出到目标流
+    /// </summary>
+
+    public class GZipInflateStream : Stream
+    {
+        // 解压缩器
+        private Inflater inflater;
+
+        // 解压目标流
+        private Stream destination;
+
+        // 解压缩文件校验器
+        private Crc32 fileCrc;
+
+        // 解压缩文件大小
+        private long fileSize;
+
+        // 原始数据
+        private Stream rawData;
+
+        // 是否写入文件内容
+        private bool isContent;
+
+        // 是否写入文件终结符
+        private bool isTrailer;
+
+        // 总写入字节数
+        private long totalWritten;
+
+        /// <summary>
+        /// Back to expecting a gzip header, so the next write is read as a new member; totalWritten
+        /// is kept.
+        /// </summary>
+        private void InitStream()
+        {
+            fileCrc.Reset();
+
+            fileSize = 0;
+
+            rawData.SetLength(0);
+
+            rawData.Position = 0;
+
+            isContent = false;
+
+            isTrailer = false;
+        }
+
+        /// <summary>
+        /// Header bytes may arrive over several writes; they gather in rawData and parsing restarts
+        /// at byte 0 each call. False means incomplete.
+        /// </summary>
+        private bool WriteHeader(byte[] buffer, int startFrom, int count, ref int offset)
+        {
+            // offset ends as where compressed data starts in this buffer: 6 bytes held, 20 new and
+            // a 10-byte header give 10 - 26 + 20 = 4.
+            offset = 0;
+
+            // 把解压内容添加到尾部
+            rawData.Seek(0, SeekOrigin.End);
+
+            rawData.Write(buffer, startFrom, count);
+
+            // 重新定位到头部
+            rawData.Position = 0;
+
+            // 校验长度
+            if (rawData.Length < 10) return false;
+
+            rawData.Seek(3, SeekOrigin.Current);
+
+            byte flg = (byte)rawData.ReadByte();
+
+            // Skips MTIME, XFL and OS, ending the fixed 10-byte header.
+            rawData.Seek(6, SeekOrigin.Current);
+
+            // 读取可选数据区
+            if ((flg & 4) == 4)
+            {
+                // Length is 2 bytes little-endian: 05 01 means 5 + 1 * 256 = 261.
+                if (rawData.Length - rawData.Position < 2) return false;
+
+                byte[] xlen = new byte[2];
+
+                rawData.Read(xlen, 0, 2);
+
+                if (rawData.Length - rawData.Position < (xlen[0] + xlen[1] * 256))
+                    return false;
+
+                rawData.Seek(xlen[0] + xlen[1] * 256, SeekOrigin.Current);
+            }
+
+            // 读取原始文件名
+            if ((flg & 8) == 8)
+            {
+                int value = 0;
+
+                do
+                {
+                    // -1 means the terminating zero has not arrived; wait for more input.
+                    if ((value = rawData.ReadByte()) == -1) return false;
+
+                } while (value != 0);
+            }
+
+            // 读取文件注释
+            if ((flg & 16) == 16)
+            {
+                int value = 0;
+
+                do
+                {
+                    if ((value = rawData.ReadByte()) == -1) return false;
+
+                } while (value != 0);
+            }
+
+            // 读取文件头校验
+            if ((flg & 2) == 2)
+            {
+                if (rawData.Length - rawData.Position < 2) return false;
+
+                rawData.Seek(2, SeekOrigin.Current);
+            }
+
+            // 重定向数据位置
+            offset = (int)(rawData.Position - rawData.Length + count);
+
+            // 头校验完成则清空缓冲区
+            rawData.SetLength(0);
+
+            // Cleared because compressed bytes come straight from caller buffers; rawData is
+            // reused for the trailer.
+            rawData.Position = 0;
+
+            return true;
+        }
+
+        /// <summary>
+        /// True once the deflate stream ends; offset then points at the first trailer byte.
+        /// </summary>
+        private bool WriteData(byte[] buffer, int startFrom, int count, ref int offset)
+        {
+            if (offset >= count) return false;
+
+            inflater.SetInput(buffer, startFrom + offset, count - offset);
+
+            byte[] unCmpData = new byte[16384];
+
+            while (
+                inflater.RemainingInput > 0 &&
+                !inflater.IsNeedingInput &&
+                !inflater.IsFinished)
+            {
+                int read = 0;
+
+                try
+                {
+                    read = inflater.Inflate(unCmpData, 0, unCmpData.Length);
+                }
+                catch (Exception ex)
+                {
+                    throw new ZLibError(ex.Message, ex);
+                }
+
+                if (read > 0)
+                {
+                    // 写入解压数据
+                    destination.Write(unCmpData, 0, read);
+
+                    // 更新校验值
+                    fileCrc.Update(unCmpData, 0, read);
+
+                    // 更新文件大小
+                    fileSize += read;
+                }
+
+                if (inflater.IsNeedingDictionary)
+                {
+                    throw new ZLibError("Need a dictionary");
+                }
+            }
+
+            // 重定向数据位置
+            offset = count - inflater.RemainingInput;
+
+            // Unused input is trailer: count 100 with 8 left gives offset 92.
+            return inflater.IsFinished;
+        }
+
+        /// <summary>
+        /// CRC-32 then ISIZE, 4 bytes each, little-endian; buffered across writes until 8 bytes are
+        /// present.
+        /// </summary>
+        private bool WriteTrailer(byte[] buffer, int startFrom, int count, int offset)
+        {
+            if (offset >= count) return false;
+
+            // 把解压内容添加到尾部
+            rawData.Seek(0, SeekOrigin.End);
+
+            rawData.Write(buffer, startFrom + offset, count - offset);
+
+            // 重新定位到头部
+            rawData.Position = 0;
+
+            if (rawData.Length >= 8)
+            {
+                byte[] crc32 = new byte[4];
+
+                rawData.Read(crc32, 0, crc32.Length);
+
+                long crc2 = crc32[0] + crc32[1] * 256L + crc32[2] * 65536L + crc32[3] * 16777216L;
+
+                rawData.Read(crc32, 0, crc32.Length);
+
+                ulong size = (ulong)crc32[0] +
+                             (ulong)crc32[1] * 256 +
+                             (ulong)crc32[2] * 65536 +
+                             (ulong)crc32[3] * 16777216;
+
+                if (crc2 != fileCrc.Value)
+                {
+                    throw new ZLibError("Uncompressing error - invalid crc");
+                }
+
+                if (size != (ulong)fileSize)
+                {
+                    throw new ZLibError("Uncompressing error - invalid data size");
+                }
+
+                return true;
+            }
+
+            return false;
+        }
+
+        // 构造函数 - 用指定的输出流构造GZipInflateStream
+        public GZipInflateStream(Stream destination) : base()
+        {
+            this.destination = destination;
+
+            rawData = new MemoryStream();
+
+            inflater = new Inflater(true);
+
+            fileCrc = new Crc32();
+
+            InitStream();
+
+            totalWritten = 0;
+        }
+
+        // 关闭当前流
+        public override void Close()
+        {
+            base.Close();
+
+            rawData.Close();
+        }
+
+        public override bool CanRead
+        {
+            get { return false; }
+        }
+
+        public override bool CanSeek
+        {
+            get { return true; }
+        }
+
+        public override bool CanWrite
+        {
+            get { return true; }
+        }
+
+        public override long Length
+        {
+            // Counts compressed bytes written, header and trailer included.
+            get { return totalWritten; }
+        }
+
+        public override long Position
+        {
+            get
+            {
+                return this.Seek(0, SeekOrigin.Current);
+            }
+            set
+            {
+                this.Seek(value, SeekOrigin.Begin);
+            }
+        }
+
+        // 清理当前流的所有缓冲区，并将数据写入目标流
+        public override void Flush()
+        {
+            destination.Flush();
+        }
+
+        // 设置当前流中的位置
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            long curLocation = 0;
+
+            switch (origin)
+            {
+                case SeekOrigin.Begin:
+                    curLocation = offset;
+                    break;
+                case SeekOrigin.Current:
+                    curLocation = totalWritten + offset;
+                    break;
+                case SeekOrigin.End:
+                    curLocation = totalWritten + offset;
+                    break;
+            }
+
+            // Only a seek to the current end passes; position and length are the same value.
+            if (curLocation != totalWritten)
+            {
+                throw new ZLibError("Invalid Stream operation");
+            }
+
+            return curLocation;
+        }
+
+        // 设置当前流的长度
+        public override void SetLength(long value)
+        {
+        }
+
+        // 读取流
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return 0;
+        }
+
+        // 把指定的字符块写入流
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            // Counted before parsing, so bytes of an incomplete header count too.
+            totalWritten += count;
+
+            int startFrom = offset;
+
+            // From here offset is relative to startFrom, which holds the caller's offset.
+            offset = 0;
+
+            // One write may hold header, data and trailer; each phase continues from offset.
+            if (!isContent)
+            {
+                // 头部不完整
+                if (!WriteHeader(buffer, startFrom, count, ref offset)) return;
+
+                // 数据内容
+                isContent = true;
+            }
+
+            if (!isTrailer)
+            {
+                // 数据内容不完整
+                isTrailer = WriteData(buffer, startFrom, count, ref offset);
+            }
+
+            // Tested again after WriteData so a trailer in the same buffer is handled in this
+            // call.
+            if (isTrailer)
+            {
+                // 尾部不完整
+                if (!WriteTrailer(buffer, startFrom, count, offset)) return;
+
+                // 初始化
+                InitStream();
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Expand.Net
+{
+	/// <summary>
+	/// Represents the method that will handle the ConnectionAdded event.
+	/// </summary>
+	public delegate void GuardConnectionEventHandler(object sender, GuardConnectionEventArgs e);
+}

@@ -1,0 +1,8 @@
+namespace Expand.Net
+{
+	/// <summary>
+	/// Represents the method that will handle the MessageChecked event
+	/// of the Pop3 class.
+	/// </summary>
+	public delegate void MessageCheckedEventHandler(object sender, MessageCheckedEventArgs e);
+}
