@@ -7,9 +7,6 @@ using Expand.Net.Sspi;
 
 namespace Expand.Net
 {
-	/// <summary>Delegate for Connected event of AsyncClient components.</summary>
-	public delegate void AsyncConnectEventHandler(object sender, AsyncConnectEventArgs e);
-
 	/// <summary>Provides data for the Conncted event.</summary>
 	/// <remarks>
 	/// <para>The <see cref="AsyncClient.Connected">Connected</see> event signals the state of the

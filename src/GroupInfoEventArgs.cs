@@ -3,11 +3,6 @@ using System;
 namespace Expand.Net
 {
 	/// <summary>
-	/// Declares the event that provied some info about new group on a server 
-	/// </summary>
-	public delegate void GroupInfoEventHandler(object sender, GroupInfoEventArgs e);
-
-	/// <summary>
 	/// Provides information about new group
 	/// </summary>
 	public class GroupInfoEventArgs: EventArgs

@@ -2,10 +2,6 @@ using System;
 
 namespace Expand.Net
 {
-	/// <summary>
-	/// Declares an event that is used to notify about group overviewing
-	/// </summary>
-	public delegate void GroupOverviewEventHandler(object sender, GroupOverviewEventArgs e);
 
 	/// <summary>
 	/// Provides group overview event info

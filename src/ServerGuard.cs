@@ -202,31 +202,6 @@ namespace Expand.Net
 	}
 
 	/// <summary>
-	/// Represents method that will handle connection events.
-	/// </summary>
-	public delegate void GuardConnectionEventHandler(object sender,GuardConnectionEventArgs e);
-
-	/// <summary>
-	/// Represents method that will handle connection checking events.
-	/// </summary>
-	public delegate void GuardCanConnectEventHandler(object sender,GuardCanConnectEventArgs e);
-
-	/// <summary>
-	/// Represents method that will handle user events.
-	/// </summary>
-	public delegate void GuardUserEventHandler(object sender,GuardUserEventArgs e);
-
-	/// <summary>
-	/// Represents method that will handle login checking events.
-	/// </summary>
-	public delegate void GuardCanLoginEventHandler(object sender,GuardCanLoginEventArgs e);
-
-	/// <summary>
-	/// Represents method that will handle user delay events.
-	/// </summary>
-	public delegate void GuardGetDelayEventHandler(object sender,GuardGetDelayEventArgs e);
-
-	/// <summary>
     /// Represents a component that protects server against flood and guessing
     /// of users and passwords.
 	/// </summary>

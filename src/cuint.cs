@@ -52,10 +52,7 @@ namespace Expand.Net
 	public delegate void SocketProgressEventHandler(object sender, SocketProgressEventArgs e);
 	public delegate void TcpListEventHandler(object sender, TcpListEventArgs e);
 	public delegate void TcpTextEventHandler(object sender, TcpTextEventArgs e);
-	public delegate void UdpConnectionDataEventHandler(object sender, UdpConnectionDataEventArgs e);
-	public delegate void UdpCreateConnectionEventHandler(object sender, UdpCreateConnectionEventArgs e);
 	public delegate void UdpPacketEventHandler(object sender, UdpPacketEventArgs e);
-	public delegate void UdpServerErrorEventHandler(object sender, UdpServerErrorEventArgs e);
 	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
 	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
 	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
