@@ -139,7 +139,7 @@ namespace Expand.Net
 			textBody.Clear();
 			textBody.Strings = StringUtils.GetStringArray(text);
 			// A preferred encoding is chosen from the text only when none is set yet.
-			if (textBody.Encoding == EncodingType.Unknown)
+			if (textBody.Encoding == EncodeMethod.None)
 			{
 				using (Encoder encoder = new Encoder())
 					textBody.Encoding = encoder.GetPreferredEncoding(text);

@@ -66,7 +66,7 @@ namespace Expand.Net
 			string src = StringUtils.GetStringsAsString(this.Source);
             // The text is written as ASCII, so any non-ASCII character is replaced and does not
             // round-trip.
-            byte[] srcBytes = Encoding.ASCII.GetBytes(src);
+            byte[] srcBytes = System.Text.Encoding.ASCII.GetBytes(src);
 			int srcLength = srcBytes.Length;
 
 			// The CRLF is trimmed only when the text is longer than two bytes. A source of exactly
@@ -117,7 +117,7 @@ namespace Expand.Net
 
 			// The bytes are decoded as ASCII text and split into lines. Setting Source triggers
 			// Update.
-			this.Source = StringUtils.GetStringArray(Encoding.ASCII.GetString(buffer,0,buffer.Length));
+			this.Source = StringUtils.GetStringArray(System.Text.Encoding.ASCII.GetString(buffer,0,buffer.Length));
 
 			base.DataAdded(data);
 		}
