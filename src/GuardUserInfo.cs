@@ -1,0 +1,72 @@
+namespace Expand.Net
+{
+	using System;
+
+	/// <summary>
+	/// Failed logins of one user name from one address, with the delay last given.
+	/// </summary>
+	public class GuardUserInfo
+	{
+		private string userName;
+		private string ip;
+		private int port;
+		private int time;
+		private int delay;
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="GuardUserInfo"/> class.
+		/// </summary>
+		/// <param name="userName">User name.</param>
+		/// <param name="ip">Connection IP address.</param>
+		/// <param name="port">Connection port.</param>
+		/// <param name="time">System time of the first failure.</param>
+		public GuardUserInfo(string userName, string ip, int port, int time)
+		{
+			this.userName = userName;
+			this.ip = ip;
+			this.port = port;
+			this.time = time;
+		}
+
+		/// <summary>
+		/// Gets user name.
+		/// </summary>
+		public string UserName
+		{
+			get { return userName; }
+		}
+
+		/// <summary>
+		/// Gets connection IP address.
+		/// </summary>
+		public string IP
+		{
+			get { return ip; }
+		}
+
+		/// <summary>
+		/// Gets connection port.
+		/// </summary>
+		public int Port
+		{
+			get { return port; }
+		}
+
+		/// <summary>
+		/// Gets the system time of the first failure.
+		/// </summary>
+		public int Time
+		{
+			get { return time; }
+		}
+
+		/// <summary>
+		/// Gets or sets the last login delay in milliseconds.
+		/// </summary>
+		public int Delay
+		{
+			get { return delay; }
+			set { delay = value; }
+		}
+	}
+}
