@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Expand.Net.ZLib;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 
 namespace Expand.Net
 {

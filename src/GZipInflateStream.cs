@@ -1,4 +1,5 @@
 using Expand.Net.ZLib;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using System;
 using System.IO;
 
@@ -75,7 +76,13 @@ namespace Expand.Net
             // 校验长度
             if (rawData.Length < 10) return false;
 
-            rawData.Seek(3, SeekOrigin.Current);
+            // ID1 and ID2 mark gzip data; CM is skipped.
+            if (rawData.ReadByte() != 0x1f || rawData.ReadByte() != 0x8b)
+            {
+                throw new ZLibError("Uncompressing error - not in gzip format");
+            }
+
+            rawData.Seek(1, SeekOrigin.Current);
 
             byte flg = (byte)rawData.ReadByte();
 
@@ -155,10 +162,9 @@ namespace Expand.Net
 
             byte[] unCmpData = new byte[16384];
 
-            while (
-                inflater.RemainingInput > 0 &&
-                !inflater.IsNeedingInput &&
-                !inflater.IsFinished)
+            // Inflate runs at least once: a lone byte goes straight into the inflater's bit
+            // buffer, leaving it needing input before any call.
+            do
             {
                 int read = 0;
 
@@ -187,7 +193,10 @@ namespace Expand.Net
                 {
                     throw new ZLibError("Need a dictionary");
                 }
-            }
+            } while (
+                inflater.RemainingInput > 0 &&
+                !inflater.IsNeedingInput &&
+                !inflater.IsFinished);
 
             // 重定向数据位置
             offset = count - inflater.RemainingInput;
