@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the ParseAttribute event.
+	/// </summary>
+	public class ParseAttributeEventArgs : EventArgs
+	{
+	}
+}

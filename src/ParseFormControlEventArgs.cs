@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the ParseFormControl event.
+	/// </summary>
+	public class ParseFormControlEventArgs : EventArgs
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the ParseImage event.
+	/// </summary>
+	public class ParseImageEventArgs : EventArgs
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the ParseTableCell event.
+	/// </summary>
+	public class ParseTableCellEventArgs : EventArgs
+	{
+	}
+}
