@@ -64,7 +64,10 @@ namespace Expand.Net
 
         private string GetOidInfo(byte[] oid)
         {
-            IntPtr pOidInfo = CryptWin32.CryptFindOIDInfo(CRYPT_OID_FIND.KEY, oid, 0);
+            // CryptFindOIDInfo reads the OID as a NUL-terminated string.
+            byte[] key = new byte[oid.Length + 1];
+            oid.CopyTo(key, 0);
+            IntPtr pOidInfo = CryptWin32.CryptFindOIDInfo((int)OidInfoFlags.CRYPT_OID_INFO_OID_KEY, key, 0);
 
             if (pOidInfo != IntPtr.Zero)
             {
@@ -106,11 +109,11 @@ namespace Expand.Net
                     for (int ivRDN = 0; ivRDN < nameInfo.cRDN; ivRDN++)
                     {
                         CERT_RDN RDN = (CERT_RDN)Marshal.PtrToStructure(
-                            (IntPtr)((int)nameInfo.rgRDN + (ivRDN * Marshal.SizeOf(typeof(CERT_RDN)))), typeof(CERT_RDN));
+                            (IntPtr)((long)nameInfo.rgRDN + (ivRDN * Marshal.SizeOf(typeof(CERT_RDN)))), typeof(CERT_RDN));
                         for (int ivRDNAttr = 0; ivRDNAttr < RDN.cRDNAttr; ivRDNAttr++)
                         {
                             CERT_RDN_ATTR RDNAttr = (CERT_RDN_ATTR)Marshal.PtrToStructure(
-                                (IntPtr)((int)RDN.rgRDNAttr + (ivRDNAttr * Marshal.SizeOf(typeof(CERT_RDN_ATTR)))), typeof(CERT_RDN_ATTR));
+                                (IntPtr)((long)RDN.rgRDNAttr + (ivRDNAttr * Marshal.SizeOf(typeof(CERT_RDN_ATTR)))), typeof(CERT_RDN_ATTR));
                             if (RDNAttr.pszObjId.ToLower(CultureInfo.InvariantCulture).IndexOf(PKIOID.RSA_emailAddr) > -1)
                             {
                                 email = Marshal.PtrToStringAnsi(RDNAttr.Value.pbData);
@@ -866,7 +869,7 @@ namespace Expand.Net
         {
             get
             {
-                return this.CheckUsage(CryptApi.OID.PKIX_KP_SERVER_AUTH);
+                return this.CheckUsage(CertificateEnhancedUsage.OID_PKIX_KP_SERVER_AUTH);
             }
         }
 
@@ -874,7 +877,7 @@ namespace Expand.Net
         {
             get
             {
-                return this.CheckUsage(CryptApi.OID.PKIX_KP_CLIENT_AUTH);
+                return this.CheckUsage(CertificateEnhancedUsage.OID_PKIX_KP_CLIENT_AUTH);
             }
         }
 
@@ -882,7 +885,7 @@ namespace Expand.Net
         {
             get
             {
-                return this.CheckUsage(CryptApi.OID.PKIX_KP_CODE_SIGNING);
+                return this.CheckUsage(CertificateEnhancedUsage.OID_PKIX_KP_CODE_SIGNING);
             }
         }
 
@@ -890,7 +893,7 @@ namespace Expand.Net
         {
             get
             {
-                return this.CheckUsage(CryptApi.OID.PKIX_KP_EMAIL_PROTECTION);
+                return this.CheckUsage(CertificateEnhancedUsage.OID_PKIX_KP_EMAIL_PROTECTION);
             }
         }
 

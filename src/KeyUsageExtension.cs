@@ -28,7 +28,7 @@ namespace Expand.Net
       blob.cbData=1;
       using (CryptData cd=new CryptData(blob.cbData)) { 
         blob.pbData=cd.Data;
-        Marshal.WriteInt32(blob.pbData,usage);
+        Marshal.WriteByte(blob.pbData,(byte)usage);
         int size=0;
         CryptData encoded=AllocateValue();
         // This first call passes no buffer, so it only reports the size needed for the encoding.

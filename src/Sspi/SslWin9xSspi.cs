@@ -1,4 +1,5 @@
-namespace Expand.Net.Sspi;
+namespace Expand.Net.Sspi
+{
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -174,4 +175,5 @@ internal sealed class SslWin9xSspi
 
     [DllImport("schannel.dll", SetLastError = true)]
     public static extern int RevertSecurityContext(ref long contextHandle);
+}
 }

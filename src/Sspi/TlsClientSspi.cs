@@ -21,7 +21,7 @@ namespace Expand.Net.Sspi
 			IntPtr chainContext = IntPtr.Zero;
 			try
 			{
-				statusCode = QueryContextAttributes(ref ctxtHandle, ASC.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref serverCert);
+				statusCode = QueryContextAttributes(ref ctxtHandle, (int)ContextAttributes.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref serverCert);
 				SspiError.CheckSspiError(statusCode);
 
 				peerCertificate = new Certificate(serverCert);
@@ -34,7 +34,7 @@ namespace Expand.Net.Sspi
 					SspiReturnCode.CertChainFailed);
 
 				// Validate the certificate name. Note that this is the make or break step in determining server authenticity.
-				HTTPSPolicyCallbackData data = new HTTPSPolicyCallbackData(AuthType.Server, (int)CertificateFlags, TargetName);
+				HTTPSPolicyCallbackData data = new HTTPSPolicyCallbackData(AuthTypes.AUTHTYPE_SERVER, (int)CertificateFlags, TargetName);
 				CERT_CHAIN_POLICY_PARA CertChainPolicyPara = new CERT_CHAIN_POLICY_PARA(0, data);
 				CERT_CHAIN_POLICY_STATUS PolicyStatus = new CERT_CHAIN_POLICY_STATUS();
 
@@ -79,10 +79,10 @@ namespace Expand.Net.Sspi
 				ClientContextReq.ISC_REQ_CONFIDENTIALITY | ClientContextReq.ISC_REQ_ALLOCATE_MEMORY |
 				ClientContextReq.ISC_REQ_EXTENDED_ERROR | ClientContextReq.ISC_REQ_STREAM;
 
-			while (statusCode == SspiReturnCode.TokenContinueNeeded || statusCode == SspiReturnCode.IncompleteMsg ||
-				statusCode == SspiReturnCode.CredentialNeeded)
+			while (statusCode == (int)SspiReturnCode.TokenContinueNeeded || statusCode == (int)SspiReturnCode.IncompleteMsg ||
+				statusCode == (int)SspiReturnCode.CredentialNeeded)
 			{
-				if (buffer.Length == 0 || statusCode == SspiReturnCode.IncompleteMsg)
+				if (buffer.Length == 0 || statusCode == (int)SspiReturnCode.IncompleteMsg)
 				{
 					if (needMoreData)
 					{
@@ -94,8 +94,8 @@ namespace Expand.Net.Sspi
 
 				// prepare the output buffer.
 				SecBuffer[] outSecBuffers = new SecBuffer[2];
-				outSecBuffers[0] = new SecBuffer(BindingType.SECBUFFER_TOKEN, null);
-				outSecBuffers[1] = new SecBuffer(BindingType.SECBUFFER_EMPTY, null);
+				outSecBuffers[0] = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, null);
+				outSecBuffers[1] = new SecBuffer((int)SecBufferType.SECBUFFER_EMPTY, null);
 
 				SecBufferDesc outSecBufferDesc = new SecBufferDesc(0, outSecBuffers);
 				try
@@ -111,8 +111,8 @@ namespace Expand.Net.Sspi
 					}
 
 					SecBuffer[] inSecBuffers = new SecBuffer[2];
-					inSecBuffers[0] = new SecBuffer(BindingType.SECBUFFER_TOKEN, buf);
-					inSecBuffers[1] = new SecBuffer(BindingType.SECBUFFER_EMPTY, null);
+					inSecBuffers[0] = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, buf);
+					inSecBuffers[1] = new SecBuffer((int)SecBufferType.SECBUFFER_EMPTY, null);
 
 					SecBufferDesc inSecBufferDesc = new SecBufferDesc(0, inSecBuffers);
 					try
@@ -124,8 +124,8 @@ namespace Expand.Net.Sspi
 							0, 0, ref inSecBufferDesc, 0, ref ctxtHandle,
 							ref outSecBufferDesc, ref outContextAttribute, ref outLifetime);
             
-						if (statusCode == SspiReturnCode.Success || statusCode == SspiReturnCode.TokenContinueNeeded ||
-							(statusCode < 0 && (outContextAttribute & (int)ClientContextReq.ISC_RET_EXTENDED_ERROR) != 0))
+						if (statusCode == (int)SspiReturnCode.Success || statusCode == (int)SspiReturnCode.TokenContinueNeeded ||
+							(statusCode < 0 && (outContextAttribute & (int)ClientContextRet.ISC_RET_EXTENDED_ERROR) != 0))
 						{
 							outSecBuffers[0] = new SecBuffer(outSecBufferDesc.pBuffers, 0);
 							outSecBuffers[1] = new SecBuffer(outSecBufferDesc.pBuffers, SecBuffer.Size);
@@ -144,7 +144,7 @@ namespace Expand.Net.Sspi
 							}
 						}
 
-						if (statusCode == SspiReturnCode.IncompleteMsg)
+						if (statusCode == (int)SspiReturnCode.IncompleteMsg)
 						{
 							result = SspiReturnCode.AuthMoreDataNeeded;
 							break;
@@ -153,10 +153,10 @@ namespace Expand.Net.Sspi
 						inSecBuffers[0] = new SecBuffer(inSecBufferDesc.pBuffers, 0);
 						inSecBuffers[1] = new SecBuffer(inSecBufferDesc.pBuffers, SecBuffer.Size);
 
-						if (statusCode == SspiReturnCode.Success)
+						if (statusCode == (int)SspiReturnCode.Success)
 						{
 							result = SspiReturnCode.OK;
-							if (inSecBuffers[1].BufferType == BindingType.SECBUFFER_EXTRA)
+							if (inSecBuffers[1].BufferType == (int)SecBufferType.SECBUFFER_EXTRA)
 							{
 								buffer.Position = buffer.Length - inSecBuffers[1].cBuffer;
 								result = SspiReturnCode.EncodeNeeded;
@@ -164,7 +164,7 @@ namespace Expand.Net.Sspi
 
 							break;
 						}
-						else if (statusCode == SspiReturnCode.CredentialNeeded)
+						else if (statusCode == (int)SspiReturnCode.CredentialNeeded)
 						{							
 							if (!GenCredentials(certificates, allowEmptyCred, ref secData, 
 								CredentialUseFlags.SECPKG_CRED_OUTBOUND))
@@ -172,7 +172,7 @@ namespace Expand.Net.Sspi
 								result = SspiReturnCode.CredentialNeeded;
 							}
 							needMoreData = false;
-							statusCode = SspiReturnCode.CredentialNeeded;
+							statusCode = (int)SspiReturnCode.CredentialNeeded;
 							if (result == SspiReturnCode.CredentialNeeded) break;
 							else continue;
 						}
@@ -181,7 +181,7 @@ namespace Expand.Net.Sspi
 							// Check for fatal error.
 							SspiError.CheckSspiError(statusCode);
 
-							if (inSecBuffers[1].BufferType == BindingType.SECBUFFER_EXTRA)
+							if (inSecBuffers[1].BufferType == (int)SecBufferType.SECBUFFER_EXTRA)
 							{
 								buffer.Position = buffer.Length - inSecBuffers[1].cBuffer;
 							}
@@ -281,7 +281,7 @@ namespace Expand.Net.Sspi
 				| ClientContextReq.ISC_REQ_EXTENDED_ERROR
 				| ClientContextReq.ISC_REQ_STREAM;
 
-			SecBuffer controlBuffer = new SecBuffer(BindingType.SECBUFFER_TOKEN, new byte[] { 1, 0, 0, 0 });
+			SecBuffer controlBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, new byte[] { 1, 0, 0, 0 });
 			SecBufferDesc outControlBuffer = new SecBufferDesc(0, controlBuffer);
 			try
 			{
@@ -335,25 +335,25 @@ namespace Expand.Net.Sspi
 			SChannelCred cred = new SChannelCred(SChannelCred.SCHANNEL_CRED_VERSION);
 			try
 			{
-				cred.dwFlags = SchannelCredFlags.SCH_CRED_MANUAL_CRED_VALIDATION |
-					SchannelCredFlags.SCH_CRED_NO_DEFAULT_CREDS;
+				cred.dwFlags = (int)(SChannelCredFlags.SCH_CRED_MANUAL_CRED_VALIDATION |
+					SChannelCredFlags.SCH_CRED_NO_DEFAULT_CREDS);
 
 				cred.grbitEnabledProtocols = 0;
 
 				if ((TlsFlags & TlsFlags.SSL3_CLIENT) > 0)
-					cred.grbitEnabledProtocols |= ProtocolFlags.SP_PROT_SSL3_CLIENT;
+					cred.grbitEnabledProtocols |= (int)SChannelProtocols.SP_PROT_SSL3_CLIENT;
 				if ((TlsFlags & TlsFlags.TLS1_CLIENT) > 0)
-					cred.grbitEnabledProtocols |= ProtocolFlags.SP_PROT_TLS1_CLIENT;
+					cred.grbitEnabledProtocols |= (int)SChannelProtocols.SP_PROT_TLS1_CLIENT;
 				if ((TlsFlags & TlsFlags.TLS1_1_CLIENT) > 0)
-					cred.grbitEnabledProtocols |= ProtocolFlags.SP_PROT_TLS1_1_CLIENT;
+					cred.grbitEnabledProtocols |= (int)SChannelProtocols.SP_PROT_TLS1_1_CLIENT;
 
 				// gen new credentials if we don't have client cert
-				if (statusCode == SspiReturnCode.CredentialNeeded && 
+				if (statusCode == (int)SspiReturnCode.CredentialNeeded && 
 					!GenCredentials(certificates, allowEmptyCred, ref cred, 
 					CredentialUseFlags.SECPKG_CRED_OUTBOUND))
 					return SspiReturnCode.CredentialNeeded;
 
-                statusCode = SspiReturnCode.TokenContinueNeeded;// default value, avoid CredentialNeeded value
+                statusCode = (int)SspiReturnCode.TokenContinueNeeded;// default value, avoid CredentialNeeded value
 
 				if (newConversation)
 				{

@@ -17,7 +17,7 @@ namespace Expand.Net.Sspi
 			IntPtr serverCert = IntPtr.Zero;
 			try
 			{
-				statusCode = QueryContextAttributes(ref ctxtHandle, ASC.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref serverCert);
+				statusCode = QueryContextAttributes(ref ctxtHandle, (int)ContextAttributes.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref serverCert);
 				SspiError.CheckSspiError(statusCode);
 
 				peerCertificate = new Certificate(serverCert);
@@ -50,7 +50,7 @@ namespace Expand.Net.Sspi
 				| ServerContextReq.ASC_REQ_EXTENDED_ERROR
 				| ServerContextReq.ASC_REQ_STREAM;
 
-			SecBuffer controlBuffer = new SecBuffer(BindingType.SECBUFFER_TOKEN, new byte[] { 1, 0, 0, 0 });
+			SecBuffer controlBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, new byte[] { 1, 0, 0, 0 });
 			SecBufferDesc outControlBuffer = new SecBufferDesc(0, controlBuffer);
 			try
 			{
@@ -62,7 +62,7 @@ namespace Expand.Net.Sspi
 				outControlBuffer.DisposeMembers();
 			}
 
-			SecBuffer outSecBuffer = new SecBuffer(BindingType.SECBUFFER_TOKEN, null);
+			SecBuffer outSecBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, null);
 			SecBufferDesc outSecBuffers = new SecBufferDesc(0, outSecBuffer);
 
 			try
@@ -111,11 +111,11 @@ namespace Expand.Net.Sspi
 					cred.grbitEnabledProtocols = 0;
 
 					if ((TlsFlags & TlsFlags.SSL3_SERVER) > 0)
-						cred.grbitEnabledProtocols |= ProtocolFlags.SP_PROT_SSL3_SERVER;
+						cred.grbitEnabledProtocols |= (int)SChannelProtocols.SP_PROT_SSL3_SERVER;
 					if ((TlsFlags & TlsFlags.TLS1_SERVER) > 0)
-						cred.grbitEnabledProtocols |= ProtocolFlags.SP_PROT_TLS1_SERVER;
+						cred.grbitEnabledProtocols |= (int)SChannelProtocols.SP_PROT_TLS1_SERVER;
 					if ((TlsFlags & TlsFlags.TLS1_1_SERVER) > 0)
-						cred.grbitEnabledProtocols |= ProtocolFlags.SP_PROT_TLS1_1_SERVER;
+						cred.grbitEnabledProtocols |= (int)SChannelProtocols.SP_PROT_TLS1_1_SERVER;
 
 					if (!GenCredentials(certificates, allowEmptyCred, ref cred, 
 						CredentialUseFlags.SECPKG_CRED_INBOUND))
@@ -140,10 +140,10 @@ namespace Expand.Net.Sspi
 				contextFlags |= ServerContextReq.ASC_REQ_MUTUAL_AUTH;
 			}
 
-            statusCode = SspiReturnCode.TokenContinueNeeded;// default value, avoid CredentialNeeded value
+            statusCode = (int)SspiReturnCode.TokenContinueNeeded;// default value, avoid CredentialNeeded value
 
 			// Prepare the output buffer.
-			SecBuffer outSecBuffer = new SecBuffer(BindingType.SECBUFFER_TOKEN, null);
+			SecBuffer outSecBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, null);
 			SecBufferDesc outSecBufferDesc = new SecBufferDesc(0, outSecBuffer);
 
 			try
@@ -158,7 +158,7 @@ namespace Expand.Net.Sspi
 					buffer.Read(buf, 0, (int)buffer.Length);
 				}
 
-				SecBuffer inSecBuffer = new SecBuffer(BindingType.SECBUFFER_TOKEN, buf);
+				SecBuffer inSecBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, buf);
 				SecBufferDesc inSecBufferDesc = new SecBufferDesc(0, inSecBuffer);
 
 				try
@@ -173,10 +173,15 @@ namespace Expand.Net.Sspi
 						statusCode = AcceptSecurityContext(ref credHandle, ref ctxtHandle, ref inSecBufferDesc, (int)contextFlags,
 									   0, ref ctxtHandle, ref outSecBufferDesc, ref tokenAttributes, ref tokenTimestamp);
 
+					// A handshake message split over several reads: the bytes stay in buffer and the
+					// rest is awaited.
+					if (statusCode == (int)SspiReturnCode.IncompleteMsg)
+						return SspiReturnCode.AuthMoreDataNeeded;
+
 					SspiError.CheckSspiError(statusCode);
 
-					if (statusCode == SspiReturnCode.CompleteNeeded ||
-						statusCode == SspiReturnCode.CompleteAndContinue)
+					if (statusCode == (int)SspiReturnCode.CompleteNeeded ||
+						statusCode == (int)SspiReturnCode.CompleteAndContinue)
 					{
 						statusCode = CompleteAuthToken(ref ctxtHandle, ref outSecBufferDesc);
 						SspiError.CheckSspiError(statusCode);
@@ -208,8 +213,8 @@ namespace Expand.Net.Sspi
 
 			newConversation = false;
 
-			if (statusCode == SspiReturnCode.TokenContinueNeeded ||
-				statusCode == SspiReturnCode.CompleteAndContinue)
+			if (statusCode == (int)SspiReturnCode.TokenContinueNeeded ||
+				statusCode == (int)SspiReturnCode.CompleteAndContinue)
 			{
 				return SspiReturnCode.AuthContinueNeeded;
 			}

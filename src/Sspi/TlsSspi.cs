@@ -1419,10 +1419,10 @@ namespace Expand.Net.Sspi
 
 					// The header and trailer buffers are sized from the context's stream sizes.
 					// The fourth Empty buffer is part of the layout handed to the provider.
-					sb[ 0 ] = new SecBuffer( ( int ) BufferTypes.StreamHeader, new byte[ StreamSizes.cbHeader ] );
-					sb[ 1 ] = new SecBuffer( ( int ) BufferTypes.Data, new byte[ cnt ] );
-					sb[ 2 ] = new SecBuffer( ( int ) BufferTypes.StreamTrailer, new byte[ StreamSizes.cbTrailer ] );
-					sb[ 3 ] = new SecBuffer( ( int ) BufferTypes.Empty, ( byte [] ) null );
+					sb[ 0 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_STREAM_HEADER, new byte[ StreamSizes.cbHeader ] );
+					sb[ 1 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_DATA, new byte[ cnt ] );
+					sb[ 2 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_STREAM_TRAILER, new byte[ StreamSizes.cbTrailer ] );
+					sb[ 3 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
 					source.Read( sb[ 1 ].Buffer, 0, cnt );
 					pos += cnt;
 				
@@ -1538,10 +1538,10 @@ namespace Expand.Net.Sspi
 				// The provider decrypts in place inside the single Data buffer and reports where
 				// header, plaintext, trailer and any unused Extra bytes are in the four returned
 				// buffers, so three Empty slots must be supplied.
-				sb[ 0 ] = new SecBuffer( ( int ) BufferTypes.Data, extraData );
-				sb[ 1 ] = new SecBuffer( ( int ) BufferTypes.Empty, ( byte [] ) null );
-				sb[ 2 ] = new SecBuffer( ( int ) BufferTypes.Empty, ( byte [] ) null );
-				sb[ 3 ] = new SecBuffer( ( int ) BufferTypes.Empty, ( byte [] ) null );
+				sb[ 0 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_DATA, extraData );
+				sb[ 1 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
+				sb[ 2 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
+				sb[ 3 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
 				SecBufferDesc sbd = new SecBufferDesc( ( int ) BufferAttributeFlags.SECURITY_NULL, sb );
 
 				try
@@ -1580,7 +1580,7 @@ namespace Expand.Net.Sspi
 					{
 						switch ( sb[ n ].BufferType )
 						{
-							case ( int ) BufferTypes.Data: 
+							case ( int ) SecBufferType.SECBUFFER_DATA: 
 								// With MoreDataNeeded or ClosingNeeded the Data buffer holds
 								// unprocessed ciphertext, not plaintext. It is saved to
 								// extraBuffer for the next call. ClosingNeeded is kept so the
@@ -1610,7 +1610,7 @@ namespace Expand.Net.Sspi
 							// Extra holds bytes of the next record that followed the one just
 							// decrypted. They become the input of the next pass, which makes the
 							// loop drain every complete record in the source.
-							case ( int ) BufferTypes.Extra:
+							case ( int ) SecBufferType.SECBUFFER_EXTRA:
 								extraDataLen = sb[ n ].Buffer.Length;
 								extraData = sb[ n ].Buffer;
 								dataDecrypted = true;
@@ -1618,7 +1618,7 @@ namespace Expand.Net.Sspi
 							// Missing means the last record is incomplete. Handling matches the
 							// short-input case above, and n is set past the end to skip any
 							// remaining buffers.
-							case ( int ) BufferTypes.Missing: 
+							case ( int ) SecBufferType.SECBUFFER_MISSING: 
 								if ( decryptedBlock )
 								{
 									extraBuffer.SetLength( 0 );
@@ -1668,9 +1668,9 @@ namespace Expand.Net.Sspi
 							QueryContextAttributes
 							(
 								ref ctxtHandle, 
-								( int ) SecPkgContext.STREAM_SIZES, 
+								( int ) ContextAttributes.SECPKG_ATTR_STREAM_SIZES, 
 								ref streamSizes_
-							) != MSSecurity.S_OK,
+							) != ( int ) SspiReturnCode.OK,
 							SspiReturnCode.QueryAttributesFailed
 						);
 				}

@@ -1,0 +1,13 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Expand.Net.CryptApi
+{
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct CRYPT_BIT_BLOB
+	{
+		public int cbData;
+		public IntPtr pbData;
+		public int cUnusedBits;
+	}
+}

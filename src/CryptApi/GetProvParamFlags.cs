@@ -1,0 +1,7 @@
+namespace Expand.Net.CryptApi
+{
+	internal enum GetProvParamFlags
+	{
+		PP_ENUMCONTAINERS = 0x00000002
+	}
+}

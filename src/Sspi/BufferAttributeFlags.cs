@@ -1,0 +1,7 @@
+namespace Expand.Net.Sspi
+{
+	internal enum BufferAttributeFlags
+	{
+		SECURITY_NULL = 0
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Expand.Net.Sspi
+{
+	[Flags]
+	internal enum SChannelCredFlags : long
+	{
+		SCH_CRED_NO_SYSTEM_MAPPER = 0x02,
+		SCH_CRED_NO_SERVERNAME_CHECK = 0x04,
+		SCH_CRED_MANUAL_CRED_VALIDATION = 0x08,
+		SCH_CRED_NO_DEFAULT_CREDS = 0x10,
+		SCH_CRED_AUTO_CRED_VALIDATION = 0x20,
+		SCH_CRED_USE_DEFAULT_CREDS = 0x40
+	}
+}
