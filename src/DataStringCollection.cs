@@ -10,9 +10,8 @@ namespace Expand.Net
 	/// CharSet when their bytes are needed.
 	/// </summary>
 	/// <remarks>
-	/// Add, AddRange, RemoveAt, Clear and the indexer keep the bytes in step with the lines.
-	/// Changes made through the base class or IList drop the stored bytes of the lines they move,
-	/// which are then encoded from their text again.
+	/// A line whose text is replaced, or that is moved by an insert or by a removal other than
+	/// RemoveAt, is encoded from its text again.
 	/// </remarks>
 	public class DataStringCollection : StringCollectionEx
 	{
@@ -51,7 +50,7 @@ namespace Expand.Net
 				Align();
 				for (int i = 0; i < data.Count; i++)
 				{
-					if (data[i] == null) continue;
+					if ((data[i] == null) || !ReferenceEquals(texts[i], base[i])) continue;
 					string s = Translator.GetString((byte[])data[i], charSet);
 					base[i] = s;
 					texts[i] = s;
@@ -60,33 +59,8 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Gets or sets a line. A line that is set is encoded from its text again.
+		/// Removes a line with its bytes.
 		/// </summary>
-		public new string this[int index]
-		{
-			get { return base[index]; }
-			set
-			{
-				Align();
-				base[index] = value;
-				texts[index] = value;
-				data[index] = null;
-			}
-		}
-
-		public new int Add(string value)
-		{
-			Align();
-			texts.Add(value);
-			data.Add(null);
-			return base.Add(value);
-		}
-
-		public new void AddRange(string[] value)
-		{
-			foreach (string s in value) Add(s);
-		}
-
 		public new void RemoveAt(int index)
 		{
 			Align();
@@ -95,6 +69,9 @@ namespace Expand.Net
 			data.RemoveAt(index);
 		}
 
+		/// <summary>
+		/// Removes all lines.
+		/// </summary>
 		public new void Clear()
 		{
 			base.Clear();

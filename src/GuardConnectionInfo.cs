@@ -8,7 +8,6 @@ namespace Expand.Net
 	public class GuardConnectionInfo
 	{
 		private string ip;
-		private int port;
 		private int time;
 		private int attempts;
 
@@ -16,12 +15,11 @@ namespace Expand.Net
 		/// Initializes a new instance of the <see cref="GuardConnectionInfo"/> class.
 		/// </summary>
 		/// <param name="ip">Connection IP address.</param>
-		/// <param name="port">Connection port.</param>
+		/// <param name="port">Connection port (not kept).</param>
 		/// <param name="time">System time of the first attempt.</param>
 		public GuardConnectionInfo(string ip, int port, int time)
 		{
 			this.ip = ip;
-			this.port = port;
 			this.time = time;
 		}
 
@@ -40,14 +38,6 @@ namespace Expand.Net
 		public string IP
 		{
 			get { return ip; }
-		}
-
-		/// <summary>
-		/// Gets connection port.
-		/// </summary>
-		public int Port
-		{
-			get { return port; }
 		}
 
 		/// <summary>

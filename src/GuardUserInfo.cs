@@ -9,8 +9,6 @@ namespace Expand.Net
 	{
 		private string userName;
 		private string ip;
-		private int port;
-		private int time;
 		private int delay;
 
 		/// <summary>
@@ -18,14 +16,12 @@ namespace Expand.Net
 		/// </summary>
 		/// <param name="userName">User name.</param>
 		/// <param name="ip">Connection IP address.</param>
-		/// <param name="port">Connection port.</param>
-		/// <param name="time">System time of the first failure.</param>
+		/// <param name="port">Connection port (not kept).</param>
+		/// <param name="time">System time of the first failure (not kept).</param>
 		public GuardUserInfo(string userName, string ip, int port, int time)
 		{
 			this.userName = userName;
 			this.ip = ip;
-			this.port = port;
-			this.time = time;
 		}
 
 		/// <summary>
@@ -42,22 +38,6 @@ namespace Expand.Net
 		public string IP
 		{
 			get { return ip; }
-		}
-
-		/// <summary>
-		/// Gets connection port.
-		/// </summary>
-		public int Port
-		{
-			get { return port; }
-		}
-
-		/// <summary>
-		/// Gets the system time of the first failure.
-		/// </summary>
-		public int Time
-		{
-			get { return time; }
 		}
 
 		/// <summary>
