@@ -229,7 +229,7 @@ namespace Expand.Net
 			clone.ContentType = ContentType;
 			clone.Encoding = Encoding;
 			clone.ContentDisposition = ContentDisposition;
-			RawHeader.CopyTo(clone.rawHeader);
+			clone.rawHeader.AddRange(RawHeader.ToArray());
 			clone.encodedSize = this.EncodedSize;
 			clone.encodedLines = this.EncodedLines;
 			clone.encodedStart = this.EncodedStart;
