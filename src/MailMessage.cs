@@ -672,14 +672,15 @@ namespace Expand.Net
 			int start = 0;
 			while (start < value.Length)
 			{
-				// Each word takes as many characters as fit in charsPerLine, but at least one.
+				// Each word takes as many characters as fit in charsPerLine - 1 (75, the RFC 2047 limit,
+				// by default), but at least one.
 				int end = start;
 				string word = string.Empty;
 				while (end < value.Length)
 				{
 					int next = end + (Char.IsHighSurrogate(value[end]) && end + 1 < value.Length ? 2 : 1);
 					string s = EncodeWord(value.Substring(start, next - start), charSet, base64);
-					if (end > start && prefix.Length + s.Length + 2 > charsPerLine)
+					if (end > start && prefix.Length + s.Length + 2 >= charsPerLine)
 						break;
 					word = s;
 					end = next;

@@ -71,7 +71,8 @@ namespace Expand.Net
 				s = MailMessage.CharSet;
 			StringCollectionEx stringList = new StringCollectionEx();
 			// Decoded text is appended to the existing lines rather than replacing them.
-			stringList.AddRange(Strings);
+			if (Strings != null)
+				stringList.AddRange(Strings);
 			StringUtils.AssignStringCollection(stringList, Translator.GetString(b, s), false);
 			
 			Strings = stringList.ToArray();
