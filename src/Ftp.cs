@@ -66,6 +66,12 @@ namespace Expand.Net
 			return Server + ':' + Port.ToString();
 		}
 
+		private static int GetChmodDigit(FtpFilePermissions permissions)
+		{
+			// The enum has Read=1 and Execute=4, the reverse of chmod's r=4 and x=1; Write=2 stays.
+			return ((int) permissions & 2) | (((int) permissions & 1) << 2) | (((int) permissions & 4) >> 2);
+		}
+
 		/// <summary>
 		/// Returns the password used to log in to the FTP server.
 		/// </summary>
@@ -1011,8 +1017,9 @@ namespace Expand.Net
 		public void SetFilePermissions(string fileName, FtpFilePermissions owner, FtpFilePermissions group,
 			FtpFilePermissions other)
 		{
-			// Each value is written as one octal digit, e.g. 7, 5, 5 gives "755".
-			string modString = string.Format("{0}{1}{2}", (int) owner, (int) group, (int) other);
+			// Each value is written as one chmod digit (r=4, w=2, x=1), e.g. Read|Write, Read and
+			// Read give "644".
+			string modString = string.Format("{0}{1}{2}", GetChmodDigit(owner), GetChmodDigit(group), GetChmodDigit(other));
 			SendCommandSync("SITE CHMOD {0} {1}", new int[]{200}, modString, fileName);
 		}
 
