@@ -536,7 +536,7 @@ namespace Expand.Net
 				case FtpProxyType.Open: // OPEN site / USER user@site
 					if (!StringUtils.IsEmpty(ProxySettings.UserName)) {
 						SendCommandSync("USER {0}", new int[]{230, 331}, ProxySettings.UserName);
-						if (LastResponseCode == 331) SendCommandSync("PASS {0}", new int[]{230}, GetLoginPassword());
+						if (LastResponseCode == 331) SendCommandSync("PASS {0}", new int[]{230}, ProxySettings.Password);
 					}
 					SendCommandSync("OPEN {0}", new int[]{220}, GetFtpHost());
 					SendCommandSync("USER {0}", new int[]{230, 232, 331}, UserName);
