@@ -174,16 +174,18 @@ namespace Expand.Net
 				source.LoadFromStream(data);
 		}
 
+		private static void AddLine(Stream data, byte[] line)
+		{
+			data.Write(line, 0, line.Length);
+			data.WriteByte(13);
+			data.WriteByte(10);
+		}
+
 		private void ParseBodyData(MessageBody body, DataStringCollection source, int start, int end)
 		{
 			MemoryStream data = new MemoryStream();
 			for (int i = start; i < end; i++)
-			{
-				byte[] line = source.GetData(i);
-				data.Write(line, 0, line.Length);
-				data.WriteByte(13);
-				data.WriteByte(10);
-			}
+				AddLine(data, source.GetData(i));
 			data.Position = 0;
 			body.AddData(data, Math.Max(end - start, 0));
 		}
@@ -262,10 +264,7 @@ namespace Expand.Net
 					i = end;
 					continue;
 				}
-				byte[] line = source.GetData(i);
-				data.Write(line, 0, line.Length);
-				data.WriteByte(13);
-				data.WriteByte(10);
+				AddLine(data, source.GetData(i));
 				lines++;
 			}
 			data.Position = 0;
