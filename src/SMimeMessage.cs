@@ -107,9 +107,9 @@ namespace Expand.Net
 					//end of message header
 					tmpData.Add(String.Empty);
 					data.FromStrings(tmpData);
-					// From here tmpData is the same content that was signed, and it is re-parsed
-					// into the first body part so the signature still matches what is sent.
-					tmpData.RemoveAt(tmpData.Count - 1);
+					// tmpData is the same content that was signed, and it is re-parsed into the
+					// first body part so the signature still matches what is sent; its last, empty
+					// line gives the CRLF that ends the signed content.
 					//Create body parts
 					this.Bodies.Clear();
 					SMimeBody body = new SMimeBody();
