@@ -79,7 +79,7 @@ namespace Expand.Net {
       e.FirstArticle = 0;
       e.LastArticle = 0;
       if (Articles.Count > 0) {
-        // First and last come from listing order, which follows the padded names.
+        Articles.Sort();
         e.FirstArticle = Articles[0].ArticleNo;
         e.LastArticle = Articles[Articles.Count - 1].ArticleNo;
       }
