@@ -439,8 +439,8 @@ namespace Expand.Net
 					do
 					{
 						counter++;
-						msgPath = mailBoxPath + string.Format( "MAIL{0,8}.MSG",
-							counter ).Replace( ' ', '0' );
+						msgPath = Path.Combine( mailBoxPath, string.Format( "MAIL{0,8}.MSG",
+							counter ).Replace( ' ', '0' ) );
 						try
 						{
 							if ( !File.Exists( msgPath ) )

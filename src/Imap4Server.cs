@@ -66,8 +66,8 @@ namespace Expand.Net
         private void HandleLOGIN(Imap4CommandConnection connection, Imap4CommandParams parameters)
         {
             CheckTlsMode(connection, parameters);
-            CheckConnectionState(connection, parameters, new Imap4ConnectionState[] { Imap4ConnectionState.NotAuthenticated });
-            if(UseAuth != Imap4AuthMode.UseLogin && UseAuth != Imap4AuthMode.UseBoth)
+            CheckConnectionState(connection, parameters, new Imap4ConnectionState[] { Imap4ConnectionState.NonAuthenticated });
+            if(UseAuth != Imap4AuthMode.UseIMAPLogin && UseAuth != Imap4AuthMode.UseBoth)
             {
                 RaiseImapError(parameters, "Unrecognized authentication type");
             }
@@ -90,7 +90,7 @@ namespace Expand.Net
         private void HandleAUTHENTICATE(Imap4CommandConnection connection, Imap4CommandParams parameters)
         {
             CheckTlsMode(connection, parameters);
-            CheckConnectionState(connection, parameters, new Imap4ConnectionState[] { Imap4ConnectionState.NotAuthenticated });
+            CheckConnectionState(connection, parameters, new Imap4ConnectionState[] { Imap4ConnectionState.NonAuthenticated });
             if(UseAuth != Imap4AuthMode.UseSASL && UseAuth != Imap4AuthMode.UseBoth)
             {
                 RaiseImapError(parameters, "Unrecognized authentication type");
@@ -346,7 +346,7 @@ namespace Expand.Net
 
         private void HandleSTARTTLS(Imap4CommandConnection connection, Imap4CommandParams parameters)
         {
-            if(UseTls == ServerTlsMode.Disabled || UseTls == ServerTlsMode.Implicit || connection.IsTls)
+            if(UseTls == ServerTlsMode.None || UseTls == ServerTlsMode.Implicit || connection.IsTls)
             {
                 //  TSL negotiation already done
                 RaiseImapNoResponse(parameters, "you have already logged in");
@@ -609,7 +609,7 @@ namespace Expand.Net
             }
         }
 
-        private void FetchMessage(Imap4CommandConnection connection, Imap4CommandParams parameters, Imap4FetchList fetchList, Imap4MessageItem messageItem, DataStringCollection messageSource)
+        private void FetchMessage(Imap4CommandConnection connection, Imap4CommandParams parameters, Imap4FetchList fetchList, Imap4MessageItem messageItem, DataStringCollection messageSource, bool useUid)
         {
             using(Stream response = new MemoryStream())
             {
@@ -619,6 +619,8 @@ namespace Expand.Net
                 isFirst = true;
                 bool hasMessageText = false;
                 bool hasMessageFlags = false;
+                //  a UID FETCH response always carries the UID (RFC 3501, 6.4.8)
+                bool hasMessageUid = useUid;
                 foreach(Imap4FetchItem fetchItem in fetchList)
                 {
                     if(fetchItem.Name == @"BODY")
@@ -661,7 +663,7 @@ namespace Expand.Net
                     }
                     if(fetchItem.Name == @"UID")
                     {
-                        WriteFetchResponse(response, ref isFirst, "UID " + messageItem.UID.ToString());
+                        hasMessageUid = true;
                         continue;
                     }
                     if(fetchItem.Name == @"FLAGS")
@@ -703,6 +705,10 @@ namespace Expand.Net
                 if(hasMessageFlags || isProcessed)
                 {
                     WriteFetchResponse(response, ref isFirst, "FLAGS (" + ImapUtils.GetStrByImapMessageFlags(messageItem.Flags) + ")");
+                }
+                if(hasMessageUid)
+                {
+                    WriteFetchResponse(response, ref isFirst, "UID " + messageItem.UID.ToString());
                 }
 
                 isFirst = true;
@@ -1243,7 +1249,7 @@ namespace Expand.Net
                 OnUpdateMessages(messageArgs);
                 if(!silentMode && messageArgs.Success)
                 {
-                    SendResponse(connection, parameters.Command, "* {0} FETCH FLAGS ({1})", new object[] { message.ID, ImapUtils.GetStrByImapMessageFlags(message.Flags) });
+                    SendResponse(connection, parameters.Command, "* {0} FETCH (FLAGS ({1}){2})", new object[] { message.ID, ImapUtils.GetStrByImapMessageFlags(message.Flags), useUid ? " UID " + message.UID : String.Empty });
                 }
             }
 
@@ -1289,7 +1295,7 @@ namespace Expand.Net
                         msg.LoadHeader(execArgs3.MessageSource);
                         execArgs3.MessageSource.CharSet = msg.CharSet;
                     }
-                    FetchMessage(connection, parameters, fetchItems, message, execArgs3.MessageSource);
+                    FetchMessage(connection, parameters, fetchItems, message, execArgs3.MessageSource, useUid);
                 }
             }
 
@@ -1313,7 +1319,7 @@ namespace Expand.Net
                     list.Add("AUTH=NTLM");
                 }
             }
-            if(UseTls != ServerTlsMode.Disabled && !connection.IsTls)
+            if(UseTls != ServerTlsMode.None && !connection.IsTls)
             {
                 list.Add("STARTTLS");
             }
@@ -1371,7 +1377,7 @@ namespace Expand.Net
             if(!isAuthorized)
             {
                 connection.InitParams();
-                RaiseImapError(parameters, parameters.Command + " failed");
+                RaiseImapNoResponse(parameters, parameters.Command + " failed");
             }
         }
 
