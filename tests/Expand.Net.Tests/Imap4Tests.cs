@@ -1,0 +1,245 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Expand.Net;
+using Xunit;
+
+namespace Expand.Net.Tests
+{
+    // The Imap4 client against Imap4Server with an Imap4FileHandler keeping the mailboxes on disk.
+    public class Imap4Tests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "imap4tests-" + Guid.NewGuid().ToString("N"));
+        readonly Imap4Server server = new Imap4Server();
+        readonly Imap4FileHandler handler = new Imap4FileHandler();
+
+        static readonly string[] Source =
+        {
+            "From: Ann Sender <ann@example.com>",
+            "To: Bob Reader <bob@example.com>",
+            "Subject: Hello IMAP",
+            "Date: Tue, 01 Jul 2003 10:52:37 +0200",
+            "Message-ID: <imap-test-1@example.com>",
+            "MIME-Version: 1.0",
+            "Content-Type: text/plain; charset=us-ascii",
+            "Content-Transfer-Encoding: 7bit",
+            "",
+            "First line of the body.",
+            "Second line of the body."
+        };
+
+        public Imap4Tests()
+        {
+            // An administrator makes the user's folder, which is the user's INBOX.
+            Directory.CreateDirectory(Path.Combine(dir, "user"));
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            server.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server.UserAccounts.Add(new MailUserAccountItem("user", "secret"));
+            // NTLM needs Windows' SSPI; CRAM-MD5 is the SASL method used here.
+            server.SaslFlags = ServerSaslFlags.UseCramMD5;
+            handler.MailBoxDir = dir;
+            handler.Server = server;
+            server.Start();
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            handler.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        Imap4 NewClient(string password = "secret")
+        {
+            Imap4 client = new Imap4();
+            client.Server = "127.0.0.1";
+            client.Port = server.Port;
+            client.TimeOut = 20000;
+            client.UserName = "user";
+            client.Password = password;
+            return client;
+        }
+
+        Imap4 Connect()
+        {
+            Imap4 client = NewClient();
+            client.Open();
+            return client;
+        }
+
+        static MailMessage Message(string subject)
+        {
+            MailMessage message = new MailMessage();
+            message.MessageSource = Array.ConvertAll(Source, line => line.Replace("Hello IMAP", subject));
+            return message;
+        }
+
+        [Theory]
+        [InlineData(false, "LOGIN")]
+        [InlineData(true, "AUTHENTICATE CRAM-MD5")]
+        public void LogsInWithLoginAndCramMD5(bool useSasl, string command)
+        {
+            string sent = "";
+            using (Imap4 client = NewClient())
+            {
+                client.CommandSent += (sender, e) => sent += e.Text;
+                client.UseSasl = useSasl;
+                client.Open();
+                Assert.Equal(Imap4ConnectionState.Authenticated, client.ConnectionState);
+                Assert.Contains("a0001 " + command, sent);
+                client.Noop();
+                client.Close();
+                Assert.Equal(Imap4ConnectionState.NonAuthenticated, client.ConnectionState);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            using (Imap4 client = NewClient("wrong"))
+            {
+                TcpClientError error = Assert.Throws<TcpClientError>(() => client.Open());
+                Assert.Equal(Imap4.IMAP_NO, error.ErrorCode);
+                Assert.Contains("a0001 NO LOGIN failed", error.Message);
+            }
+        }
+
+        [Fact]
+        public void ManagesMailBoxes()
+        {
+            using (Imap4 client = Connect())
+            {
+                client.CreateMailBox("Work");
+                client.CreateMailBox("Old");
+                client.CreateMailBox("Work/Projects");
+                Assert.Equal(new[] { "INBOX", "Old", "Work", "Work/Projects" }, Sorted(client.GetMailBoxes()));
+                Assert.Equal('/', client.MailBoxSeparator);
+
+                client.RenameMailBox("Old", "Archive");
+                client.DeleteMailBox("Work/Projects");
+                Assert.Equal(new[] { "Archive", "INBOX", "Work" }, Sorted(client.GetMailBoxes()));
+                Assert.Equal(new[] { "Work" }, client.GetMailBoxes("W%"));
+
+                client.SubscribeMailBox("Archive");
+                client.SubscribeMailBox("Work");
+                client.UnsubscribeMailBox("Work");
+                Assert.Equal(new[] { "Archive" }, client.GetSubscribedMailBoxes());
+            }
+            Assert.True(Directory.Exists(Path.Combine(dir, "user", "Archive")));
+        }
+
+        static string[] Sorted(string[] names)
+        {
+            Array.Sort(names, StringComparer.Ordinal);
+            return names;
+        }
+
+        [Fact]
+        public void AppendsSearchesAndRetrieves()
+        {
+            MailMessage original = Message("Hello IMAP");
+            DataStringCollection sent = new DataStringCollection();
+            original.SaveMessage(sent);
+            using (Imap4 client = Connect())
+            {
+                client.AppendMessage("INBOX", Message("Other"), MailMessageFlags.None);
+                client.AppendMessage("INBOX", original, MailMessageFlags.Seen | MailMessageFlags.Flagged);
+                client.SelectMailBox("INBOX");
+                Assert.Equal(Imap4ConnectionState.Selected, client.ConnectionState);
+                Assert.Equal(2, client.CurrentMailBox.ExistsMessages);
+                Assert.False(client.CurrentMailBox.ReadOnly);
+
+                string[] found = client.SearchMessages("SUBJECT \"Hello IMAP\"");
+                Assert.Single(found);
+                int index = int.Parse(found[0]);
+                string uid = client.GetMessageUid(index);
+                Assert.Equal(new[] { uid }, client.UidSearchMessages("SUBJECT Hello"));
+                Assert.Equal(2, client.SearchMessages("ALL").Length);
+
+                MailMessageFlags flags = client.GetMessageFlags(index);
+                Assert.Equal(MailMessageFlags.Seen | MailMessageFlags.Flagged, flags & ~MailMessageFlags.Recent);
+                Assert.Equal(flags, client.UidGetMessageFlags(uid));
+                Assert.Equal(sent.StringsSize, client.GetMessageSize(index));
+                Assert.Equal(sent.StringsSize, client.UidGetMessageSize(uid));
+
+                MailMessage byNumber = new MailMessage();
+                client.RetrieveMessage(index, byNumber);
+                Assert.Equal(original.MessageSource, byNumber.MessageSource);
+                Assert.Equal("First line of the body.", ((TextBody)byNumber.Bodies[0]).Strings[0]);
+                MailMessage byUid = new MailMessage();
+                client.UidRetrieveMessage(uid, byUid);
+                Assert.Equal(original.MessageSource, byUid.MessageSource);
+
+                MailMessage header = new MailMessage();
+                client.UidRetrieveHeader(uid, header);
+                Assert.Equal("Hello IMAP", header.Subject);
+                Assert.Equal("ann@example.com", header.From.Email);
+                Assert.Equal("<imap-test-1@example.com>", header.MessageID);
+                Assert.Equal(0, header.Bodies.Count);
+                client.RetrieveHeader(index, header);
+                Assert.Equal(original.Date, header.Date);
+
+                // BODY.PEEK leaves \Seen as it was.
+                client.RetrieveMessage(3 - index, new MailMessage());
+                Assert.Equal(MailMessageFlags.None, client.GetMessageFlags(3 - index) & MailMessageFlags.Seen);
+            }
+        }
+
+        [Fact]
+        public void StoresCopiesDeletesAndPurges()
+        {
+            using (Imap4 client = Connect())
+            {
+                client.CreateMailBox("Work");
+                client.AppendMessage("INBOX", Message("One"), MailMessageFlags.None);
+                client.AppendMessage("INBOX", Message("Two"), MailMessageFlags.None);
+                client.SelectMailBox("INBOX");
+                int one = int.Parse(client.SearchMessages("SUBJECT One")[0]);
+                int two = 3 - one;
+                string uidTwo = client.GetMessageUid(two);
+
+                client.SetMessageFlags(one, SetFlagsMethod.Add, MailMessageFlags.Answered | MailMessageFlags.Draft);
+                client.UidSetMessageFlags(uidTwo, SetFlagsMethod.Replace, MailMessageFlags.Flagged);
+                client.SetMessageFlags(one, SetFlagsMethod.Remove, MailMessageFlags.Draft);
+                Assert.Equal(MailMessageFlags.Answered, client.GetMessageFlags(one) & ~MailMessageFlags.Recent);
+                Assert.Equal(MailMessageFlags.Flagged, client.UidGetMessageFlags(uidTwo));
+
+                client.CopyMessage(one, "Work");
+                client.UidCopyMessage(uidTwo, "Work");
+                client.DeleteMessage(one);
+                client.PurgeMessages();
+                Assert.Equal(Imap4ConnectionState.Authenticated, client.ConnectionState);
+
+                client.SelectMailBox("INBOX");
+                Assert.Equal(1, client.CurrentMailBox.ExistsMessages);
+                Assert.Equal(new[] { "1" }, client.SearchMessages("SUBJECT Two"));
+                client.UidDeleteMessage(client.GetMessageUid(1));
+                client.PurgeMessages();
+
+                client.SelectMailBox("Work");
+                Assert.Equal(2, client.CurrentMailBox.ExistsMessages);
+                int copied = int.Parse(client.SearchMessages("SUBJECT One")[0]);
+                Assert.Equal(MailMessageFlags.Answered, client.GetMessageFlags(copied) & ~MailMessageFlags.Recent);
+                client.SelectMailBox("INBOX");
+                Assert.Equal(0, client.CurrentMailBox.ExistsMessages);
+            }
+        }
+
+        [Fact]
+        public void SelectOfMissingMailBoxIsRefused()
+        {
+            using (Imap4 client = Connect())
+            {
+                TcpClientError error = Assert.Throws<TcpClientError>(() => client.SelectMailBox("Missing"));
+                Assert.Equal(Imap4.IMAP_NO, error.ErrorCode);
+                Assert.Contains("NO Mailbox does not exist", error.Message);
+                Assert.Equal(Imap4ConnectionState.Authenticated, client.ConnectionState);
+                client.SelectMailBox("INBOX");
+                Assert.Equal(0, client.CurrentMailBox.ExistsMessages);
+            }
+        }
+    }
+}
