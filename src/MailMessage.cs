@@ -174,16 +174,18 @@ namespace Expand.Net
 				source.LoadFromStream(data);
 		}
 
+		private static void AddLine(Stream data, byte[] line)
+		{
+			data.Write(line, 0, line.Length);
+			data.WriteByte(13);
+			data.WriteByte(10);
+		}
+
 		private void ParseBodyData(MessageBody body, DataStringCollection source, int start, int end)
 		{
 			MemoryStream data = new MemoryStream();
 			for (int i = start; i < end; i++)
-			{
-				byte[] line = source.GetData(i);
-				data.Write(line, 0, line.Length);
-				data.WriteByte(13);
-				data.WriteByte(10);
-			}
+				AddLine(data, source.GetData(i));
 			data.Position = 0;
 			body.AddData(data, Math.Max(end - start, 0));
 		}
@@ -262,10 +264,7 @@ namespace Expand.Net
 					i = end;
 					continue;
 				}
-				byte[] line = source.GetData(i);
-				data.Write(line, 0, line.Length);
-				data.WriteByte(13);
-				data.WriteByte(10);
+				AddLine(data, source.GetData(i));
 				lines++;
 			}
 			data.Position = 0;
@@ -672,14 +671,15 @@ namespace Expand.Net
 			int start = 0;
 			while (start < value.Length)
 			{
-				// Each word takes as many characters as fit in charsPerLine, but at least one.
+				// Each word takes as many characters as fit in charsPerLine - 1 (75, the RFC 2047 limit,
+				// by default), but at least one.
 				int end = start;
 				string word = string.Empty;
 				while (end < value.Length)
 				{
 					int next = end + (Char.IsHighSurrogate(value[end]) && end + 1 < value.Length ? 2 : 1);
 					string s = EncodeWord(value.Substring(start, next - start), charSet, base64);
-					if (end > start && prefix.Length + s.Length + 2 > charsPerLine)
+					if (end > start && prefix.Length + s.Length + 2 >= charsPerLine)
 						break;
 					word = s;
 					end = next;
