@@ -108,31 +108,6 @@ namespace Expand.Net
 	}
 
 	/// <summary>
-	/// Methods are single bits so a server can offer several at once, for example UseLogin |
-	/// UseCramMD5 = 0x03; None (zero) means no method is offered.
-	/// </summary>
-	[Flags]
-	public enum ServerSaslFlags
-	{
-		/// <summary>
-		/// No authentication.
-		/// </summary>
-		None = 0x00,
-		/// <summary>
-		/// Use LOGIN method.
-		/// </summary>
-		UseLogin = 0x01,
-		/// <summary>
-		/// Use CRAM-MD5 method.
-		/// </summary>
-		UseCramMD5 = 0x02,
-		/// <summary>
-		/// Use NTLM method.
-		/// </summary>
-		UseNTLM = 0x04
-	}
-
-	/// <summary>
 	/// ExplicitAllow and ExplicitRequire both begin unencrypted; they differ in whether a client
 	/// that never upgrades may keep going.
 	/// </summary>
@@ -154,25 +129,6 @@ namespace Expand.Net
 		/// Explicit TLS/SSL, Don't allow non-TLS/SSL connections.
 		/// </summary>
 		ExplicitRequire
-	}
-
-	/// <summary>
-	/// Replace discards all existing flags, while Add and Remove change only the named flags.
-	/// </summary>
-	public enum SetFlagsMethod
-	{
-		/// <summary>
-		/// Overrides all the flags with the new value.
-		/// </summary>
-		Replace,
-		/// <summary>
-		/// Adds the new flag value to the existing flags.
-		/// </summary>
-		Add,
-		/// <summary>
-		/// Removes the specified flag from the existing flags.
-		/// </summary>
-		Remove
 	}
 
 	/// <summary>
