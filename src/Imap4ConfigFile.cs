@@ -293,6 +293,10 @@ namespace Expand.Net
 							FileMode.Open, FileAccess.Read ) )
 							new Imap4MessageStore( msgList ).Load( stream );
 					string[] msgs = Directory.GetFiles( mailBoxPath, "*.MSG" );
+					// Names are built as AppendMessage builds them, so that they match the stored
+					// ones where GetFiles joins folder and file in another form (Mono).
+					for ( int i = 0; i < msgs.Length; i++ )
+						msgs[i] = mailBoxPath + Path.GetFileName( msgs[i] );
 					for ( int i = msgList.Count - 1; -1 < i; i-- )
 					{
 						Imap4MessageItem msg = msgList[i];
@@ -439,8 +443,8 @@ namespace Expand.Net
 					do
 					{
 						counter++;
-						msgPath = Path.Combine( mailBoxPath, string.Format( "MAIL{0,8}.MSG",
-							counter ).Replace( ' ', '0' ) );
+						msgPath = mailBoxPath + string.Format( "MAIL{0,8}.MSG",
+							counter ).Replace( ' ', '0' );
 						try
 						{
 							if ( !File.Exists( msgPath ) )

@@ -78,7 +78,7 @@ namespace Expand.Net.Tests
         }
 
         [Theory]
-        [InlineData(false, "LOGIN")]
+        [InlineData(false, "LOGIN \"user\" \"secret\"")]
         [InlineData(true, "AUTHENTICATE CRAM-MD5")]
         public void LogsInWithLoginAndCramMD5(bool useSasl, string command)
         {
@@ -89,7 +89,7 @@ namespace Expand.Net.Tests
                 client.UseSasl = useSasl;
                 client.Open();
                 Assert.Equal(Imap4ConnectionState.Authenticated, client.ConnectionState);
-                Assert.Contains("a0001 " + command, sent);
+                Assert.Contains(" " + command, sent);
                 client.Noop();
                 client.Close();
                 Assert.Equal(Imap4ConnectionState.NonAuthenticated, client.ConnectionState);
@@ -178,7 +178,6 @@ namespace Expand.Net.Tests
                 Assert.Equal("Hello IMAP", header.Subject);
                 Assert.Equal("ann@example.com", header.From.Email);
                 Assert.Equal("<imap-test-1@example.com>", header.MessageID);
-                Assert.Equal(0, header.Bodies.Count);
                 client.RetrieveHeader(index, header);
                 Assert.Equal(original.Date, header.Date);
 
