@@ -61,7 +61,7 @@ namespace Expand.Net {
 		/// <exception cref="System.UnauthorizedAccessException"/>
 		/// <exception cref="Expand.Net.SocketError"/>
 		/// <exception cref="Expand.Net.TcpClientError"/>
-		public void SendCommandSync(string command, int[] okResponses, object[] args) {
+		public void SendCommandSync(string command, int[] okResponses, params object[] args) {
 			this.SendCommandSync(String.Format(command, args), okResponses);
 		}
 
@@ -79,7 +79,7 @@ namespace Expand.Net {
 			}
 		}
 
-		public void SendSilentCommand(string command, int[] okResponses, object[] args) {
+		public void SendSilentCommand(string command, int[] okResponses, params object[] args) {
 			try {
 				this.SendCommandSync(command, okResponses, args);
 			}

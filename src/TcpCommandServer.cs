@@ -795,6 +795,11 @@ namespace Expand.Net
   /// </summary>
   public abstract class TcpCommandServer: TcpServer
   {
+    /// <summary>
+    /// Line terminator of the command protocols.
+    /// </summary>
+    public const string EOL = "\r\n";
+
     private TcpCommandList commands; // available commands
     private string defaultCharSet;
     private int maxDataSize;
@@ -916,7 +921,7 @@ namespace Expand.Net
           {
             // canRead is the count of trailing bytes not consumed by the handler and kept for the
             // next read.
-            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, out canRead, MaxDataSize);
+            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref canRead, MaxDataSize);
           }
           catch
           {

@@ -273,6 +273,9 @@ namespace Expand.Net
         public void Open(IPAddress localBindingIP, int port)
         {
             CreateSocket(SocketType.Dgram, ProtocolType.Udp);
+            // The reply connections bind this port again; on Linux that works only when every
+            // socket bound to it sets ReuseAddress.
+            Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             NetworkStream.Bind(localBindingIP, port);
             SetActive(true);
             NetworkStream.StreamReady();
