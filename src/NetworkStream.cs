@@ -213,9 +213,13 @@ namespace Expand.Net
 			int peerPort = 0;
 			try
 			{
+				// Mono gives no end point while an asynchronous connect is still pending.
 				IPEndPoint peerEP = (IPEndPoint) Connection.Socket.RemoteEndPoint;
-				peerPort = peerEP.Port;
-				peerIP = peerEP.Address;
+				if (peerEP != null)
+				{
+					peerPort = peerEP.Port;
+					peerIP = peerEP.Address;
+				}
 			} catch(SocketException)
 			{ }
 			SetPeerInfo(peerIP, peerPort);
@@ -224,6 +228,10 @@ namespace Expand.Net
 		void FillLocalInfo()
 		{
 			IPEndPoint localEP = (IPEndPoint) Connection.Socket.LocalEndPoint;
+			if (localEP == null)
+			{
+				return;
+			}
 			port = localEP.Port;
 			ip = localEP.Address;
 			Connection.ip = ip;

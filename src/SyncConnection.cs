@@ -38,7 +38,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Starts one socket call and waits for its callback. On a timeout the socket is aborted,
+		/// Starts one socket call and waits for its callback. On a timeout the socket is closed,
 		/// which also ends the pending call, and error 10060 (WSAETIMEDOUT) is thrown.
 		/// </summary>
 		private void Execute(IAsyncStatusObject status, Action start)
@@ -66,7 +66,7 @@ namespace Expand.Net
 					if (!Monitor.Wait(this, (TimeOut > 0) ? TimeOut : Timeout.Infinite))
 					{
 						pending = null;
-						Abort();
+						CloseEnd();
 						throw new SocketError("Connection timed out", 10060);
 					}
 				}
@@ -78,15 +78,17 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Wakes the caller only if it still waits for this status, not after a timeout.
+		/// Hands the result to the caller only if it still waits for this status, not after a
+		/// timeout.
 		/// </summary>
-		private void Complete(IAsyncStatusObject status, Exception e)
+		private void Complete(IAsyncStatusObject status, Exception e, int bytesRead)
 		{
 			lock (this)
 			{
-				status.exception = e;
 				if (pending == status)
 				{
+					status.exception = e;
+					readBytes = bytesRead;
 					pending = null;
 					Monitor.PulseAll(this);
 				}
@@ -105,7 +107,7 @@ namespace Expand.Net
 			{
 				error = e;
 			}
-			status.connection.Complete(status, error);
+			status.connection.Complete(status, error, 0);
 		}
 
 		private static void AcceptCallback(IAsyncResult ar)
@@ -121,7 +123,7 @@ namespace Expand.Net
 			{
 				error = e;
 			}
-			status.connection.Complete(status, error);
+			status.connection.Complete(status, error, 0);
 		}
 
 		private static void SendCallback(IAsyncResult ar)
@@ -136,7 +138,7 @@ namespace Expand.Net
 			{
 				error = e;
 			}
-			status.connection.Complete(status, error);
+			status.connection.Complete(status, error, 0);
 		}
 
 		private static void SendToCallback(IAsyncResult ar)
@@ -151,7 +153,7 @@ namespace Expand.Net
 			{
 				error = e;
 			}
-			status.connection.Complete(status, error);
+			status.connection.Complete(status, error, 0);
 		}
 
 		/// <summary>
@@ -161,32 +163,34 @@ namespace Expand.Net
 		{
 			AsyncReadStatusObject status = (AsyncReadStatusObject) ar.AsyncState;
 			Exception error = null;
+			int count = 0;
 			try
 			{
 				Socket socket = status.connection.Socket;
-				status.connection.readBytes = (socket != null) ? socket.EndReceive(ar) : 0;
+				count = (socket != null) ? socket.EndReceive(ar) : 0;
 			}
 			catch (Exception e)
 			{
 				error = e;
 			}
-			status.connection.Complete(status, error);
+			status.connection.Complete(status, error, count);
 		}
 
 		private static void ReadFromCallback(IAsyncResult ar)
 		{
 			AsyncReadFromStatusObject status = (AsyncReadFromStatusObject) ar.AsyncState;
 			Exception error = null;
+			int count = 0;
 			try
 			{
 				Socket socket = status.connection.Socket;
-				status.connection.readBytes = (socket != null) ? socket.EndReceiveFrom(ar, ref status.peerEP) : 0;
+				count = (socket != null) ? socket.EndReceiveFrom(ar, ref status.peerEP) : 0;
 			}
 			catch (Exception e)
 			{
 				error = e;
 			}
-			status.connection.Complete(status, error);
+			status.connection.Complete(status, error, count);
 		}
 
 		/// <summary>
@@ -281,7 +285,6 @@ namespace Expand.Net
 			}
 			byte[] buffer = new byte[size];
 			AsyncReadStatusObject status = new AsyncReadStatusObject(this);
-			readBytes = 0;
 			Execute(status, delegate
 			{
 				Socket.BeginReceive(buffer, 0, size, SocketFlags.None, new AsyncCallback(ReadCallback), status);
@@ -324,7 +327,6 @@ namespace Expand.Net
 		{
 			byte[] buffer = new byte[NetworkStream.GetBatchSize()];
 			AsyncReadFromStatusObject status = new AsyncReadFromStatusObject(this, peerEP);
-			readBytes = 0;
 			Execute(status, delegate
 			{
 				Socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref status.peerEP, new AsyncCallback(ReadFromCallback), status);

@@ -13,8 +13,8 @@ namespace Expand.Net
 		/// <summary>
 		/// Waits until data arrives and returns it. A read that gives no data yet, such as part
 		/// of a TLS record, is repeated. With IsReadUntilClose, reading goes on until the peer
-		/// closes or BytesToProceed is reached. A peer that closes before any data came raises
-		/// error 10054 (WSAECONNRESET); an Abort from another thread ends the read quietly.
+		/// closes, BytesToProceed is reached or Abort is called from another thread. Otherwise a
+		/// read that ends without data raises error 10054 (WSAECONNRESET).
 		/// </summary>
 		public override NetworkStreamAction ReadData(Stream data)
 		{
@@ -37,10 +37,10 @@ namespace Expand.Net
 			if (!open)
 			{
 				SetActive(false);
-				if (!IsReadUntilClose && data.Position == position)
-				{
-					throw new SocketError("The connection was closed by the peer", 10054);
-				}
+			}
+			if (!IsReadUntilClose && data.Position == position)
+			{
+				throw new SocketError("The connection was closed", 10054);
 			}
 			return NetworkStream.NextAction;
 		}

@@ -180,6 +180,9 @@ namespace Expand.Net
             // with the address in use.
             Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             NetworkStream.Bind(localBindingIP, port);
+            // Linux hands a datagram for the port to the socket bound last; connected to the peer,
+            // this socket takes only that peer's datagrams and the others still reach the server.
+            Socket.Connect(peerIP, peerPort);
             SetActive(true);
             NetworkStream.StreamReady();
         }

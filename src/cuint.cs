@@ -27,17 +27,8 @@ namespace Expand.Net
 	public delegate void Pop3MailBoxEventHandler(object sender, Pop3MailBoxEventArgs e);
 	public delegate void Pop3RetrieveEventHandler(object sender, Pop3RetrieveEventArgs e);
 
-	/// <summary>
-	/// Receives the connection and a data context rather than the usual sender and event args pair.
-	/// </summary>
-	public delegate void ProcessDataEventHandler(
-		CommandConnection connection,
-		ProcessDataContext context);
-
 	public delegate void RelayMessageEventHandler(object sender, RelayMessageEventArgs e);
 	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
-	public delegate void ResponseSentEventHandler(object sender, ResponseSentEventArgs e);
-	public delegate void ServerErrorEventHandler(object sender, ServerErrorEventArgs e);
 	public delegate void SmtpAuthenticateEventHandler(object sender, SmtpAuthenticateEventArgs e);
 
 	public delegate void SmtpCommandHandler(
@@ -49,16 +40,10 @@ namespace Expand.Net
 	public delegate void SmtpMailFromEventHandler(object sender, SmtpMailFromEventArgs e);
 	public delegate void SmtpMessageReceivedEventHandler(object sender, SmtpMessageReceivedEventArgs e);
 	public delegate void SmtpRecipientToEventHandler(object sender, SmtpRecipientToEventArgs e);
-	public delegate void SocketProgressEventHandler(object sender, SocketProgressEventArgs e);
-	public delegate void TcpListEventHandler(object sender, TcpListEventArgs e);
-	public delegate void TcpTextEventHandler(object sender, TcpTextEventArgs e);
-	public delegate void UdpPacketEventHandler(object sender, UdpPacketEventArgs e);
 	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
 	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
 	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
 
-	public delegate void VerifyClientEventHandler(Object sender, VerifyClientEventArgs e);
-	public delegate void VerifyPeerEventHandler(object sender, VerifyPeerEventArgs e);
 	public delegate void WebDavPropertyEventHandler(object sender, WebDavPropertyEventArgs e);
 
 	#endregion
@@ -133,30 +118,6 @@ namespace Expand.Net
 	}
 
 	/// <summary>
-	/// ExplicitAllow and ExplicitRequire both begin unencrypted; they differ in whether a client
-	/// that never upgrades may keep going.
-	/// </summary>
-	public enum ServerTlsMode
-	{
-		/// <summary>
-		/// Doesn't Support TLS.
-		/// </summary>
-		None,
-		/// <summary>
-		/// Implicit TLS/SSL.
-		/// </summary>
-		Implicit,
-		/// <summary>
-		/// Explicit TLS/SSL, Allows non-TLS/SSL connections.
-		/// </summary>
-		ExplicitAllow,
-		/// <summary>
-		/// Explicit TLS/SSL, Don't allow non-TLS/SSL connections.
-		/// </summary>
-		ExplicitRequire
-	}
-
-	/// <summary>
 	/// Replace discards all existing flags, while Add and Remove change only the named flags.
 	/// </summary>
 	public enum SetFlagsMethod
@@ -212,26 +173,6 @@ namespace Expand.Net
 		NotForward,
 		TooManyAddresses,
 		Disabled
-	}
-
-	public enum SocksConnectionState
-	{
-		/// <summary>
-		/// Negotiating with the server about socks version, socks authentication methods, ....
-		/// </summary>
-		Hello,
-		/// <summary>
-		/// Only used in UserPass autentication, V.5
-		/// </summary>
-		Authenticate,
-		/// <summary>
-		/// When all the negotiation finished and waiting to receive a connect/bind/udpassociate command.
-		/// </summary>
-		Command,
-		/// <summary>
-		/// When all the negotiation and creating new connection and bind are over and data is transfereing between this proxy and remote host.
-		/// </summary>
-		Data
 	}
 
 	internal enum SymbolType

@@ -1,0 +1,305 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Expand.Net.Tests
+{
+    public class NetTests
+    {
+        // Echoes every chunk it reads back in upper case.
+        class EchoServer : TcpServer
+        {
+            public EchoServer()
+            {
+                ConnectionRead += (s, e) =>
+                {
+                    byte[] data = new byte[e.Data.Length - e.Data.Position];
+                    e.Data.Read(data, 0, data.Length);
+                    string reply = Encoding.ASCII.GetString(data).ToUpperInvariant();
+                    e.Connection.WriteData(new MemoryStream(Encoding.ASCII.GetBytes(reply)));
+                };
+            }
+
+            protected override UserConnection CreateDefaultConnection()
+            {
+                return new UserConnection();
+            }
+        }
+
+        class PongServer : UdpServer
+        {
+            public PongServer()
+            {
+                PacketRead += (s, e) =>
+                {
+                    string text = new StreamReader(e.Data).ReadToEnd();
+                    e.Connection.WriteData(new MemoryStream(Encoding.ASCII.GetBytes(text.ToUpperInvariant())));
+                };
+            }
+
+            protected override UdpUserConnection CreateDefaultConnection()
+            {
+                return new UdpUserConnection();
+            }
+        }
+
+        class PingClient : UdpClient
+        {
+            protected override int GetDefaultPort()
+            {
+                return 0;
+            }
+        }
+
+        class PlainClient : TcpClient
+        {
+            protected override int GetDefaultPort()
+            {
+                return 0;
+            }
+        }
+
+        class Command : TcpCommandInfo
+        {
+            readonly Action<CommandConnection, TcpCommandParams> run;
+
+            public Command(string name, Action<CommandConnection, TcpCommandParams> run) : base(name)
+            {
+                this.run = run;
+            }
+
+            public override void Execute(CommandConnection connection, TcpCommandParams parameters)
+            {
+                run(connection, parameters);
+            }
+        }
+
+        // A line protocol: a 220 greeting, 3-digit replies, a dot-terminated list and data block.
+        class LineServer : TcpCommandServer
+        {
+            public DataStringCollection Received;
+
+            public LineServer()
+            {
+                ConnectionAccepted += (s, e) => SendResponse((CommandConnection)e.Connection, "", "220 ready");
+            }
+
+            protected override void GetCommands()
+            {
+                var store = new Command("DATA", (c, p) =>
+                {
+                    Received = p.RawData;
+                    AcceptCommands(c);
+                    SendResponse(c, "DATA", "250 stored");
+                });
+                Commands.Add(new Command("HELO", (c, p) => SendResponse(c, "HELO", "250 hello " + p.Parameters)));
+                Commands.Add(new Command("LIST", (c, p) =>
+                {
+                    SendResponse(c, "LIST", "150 list follows");
+                    SendMultipleLines(c, new[] { "a", ".dot", "" }, ".");
+                }));
+                Commands.Add(new Command("DATA", (c, p) =>
+                {
+                    SendResponse(c, "DATA", "354 go on");
+                    AcceptMultipleLines(c, store);
+                }));
+                Commands.Add(new Command("QUIT", (c, p) => SendResponseAndClose(c, "QUIT", "221 bye")));
+            }
+
+            protected override TcpCommandInfo GetNullCommand(TcpCommandParams parameters)
+            {
+                return new Command(parameters.Command, (c, p) => SendResponse(c, p.Command, "500 unknown"));
+            }
+
+            protected override void ProcessUnhandledError(CommandConnection connection, TcpCommandParams parameters, Exception ex)
+            {
+            }
+
+            protected override UserConnection CreateDefaultConnection()
+            {
+                return new CommandConnection();
+            }
+        }
+
+        class LineClient : TcpCommandClient
+        {
+            protected override int GetDefaultPort()
+            {
+                return 0;
+            }
+
+            protected override void OpenSession()
+            {
+                WaitResponse(new[] { 220 });
+            }
+
+            protected override void CloseSession()
+            {
+                SendCommandSync("QUIT", new[] { 221 });
+            }
+
+            protected override int GetResponseCode(string response)
+            {
+                if (response == ".")
+                    return SOCKET_DOT_RESPONSE;
+                return response.Length < 3 ? 0 : StringUtils.StrToIntDef(response.Substring(0, 3), 0);
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static int FreeUdpPort()
+        {
+            using (var socket = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                return ((IPEndPoint)socket.Client.LocalEndPoint).Port;
+            }
+        }
+
+        [Fact]
+        public void AsyncClientExchangesDataWithTcpServer()
+        {
+            using (var server = new EchoServer { Port = FreePort(), LocalBinding = "127.0.0.1" })
+            using (var client = new AsyncClient { Server = "127.0.0.1" })
+            {
+                var accepted = new ManualResetEvent(false);
+                var serverRead = new ManualResetEvent(false);
+                var serverClosed = new ManualResetEvent(false);
+                var connected = new ManualResetEvent(false);
+                var disconnected = new ManualResetEvent(false);
+                var reply = new MemoryStream();
+                var replied = new ManualResetEvent(false);
+
+                server.ConnectionAccepted += (s, e) => accepted.Set();
+                server.ConnectionRead += (s, e) => serverRead.Set();
+                server.ConnectionClosed += (s, e) => serverClosed.Set();
+                server.Start();
+
+                client.Port = server.Port;
+                client.Connected += (s, e) =>
+                {
+                    connected.Set();
+                    client.Connection.WriteData(new MemoryStream(Encoding.ASCII.GetBytes("hello")));
+                };
+                client.Read += (s, e) =>
+                {
+                    lock (reply)
+                    {
+                        client.Connection.ReadData(reply);
+                        if (reply.Length >= 5)
+                            replied.Set();
+                    }
+                };
+                client.Disconnected += (s, e) => disconnected.Set();
+                client.Open();
+
+                Assert.True(connected.WaitOne(10000), "Connected");
+                Assert.True(accepted.WaitOne(10000), "ConnectionAccepted");
+                Assert.True(replied.WaitOne(10000), "Read");
+                Assert.True(serverRead.WaitOne(10000), "ConnectionRead");
+                Assert.Equal("HELLO", Encoding.ASCII.GetString(reply.ToArray()));
+
+                client.Close();
+                Assert.True(disconnected.WaitOne(0), "Disconnected");
+                Assert.True(serverClosed.WaitOne(10000), "ConnectionClosed");
+            }
+        }
+
+        [Fact]
+        public void TcpCommandClientTalksToTcpCommandServer()
+        {
+            using (var server = new LineServer { Port = FreePort() })
+            using (var client = new LineClient { Server = "127.0.0.1", TimeOut = 10000 })
+            {
+                server.Start();
+                client.Port = server.Port;
+                client.Open();
+                Assert.True(client.Active);
+
+                client.SendCommandSync("HELO {0}", new[] { 250 }, "me");
+                Assert.Equal("250 hello me", client.Response[0]);
+
+                // Dot-stuffed on the way out, unstuffed by the client.
+                client.SendCommandSync("LIST", new[] { 150 });
+                client.WaitMultipleLines(0);
+                Assert.Equal(new[] { "a", ".dot", "" }, client.Response.ToArray());
+
+                client.SendCommandSync("DATA", new[] { 354 });
+                client.SendMultipleLines(new[] { "x", ".y" }, ".");
+                client.WaitResponse(new[] { 250 });
+                Assert.Equal(new[] { "x", ".y" }, server.Received.ToArray());
+
+                Assert.Throws<TcpClientError>(() => client.SendCommandSync("NOPE", new[] { 250 }));
+                Assert.Equal(500, client.LastResponseCode);
+
+                client.Close();
+                Assert.False(client.Active);
+                Assert.Equal("221 bye", client.Response[0]);
+            }
+        }
+
+        [Fact]
+        public void TcpServerClosesConnectionIdlePastSessionTimeOut()
+        {
+            using (var server = new EchoServer { Port = FreePort(), SessionTimeOut = TcpServer.MinSessionTimeout })
+            using (var socket = new System.Net.Sockets.TcpClient())
+            {
+                var closed = new ManualResetEvent(false);
+                server.ConnectionClosed += (s, e) => closed.Set();
+                server.Start();
+
+                socket.Connect(IPAddress.Loopback, server.Port);
+                socket.ReceiveTimeout = 15000;
+                DateTime start = DateTime.Now;
+
+                // The server closes the idle connection, so the client's read ends with 0 bytes.
+                Assert.Equal(0, socket.GetStream().Read(new byte[16], 0, 16));
+                Assert.True(closed.WaitOne(5000));
+                Assert.InRange((DateTime.Now - start).TotalMilliseconds, 0, 12000);
+            }
+        }
+
+        [Fact]
+        public void UdpClientGetsReplyFromUdpServer()
+        {
+            using (var server = new PongServer { Port = FreeUdpPort() })
+            using (var client = new PingClient { Server = "127.0.0.1", TimeOut = 10000 })
+            {
+                var errors = new StringBuilder();
+                server.ServerError += (s, e) => errors.Append(e.Exception);
+                server.Start();
+
+                // Like DnsQuery, each exchange opens its own socket.
+                client.Port = server.Port;
+                foreach (string text in new[] { "ping", "again" })
+                {
+                    client.Open();
+                    client.SendPacket(text);
+                    Assert.Equal(text.ToUpperInvariant(), client.ReceivePacket());
+                    client.Close();
+                }
+                Assert.Equal("", errors.ToString());
+            }
+        }
+
+        [Fact]
+        public void OpenOnUnusedPortRaisesSocketError()
+        {
+            using (var client = new PlainClient { Server = "127.0.0.1", Port = FreePort(), TimeOut = 10000 })
+            {
+                Assert.Throws<SocketError>(() => client.Open());
+                Assert.False(client.Active);
+            }
+        }
+    }
+}
