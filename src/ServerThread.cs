@@ -241,11 +241,11 @@ namespace Expand.Net
           {
             CloseConnection(conn);
           }
-          else if (delta < timeOut)
+          else if (server.SessionTimeOut - delta < timeOut)
           {
-            // timeOut tracks the smallest idle time among surviving connections and becomes the
-            // next timer due time.
-            timeOut = delta;
+            // timeOut becomes the time until the first surviving connection reaches
+            // SessionTimeOut, the next timer due time.
+            timeOut = server.SessionTimeOut - delta;
           }
         }
 

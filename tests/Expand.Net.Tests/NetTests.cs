@@ -126,6 +126,14 @@ namespace Expand.Net.Tests
 
         class LineClient : TcpCommandClient
         {
+            public readonly ManualResetEvent KeptAlive = new ManualResetEvent(false);
+
+            protected override void SendKeepAlive()
+            {
+                SendCommandSync("HELO alive", new[] { 250 });
+                KeptAlive.Set();
+            }
+
             protected override int GetDefaultPort()
             {
                 return 0;
@@ -249,6 +257,20 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void TcpClientSendsKeepAliveAfterInactivity()
+        {
+            using (var server = new LineServer { Port = FreePort() })
+            using (var client = new LineClient { Server = "127.0.0.1", TimeOut = 10000, KeepAliveInactivityTimeout = 300 })
+            {
+                server.Start();
+                client.Port = server.Port;
+                client.Open();
+                Assert.True(client.KeptAlive.WaitOne(10000));
+                Assert.Equal("250 hello alive", client.Response[0]);
+            }
+        }
+
+        [Fact]
         public void TcpServerClosesConnectionIdlePastSessionTimeOut()
         {
             using (var server = new EchoServer { Port = FreePort(), SessionTimeOut = TcpServer.MinSessionTimeout })
@@ -299,6 +321,26 @@ namespace Expand.Net.Tests
             {
                 Assert.Throws<SocketError>(() => client.Open());
                 Assert.False(client.Active);
+            }
+        }
+
+        [Fact]
+        public void SilentServerTimesOut()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var client = new LineClient { Server = "127.0.0.1", TimeOut = 500 })
+                {
+                    client.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    Assert.Equal(10060, Assert.Throws<SocketError>(() => client.Open()).ErrorCode);
+                    Assert.False(client.Active);
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }
