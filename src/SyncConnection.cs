@@ -95,102 +95,26 @@ namespace Expand.Net
 			}
 		}
 
-		private static void ConnectCallback(IAsyncResult ar)
-		{
-			AsyncStatusObject status = (AsyncStatusObject) ar.AsyncState;
-			Exception error = null;
-			try
-			{
-				status.socket.EndConnect(ar);
-			}
-			catch (Exception e)
-			{
-				error = e;
-			}
-			status.connection.Complete(status, error, 0);
-		}
-
-		private static void AcceptCallback(IAsyncResult ar)
-		{
-			AsyncStatusObject status = (AsyncStatusObject) ar.AsyncState;
-			Exception error = null;
-			try
-			{
-				// The listening socket is replaced by the accepted one.
-				status.socket = status.socket.EndAccept(ar);
-			}
-			catch (Exception e)
-			{
-				error = e;
-			}
-			status.connection.Complete(status, error, 0);
-		}
-
-		private static void SendCallback(IAsyncResult ar)
-		{
-			AsyncStatusObject status = (AsyncStatusObject) ar.AsyncState;
-			Exception error = null;
-			try
-			{
-				status.processedBytes = status.socket.EndSend(ar);
-			}
-			catch (Exception e)
-			{
-				error = e;
-			}
-			status.connection.Complete(status, error, 0);
-		}
-
-		private static void SendToCallback(IAsyncResult ar)
-		{
-			AsyncStatusObject status = (AsyncStatusObject) ar.AsyncState;
-			Exception error = null;
-			try
-			{
-				status.processedBytes = status.socket.EndSendTo(ar);
-			}
-			catch (Exception e)
-			{
-				error = e;
-			}
-			status.connection.Complete(status, error, 0);
-		}
-
 		/// <summary>
-		/// A socket that has gone by now was aborted; the read then counts as empty.
+		/// The callback of one socket call: it runs the call's End method and hands the result,
+		/// a byte count, or its exception to the waiting caller.
 		/// </summary>
-		private static void ReadCallback(IAsyncResult ar)
+		private AsyncCallback Callback(IAsyncStatusObject status, Func<IAsyncResult, int> end)
 		{
-			AsyncReadStatusObject status = (AsyncReadStatusObject) ar.AsyncState;
-			Exception error = null;
-			int count = 0;
-			try
+			return delegate(IAsyncResult ar)
 			{
-				Socket socket = status.connection.Socket;
-				count = (socket != null) ? socket.EndReceive(ar) : 0;
-			}
-			catch (Exception e)
-			{
-				error = e;
-			}
-			status.connection.Complete(status, error, count);
-		}
-
-		private static void ReadFromCallback(IAsyncResult ar)
-		{
-			AsyncReadFromStatusObject status = (AsyncReadFromStatusObject) ar.AsyncState;
-			Exception error = null;
-			int count = 0;
-			try
-			{
-				Socket socket = status.connection.Socket;
-				count = (socket != null) ? socket.EndReceiveFrom(ar, ref status.peerEP) : 0;
-			}
-			catch (Exception e)
-			{
-				error = e;
-			}
-			status.connection.Complete(status, error, count);
+				Exception error = null;
+				int count = 0;
+				try
+				{
+					count = end(ar);
+				}
+				catch (Exception e)
+				{
+					error = e;
+				}
+				Complete(status, error, count);
+			};
 		}
 
 		/// <summary>
@@ -204,7 +128,8 @@ namespace Expand.Net
 				AsyncStatusObject status = new AsyncStatusObject(Socket, this);
 				Execute(status, delegate
 				{
-					status.socket.BeginSend(buffer, sent, count - sent, SocketFlags.None, new AsyncCallback(SendCallback), status);
+					status.socket.BeginSend(buffer, sent, count - sent, SocketFlags.None,
+						Callback(status, ar => status.processedBytes = status.socket.EndSend(ar)), status);
 				});
 				sent += status.processedBytes;
 			}
@@ -252,7 +177,7 @@ namespace Expand.Net
 			AsyncStatusObject status = new AsyncStatusObject(Socket, this);
 			Execute(status, delegate
 			{
-				status.socket.BeginConnect(endPoint, new AsyncCallback(ConnectCallback), status);
+				status.socket.BeginConnect(endPoint, Callback(status, ar => { status.socket.EndConnect(ar); return 0; }), status);
 			});
 			return true;
 		}
@@ -267,7 +192,7 @@ namespace Expand.Net
 			AsyncStatusObject status = new AsyncStatusObject(listener, this);
 			Execute(status, delegate
 			{
-				listener.BeginAccept(new AsyncCallback(AcceptCallback), status);
+				listener.BeginAccept(Callback(status, ar => { status.socket = listener.EndAccept(ar); return 0; }), status);
 			});
 			Socket = status.socket;
 			listener.Close();
@@ -284,10 +209,11 @@ namespace Expand.Net
 				return true;
 			}
 			byte[] buffer = new byte[size];
+			Socket socket = Socket;
 			AsyncReadStatusObject status = new AsyncReadStatusObject(this);
 			Execute(status, delegate
 			{
-				Socket.BeginReceive(buffer, 0, size, SocketFlags.None, new AsyncCallback(ReadCallback), status);
+				socket.BeginReceive(buffer, 0, size, SocketFlags.None, Callback(status, socket.EndReceive), status);
 			});
 			if (readBytes > 0)
 			{
@@ -326,10 +252,12 @@ namespace Expand.Net
 		protected internal override bool NetworkStreamReadFrom(Stream data, ref EndPoint peerEP)
 		{
 			byte[] buffer = new byte[NetworkStream.GetBatchSize()];
+			Socket socket = Socket;
 			AsyncReadFromStatusObject status = new AsyncReadFromStatusObject(this, peerEP);
 			Execute(status, delegate
 			{
-				Socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref status.peerEP, new AsyncCallback(ReadFromCallback), status);
+				socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref status.peerEP,
+					Callback(status, ar => socket.EndReceiveFrom(ar, ref status.peerEP)), status);
 			});
 			peerEP = status.peerEP;
 			data.Write(buffer, 0, readBytes);
@@ -350,7 +278,8 @@ namespace Expand.Net
 				AsyncStatusObject status = new AsyncStatusObject(Socket, this);
 				Execute(status, delegate
 				{
-					status.socket.BeginSendTo(buffer, 0, size, SocketFlags.None, peerEP, new AsyncCallback(SendToCallback), status);
+					status.socket.BeginSendTo(buffer, 0, size, SocketFlags.None, peerEP,
+						Callback(status, ar => status.processedBytes = status.socket.EndSendTo(ar)), status);
 				});
 				NetworkStream.UpdateProgress(status.processedBytes);
 				DoSleep(status.processedBytes);
