@@ -180,6 +180,9 @@ namespace Expand.Net
             // with the address in use.
             Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             NetworkStream.Bind(localBindingIP, port);
+            // Linux hands a datagram for the port to the socket bound last; connected to the peer,
+            // this socket takes only that peer's datagrams and the others still reach the server.
+            Socket.Connect(peerIP, peerPort);
             SetActive(true);
             NetworkStream.StreamReady();
         }
@@ -273,6 +276,9 @@ namespace Expand.Net
         public void Open(IPAddress localBindingIP, int port)
         {
             CreateSocket(SocketType.Dgram, ProtocolType.Udp);
+            // The reply connections bind this port again; on Linux that works only when every
+            // socket bound to it sets ReuseAddress.
+            Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             NetworkStream.Bind(localBindingIP, port);
             SetActive(true);
             NetworkStream.StreamReady();
