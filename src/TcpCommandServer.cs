@@ -795,6 +795,11 @@ namespace Expand.Net
   /// </summary>
   public abstract class TcpCommandServer: TcpServer
   {
+    /// <summary>
+    /// Line terminator of the command protocols.
+    /// </summary>
+    public const string EOL = "\r\n";
+
     private TcpCommandList commands; // available commands
     private string defaultCharSet;
     private int maxDataSize;
@@ -846,7 +851,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Connection</param>
     /// <param name="context">Process context</param>
-    private void HandleCommandData(CommandConnection connection, ProcessDataContext context)
+    protected void HandleCommandData(CommandConnection connection, ProcessDataContext context)
     {
       ProcessCommandContext ctx = (ProcessCommandContext)context;
       int index = 0;
@@ -868,7 +873,7 @@ namespace Expand.Net
       }
     }
 
-    private TcpCommandParams DoCreateCommandParams(CommandConnection connection)
+    protected TcpCommandParams DoCreateCommandParams(CommandConnection connection)
     {
       CreateCommandParamsEventArgs args = new CreateCommandParamsEventArgs(connection);
       
@@ -877,7 +882,7 @@ namespace Expand.Net
       return args.CommandParams != null ? args.CommandParams : new TcpCommandParams();
     }
 
-    private ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
+    protected virtual ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
     {
       return new ProcessCommandHandler(
         new ProcessDataEventHandler(HandleCommandData),
@@ -916,7 +921,7 @@ namespace Expand.Net
           {
             // canRead is the count of trailing bytes not consumed by the handler and kept for the
             // next read.
-            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, out canRead, MaxDataSize);
+            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref canRead, MaxDataSize);
           }
           catch
           {
