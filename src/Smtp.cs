@@ -256,7 +256,7 @@ namespace Expand.Net
 		{
 			string aliasName = null;
 			string email = null;
-			GetEmailAddressParts(mailFrom, ref aliasName, ref email);
+			MailMessage.GetEmailAddressParts(mailFrom, ref aliasName, ref email);
 			SendCommandSync("MAIL FROM: <{0}>", new int[] { 250 }, new object[] { email });
 		}
 		//---------------------------------------------------------------------
@@ -272,7 +272,7 @@ namespace Expand.Net
 			{
 				string aliasName = null;
 				string email = null;
-				GetEmailAddressParts(sLine, ref aliasName, ref email);
+				MailMessage.GetEmailAddressParts(sLine, ref aliasName, ref email);
 				SendCommandSync("RCPT TO: <{0}>", new int[] { 250 }, new object[] { email });
 			}
 		}
