@@ -38,17 +38,6 @@ namespace Expand.Net
 	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
 	public delegate void ResponseSentEventHandler(object sender, ResponseSentEventArgs e);
 	public delegate void ServerErrorEventHandler(object sender, ServerErrorEventArgs e);
-	public delegate void SmtpAuthenticateEventHandler(object sender, SmtpAuthenticateEventArgs e);
-
-	public delegate void SmtpCommandHandler(
-		SmtpCommandConnection connection, 
-		string command, 
-		TcpCommandParams parameters);
-
-	public delegate void SmtpConnectionEventHandler(object sender, SmtpConnectionEventArgs e);
-	public delegate void SmtpMailFromEventHandler(object sender, SmtpMailFromEventArgs e);
-	public delegate void SmtpMessageReceivedEventHandler(object sender, SmtpMessageReceivedEventArgs e);
-	public delegate void SmtpRecipientToEventHandler(object sender, SmtpRecipientToEventArgs e);
 	public delegate void SocketProgressEventHandler(object sender, SocketProgressEventArgs e);
 	public delegate void TcpListEventHandler(object sender, TcpListEventArgs e);
 	public delegate void TcpTextEventHandler(object sender, TcpTextEventArgs e);
@@ -108,31 +97,6 @@ namespace Expand.Net
 	}
 
 	/// <summary>
-	/// Methods are single bits so a server can offer several at once, for example UseLogin |
-	/// UseCramMD5 = 0x03; None (zero) means no method is offered.
-	/// </summary>
-	[Flags]
-	public enum ServerSaslFlags
-	{
-		/// <summary>
-		/// No authentication.
-		/// </summary>
-		None = 0x00,
-		/// <summary>
-		/// Use LOGIN method.
-		/// </summary>
-		UseLogin = 0x01,
-		/// <summary>
-		/// Use CRAM-MD5 method.
-		/// </summary>
-		UseCramMD5 = 0x02,
-		/// <summary>
-		/// Use NTLM method.
-		/// </summary>
-		UseNTLM = 0x04
-	}
-
-	/// <summary>
 	/// ExplicitAllow and ExplicitRequire both begin unencrypted; they differ in whether a client
 	/// that never upgrades may keep going.
 	/// </summary>
@@ -173,45 +137,6 @@ namespace Expand.Net
 		/// Removes the specified flag from the existing flags.
 		/// </summary>
 		Remove
-	}
-
-	/// <summary>
-	/// Declared in the order of an SMTP exchange: connect, greeting, sender, recipients, then
-	/// message data.
-	/// </summary>
-	public enum SmtpConnectionState
-	{
-		Connect,
-		Helo,
-		Mail,
-		Rcpt,
-		Data
-	}
-
-	public enum SmtpMailDataAction
-	{
-		Ok,
-		MailBoxFull,
-		SystemFull,
-		ProcessingError,
-		TransactionFailed
-	}
-
-	public enum SmtpMailFromAction
-	{
-		Accept,
-		Reject
-	}
-
-	public enum SmtpRcptToAction
-	{
-		AddressOk,
-		RelayDenied,
-		BadAddress,
-		Forward,
-		NotForward,
-		TooManyAddresses,
-		Disabled
 	}
 
 	public enum SocksConnectionState

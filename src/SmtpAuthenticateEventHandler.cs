@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void SmtpAuthenticateEventHandler(object sender, SmtpAuthenticateEventArgs e);
+}

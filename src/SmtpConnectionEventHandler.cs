@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void SmtpConnectionEventHandler(object sender, SmtpConnectionEventArgs e);
+}

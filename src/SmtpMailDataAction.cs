@@ -1,0 +1,11 @@
+namespace Expand.Net
+{
+	public enum SmtpMailDataAction
+	{
+		Ok,
+		MailBoxFull,
+		SystemFull,
+		ProcessingError,
+		TransactionFailed
+	}
+}

@@ -1,0 +1,8 @@
+namespace Expand.Net
+{
+	public enum SmtpMailFromAction
+	{
+		Accept,
+		Reject
+	}
+}

@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void SmtpMailFromEventHandler(object sender, SmtpMailFromEventArgs e);
+}

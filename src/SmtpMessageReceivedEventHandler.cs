@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void SmtpMessageReceivedEventHandler(object sender, SmtpMessageReceivedEventArgs e);
+}

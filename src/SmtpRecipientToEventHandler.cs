@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void SmtpRecipientToEventHandler(object sender, SmtpRecipientToEventArgs e);
+}
