@@ -180,7 +180,7 @@ namespace Expand.Net
     {
       // Server is swapped only for the duration of this query and put back even if resolution
       // throws.
-      string oldDns = dns;
+      string oldDns = Server;
       try
       {
         Server = dns;
