@@ -4,38 +4,16 @@ using System.Globalization;
 
 namespace Expand.Net
 {
-	public class DnsRecordList : IEnumerable
+	public class DnsRecordList : CollectionBase
 	{
-		private ArrayList list;
-
-		public DnsRecordList()
-		{
-			list = new ArrayList();
-		}
-
 		public void Add(DnsRecord record)
 		{
-			list.Add(record);
-		}
-
-		public void Clear()
-		{
-			list.Clear();
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return list.GetEnumerator();
-		}
-
-		public int Count
-		{
-			get { return list.Count; }
+			InnerList.Add(record);
 		}
 
 		public DnsRecord this[int index]
 		{
-			get { return (DnsRecord)list[index]; }
+			get { return (DnsRecord)InnerList[index]; }
 		}
 
 		/// <summary>
@@ -45,7 +23,7 @@ namespace Expand.Net
 		{
 			get
 			{
-				foreach (DnsRecord record in list)
+				foreach (DnsRecord record in InnerList)
 				{
 					if (string.Compare(record.Name, name, true, CultureInfo.InvariantCulture) == 0)
 					{

@@ -4,38 +4,16 @@ using System.Globalization;
 
 namespace Expand.Net
 {
-	public class HostList : IEnumerable
+	public class HostList : CollectionBase
 	{
-		private ArrayList list;
-
-		public HostList()
-		{
-			list = new ArrayList();
-		}
-
 		public void Add(HostInfo host)
 		{
-			list.Add(host);
-		}
-
-		public void Clear()
-		{
-			list.Clear();
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return list.GetEnumerator();
-		}
-
-		public int Count
-		{
-			get { return list.Count; }
+			InnerList.Add(host);
 		}
 
 		public HostInfo this[int index]
 		{
-			get { return (HostInfo)list[index]; }
+			get { return (HostInfo)InnerList[index]; }
 		}
 
 		/// <summary>
@@ -45,7 +23,7 @@ namespace Expand.Net
 		{
 			get
 			{
-				foreach (HostInfo host in list)
+				foreach (HostInfo host in InnerList)
 				{
 					if (string.Compare(host.Name, hostName, true, CultureInfo.InvariantCulture) == 0)
 					{
