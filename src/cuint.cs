@@ -93,50 +93,6 @@ namespace Expand.Net
 	}
 
 	/// <summary>
-	/// Methods are single bits so a server can offer several at once, for example UseLogin |
-	/// UseCramMD5 = 0x03; None (zero) means no method is offered.
-	/// </summary>
-	[Flags]
-	public enum ServerSaslFlags
-	{
-		/// <summary>
-		/// No authentication.
-		/// </summary>
-		None = 0x00,
-		/// <summary>
-		/// Use LOGIN method.
-		/// </summary>
-		UseLogin = 0x01,
-		/// <summary>
-		/// Use CRAM-MD5 method.
-		/// </summary>
-		UseCramMD5 = 0x02,
-		/// <summary>
-		/// Use NTLM method.
-		/// </summary>
-		UseNTLM = 0x04
-	}
-
-	/// <summary>
-	/// Replace discards all existing flags, while Add and Remove change only the named flags.
-	/// </summary>
-	public enum SetFlagsMethod
-	{
-		/// <summary>
-		/// Overrides all the flags with the new value.
-		/// </summary>
-		Replace,
-		/// <summary>
-		/// Adds the new flag value to the existing flags.
-		/// </summary>
-		Add,
-		/// <summary>
-		/// Removes the specified flag from the existing flags.
-		/// </summary>
-		Remove
-	}
-
-	/// <summary>
 	/// Declared in the order of an SMTP exchange: connect, greeting, sender, recipients, then
 	/// message data.
 	/// </summary>
