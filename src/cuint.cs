@@ -29,17 +29,6 @@ namespace Expand.Net
 
 	public delegate void RelayMessageEventHandler(object sender, RelayMessageEventArgs e);
 	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
-	public delegate void SmtpAuthenticateEventHandler(object sender, SmtpAuthenticateEventArgs e);
-
-	public delegate void SmtpCommandHandler(
-		SmtpCommandConnection connection, 
-		string command, 
-		TcpCommandParams parameters);
-
-	public delegate void SmtpConnectionEventHandler(object sender, SmtpConnectionEventArgs e);
-	public delegate void SmtpMailFromEventHandler(object sender, SmtpMailFromEventArgs e);
-	public delegate void SmtpMessageReceivedEventHandler(object sender, SmtpMessageReceivedEventArgs e);
-	public delegate void SmtpRecipientToEventHandler(object sender, SmtpRecipientToEventArgs e);
 	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
 	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
 	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
@@ -90,45 +79,6 @@ namespace Expand.Net
 		CheckEndOnly = 0x10000000,
 		CheckAll = 0x20000000,
 		ExcludeRoot = 0x40000000
-	}
-
-	/// <summary>
-	/// Declared in the order of an SMTP exchange: connect, greeting, sender, recipients, then
-	/// message data.
-	/// </summary>
-	public enum SmtpConnectionState
-	{
-		Connect,
-		Helo,
-		Mail,
-		Rcpt,
-		Data
-	}
-
-	public enum SmtpMailDataAction
-	{
-		Ok,
-		MailBoxFull,
-		SystemFull,
-		ProcessingError,
-		TransactionFailed
-	}
-
-	public enum SmtpMailFromAction
-	{
-		Accept,
-		Reject
-	}
-
-	public enum SmtpRcptToAction
-	{
-		AddressOk,
-		RelayDenied,
-		BadAddress,
-		Forward,
-		NotForward,
-		TooManyAddresses,
-		Disabled
 	}
 
 	internal enum SymbolType
