@@ -711,7 +711,7 @@ namespace Expand.Net
             result.Add(GetTransactionInfo(connection));
             result.Add("</response>");
             result.Add("</epp>");
-            this.SendResponse(connection, result);
+            this.SendResponseAndClose(connection, result);
         }
         #endregion
 
