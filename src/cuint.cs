@@ -29,17 +29,6 @@ namespace Expand.Net
 
 	public delegate void RelayMessageEventHandler(object sender, RelayMessageEventArgs e);
 	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
-	public delegate void SmtpAuthenticateEventHandler(object sender, SmtpAuthenticateEventArgs e);
-
-	public delegate void SmtpCommandHandler(
-		SmtpCommandConnection connection, 
-		string command, 
-		TcpCommandParams parameters);
-
-	public delegate void SmtpConnectionEventHandler(object sender, SmtpConnectionEventArgs e);
-	public delegate void SmtpMailFromEventHandler(object sender, SmtpMailFromEventArgs e);
-	public delegate void SmtpMessageReceivedEventHandler(object sender, SmtpMessageReceivedEventArgs e);
-	public delegate void SmtpRecipientToEventHandler(object sender, SmtpRecipientToEventArgs e);
 	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
 	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
 	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
@@ -90,89 +79,6 @@ namespace Expand.Net
 		CheckEndOnly = 0x10000000,
 		CheckAll = 0x20000000,
 		ExcludeRoot = 0x40000000
-	}
-
-	/// <summary>
-	/// Methods are single bits so a server can offer several at once, for example UseLogin |
-	/// UseCramMD5 = 0x03; None (zero) means no method is offered.
-	/// </summary>
-	[Flags]
-	public enum ServerSaslFlags
-	{
-		/// <summary>
-		/// No authentication.
-		/// </summary>
-		None = 0x00,
-		/// <summary>
-		/// Use LOGIN method.
-		/// </summary>
-		UseLogin = 0x01,
-		/// <summary>
-		/// Use CRAM-MD5 method.
-		/// </summary>
-		UseCramMD5 = 0x02,
-		/// <summary>
-		/// Use NTLM method.
-		/// </summary>
-		UseNTLM = 0x04
-	}
-
-	/// <summary>
-	/// Replace discards all existing flags, while Add and Remove change only the named flags.
-	/// </summary>
-	public enum SetFlagsMethod
-	{
-		/// <summary>
-		/// Overrides all the flags with the new value.
-		/// </summary>
-		Replace,
-		/// <summary>
-		/// Adds the new flag value to the existing flags.
-		/// </summary>
-		Add,
-		/// <summary>
-		/// Removes the specified flag from the existing flags.
-		/// </summary>
-		Remove
-	}
-
-	/// <summary>
-	/// Declared in the order of an SMTP exchange: connect, greeting, sender, recipients, then
-	/// message data.
-	/// </summary>
-	public enum SmtpConnectionState
-	{
-		Connect,
-		Helo,
-		Mail,
-		Rcpt,
-		Data
-	}
-
-	public enum SmtpMailDataAction
-	{
-		Ok,
-		MailBoxFull,
-		SystemFull,
-		ProcessingError,
-		TransactionFailed
-	}
-
-	public enum SmtpMailFromAction
-	{
-		Accept,
-		Reject
-	}
-
-	public enum SmtpRcptToAction
-	{
-		AddressOk,
-		RelayDenied,
-		BadAddress,
-		Forward,
-		NotForward,
-		TooManyAddresses,
-		Disabled
 	}
 
 	internal enum SymbolType
