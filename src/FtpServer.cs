@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace Expand.Net
 {
@@ -177,7 +178,7 @@ namespace Expand.Net
       // A REST offset makes the download start there.
       if (connection.dataPosition > 0)
         e.Stream.Position = connection.dataPosition;
-      TransferFile(connection, parameters, parameters.Parameters, e, false);
+      TransferData(connection, parameters, parameters.Parameters, e.Stream, false, true);
     }
 
     private void HandleSTOR(FtpCommandConnection connection, string command, TcpCommandParams parameters)
@@ -228,8 +229,7 @@ namespace Expand.Net
       StringBuilder list = new StringBuilder();
       foreach (FtpFileInfo info in e.FileList)
         list.Append((command == "LIST" ? info.Build(DirListingStyle) : info.FileName) + "\r\n");
-      using (Stream data = new MemoryStream(Translator.GetBytes(list.ToString(), DefaultCharSet)))
-        SendTransferResponse(connection, parameters, TransferData(connection, parameters, "file list", data, false));
+      TransferData(connection, parameters, "file list", new MemoryStream(Translator.GetBytes(list.ToString(), DefaultCharSet)), false, false);
     }
 
     private void HandlePORT(FtpCommandConnection connection, string command, TcpCommandParams parameters)
@@ -318,18 +318,21 @@ namespace Expand.Net
 
     private void HandleABOR(FtpCommandConnection connection, string command, TcpCommandParams parameters)
     {
-      // A running transfer is cut and then answers 426 and 226 itself; otherwise ABOR answers
-      // here. ABOR is out of band, so it runs while the transfer command still holds the lock.
+      // ABOR is out of band. While a transfer command still holds the command lock, its data
+      // connection is cut and the transfer answers 426 and 226 itself; otherwise ABOR answers.
       lock (connection.dataLock)
       {
-        TcpConnection dataConnection = connection.DataConnection;
-        if ((dataConnection != null) && dataConnection.Active)
+        if (connection.DataConnection != null)
         {
-          dataConnection.Abort();
-          return;
+          if (!Monitor.TryEnter(connection.cmdLock))
+          {
+            connection.DataConnection.Abort();
+            return;
+          }
+          Monitor.Exit(connection.cmdLock);
         }
+        SendResponse(connection, command, "225 ABOR command successful.");
       }
-      SendResponse(connection, command, "225 ABOR command successful.");
     }
 
     private void HandleSTAT(FtpCommandConnection connection, string command, TcpCommandParams parameters)
@@ -439,22 +442,7 @@ namespace Expand.Net
       FtpPutFileEventArgs e = new FtpPutFileEventArgs(connection, DoGetFullPath(connection, fileName), overwrite, true);
       OnPutFile(e);
       CheckStream(parameters, e);
-      TransferFile(connection, parameters, fileName, e, true);
-    }
-
-    private void TransferFile(FtpCommandConnection connection, TcpCommandParams parameters, string name, FtpGetFileEventArgs e, bool upload)
-    {
-      FtpFileTransferEventArgs status;
-      try
-      {
-        status = TransferData(connection, parameters, name, e.Stream, upload);
-      }
-      finally
-      {
-        e.Stream.Close();
-      }
-      OnFileTransferCompleted(status);
-      SendTransferResponse(connection, parameters, status);
+      TransferData(connection, parameters, fileName, e.Stream, true, true);
     }
 
     private void InitDataConnection(FtpCommandConnection connection, TcpConnection dataConnection)
@@ -485,10 +473,10 @@ namespace Expand.Net
     }
 
     /// <summary>
-    /// Sends 150, opens the data connection that PASV or PORT prepared and moves the data through
-    /// it. A data connection serves one transfer only.
+    /// Sends 150, opens the data connection that PASV or PORT prepared, moves the data through it
+    /// and closes the data stream. A data connection serves one transfer only.
     /// </summary>
-    private FtpFileTransferEventArgs TransferData(FtpCommandConnection connection, TcpCommandParams parameters, string name, Stream data, bool upload)
+    private void TransferData(FtpCommandConnection connection, TcpCommandParams parameters, string name, Stream data, bool upload, bool isFile)
     {
       TcpConnection dataConnection = connection.DataConnection;
       FtpFileTransferEventArgs e = new FtpFileTransferEventArgs(connection, name, FtpFileTransferStatus.Success);
@@ -512,31 +500,32 @@ namespace Expand.Net
       }
       finally
       {
-        lock (connection.dataLock)
-        {
-          if (dataConnection.IsAborted)
-            e.Status = FtpFileTransferStatus.Abort;
-          connection.AssignDataConnection(null);
-        }
+        data.Close();
       }
-      return e;
-    }
 
-    private void SendTransferResponse(FtpCommandConnection connection, TcpCommandParams parameters, FtpFileTransferEventArgs e)
-    {
-      switch (e.Status)
+      // The data connection is dropped and the reply sent under the data lock, so an ABOR either
+      // cuts the transfer before this or finds it over and answers after the reply.
+      lock (connection.dataLock)
       {
-        case FtpFileTransferStatus.Success:
-          SendResponse(connection, parameters.Command, "226 " + (StringUtils.IsEmpty(e.ResponseMessage) ? "Transfer complete." : e.ResponseMessage));
-          break;
-        case FtpFileTransferStatus.Abort:
-          // The transfer command gets 426, then the ABOR that cut it gets 226.
-          SendResponse(connection, parameters.Command, "426 Connection closed; transfer aborted.");
-          SendResponse(connection, "ABOR", "226 ABOR command successful.");
-          break;
-        default:
-          SendResponse(connection, parameters.Command, "426 " + e.ErrorMessage);
-          break;
+        if (dataConnection.IsAborted)
+          e.Status = FtpFileTransferStatus.Abort;
+        connection.AssignDataConnection(null);
+        if (isFile)
+          OnFileTransferCompleted(e);
+        switch (e.Status)
+        {
+          case FtpFileTransferStatus.Success:
+            SendResponse(connection, parameters.Command, "226 " + (StringUtils.IsEmpty(e.ResponseMessage) ? "Transfer complete." : e.ResponseMessage));
+            break;
+          case FtpFileTransferStatus.Abort:
+            // The transfer command gets 426, then the ABOR that cut it gets 226.
+            SendResponse(connection, parameters.Command, "426 Connection closed; transfer aborted.");
+            SendResponse(connection, "ABOR", "226 ABOR command successful.");
+            break;
+          default:
+            SendResponse(connection, parameters.Command, "426 " + e.ErrorMessage);
+            break;
+        }
       }
     }
 
