@@ -18,13 +18,14 @@ namespace Expand.Net
     private FileUtils() { }
 
     /// <summary>
-    /// Null or empty input is returned as is; only a missing final backslash is added.
+    /// Null or empty input is returned as is; only a missing final separator ('\' on Windows)
+    /// is added.
     /// </summary>
     public static string AddTrailingBackSlash(string path)
     {
       if (!StringUtils.IsEmpty(path) &&
-          (path[path.Length - 1] != '\\'))
-        path = path + "\\";
+          (path[path.Length - 1] != Path.DirectorySeparatorChar))
+        path = path + Path.DirectorySeparatorChar;
       return path;
     }
 
