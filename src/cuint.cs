@@ -10,22 +10,6 @@ namespace Expand.Net
 	public delegate void ParseTableEventHandler(object sender, ParseTableEventArgs e);
 	public delegate void ParseTableRowEventHandler(object sender, ParseTableRowEventArgs e);
 	public delegate void ParseTagEventHandler(object sender, ParseTagEventArgs e);
-	public delegate void Pop3AuthenticateEventHandler(object sender, Pop3AuthenticateEventArgs e);
-	
-	/// <summary>
-	/// Command handlers receive the connection itself rather than a sender object, so a handler can
-	/// act on the session directly.
-	/// </summary>
-	public delegate void Pop3CommandHandler(
-		Pop3CommandConnection connection, 
-		string command, 
-		TcpCommandParams parameters);
-
-	public delegate void Pop3ConnectionEventHandler(object sender, Pop3ConnectionEventArgs e);
-	public delegate void Pop3DeleteEventHandler(object sender, Pop3DeleteEventArgs e);
-	public delegate void Pop3LoadMessageEventHandler(object sender, Pop3LoadMessageEventArgs e);
-	public delegate void Pop3MailBoxEventHandler(object sender, Pop3MailBoxEventArgs e);
-	public delegate void Pop3RetrieveEventHandler(object sender, Pop3RetrieveEventArgs e);
 
 	/// <summary>
 	/// Receives the connection and a data context rather than the usual sender and event args pair.
@@ -66,36 +50,6 @@ namespace Expand.Net
 	#region Enums
 
 	/// <summary>
-	/// UseBoth tries SASL first and falls back to POP3 authentication.
-	/// </summary>
-	public enum Pop3AuthMode
-	{
-		/// <summary>
-		/// use POP3 authentication.
-		/// </summary>
-		UsePOPAuth,
-		/// <summary>
-		/// use SASL authentication.
-		/// </summary>
-		UseSASL,
-		/// <summary>
-		/// use SASL then fallback to POP3 authentication if it is not supported by neither server or client.
-		/// </summary>
-		UseBoth
-	}
-
-	/// <summary>
-	/// Sessions move through these states in declared order: Authorization, then Transaction, then
-	/// Update.
-	/// </summary>
-	public enum Pop3ConnectionState
-	{
-		Authorization,
-		Transaction,
-		Update
-	}
-
-	/// <summary>
 	/// This enum is not marked as flags, yet its values are single high bits; combining them with
 	/// OR yields a value that matches no named member.
 	/// </summary>
@@ -105,31 +59,6 @@ namespace Expand.Net
 		CheckEndOnly = 0x10000000,
 		CheckAll = 0x20000000,
 		ExcludeRoot = 0x40000000
-	}
-
-	/// <summary>
-	/// Methods are single bits so a server can offer several at once, for example UseLogin |
-	/// UseCramMD5 = 0x03; None (zero) means no method is offered.
-	/// </summary>
-	[Flags]
-	public enum ServerSaslFlags
-	{
-		/// <summary>
-		/// No authentication.
-		/// </summary>
-		None = 0x00,
-		/// <summary>
-		/// Use LOGIN method.
-		/// </summary>
-		UseLogin = 0x01,
-		/// <summary>
-		/// Use CRAM-MD5 method.
-		/// </summary>
-		UseCramMD5 = 0x02,
-		/// <summary>
-		/// Use NTLM method.
-		/// </summary>
-		UseNTLM = 0x04
 	}
 
 	/// <summary>
