@@ -18,14 +18,13 @@ namespace Expand.Net
     private FileUtils() { }
 
     /// <summary>
-    /// Null or empty input is returned as is; only a missing final separator ('\' on Windows)
-    /// is added.
+    /// Null or empty input is returned as is; only a missing final backslash is added.
     /// </summary>
     public static string AddTrailingBackSlash(string path)
     {
       if (!StringUtils.IsEmpty(path) &&
-          (path[path.Length - 1] != Path.DirectorySeparatorChar))
-        path = path + Path.DirectorySeparatorChar;
+          (path[path.Length - 1] != '\\'))
+        path = path + "\\";
       return path;
     }
 

@@ -63,25 +63,28 @@ namespace Expand.Net.Tests
             {
                 pop.Open();
                 Assert.Equal(2, pop.MessageCount);
-                Assert.Equal(size1, pop.GetSize(1));
-                Assert.Equal(new[] { "MAIL00000001:MSG:" + size1, "MAIL00000002:MSG:" + size2 }, pop.GetUIDList());
-                Assert.Equal("MAIL00000002:MSG:" + size2, pop.GetUID(2));
+                // The file system decides the order of the files, so the UIDs tell which number is which.
+                string[] uids = pop.GetUIDList();
+                int first = Array.IndexOf(uids, "MAIL00000001:MSG:" + size1) + 1, second = 3 - first;
+                Assert.Equal(2, uids.Length);
+                Assert.Equal("MAIL00000002:MSG:" + size2, pop.GetUID(second));
+                Assert.Equal(size1, pop.GetSize(first));
 
                 using (MailMessage message = new MailMessage())
                 {
-                    pop.Retrieve(1, message);
+                    pop.Retrieve(first, message);
                     Assert.Equal("First", message.Subject);
                     Assert.Equal("ann@example.com", message.From.Email);
                     Assert.Equal(new[] { "Hello one", ".leading dot" }, ((TextBody)message.Bodies[0]).Strings);
                 }
                 using (MailMessage header = new MailMessage())
                 {
-                    pop.RetrieveHeader(2, header);
+                    pop.RetrieveHeader(second, header);
                     Assert.Equal("Second", header.Subject);
                     Assert.Equal("bob@example.com", header.From.Email);
                 }
 
-                pop.Delete(1);
+                pop.Delete(first);
                 Assert.True(File.Exists(file1));
                 pop.Close();
             }
@@ -132,7 +135,7 @@ namespace Expand.Net.Tests
                 Assert.Equal(2, pop.MessageCount);
                 pop.Close();
             }
-            Assert.True(File.Exists(file2));
+            Assert.True(File.Exists(file1) && File.Exists(file2));
         }
     }
 }
