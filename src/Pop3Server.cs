@@ -140,47 +140,12 @@ namespace Expand.Net
 
 		private void HandleLIST(Pop3CommandConnection connection, string command, TcpCommandParams parameters)
 		{
-			CheckConnectionState(connection, command, Pop3ConnectionState.Transaction);
-
-			if (StringUtils.IsNotEmpty(parameters.Parameters.Trim()))
-			{
-				int messageNo = GetMessageNo(connection, command, parameters);
-				SendResponse(connection, command, "+OK {0} {1}", new object[] { messageNo, connection.MailBox[messageNo - 1].Size });
-				return;
-			}
-
-			// Messages marked for deletion are left out, the others keep their numbers.
-			StringCollectionEx list = new StringCollectionEx();
-			for (int i = 1; i <= connection.MailBox.Count; i++)
-			{
-				if (connection.MailBox.MessageExists(i))
-					list.Add(i.ToString() + " " + connection.MailBox[i - 1].Size.ToString());
-			}
-
-			SendResponse(connection, command, "+OK {0} messages ({1} octets)", new object[] { connection.MailBox.ActiveCount, connection.MailBox.ActiveSize });
-			SendMultipleLines(connection, list, ".");
+			InternalHandleList(connection, command, parameters, false);
 		}
 
 		private void HandleUIDL(Pop3CommandConnection connection, string command, TcpCommandParams parameters)
 		{
-			CheckConnectionState(connection, command, Pop3ConnectionState.Transaction);
-
-			if (StringUtils.IsNotEmpty(parameters.Parameters.Trim()))
-			{
-				int messageNo = GetMessageNo(connection, command, parameters);
-				SendResponse(connection, command, "+OK {0} {1}", new object[] { messageNo, connection.MailBox[messageNo - 1].UID });
-				return;
-			}
-
-			StringCollectionEx list = new StringCollectionEx();
-			for (int i = 1; i <= connection.MailBox.Count; i++)
-			{
-				if (connection.MailBox.MessageExists(i))
-					list.Add(i.ToString() + " " + connection.MailBox[i - 1].UID);
-			}
-
-			SendResponse(connection, command, "+OK");
-			SendMultipleLines(connection, list, ".");
+			InternalHandleList(connection, command, parameters, true);
 		}
 
 		private void HandleRETR(Pop3CommandConnection connection, string command, TcpCommandParams parameters)
@@ -337,6 +302,37 @@ namespace Expand.Net
 		}
 
 		/* Helpers */
+
+		private void InternalHandleList(Pop3CommandConnection connection, string command, TcpCommandParams parameters, bool useUid)
+		{
+			CheckConnectionState(connection, command, Pop3ConnectionState.Transaction);
+
+			if (StringUtils.IsNotEmpty(parameters.Parameters.Trim()))
+			{
+				int messageNo = GetMessageNo(connection, command, parameters);
+				SendResponse(connection, command, "+OK " + GetListLine(connection.MailBox[messageNo - 1], messageNo, useUid));
+				return;
+			}
+
+			// Messages marked for deletion are left out, the others keep their numbers.
+			StringCollectionEx list = new StringCollectionEx();
+			for (int i = 1; i <= connection.MailBox.Count; i++)
+			{
+				if (connection.MailBox.MessageExists(i))
+					list.Add(GetListLine(connection.MailBox[i - 1], i, useUid));
+			}
+
+			if (useUid)
+				SendResponse(connection, command, "+OK");
+			else
+				SendResponse(connection, command, "+OK {0} messages ({1} octets)", new object[] { connection.MailBox.ActiveCount, connection.MailBox.ActiveSize });
+			SendMultipleLines(connection, list, ".");
+		}
+
+		private string GetListLine(Pop3MessageItem item, int messageNo, bool useUid)
+		{
+			return messageNo.ToString() + " " + (useUid ? item.UID : item.Size.ToString());
+		}
 
 		private string GetAuthData(string command, TcpCommandParams parameters)
 		{
