@@ -381,22 +381,22 @@ namespace Expand.Net
 						break;
 					}
 					if (BounceReason.TemporaryFailed == currentResult &&
-						(0 < (DeleteMessages & BounceDeleteFlags.DeleteTemporaryFailed)))
+						(0 < (DeleteMessages & BounceDeleteFlags.TemporaryFailed)))
 					{
 						pop.Delete(msgIndex);
 					} 
 					else if (BounceReason.Blocked == currentResult &&
-						(0 < (DeleteMessages & BounceDeleteFlags.DeleteBlocked)))
+						(0 < (DeleteMessages & BounceDeleteFlags.Blocked)))
 					{
 						pop.Delete(msgIndex);
 					} 
 					else if (BounceReason.Failed == currentResult &&
-						(0 < (DeleteMessages & BounceDeleteFlags.DeleteFailed)))
+						(0 < (DeleteMessages & BounceDeleteFlags.Failed)))
 					{
 						pop.Delete(msgIndex);
 					} 
 					else if (BounceReason.Unknown == currentResult &&
-						(0 < (DeleteMessages & BounceDeleteFlags.DeleteUnknown)))
+						(0 < (DeleteMessages & BounceDeleteFlags.Unknown)))
 					{
 						pop.Delete(msgIndex);
 					}

@@ -27,11 +27,7 @@ namespace Expand.Net
 	public delegate void Pop3MailBoxEventHandler(object sender, Pop3MailBoxEventArgs e);
 	public delegate void Pop3RetrieveEventHandler(object sender, Pop3RetrieveEventArgs e);
 
-	public delegate void RelayMessageEventHandler(object sender, RelayMessageEventArgs e);
-	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
 	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
-	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
-	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
 
 	public delegate void WebDavPropertyEventHandler(object sender, WebDavPropertyEventArgs e);
 
