@@ -851,7 +851,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Connection</param>
     /// <param name="context">Process context</param>
-    private void HandleCommandData(CommandConnection connection, ProcessDataContext context)
+    protected void HandleCommandData(CommandConnection connection, ProcessDataContext context)
     {
       ProcessCommandContext ctx = (ProcessCommandContext)context;
       int index = 0;
@@ -873,7 +873,7 @@ namespace Expand.Net
       }
     }
 
-    private TcpCommandParams DoCreateCommandParams(CommandConnection connection)
+    protected TcpCommandParams DoCreateCommandParams(CommandConnection connection)
     {
       CreateCommandParamsEventArgs args = new CreateCommandParamsEventArgs(connection);
       
@@ -882,7 +882,7 @@ namespace Expand.Net
       return args.CommandParams != null ? args.CommandParams : new TcpCommandParams();
     }
 
-    private ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
+    protected virtual ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
     {
       return new ProcessCommandHandler(
         new ProcessDataEventHandler(HandleCommandData),
