@@ -517,9 +517,9 @@ namespace Expand.Net
         public void SendWebDavRequest(string method, string url, string xml, string[] extraHeader)
         {
             HttpRequest request = GetRequest();
+            request.Items.Clear();
             if (!StringUtils.IsEmpty(xml))
             {
-                request.Items.Clear();
                 request.Items.AddTextData(xml);
                 request.Header.ContentType = "text/xml";
                 request.Header.CharSet = CharSet;
@@ -790,9 +790,8 @@ namespace Expand.Net
                 extraHeader.Add(GetDepthHeader());
             SendWebDavRequest(Method.Lock, url, xmlQuery, extraHeader.ToArray());
 
-            // The token is read only from a response whose content type is exactly "text/xml". A
-            // type with a charset parameter appended would return an empty string and store no
-            // token.
+            // The token is read only from a response whose content type is "text/xml" (its
+            // charset parameter aside). Another type returns an empty string and stores no token.
             if (ResponseHeader.ContentType == "text/xml")
             {
                 XmlDocument dom = new XmlDocument();

@@ -29,11 +29,8 @@ namespace Expand.Net
 
 	public delegate void RelayMessageEventHandler(object sender, RelayMessageEventArgs e);
 	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
-	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
 	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
 	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
-
-	public delegate void WebDavPropertyEventHandler(object sender, WebDavPropertyEventArgs e);
 
 	#endregion
 
@@ -87,24 +84,6 @@ namespace Expand.Net
 		Quote,
 		Delimiter,
 		WhiteSpace
-	}
-
-	/// <summary>
-	/// Default is the first member, so an uninitialized WebDavDepth field is Default rather than
-	/// any explicit depth.
-	/// </summary>
-	public enum WebDavDepth
-	{
-		Default,
-		ResourceOnly,
-		ResourceAndChildren,
-		Infinity
-	}
-
-	public enum WebDavLockScope
-	{
-		Exclusive,
-		Shared
 	}
 
 	/// <summary>

@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the HttpRedirect event. Nothing raises that event yet, so it carries no data.
+	/// </summary>
+	public class HttpRedirectEventArgs : EventArgs
+	{
+	}
+}

@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
+}

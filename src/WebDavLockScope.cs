@@ -1,0 +1,8 @@
+namespace Expand.Net
+{
+	public enum WebDavLockScope
+	{
+		Exclusive,
+		Shared
+	}
+}

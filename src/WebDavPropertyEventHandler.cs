@@ -1,0 +1,4 @@
+namespace Expand.Net
+{
+	public delegate void WebDavPropertyEventHandler(object sender, WebDavPropertyEventArgs e);
+}
