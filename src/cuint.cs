@@ -11,10 +11,6 @@ namespace Expand.Net
 	public delegate void ParseTableRowEventHandler(object sender, ParseTableRowEventArgs e);
 	public delegate void ParseTagEventHandler(object sender, ParseTagEventArgs e);
 
-	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
-
-	public delegate void WebDavPropertyEventHandler(object sender, WebDavPropertyEventArgs e);
-
 	#endregion
 
 	#region Enums
@@ -37,24 +33,6 @@ namespace Expand.Net
 		Quote,
 		Delimiter,
 		WhiteSpace
-	}
-
-	/// <summary>
-	/// Default is the first member, so an uninitialized WebDavDepth field is Default rather than
-	/// any explicit depth.
-	/// </summary>
-	public enum WebDavDepth
-	{
-		Default,
-		ResourceOnly,
-		ResourceAndChildren,
-		Infinity
-	}
-
-	public enum WebDavLockScope
-	{
-		Exclusive,
-		Shared
 	}
 
 	/// <summary>
