@@ -10,64 +10,10 @@ namespace Expand.Net
 	public delegate void ParseTableEventHandler(object sender, ParseTableEventArgs e);
 	public delegate void ParseTableRowEventHandler(object sender, ParseTableRowEventArgs e);
 	public delegate void ParseTagEventHandler(object sender, ParseTagEventArgs e);
-	public delegate void Pop3AuthenticateEventHandler(object sender, Pop3AuthenticateEventArgs e);
-	
-	/// <summary>
-	/// Command handlers receive the connection itself rather than a sender object, so a handler can
-	/// act on the session directly.
-	/// </summary>
-	public delegate void Pop3CommandHandler(
-		Pop3CommandConnection connection, 
-		string command, 
-		TcpCommandParams parameters);
-
-	public delegate void Pop3ConnectionEventHandler(object sender, Pop3ConnectionEventArgs e);
-	public delegate void Pop3DeleteEventHandler(object sender, Pop3DeleteEventArgs e);
-	public delegate void Pop3LoadMessageEventHandler(object sender, Pop3LoadMessageEventArgs e);
-	public delegate void Pop3MailBoxEventHandler(object sender, Pop3MailBoxEventArgs e);
-	public delegate void Pop3RetrieveEventHandler(object sender, Pop3RetrieveEventArgs e);
-
-	public delegate void RelayMessageEventHandler(object sender, RelayMessageEventArgs e);
-	public delegate void ResolveMxEventHandler(object sender, ResolveMxEventArgs e);
-	public delegate void UpdateCookieEventHandler(object sender, UpdateCookieEventArgs args);
-	public delegate void ValidationMessageEventHandler(object sender, ValidationMessageEventArgs e);
-	public delegate void ValidationSentEventHandler(object sender, ValidationSentEventArgs e);
-
-	public delegate void WebDavPropertyEventHandler(object sender, WebDavPropertyEventArgs e);
 
 	#endregion
 
 	#region Enums
-
-	/// <summary>
-	/// UseBoth tries SASL first and falls back to POP3 authentication.
-	/// </summary>
-	public enum Pop3AuthMode
-	{
-		/// <summary>
-		/// use POP3 authentication.
-		/// </summary>
-		UsePOPAuth,
-		/// <summary>
-		/// use SASL authentication.
-		/// </summary>
-		UseSASL,
-		/// <summary>
-		/// use SASL then fallback to POP3 authentication if it is not supported by neither server or client.
-		/// </summary>
-		UseBoth
-	}
-
-	/// <summary>
-	/// Sessions move through these states in declared order: Authorization, then Transaction, then
-	/// Update.
-	/// </summary>
-	public enum Pop3ConnectionState
-	{
-		Authorization,
-		Transaction,
-		Update
-	}
 
 	/// <summary>
 	/// This enum is not marked as flags, yet its values are single high bits; combining them with
@@ -87,24 +33,6 @@ namespace Expand.Net
 		Quote,
 		Delimiter,
 		WhiteSpace
-	}
-
-	/// <summary>
-	/// Default is the first member, so an uninitialized WebDavDepth field is Default rather than
-	/// any explicit depth.
-	/// </summary>
-	public enum WebDavDepth
-	{
-		Default,
-		ResourceOnly,
-		ResourceAndChildren,
-		Infinity
-	}
-
-	public enum WebDavLockScope
-	{
-		Exclusive,
-		Shared
 	}
 
 	/// <summary>
