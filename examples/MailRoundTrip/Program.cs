@@ -47,16 +47,11 @@ namespace MailRoundTrip
                 using (Smtp smtp = new Smtp())
                 using (MailMessage message = new MailMessage())
                 {
-                    smtp.Server = "127.0.0.1";
-                    smtp.Port = smtpServer.Port;
-                    smtp.UserName = account.UserName;
-                    smtp.Password = account.Password;
-                    smtp.TimeOut = 10000;
                     message.From = new EmailAddressItem("Sender", "sender@example.com");
                     message.ToList.Add(new EmailAddressItem(account.DisplayName, account.Email));
                     message.Subject = subject;
                     message.Bodies.AddText("Hello,\r\nthis message went through SMTP and came back through POP3.");
-                    smtp.Open();
+                    Open(smtp, smtpServer.Port, account);
                     Console.WriteLine("SMTP: logged in as {0}", account.UserName);
                     smtp.Send(message);
                     Console.WriteLine("SMTP: sent \"{0}\" to {1}", subject, account.Email);
@@ -66,12 +61,7 @@ namespace MailRoundTrip
                 bool found = false;
                 using (Pop3 pop3 = new Pop3())
                 {
-                    pop3.Server = "127.0.0.1";
-                    pop3.Port = pop3Server.Port;
-                    pop3.UserName = account.UserName;
-                    pop3.Password = account.Password;
-                    pop3.TimeOut = 10000;
-                    pop3.Open();
+                    Open(pop3, pop3Server.Port, account);
                     Console.WriteLine("POP3: logged in as {0}, {1} message(s)", account.UserName, pop3.MessageCount);
                     for (int i = 1; i <= pop3.MessageCount; i++)
                         using (MailMessage message = new MailMessage())
@@ -106,6 +96,17 @@ namespace MailRoundTrip
                 pop3Handler.Dispose();
                 smtpHandler.Dispose();
             }
+        }
+
+        // Connects a client to a server on 127.0.0.1 and logs in with the account.
+        static void Open(TcpCommandClient client, int port, MailUserAccountItem account)
+        {
+            client.Server = "127.0.0.1";
+            client.Port = port;
+            client.UserName = account.UserName;
+            client.Password = account.Password;
+            client.TimeOut = 10000;
+            client.Open();
         }
 
         static int FreePort()
