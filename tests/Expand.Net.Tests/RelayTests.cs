@@ -186,5 +186,68 @@ namespace Expand.Net.Tests
             Assert.Equal(EmailValidationResult.SmtpOk, Validator(EmailValidationLevel.Mailbox).Validate("nobody@a.test"));
             Assert.Equal(new[] { "nobody@a.test" }, refused);
         }
+            const string Bounce =
+            "From: Mail Delivery System <MAILER-DAEMON@mx.a.test>\r\nTo: carol@remote.test\r\nSubject: Undelivered Mail Returned to Sender\r\n\r\n" +
+            "<alice@a.test>: host mx.a.test said: 550 5.1.1 User unknown (in reply to RCPT TO command)\r\n\r\n" +
+            "--- original headers ---\r\nTo: alice@a.test\r\nX-BounceCheck: alice@a.test\r\n";
+        const string Deferred =
+            "From: MAILER-DAEMON@mx.b.test\r\nTo: carol@remote.test\r\nSubject: Delayed Mail\r\n\r\n" +
+            "<bob@b.test>: 421 Too many connections, will retry\r\n";
+        const string Other = "From: dave@b.test\r\nTo: carol@remote.test\r\nSubject: Lunch\r\n\r\nNoon?\r\n";
+
+        [Fact]
+        public void BounceCheckerSendsProbesAndSortsTheBouncesItReadsBack()
+        {
+            BounceChecker checker = new BounceChecker();
+            parts.Add(checker);
+            List<string> sent = new List<string>();
+            checker.ValidationSent += delegate(object sender, ValidationSentEventArgs e) { sent.Add(e.EmailToValidate); };
+            using (Smtp client = new Smtp())
+            {
+                client.Server = "127.0.0.1";
+                client.Port = smtp["a.test"].Port;
+                client.TimeOut = 10000;
+                client.HostName = "client.test";
+                client.Open();
+                checker.Send(new[] { "alice@a.test" }, "carol@remote.test", client);
+                client.Close();
+            }
+            Assert.Equal(new[] { "alice@a.test" }, sent);
+            Assert.Contains("X-BounceCheck: alice@a.test", File.ReadAllText(Assert.Single(Mailbox("a"))));
+
+            // carol's POP3 mailbox, in the layout SmtpFileHandler writes, holds what came back
+            string box = Path.Combine(root, "pop", "carol");
+            Directory.CreateDirectory(box);
+            string[] files = { "MAIL00000001.MSG", "MAIL00000002.MSG", "MAIL00000003.MSG" };
+            string[] texts = { Bounce, Deferred, Other };
+            for (int i = 0; i < files.Length; i++)
+                File.WriteAllText(Path.Combine(box, files[i]), texts[i]);
+            Pop3Server popServer = new Pop3Server();
+            popServer.Port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+            popServer.UserAccounts.Add(new MailUserAccountItem("carol", "pw", "Carol", "carol@remote.test"));
+            Pop3FileHandler popHandler = new Pop3FileHandler();
+            popHandler.MailBoxDir = Path.Combine(root, "pop");
+            popHandler.Server = popServer;
+            parts.Add(popServer);
+            parts.Add(popHandler);
+            popServer.Start();
+
+            checker.DeleteMessages = BounceDeleteFlags.Failed;
+            using (Pop3 pop = new Pop3())
+            {
+                pop.Server = "127.0.0.1";
+                pop.Port = popServer.Port;
+                pop.UserName = "carol";
+                pop.Password = "pw";
+                pop.TimeOut = 10000;
+                Assert.False(checker.CheckBounced(new[] { "alice@a.test", "bob@b.test" }, pop));
+            }
+
+            Assert.Equal(new[] { "alice@a.test" }, checker.BouncedEmails.Failed.ToArray());
+            Assert.Equal(new[] { "bob@b.test" }, checker.BouncedEmails.TemporaryFailed.ToArray());
+            Assert.Equal(2, checker.BouncedEmails.All.Count);
+            Assert.Empty(checker.BouncedEmails.Blocked);
+            Assert.Equal(new[] { false, true, true }, Array.ConvertAll(files, f => File.Exists(Path.Combine(box, f))));
+        }
     }
 }
