@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the ParseTable event.
+	/// </summary>
+	public class ParseTableEventArgs : EventArgs
+	{
+	}
+}

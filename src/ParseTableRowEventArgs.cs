@@ -1,0 +1,11 @@
+using System;
+
+namespace Expand.Net
+{
+	/// <summary>
+	/// Provides data for the ParseTableRow event.
+	/// </summary>
+	public class ParseTableRowEventArgs : EventArgs
+	{
+	}
+}
