@@ -87,8 +87,7 @@ namespace Expand.Net
 		/// </summary>
 		public static string[] GetStringArray(string text, char delimiter)
 		{
-			if (IsEmpty(text)) return new string[0];
-			return text.Split(new char[] {delimiter}, StringSplitOptions.RemoveEmptyEntries);
+			return ExtractWords(text, delimiter);
 		}
 
 		/// <summary>

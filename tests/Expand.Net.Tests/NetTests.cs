@@ -157,7 +157,7 @@ namespace Expand.Net.Tests
             }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();

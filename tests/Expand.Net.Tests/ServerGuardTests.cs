@@ -18,15 +18,6 @@ namespace Expand.Net.Tests
             }
         }
 
-        static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         // True when the server keeps the connection open, false when it closes it at once.
         static bool StaysOpen(int port)
         {
@@ -54,7 +45,7 @@ namespace Expand.Net.Tests
             int blocked = 0;
             guard.ConnectionBlocked += (s, e) => Interlocked.Increment(ref blocked);
 
-            using (var server = new PlainServer { Port = FreePort(), LocalBinding = "127.0.0.1", Guard = guard })
+            using (var server = new PlainServer { Port = NetTests.FreePort(), LocalBinding = "127.0.0.1", Guard = guard })
             {
                 int accepted = 0;
                 server.ConnectionAccepted += (s, e) => Interlocked.Increment(ref accepted);
