@@ -60,8 +60,8 @@ public class SmtpConnectionEventArgs: EventArgs
 }
 
 /// <summary>
-/// Raised to let the application authenticate a user. It starts unauthorized and unhandled, so a
-/// login fails unless a handler sets IsAuthorized.
+/// Raised to let the application authenticate a user. It starts unauthorized and unhandled; unless
+/// a handler sets Handled, the server checks the login against Account.
 /// </summary>
 public class SmtpAuthenticateEventArgs: SmtpConnectionEventArgs
 {

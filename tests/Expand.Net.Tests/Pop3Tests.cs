@@ -31,6 +31,7 @@ namespace Expand.Net.Tests
             probe.Start();
             server.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            server.LocalBinding = "127.0.0.1";
             handler.MailBoxDir = root;
             handler.Server = server;
             server.Start();

@@ -186,7 +186,8 @@ namespace Expand.Net.Tests
             Assert.Equal(EmailValidationResult.SmtpOk, Validator(EmailValidationLevel.Mailbox).Validate("nobody@a.test"));
             Assert.Equal(new[] { "nobody@a.test" }, refused);
         }
-            const string Bounce =
+
+        const string Bounce =
             "From: Mail Delivery System <MAILER-DAEMON@mx.a.test>\r\nTo: carol@remote.test\r\nSubject: Undelivered Mail Returned to Sender\r\n\r\n" +
             "<alice@a.test>: host mx.a.test said: 550 5.1.1 User unknown (in reply to RCPT TO command)\r\n\r\n" +
             "--- original headers ---\r\nTo: alice@a.test\r\nX-BounceCheck: alice@a.test\r\n";
@@ -224,6 +225,7 @@ namespace Expand.Net.Tests
                 File.WriteAllText(Path.Combine(box, files[i]), texts[i]);
             Pop3Server popServer = new Pop3Server();
             popServer.Port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+            popServer.LocalBinding = "127.0.0.1";
             popServer.UserAccounts.Add(new MailUserAccountItem("carol", "pw", "Carol", "carol@remote.test"));
             Pop3FileHandler popHandler = new Pop3FileHandler();
             popHandler.MailBoxDir = Path.Combine(root, "pop");
