@@ -57,7 +57,6 @@ namespace Expand.Net
 				int flags = ((int)Header.OpCode & 0xF) << 11 | (Header.ResponseCode & 0xF);
 				if (!Header.IsQuery) flags |= 0x8000;
 				if (Header.IsAuthoritativeAnswer) flags |= 0x400;
-				if (Header.IsTruncated) flags |= 0x200;
 				if (Header.IsRecursionDesired) flags |= 0x100;
 				if (Header.IsRecursionAvailable) flags |= 0x80;
 				WriteInt16(flags);
@@ -120,7 +119,6 @@ namespace Expand.Net
 				Header.IsQuery = (flags & 0x8000) == 0;
 				Header.OpCode = (DnsOpCode)((flags >> 11) & 0xF);
 				Header.IsAuthoritativeAnswer = (flags & 0x400) != 0;
-				Header.IsTruncated = (flags & 0x200) != 0;
 				Header.IsRecursionDesired = (flags & 0x100) != 0;
 				Header.IsRecursionAvailable = (flags & 0x80) != 0;
 				Header.ResponseCode = flags & 0xF;

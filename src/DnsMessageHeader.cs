@@ -13,7 +13,6 @@ namespace Expand.Net
 		private bool isQuery;
 		private DnsOpCode opCode;
 		private bool isAuthoritativeAnswer;
-		private bool isTruncated;
 		private bool isRecursionDesired;
 		private bool isRecursionAvailable;
 		private int responseCode;
@@ -35,7 +34,6 @@ namespace Expand.Net
 			isQuery = true;
 			opCode = DnsOpCode.Query;
 			isAuthoritativeAnswer = false;
-			isTruncated = false;
 			isRecursionDesired = false;
 			isRecursionAvailable = false;
 			responseCode = 0;
@@ -63,12 +61,6 @@ namespace Expand.Net
 		{
 			get { return isAuthoritativeAnswer; }
 			set { isAuthoritativeAnswer = value; }
-		}
-
-		public bool IsTruncated
-		{
-			get { return isTruncated; }
-			set { isTruncated = value; }
 		}
 
 		public bool IsRecursionDesired

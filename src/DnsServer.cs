@@ -24,14 +24,12 @@ namespace Expand.Net
 
 		private string forwarder;
 		private int forwarderPort;
-		private int forwarderTimeOut;
 
 		public DnsServer()
 		{
 			Port = DnsUtils.DefaultDnsPort;
 			forwarder = string.Empty;
 			forwarderPort = DnsUtils.DefaultDnsPort;
-			forwarderTimeOut = 5000;
 		}
 
 		protected override UdpUserConnection CreateDefaultConnection()
@@ -198,7 +196,6 @@ namespace Expand.Net
 			{
 				dns.Server = Forwarder;
 				dns.Port = ForwarderPort;
-				dns.TimeOut = ForwarderTimeOut;
 				DnsMessage request = new DnsMessage();
 				request.Header.IsRecursionDesired = true;
 				request.Queries.Add(question);
@@ -293,16 +290,6 @@ namespace Expand.Net
 		{
 			get { return forwarderPort; }
 			set { forwarderPort = value; }
-		}
-
-		/// <summary>
-		/// How long to wait for the Forwarder's reply, in milliseconds.
-		/// </summary>
-		[DefaultValue(5000)]
-		public int ForwarderTimeOut
-		{
-			get { return forwarderTimeOut; }
-			set { forwarderTimeOut = value; }
 		}
 
 		/// <summary>
