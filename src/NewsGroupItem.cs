@@ -27,29 +27,19 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Constructor
-		/// </summary>
-		public NewsGroupItem(string name)
-			: this(name, string.Empty)
-		{
-		}
-
-		/// <summary>
-		/// Gets or sets group name
+		/// Gets group name
 		/// </summary>
 		public string Name
 		{
 			get { return name; }
-			set { name = value; }
 		}
 
 		/// <summary>
-		/// Gets or sets group description, sent for LIST NEWSGROUPS
+		/// Gets group description, sent for LIST NEWSGROUPS
 		/// </summary>
 		public string Description
 		{
 			get { return description; }
-			set { description = value; }
 		}
 
 		/// <summary>

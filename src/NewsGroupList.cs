@@ -27,13 +27,5 @@ namespace Expand.Net
 			}
 			return null;
 		}
-
-		/// <summary>
-		/// Returns the group at index
-		/// </summary>
-		public NewsGroupItem this[int index]
-		{
-			get { return (NewsGroupItem)InnerList[index]; }
-		}
 	}
 }

@@ -39,21 +39,5 @@ namespace Expand.Net
 		{
 			get { return userName; }
 		}
-
-		/// <summary>
-		/// Specifies whether the user has signed in.
-		/// </summary>
-		public bool IsAuthorized
-		{
-			get { return isAuthorized; }
-		}
-
-		/// <summary>
-		/// Specifies the group selected by GROUP; null before one is selected.
-		/// </summary>
-		public NewsGroupItem CurrentGroup
-		{
-			get { return currentGroup; }
-		}
 	}
 }

@@ -71,17 +71,11 @@ namespace Expand.Net
 					DataStringCollection article = new DataStringCollection(rawcommands.CharSet);
 					for (int j = i + 1; j < end; j++)
 					{
-						// A doubled leading dot loses one, as in every dot-terminated block.
-						byte[] line = rawcommands.GetData(j);
-						if ((line.Length > 0) && (line[0] == 0x2E))
-						{
-							byte[] unstuffed = new byte[line.Length - 1];
-							Array.Copy(line, 1, unstuffed, 0, unstuffed.Length);
-							line = unstuffed;
-						}
 						article.Add(string.Empty);
-						article.SetData(article.Count - 1, line);
+						article.SetData(article.Count - 1, rawcommands.GetData(j));
 					}
+					// A doubled leading dot loses one, as in every dot-terminated block.
+					ProcessMultiLineHandler.RemoveDoubleDot(article);
 					while (end-- > i)
 						rawcommands.RemoveAt(i + 1);
 					articles.Enqueue(article);

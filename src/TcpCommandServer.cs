@@ -196,7 +196,7 @@ namespace Expand.Net {
 		/// Every line that starts with a dot loses it. This matches dot-stuffing, which doubles a
 		/// leading dot before sending, so "..x" becomes ".x".
 		/// </summary>
-		private void RemoveDoubleDot(DataStringCollection data) {
+		internal static void RemoveDoubleDot(DataStringCollection data) {
 			for(int i = 0; i < data.Count; i++) {
 				var buf = data.GetData(i);
 
@@ -222,7 +222,7 @@ namespace Expand.Net {
 					data,
 					data.Length - 3,
 					false);
-				this.RemoveDoubleDot(result);
+				RemoveDoubleDot(result);
 				unprocessedBytes = 0;
 
 				return new ProcessMultiLineContext(this.Command, result);

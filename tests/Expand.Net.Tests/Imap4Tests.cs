@@ -37,6 +37,7 @@ namespace Expand.Net.Tests
             probe.Start();
             server.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            server.LocalBinding = "127.0.0.1";
             server.UserAccounts.Add(new MailUserAccountItem("user", "secret"));
             // NTLM needs Windows' SSPI; CRAM-MD5 is the SASL method used here.
             server.SaslFlags = ServerSaslFlags.UseCramMD5;
