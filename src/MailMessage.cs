@@ -615,17 +615,8 @@ namespace Expand.Net
 		/// </summary>
 		public void LoadMessage(DataStringCollection source)
 		{
-			isParse = true;
-			try
-			{
-				Clear();
-				ParseHeader(source);
-				ParseBodies(source);
-			}
-			finally
-			{
-				isParse = false;
-			}
+			LoadHeader(source);
+			ParseBodies(source);
 		}
 
 		/// <summary>
