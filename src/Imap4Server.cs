@@ -403,6 +403,7 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
+            connection.appendInfo = new AppendMessageInfo();
             connection.appendInfo.MailBox = StringUtils.ExtractQuotedString(words[0], '\"');
             long msgSize = 0;
             for(int i = 1; i < words.Length; i++)

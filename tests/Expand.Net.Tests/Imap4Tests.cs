@@ -146,8 +146,8 @@ namespace Expand.Net.Tests
             original.SaveMessage(sent);
             using (Imap4 client = Connect())
             {
-                client.AppendMessage("INBOX", Message("Other"), MailMessageFlags.None);
                 client.AppendMessage("INBOX", original, MailMessageFlags.Seen | MailMessageFlags.Flagged);
+                client.AppendMessage("INBOX", Message("Other"), MailMessageFlags.None);
                 client.SelectMailBox("INBOX");
                 Assert.Equal(Imap4ConnectionState.Selected, client.ConnectionState);
                 Assert.Equal(2, client.CurrentMailBox.ExistsMessages);
