@@ -123,5 +123,18 @@ namespace Expand.Net.Tests
             File.WriteAllBytes(plain, Sample(100, 0));
             Assert.Throws<ZLibError>(() => new GZip().Uncompress(plain, Path.Combine(dir, "out.txt")));
         }
+
+        [Fact]
+        public void Adler32MatchesTheZlibChecksum()
+        {
+            // The Adler-32 of "Wikipedia", fed as one block and byte by byte.
+            Adler32 whole = new Adler32();
+            whole.Update(Encoding.ASCII.GetBytes("Wikipedia"));
+            Assert.Equal(0x11E60398L, whole.Value);
+            Adler32 bytes = new Adler32();
+            foreach (byte b in Encoding.ASCII.GetBytes("Wikipedia"))
+                bytes.Update(b);
+            Assert.Equal(whole.Value, bytes.Value);
+        }
     }
 }
