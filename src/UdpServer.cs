@@ -171,18 +171,11 @@ namespace Expand.Net
         /// <param name="peerPort">Remote computer port number.</param>
         public void Open(IPAddress localBindingIP, int port, IPAddress peerIP, int peerPort)
         {
-            // The sender of the received datagram is recorded as this connection's peer before the
-            // socket is created and bound.
+            // The sender of the received datagram is recorded as this connection's peer. No socket
+            // is created: the server hands over its listening socket, so replies leave from the
+            // port the client sent to, and no second socket on that port takes the peer's next
+            // datagram.
             NetworkStream.SetPeerInfo(peerIP, peerPort);
-            CreateSocket(SocketType.Dgram, ProtocolType.Udp);
-            // ReuseAddress must be set before Bind: this connection binds the same local address
-            // and port the listen connection already holds, and without the option that bind fails
-            // with the address in use.
-            Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            NetworkStream.Bind(localBindingIP, port);
-            // Linux hands a datagram for the port to the socket bound last; connected to the peer,
-            // this socket takes only that peer's datagrams and the others still reach the server.
-            Socket.Connect(peerIP, peerPort);
             SetActive(true);
             NetworkStream.StreamReady();
         }
@@ -205,6 +198,15 @@ namespace Expand.Net
             // other way has no owner to raise PacketWrite on.
             owner.OnPacketWrite(new UdpConnectionDataEventArgs(this, data));
             return result;
+        }
+
+        /// <summary>
+        /// The socket is the server's listening socket; it is left open for the next datagram.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            Socket = null;
+            base.Dispose(disposing);
         }
 
         /// <summary>
@@ -276,9 +278,6 @@ namespace Expand.Net
         public void Open(IPAddress localBindingIP, int port)
         {
             CreateSocket(SocketType.Dgram, ProtocolType.Udp);
-            // The reply connections bind this port again; on Linux that works only when every
-            // socket bound to it sets ReuseAddress.
-            Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             NetworkStream.Bind(localBindingIP, port);
             SetActive(true);
             NetworkStream.StreamReady();
@@ -483,8 +482,9 @@ namespace Expand.Net
                             // the handler and keep neither the connection nor the stream.
                             using (UdpUserConnection userConn = server.CreateNewConnection())
                             {
-                                // Binding to the server's own port makes replies leave from the
-                                // port the client sent to.
+                                // Replies go through the listening socket, so they leave from
+                                // the port the client sent to.
+                                userConn.Socket = conn.Socket;
                                 userConn.Open(server.LocalBindingIP, server.Port, conn.PeerIP, conn.PeerPort);
                                 server.OnPacketRead(new UdpConnectionDataEventArgs(userConn, stData));
                             }

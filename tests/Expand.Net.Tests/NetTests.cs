@@ -301,15 +301,15 @@ namespace Expand.Net.Tests
                 server.ServerError += (s, e) => errors.Append(e.Exception);
                 server.Start();
 
-                // Like DnsQuery, each exchange opens its own socket.
+                // One open socket sends again right after each reply, with no pause.
                 client.Port = server.Port;
+                client.Open();
                 foreach (string text in new[] { "ping", "again" })
                 {
-                    client.Open();
                     client.SendPacket(text);
                     Assert.Equal(text.ToUpperInvariant(), client.ReceivePacket());
-                    client.Close();
                 }
+                client.Close();
                 Assert.Equal("", errors.ToString());
             }
         }
