@@ -63,7 +63,7 @@ namespace Expand.Net
 		/// </summary>
 		private string GetZoneFilePath(string basePath, string fileName)
 		{
-			string result = FileUtils.AddTrailingBackSlash(basePath) + fileName;
+			string result = Path.Combine(basePath, fileName);
 			string root = Path.GetFullPath(StringUtils.IsEmpty(basePath) ? "." : basePath);
 			if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{

@@ -100,9 +100,12 @@ namespace Expand.Net
 				OnDeleteCachedRecords(new DnsDeleteCacheEventArgs(connection, question.Name, question.RecordType));
 				cache.CacheEntry = null;
 			}
+			// A name found nowhere does not exist, unless the forwarder answers otherwise (NOERROR
+			// with no records of the asked type).
+			DnsMessage resolved = new DnsMessage();
+			resolved.Header.ResponseCode = DnsError.NameError;
 			if ((cache.CacheEntry == null) && recursionDesired)
 			{
-				DnsMessage resolved = new DnsMessage();
 				DnsResolveRecordsEventArgs resolve = new DnsResolveRecordsEventArgs(connection, question.Name, question.RecordType, resolved);
 				OnResolveRecords(resolve);
 				if (!resolve.Handled)
@@ -123,7 +126,7 @@ namespace Expand.Net
 			}
 			if (cache.CacheEntry == null)
 			{
-				response.Header.ResponseCode = DnsError.NameError;
+				response.Header.ResponseCode = resolved.Header.ResponseCode;
 				return;
 			}
 			CopyRecords(cache.CacheEntry.Answers, response.Answers);
