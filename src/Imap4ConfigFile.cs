@@ -297,6 +297,9 @@ namespace Expand.Net
 					// ones where GetFiles joins folder and file in another form (Mono).
 					for ( int i = 0; i < msgs.Length; i++ )
 						msgs[i] = mailBoxPath + Path.GetFileName( msgs[i] );
+					// Numbers and new UIDs follow the append order that the names hold, not the
+					// order the file system lists them in.
+					Array.Sort( msgs, StringComparer.Ordinal );
 					for ( int i = msgList.Count - 1; -1 < i; i-- )
 					{
 						Imap4MessageItem msg = msgList[i];

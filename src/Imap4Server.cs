@@ -633,8 +633,9 @@ namespace Expand.Net
                     }
                     if(fetchItem.Name == @"BODY.PEEK")
                     {
+                        // The reply labels it BODY[...] (RFC 3501, 7.4.2); PEEK only leaves \Seen unset.
                         WriteFetchResponse(response, ref isFirst, String.Empty);
-                        Imap4FetchBody.Build(messageSource, fetchItem.Name + "[" + fetchItem.Section + "]", fetchItem.Section, response);
+                        Imap4FetchBody.Build(messageSource, "BODY[" + fetchItem.Section + "]", fetchItem.Section, response);
                         continue;
                     }
                     if(fetchItem.Name == @"RFC822")

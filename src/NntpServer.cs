@@ -178,17 +178,22 @@ namespace Expand.Net
 			if (e.Handled)
 				return;
 
-			string keyword = parameters.Parameters.Trim().ToUpper(CultureInfo.InvariantCulture);
+			// The keyword is the first word; a wildmat may follow it (RFC 3977, 7.6.3 and 7.6.6).
+			string[] words = parameters.Parameters.Trim().Split(new char[] { ' ' }, 2);
+			string keyword = words[0].ToUpper(CultureInfo.InvariantCulture);
+			string wildmat = (words.Length > 1) ? words[1].Trim() : "*";
 			StringCollectionEx list = new StringCollectionEx();
 			if ((keyword.Length == 0) || (keyword == "ACTIVE"))
 			{
 				foreach (NewsGroupItem group in NewsGroups)
-					list.Add(GetGroupLine(connection, group));
+					if (MatchWildmat(group.Name, wildmat))
+						list.Add(GetGroupLine(connection, group));
 			}
 			else if (keyword == "NEWSGROUPS")
 			{
 				foreach (NewsGroupItem group in NewsGroups)
-					list.Add(group.Name + "\t" + group.Description);
+					if (MatchWildmat(group.Name, wildmat))
+						list.Add(group.Name + "\t" + group.Description);
 			}
 			else if (keyword == "OVERVIEW.FMT")
 				list.AddRange(OverviewFormat);

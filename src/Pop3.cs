@@ -698,6 +698,10 @@ namespace Expand.Net
 			// MailBox.Clear()
 			e.MailBox.Clear();
 
+			// An account that has never received mail has no folder yet: its mailbox is empty.
+			if (!Directory.Exists(temp))
+				return;
+
 			// Only entries matching *.MSG are listed. Directories with that pattern are skipped
 			// just below.
 			foreach( string path in Directory.GetFileSystemEntries(temp, "*.MSG"))

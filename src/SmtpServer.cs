@@ -407,9 +407,17 @@ public class SmtpServer: TcpCommandServer
             RaiseSmtpError(command, 503, "Already authenticated");
         }
 
-        string authType = parameters.Parameters.Trim().ToUpper(CultureInfo.InvariantCulture);
+        // The mechanism is the first word; an initial response may follow it (RFC 4954, 4).
+        string[] words = parameters.Parameters.Trim().Split(new char[] { ' ' }, 2);
+        string authType = words[0].ToUpper(CultureInfo.InvariantCulture);
         if(authType == "LOGIN" && 0 != (SaslFlags & ServerSaslFlags.UseLogin))
         {
+            // An initial response is the user name, so the password is asked for next.
+            if(words.Length > 1)
+            {
+                HandleLoginUser(connection, command, new TcpCommandParams(command, words[1]));
+                return;
+            }
             AcceptLines(connection, new SmtpCommandInfo(command, new SmtpCommandHandler(HandleLoginUser)));
             SendResponse(connection, command, "334 " + Encoder.EncodeToString("Username:", EncodeMethod.Base64));
         }

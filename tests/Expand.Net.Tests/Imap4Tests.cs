@@ -182,9 +182,28 @@ namespace Expand.Net.Tests
                 client.RetrieveHeader(index, header);
                 Assert.Equal(original.Date, header.Date);
 
-                // BODY.PEEK leaves \Seen as it was.
-                client.RetrieveMessage(3 - index, new MailMessage());
+                // BODY.PEEK leaves \Seen as it was, and its reply is labelled BODY[].
+                client.SendTaggedCommand("FETCH " + (3 - index) + " (BODY.PEEK[])", new[] { Imap4.IMAP_OK });
+                Assert.StartsWith("* " + (3 - index) + " FETCH (BODY[] {", client.Response[0]);
                 Assert.Equal(MailMessageFlags.None, client.GetMessageFlags(3 - index) & MailMessageFlags.Seen);
+            }
+        }
+
+        [Fact]
+        public void MessagesAreNumberedInAppendOrderWithRisingUids()
+        {
+            using (Imap4 client = Connect())
+            {
+                for (int i = 1; i <= 6; i++)
+                    client.AppendMessage("INBOX", Message("Note" + i), MailMessageFlags.None);
+                client.SelectMailBox("INBOX");
+                long uid = 0;
+                for (int i = 1; i <= 6; i++)
+                {
+                    Assert.Equal(new[] { i.ToString() }, client.SearchMessages("SUBJECT Note" + i));
+                    Assert.True(long.Parse(client.GetMessageUid(i)) > uid);
+                    uid = long.Parse(client.GetMessageUid(i));
+                }
             }
         }
 

@@ -74,6 +74,14 @@ namespace Expand.Net.Tests
             Assert.Matches(@"^test\.two (\d+) \1 y$", details[1]);
             Assert.Equal(new[] { "test.one" }, nntp.GetNewGroups(DateTime.Now.AddHours(-1), false));
             Assert.Equal(new[] { "test.one", "test.two" }, nntp.GetNewGroups(DateTime.UtcNow.AddDays(-3), true));
+
+            // A wildmat after the keyword picks the groups listed.
+            nntp.SendCommandSync("LIST ACTIVE *.two", new[] { 215 });
+            nntp.WaitMultipleLines(0);
+            Assert.Matches(@"^test\.two ", Assert.Single(nntp.Response.Cast<string>()));
+            nntp.SendCommandSync("LIST NEWSGROUPS test.o*", new[] { 215 });
+            nntp.WaitMultipleLines(0);
+            Assert.Equal(new[] { "test.one\tFirst group" }, nntp.Response.Cast<string>());
         }
 
         [Fact]

@@ -123,6 +123,19 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void AnAccountThatNeverGotMailLogsInToAnEmptyMailbox()
+        {
+            server.UserAccounts.Add(new MailUserAccountItem("user2", "secret", "User Two", "user2@example.com"));
+            using (Pop3 pop = Client("secret"))
+            {
+                pop.UserName = "user2";
+                pop.Open();
+                Assert.Equal(0, pop.MessageCount);
+                pop.Close();
+            }
+        }
+
+        [Fact]
         public void ResetUndoesADeletion()
         {
             using (Pop3 pop = Client("secret"))

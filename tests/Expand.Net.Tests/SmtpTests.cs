@@ -133,6 +133,18 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void AuthLoginTakesTheUserNameAsInitialResponse()
+        {
+            using (Smtp smtp = Client("", "", false))
+            {
+                smtp.Open();
+                smtp.SendCommandSync("AUTH LOGIN {0}", new[] { 334 }, Encoder.EncodeToString("alice", EncodeMethod.Base64));
+                Assert.Equal("334 " + Encoder.EncodeToString("Password:", EncodeMethod.Base64), smtp.Response[0]);
+                smtp.SendCommandSync(Encoder.EncodeToString("secret", EncodeMethod.Base64), new[] { 235 });
+            }
+        }
+
+        [Fact]
         public void WrongPasswordIsRefused()
         {
             foreach (bool useSasl in new bool[] { false, true })
