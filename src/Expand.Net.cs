@@ -97,7 +97,9 @@ namespace Expand.Net
         // Overwrite selects FileMode.Create, which truncates an existing file to zero length;
         // otherwise FileMode.Append writes after the current end and creates the file if it is
         // missing. FileShare.Read lets downloads of the same file run while it is being written.
-        e.Stream = new FileStream(e.FileName, e.Overwrite ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.Read);
+        // After REST the file is kept, and the server writes on from the offset.
+        FileMode mode = (e.Connection.DataPosition > 0) ? FileMode.OpenOrCreate : FileMode.Create;
+        e.Stream = new FileStream(e.FileName, e.Overwrite ? mode : FileMode.Append, FileAccess.Write, FileShare.Read);
       }
       catch (Exception ex)
       {

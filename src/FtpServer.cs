@@ -442,6 +442,9 @@ namespace Expand.Net
       FtpPutFileEventArgs e = new FtpPutFileEventArgs(connection, DoGetFullPath(connection, fileName), overwrite, true);
       OnPutFile(e);
       CheckStream(parameters, e);
+      // After REST, STOR keeps the file's first bytes and writes from the offset on (RFC 3659).
+      if (overwrite && (connection.dataPosition > 0))
+        e.Stream.Position = connection.dataPosition;
       TransferData(connection, parameters, fileName, e.Stream, true, true);
     }
 

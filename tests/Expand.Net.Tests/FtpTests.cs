@@ -143,6 +143,36 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void AResumedUploadKeepsTheFirstPart()
+        {
+            string root = NewFolder();
+            FtpServer server = StartServer(root, FtpServerPermissions.All, DirListingStyle.Unix);
+            byte[] data = new byte[300000];
+            new Random(1).NextBytes(data);
+            Connect(server, true).PutFile("big.bin", new MemoryStream(data), 0, 100000);
+
+            // The rest goes as ftplib's storbinary(rest=n) sends it: PASV, REST, then STOR.
+            using (var control = new System.Net.Sockets.TcpClient("127.0.0.1", server.Port))
+            {
+                var reader = new StreamReader(control.GetStream());
+                var writer = new StreamWriter(control.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+                Func<string, string> send = line => { writer.WriteLine(line); return reader.ReadLine(); };
+                reader.ReadLine();
+                send("USER user");
+                send("PASS secret");
+                send("TYPE I");
+                string[] pasv = send("PASV").Split('(', ')')[1].Split(',');
+                Assert.StartsWith("350", send("REST 100000"));
+                writer.WriteLine("STOR big.bin");
+                using (var channel = new System.Net.Sockets.TcpClient("127.0.0.1", int.Parse(pasv[4]) * 256 + int.Parse(pasv[5])))
+                    channel.GetStream().Write(data, 100000, data.Length - 100000);
+                Assert.StartsWith("150", reader.ReadLine());
+                Assert.StartsWith("226", reader.ReadLine());
+            }
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(root, "big.bin")));
+        }
+
+        [Fact]
         public void FxpCopiesAFileBetweenTwoServers()
         {
             string sourceRoot = NewFolder(), targetRoot = NewFolder();
