@@ -201,11 +201,12 @@ namespace Expand.Net
 			long proceed = 0;
 			bool first = true;
 			bool softBreak = false;
-			string line;
 			StreamReader reader = new StreamReader(source, System.Text.Encoding.GetEncoding("iso-8859-1"));
-			while ((line = reader.ReadLine()) != null)
+			// Split, unlike ReadLine, gives a last, empty line after a final line break, which is
+			// so kept.
+			foreach (string text in reader.ReadToEnd().Split('\n'))
 			{
-				proceed += line.Length + 2;
+				proceed += text.Length + 1;
 				if (! first && ! softBreak)
 				{
 					destination.WriteByte(13);
@@ -213,7 +214,7 @@ namespace Expand.Net
 				}
 				first = false;
 				// Transport may add blanks at a line end; they are not part of the data.
-				line = line.TrimEnd(' ', '\t');
+				string line = text.TrimEnd('\r', ' ', '\t');
 				softBreak = line.EndsWith("=");
 				if (softBreak)
 					line = line.Substring(0, line.Length - 1);

@@ -168,10 +168,11 @@ namespace Expand.Net
 			}
 		}
 
-		private void AddBodyData(DataStringCollection source, MessageBody body)
+		/// <returns>True when the data ends with a line break.</returns>
+		private bool AddBodyData(DataStringCollection source, MessageBody body)
 		{
 			using (Stream data = body.GetData())
-				source.LoadFromStream(data);
+				return (source.LoadFromStream(data) == 0) && (data.Length > 0);
 		}
 
 		private static void AddLine(Stream data, byte[] line)
@@ -496,7 +497,10 @@ namespace Expand.Net
 					body.AssignBodyHeader(source);
 					if (source[source.Count - 1].Length > 0)
 						source.Add(string.Empty);
-					AddBodyData(source, body);
+					// The CRLF before a boundary is the delimiter's (RFC 2046, 5.1.1), so data that
+					// ends with a line break gets one more.
+					if (AddBodyData(source, body))
+						source.Add(string.Empty);
 				}
 				source.Add("--" + Boundary + "--");
 				return;

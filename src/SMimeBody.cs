@@ -61,14 +61,22 @@ namespace Expand.Net
 		{          
 			MemoryStream ms = new MemoryStream();
 
-			// Each source line ends with CRLF, so the lines are written back exactly as they were
-			// parsed or signed.
+			// Source lines are joined into one string. The trailing CRLF is then dropped so that
+			// the body does not end with an extra line break.
 			string src = StringUtils.GetStringsAsString(this.Source);
             // The text is written as ASCII, so any non-ASCII character is replaced and does not
             // round-trip.
             byte[] srcBytes = System.Text.Encoding.ASCII.GetBytes(src);
+			int srcLength = srcBytes.Length;
 
-			ms.Write(srcBytes,0,srcBytes.Length);
+			// The CRLF is trimmed only when the text is longer than two bytes. A source of exactly
+			// "\r\n" or shorter is written whole.
+			if(srcLength - "\r\n".Length > 0)
+			{
+				srcLength -= "\r\n".Length;
+			}
+
+			ms.Write(srcBytes,0,srcLength);
 
 			// The position is rewound so that callers read from the start.
 			ms.Position = 0;

@@ -45,8 +45,10 @@ namespace Expand.Net.Tests
             {
                 byte[] pdf = Binary(5000, 1);
                 byte[] png = Binary(700, 2);
+                byte[] notes = Encoding.UTF8.GetBytes("Grüße,\r\nthe last line ends with a line break\r\n");
                 File.WriteAllBytes(Path.Combine(dir, "report.pdf"), pdf);
                 File.WriteAllBytes(Path.Combine(dir, "logo.png"), png);
+                File.WriteAllBytes(Path.Combine(dir, "notes.txt"), notes);
 
                 DataStringCollection source = new DataStringCollection();
                 using (MailMessage message = new MailMessage())
@@ -66,6 +68,7 @@ namespace Expand.Net.Tests
                     message.Bodies.AddAttachment(Path.Combine(dir, "report.pdf"));
                     ImageBody image = message.Bodies.AddImage(Path.Combine(dir, "logo.png"));
                     image.ContentID = "logo";
+                    message.Bodies.AddAttachment(Path.Combine(dir, "notes.txt"));
                     message.SaveMessage(source);
                 }
                 Assert.All(source.Cast<string>(), line => Assert.True(line.Length <= 998));
@@ -81,7 +84,7 @@ namespace Expand.Net.Tests
                     Assert.Equal("Grüße aus Köln, a rather long subject that needs more than one encoded word", message.Subject);
                     Assert.Equal("<1@example.com>", message.MessageID);
                     Assert.Equal(MessagePriority.High, message.Priority);
-                    Assert.Equal(3, message.Bodies.Count);
+                    Assert.Equal(4, message.Bodies.Count);
 
                     MultipartBody alternative = Assert.IsType<MultipartBody>(message.Bodies[0]);
                     Assert.Equal("multipart/alternative", alternative.ContentType);
@@ -97,6 +100,8 @@ namespace Expand.Net.Tests
                     ImageBody parsedImage = Assert.IsType<ImageBody>(message.Bodies[2]);
                     Assert.Equal("logo", parsedImage.ContentID);
                     Assert.Equal(png, saved["logo.png"].ToArray());
+                    Assert.Equal(EncodeMethod.QuotedPrintable, message.Bodies[3].Encoding);
+                    Assert.Equal(notes, saved["notes.txt"].ToArray());
                 }
             }
             finally
@@ -238,11 +243,11 @@ namespace Expand.Net.Tests
 
             using (Encoder encoder = new Encoder())
             {
-                string text = new string('x', 100) + "=é \r\nend\t";
+                string text = new string('x', 100) + "=é \r\nend\t\r\n";
                 encoder.EncodeMethod = EncodeMethod.QuotedPrintable;
                 string qp = encoder.Encode(new MemoryStream(Encoding.GetEncoding("iso-8859-1").GetBytes(text)));
                 Assert.All(qp.Split(new[] { "\r\n" }, StringSplitOptions.None), line => Assert.True(line.Length <= 76));
-                Assert.EndsWith("=3D=E9=20\r\nend=09", qp);
+                Assert.EndsWith("=3D=E9=20\r\nend=09\r\n", qp);
                 decoded = new MemoryStream();
                 encoder.Decode(qp, decoded);
                 Assert.Equal(text, Encoding.GetEncoding("iso-8859-1").GetString(decoded.ToArray()));
