@@ -202,8 +202,8 @@ namespace Expand.Net
 			bool first = true;
 			bool softBreak = false;
 			StreamReader reader = new StreamReader(source, System.Text.Encoding.GetEncoding("iso-8859-1"));
-			// Split, unlike ReadLine, gives a last, empty line after a final line break, which is
-			// so kept.
+			// Unlike ReadLine, Split gives an empty last line after a final line break, so that
+			// the break is kept.
 			foreach (string text in reader.ReadToEnd().Split('\n'))
 			{
 				proceed += text.Length + 1;
