@@ -201,8 +201,9 @@ namespace Expand.Net.Tests
                 for (int i = 1; i <= 6; i++)
                 {
                     Assert.Equal(new[] { i.ToString() }, client.SearchMessages("SUBJECT Note" + i));
-                    Assert.True(long.Parse(client.GetMessageUid(i)) > uid);
-                    uid = long.Parse(client.GetMessageUid(i));
+                    long next = long.Parse(client.GetMessageUid(i));
+                    Assert.True(next > uid);
+                    uid = next;
                 }
             }
         }
