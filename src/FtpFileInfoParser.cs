@@ -329,7 +329,7 @@ namespace Expand.Net
 			// A line counts as read-only when no 'w' appears anywhere in the mode string,
 			// whichever of owner, group or other it belongs to.
 			fileInfo.IsReadOnly  = (_attr.IndexOf('W') < 0) ;
-			if (_attr.Length >= 9)
+			if (_attr.Length >= 10)
 			{
 				fileInfo.Owner = ParsePermissionsStr( _attr.Substring(1, 3));
 				fileInfo.Group = ParsePermissionsStr( _attr.Substring(4, 3));
@@ -500,13 +500,13 @@ namespace Expand.Net
 			month = StringUtils.StrToIntDef( parts[1].Trim(), 0);
 			year  = StringUtils.StrToIntDef( parts[2].Trim(), 0);
 
-			year = Utils.GetCorrectY2k( year);
-
 			if (month > 12)
 				Exchange( ref day, ref month);
 
 			if (day > 31)
 				Exchange( ref year, ref day);
+
+			year = Utils.GetCorrectY2k( year);
 		}
 		#endregion
 

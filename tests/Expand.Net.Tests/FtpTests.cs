@@ -227,6 +227,12 @@ namespace Expand.Net.Tests
             Assert.True(info.IsDirectory);
             Assert.Equal(12288, info.Size);
             Assert.Equal("MYLIB.FILE", info.FileName);
+            info.Parse("QSYS 12288 2020/05/13 09:00:00 *FILE MYLIB.FILE");
+            Assert.Equal(new DateTime(2020, 5, 13, 9, 0, 0), info.ModifiedDate);
+
+            info.Parse("-rw-r--r- 1 owner group 12 Mar 05 2019 short mode.txt");
+            Assert.Equal("short mode.txt", info.FileName);
+            Assert.Equal(new DateTime(2019, 3, 5), info.ModifiedDate);
 
             var built = new FtpFileInfo { FileName = "x y.txt", Size = 42, ModifiedDate = new DateTime(2020, 1, 2, 3, 4, 0) };
             foreach (DirListingStyle style in new[] { DirListingStyle.Unix, DirListingStyle.MsDos })
@@ -236,6 +242,43 @@ namespace Expand.Net.Tests
                 Assert.Equal(42, info.Size);
                 Assert.Equal(new DateTime(2020, 1, 2), info.ModifiedDate.Date);
             }
+        }
+
+        [Fact]
+        public void OpenProxySignsInWithTheProxyPassword()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var commands = new List<string>();
+            var proxy = new Thread(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    client.ReceiveTimeout = 10000;
+                    var reader = new StreamReader(client.GetStream());
+                    var writer = new StreamWriter(client.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+                    writer.WriteLine("220 proxy");
+                    for (string line; commands.Count < 10 && (line = reader.ReadLine()) != null; )
+                    {
+                        commands.Add(line);
+                        string verb = line.Split(' ')[0];
+                        writer.WriteLine(verb == "USER" ? "331 password" : verb == "OPEN" ? "220 open" : verb == "QUIT" ? "221 bye" : "230 ok");
+                    }
+                }
+            }) { IsBackground = true };
+            proxy.Start();
+            var ftp = new Ftp { Server = "ftp.example", UserName = "user", Password = "site", TimeOut = 10000 };
+            ftp.ProxySettings.ProxyType = FtpProxyType.Open;
+            ftp.ProxySettings.Server = "127.0.0.1";
+            ftp.ProxySettings.Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            ftp.ProxySettings.UserName = "proxy";
+            ftp.ProxySettings.Password = "proxy-pw";
+            owned.Insert(0, ftp);
+            ftp.Open();
+            ftp.Close();
+            proxy.Join(10000);
+            listener.Stop();
+            Assert.Equal(new[] { "USER proxy", "PASS proxy-pw", "OPEN ftp.example", "USER user", "PASS site" }, commands.GetRange(0, 5));
         }
 
         [Fact]
