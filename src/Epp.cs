@@ -40,7 +40,8 @@ namespace Expand.Net
             Response.Clear();
             using (MemoryStream memStream = new MemoryStream())
             {
-                Connection.ReadData(memStream);
+                while (memStream.Length < 4)
+                    Connection.ReadData(memStream);
                 memStream.Seek(0, SeekOrigin.Begin);
                 long size = EppUtils.ReadInt32(memStream);
                 Response.LoadFromStream(memStream, 0, true);
@@ -354,7 +355,7 @@ namespace Expand.Net
         /// <param name="command">An <see cref="XmlNode"/> object that specifies the custom command to send.</param>
         public void SendCommand(XmlNode command)
         {
-            SendCommand(command.InnerXml);
+            SendCommand(command.OuterXml);
         }
         #endregion
 

@@ -4,6 +4,7 @@ namespace Expand.Net
     using System.ComponentModel;
     using System.Drawing;
     using System.IO;
+    using System.Security;
     using System.Text;
     using System.Xml;
 
@@ -711,6 +712,7 @@ namespace Expand.Net
             result.Add(GetTransactionInfo(connection));
             result.Add("</response>");
             result.Add("</epp>");
+            connection.isAuthorized = false;
             this.SendResponseAndClose(connection, result);
         }
         #endregion
@@ -998,7 +1000,7 @@ namespace Expand.Net
         {
             StringBuilder result = new StringBuilder();
             result.Append("<trID>");
-            result.Append(string.Format("<clTRID>{0}</clTRID>", connection.ClientTransactionId));
+            result.Append(string.Format("<clTRID>{0}</clTRID>", SecurityElement.Escape(connection.ClientTransactionId)));
             result.Append(connection.GetNextTransactionId());
             result.Append("</trID>");
             return result.ToString();

@@ -26,7 +26,13 @@ namespace Expand.Net
         {
             byte[] buffer = new byte[4];
 
-            stream.Read(buffer, 0, 4);
+            for (int read = 0; read < 4; )
+            {
+                int count = stream.Read(buffer, read, 4 - read);
+                if (count < 1)
+                    throw new EndOfStreamException();
+                read += count;
+            }
             return buffer[3] | (buffer[2] << 8) | (buffer[1] << 16) | (buffer[0] << 24);
         }
 

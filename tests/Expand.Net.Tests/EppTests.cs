@@ -64,13 +64,19 @@ namespace Expand.Net.Tests
             using (var client = Client(server, "secret"))
             {
                 var closed = new ManualResetEvent(false);
-                bool authorizedAtCheck = false;
+                bool authorizedAtCheck = false, authorizedAtClose = true;
+                string commandName = null;
                 server.CommandReceived += (s, e) =>
                 {
                     authorizedAtCheck = e.Connection.IsAuthorized;
+                    commandName = e.Command.FirstChild.Name;
                     AnswerCheck(server, e);
                 };
-                server.ConnectionClosed += (s, e) => closed.Set();
+                server.ConnectionClosed += (s, e) =>
+                {
+                    authorizedAtClose = ((EppCommandConnection)e.Connection).IsAuthorized;
+                    closed.Set();
+                };
 
                 client.Open();
                 Assert.Equal(new[] { DomainUri }, client.ServerInfo.Objects);
@@ -91,11 +97,20 @@ namespace Expand.Net.Tests
                 Assert.Contains("<domain:name avail=\"1\">example.com</domain:name>", response);
                 Assert.Contains("<clTRID>" + client.LastTransactionId + "</clTRID>", response);
 
+                // The node overload sends the command element itself, not only its children.
+                var command = new XmlDocument();
+                command.LoadXml("<check><domain:check xmlns:domain=\"" + DomainUri + "\">" +
+                    "<domain:name>example.net</domain:name></domain:check></check>");
+                client.SendCommand(command.DocumentElement);
+                Assert.Equal("check", commandName);
+                Assert.Contains("<domain:name avail=\"1\">example.net</domain:name>", client.Response.ToString());
+
                 // RFC 5734: the server ends the session and closes the connection after logout.
                 client.Logout();
                 Assert.False(client.Authorized);
                 Assert.Equal(1500, client.StatusCode);
                 Assert.True(closed.WaitOne(10000), "ConnectionClosed");
+                Assert.False(authorizedAtClose);
                 client.Close();
             }
         }
@@ -132,6 +147,20 @@ namespace Expand.Net.Tests
                 done += n;
             }
             return buffer;
+        }
+
+        class ShortReads : MemoryStream
+        {
+            public ShortReads(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 2));
+        }
+
+        [Fact]
+        public void FrameLengthIsReadAcrossShortReads()
+        {
+            var stream = new ShortReads(new byte[] { 0, 0, 1, 44, 0, 0 });
+            Assert.Equal(300, EppUtils.ReadInt32(stream));
+            Assert.Throws<EndOfStreamException>(() => EppUtils.ReadInt32(stream));
         }
 
         [Fact]
