@@ -1019,7 +1019,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// Specifies if user names and passwords are not case sensitive.
+        /// Specifies if user names are not case sensitive; passwords always are.
         /// </summary>
         [DefaultValue(true)]
         public bool CaseInsensitive

@@ -50,17 +50,9 @@ namespace Expand.Net
         /// <param name="password">Password</param>
         public bool Authenticate(string password)
         {
-            // While the item belongs to a list, that list's CaseInsensitive setting also governs
-            // the password comparison; a detached item always compares case-sensitively. Both use
-            // the invariant culture.
-            if (owner != null)
-            {
-                return string.Compare(Password, password, owner.CaseInsensitive, CultureInfo.InvariantCulture) == 0;
-            }
-            else
-            {
-                return string.Compare(Password, password, false, CultureInfo.InvariantCulture) == 0;
-            }
+            // Passwords always compare case-sensitively, whatever the owning list's CaseInsensitive
+            // setting, which governs user names only.
+            return string.Compare(Password, password, false, CultureInfo.InvariantCulture) == 0;
         }
         /// <summary>
         /// User name.
@@ -123,7 +115,7 @@ namespace Expand.Net
         /// <param name="theValue">Value</param>
         protected override void OnRemoveComplete(int index, object theValue)
         {
-            // The removed item is detached and goes back to case-sensitive password checks.
+            // The removed item is detached from this list.
             base.OnRemoveComplete(index, theValue);
             ((UserAccountItem)theValue).owner = null;
         }
@@ -134,8 +126,7 @@ namespace Expand.Net
         /// <param name="theValue">Value</param>
         protected override void OnInsertComplete(int index, object theValue)
         {
-            // Attaching the item makes its password check follow this list's CaseInsensitive
-            // setting.
+            // The item is attached to this list.
             base.OnInsertComplete(index, theValue);
             ((UserAccountItem)theValue).owner = this;
         }
@@ -200,8 +191,7 @@ namespace Expand.Net
         public bool CaseInsensitive
         {
             get { return caseInsensitive; }
-            // Changing this at once affects user name lookups and the password checks of every
-            // item in the list.
+            // Changing this at once affects user name lookups; password checks stay case-sensitive.
             set { caseInsensitive = value; }
         }
 

@@ -17,7 +17,9 @@ namespace Expand.Net.Tests
 
             accounts.CaseInsensitive = true;
             Assert.Equal("john@example.com", accounts.AccountByUserName("JOHN").Email);
-            Assert.True(accounts[0].Authenticate("SECRET"));
+            // CaseInsensitive covers user names only: the password must match exactly.
+            Assert.True(accounts[0].Authenticate("Secret"));
+            Assert.False(accounts[0].Authenticate("SECRET"));
             Assert.Same(accounts[0], accounts.AccountByEmail("John@Example.com"));
         }
     }
