@@ -37,11 +37,13 @@ namespace Expand.Net
         private long totalWritten;
 
         /// <summary>
-        /// Back to expecting a gzip header, so the next write is read as a new member; totalWritten
-        /// is kept.
+        /// Back to expecting a gzip header, so the bytes that follow are read as a new member;
+        /// totalWritten is kept.
         /// </summary>
         private void InitStream()
         {
+            inflater.Reset();
+
             fileCrc.Reset();
 
             fileSize = 0;
@@ -207,16 +209,20 @@ namespace Expand.Net
 
         /// <summary>
         /// CRC-32 then ISIZE, 4 bytes each, little-endian; buffered across writes until 8 bytes are
-        /// present.
+        /// present. offset ends past the trailer bytes taken.
         /// </summary>
-        private bool WriteTrailer(byte[] buffer, int startFrom, int count, int offset)
+        private bool WriteTrailer(byte[] buffer, int startFrom, int count, ref int offset)
         {
             if (offset >= count) return false;
 
             // 把解压内容添加到尾部
             rawData.Seek(0, SeekOrigin.End);
 
-            rawData.Write(buffer, startFrom + offset, count - offset);
+            int length = (int)Math.Min(count - offset, 8 - rawData.Length);
+
+            rawData.Write(buffer, startFrom + offset, length);
+
+            offset += length;
 
             // 重新定位到头部
             rawData.Position = 0;
@@ -385,10 +391,18 @@ namespace Expand.Net
             if (isTrailer)
             {
                 // 尾部不完整
-                if (!WriteTrailer(buffer, startFrom, count, offset)) return;
+                if (!WriteTrailer(buffer, startFrom, count, ref offset)) return;
 
                 // 初始化
                 InitStream();
+
+                // Bytes after the trailer begin the next member; they are already counted.
+                if (offset < count)
+                {
+                    totalWritten -= count - offset;
+
+                    Write(buffer, startFrom + offset, count - offset);
+                }
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Expand.Net;
@@ -114,6 +115,27 @@ namespace Expand.Net.Tests
                     inflate.WriteByte(b);
             }
             Assert.Equal(data, uncompressed.ToArray());
+        }
+
+        [Fact]
+        public void InflateStreamRestoresEveryMemberOfJoinedGzipData()
+        {
+            // Two members back to back, as `cat a.gz b.gz` makes, written byte by byte, in odd-sized
+            // writes and in one write that holds the first trailer and the second header.
+            byte[] first = Sample(100, 500), second = Sample(300, 0);
+            byte[] packed = new byte[0];
+            foreach (byte[] part in new[] { first, second })
+                packed = packed.Concat(RunGzip("-c", part)).ToArray();
+            foreach (int size in new[] { 1, 7, packed.Length })
+            {
+                MemoryStream uncompressed = new MemoryStream();
+                using (GZipInflateStream inflate = new GZipInflateStream(uncompressed))
+                {
+                    for (int pos = 0; pos < packed.Length; pos += size)
+                        inflate.Write(packed, pos, Math.Min(size, packed.Length - pos));
+                }
+                Assert.Equal(first.Concat(second).ToArray(), uncompressed.ToArray());
+            }
         }
 
         [Fact]
