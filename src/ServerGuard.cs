@@ -329,9 +329,9 @@ namespace Expand.Net
 					else
 					{
 						this.connections.RemoveAt(i);
-						// The event carries the caller's ip, port and time, not those of the
-						// expired entry being removed.
-						this.OnConnectionRemoved(new GuardConnectionEventArgs(ip,port,time));
+						// The event carries the removed entry's ip with the caller's port and time;
+						// the entry keeps no port of its own.
+						this.OnConnectionRemoved(new GuardConnectionEventArgs(connection.IP,port,time));
 					}
 				}
 
@@ -457,9 +457,12 @@ namespace Expand.Net
 		public virtual void Reset()
 		{
 			// Only the connection and user records are cleared. The list settings and the enable
-			// flags stay as they are.
-			this.Connections.Clear();
-			this.Users.Clear();
+			// flags stay as they are. The lock keeps Connect and Login from walking the lists meanwhile.
+			lock(this)
+			{
+				this.Connections.Clear();
+				this.Users.Clear();
+			}
 		}
 
 		/// <summary>
