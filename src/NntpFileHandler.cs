@@ -36,8 +36,8 @@ namespace Expand.Net {
     }
 
     /// <summary>
-    /// File names are number_base64(messageID).MSG; names without exactly two parts, a number under
-    /// 1 or an empty id give null.
+    /// File names are number_base64(messageID).MSG, with '-' for the base64 '/'; names without
+    /// exactly two parts, a number under 1 or an empty id give null.
     /// </summary>
     private NntpArticleItem CreateArticleItem(String fileName) {
       String[] Words = StringUtils.ExtractWords(Path.GetFileNameWithoutExtension(fileName), new char[] { '_' });
@@ -45,7 +45,7 @@ namespace Expand.Net {
         return null;
       }
       int ArticleNo = StringUtils.StrToIntDef(Words[0], 0);
-      String MessageID = Encoder.Decode(Words[1], EncodeMethod.Base64);
+      String MessageID = Encoder.Decode(Words[1].Replace('-', '/'), EncodeMethod.Base64);
       if (ArticleNo < 1 || StringUtils.IsEmpty(MessageID)) {
         return null;
       }
@@ -65,9 +65,9 @@ namespace Expand.Net {
     }
 
     private string GenerateArticleName(int articleNo, String messageID) {
-      // Example: article 42 becomes "0000042_" plus the encoded id; the padding keeps names sorted
-      // by number up to seven digits.
-      return articleNo.ToString("0000000") + '_' + Encoder.EncodeToString(messageID, EncodeMethod.Base64) + ".MSG";
+      // Example: article 42 becomes "0000042_" plus the encoded id, its '/' written as '-' to stay
+      // one file name; the padding keeps names sorted by number up to seven digits.
+      return articleNo.ToString("0000000") + '_' + Encoder.EncodeToString(messageID, EncodeMethod.Base64).Replace('/', '-') + ".MSG";
     }
 
     private void DoGetGroupInfo(object sender, NntpGetGroupInfoEventArgs e) {
@@ -126,7 +126,7 @@ namespace Expand.Net {
           counter++;
           String FileName = Path + GenerateArticleName(counter, e.MessageID);
           try {
-            if (!File.Exists(FileName)) {
+            if (Directory.GetFiles(Path, counter.ToString("0000000") + "_*.MSG").Length == 0) {
               // CreateNew fails when the file already exists, so a name taken meanwhile is skipped
               // rather than overwritten.
               using (Stream Destination = new FileStream(FileName, FileMode.CreateNew,

@@ -123,6 +123,29 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void StoresAnArticleWhoseIdEncodesToASlash()
+        {
+            Nntp nntp = Connect();
+            nntp.PostArticle(Article("<what?@example.org>", "Question", "test.one"));
+            nntp.SelectGroup("test.one");
+
+            Assert.Equal(1, nntp.CurrentGroup.ArticleCount);
+            Assert.Contains("Subject: Question", nntp.GetHeader("<what?@example.org>"));
+        }
+
+        [Fact]
+        public void NumbersOnFromTheStoredArticlesWhenTheCounterStartsAgain()
+        {
+            Nntp nntp = Connect();
+            nntp.PostArticle(Article("<r1@example.org>", "One", "test.one"));
+            owned.OfType<NntpFileHandler>().Single().Counter = 0;
+            nntp.PostArticle(Article("<r2@example.org>", "Two", "test.one"));
+            nntp.SelectGroup("test.one");
+
+            Assert.Equal(new[] { "1 One", "2 Two" }, nntp.GetHeaderValue("Subject", "1-"));
+        }
+
+        [Fact]
         public void WalksNextAndPrev()
         {
             Nntp nntp = Connect();
