@@ -87,6 +87,10 @@ namespace Expand.Net
 			{
 				//do nothing
 			}
+			catch (ArgumentOutOfRangeException)
+			{
+				//do nothing
+			}
 		}
 
 	}
