@@ -320,9 +320,9 @@ public class SmtpRelay: Smtp
         StringCollectionEx recepientList = new StringCollectionEx();
         foreach (string mailTo in mailToList)
         {
-            // Only recipients whose lower-cased address contains "@" + domain go to this
-            // exchanger.
-            if (mailTo.ToLower(CultureInfo.InvariantCulture).IndexOf("@" + domain) >= 0)
+            // Only recipients whose domain, taken as ExtractDomains takes it, is this domain go to
+            // this exchanger.
+            if (ExtractDomains(new string[] { mailTo })[0] == domain)
             {
                 recepientList.Add(mailTo);
             }

@@ -88,6 +88,17 @@ namespace Expand.Net.Tests
             return relay;
         }
 
+        // Each MessageRelayed event as "domain=recipient,recipient".
+        static List<string> Relayed(SmtpRelay relay)
+        {
+            List<string> relayed = new List<string>();
+            relay.MessageRelayed += delegate(object sender, RelayMessageEventArgs e)
+            {
+                relayed.Add(e.Domain + "=" + string.Join(",", e.Recipients));
+            };
+            return relayed;
+        }
+
         static MailMessage Message(params string[] to)
         {
             MailMessage message = new MailMessage();
@@ -103,11 +114,7 @@ namespace Expand.Net.Tests
         public void RelayDeliversEachDomainsCopyToItsOwnExchanger()
         {
             SmtpRelay relay = Relay();
-            List<string> relayed = new List<string>();
-            relay.MessageRelayed += delegate(object sender, RelayMessageEventArgs e)
-            {
-                relayed.Add(e.Domain + "=" + string.Join(",", e.Recipients));
-            };
+            List<string> relayed = Relayed(relay);
             relay.Send(Message("alice@a.test", "Alice <alice@b.test>"));
 
             Assert.Equal(new[] { "a.test=alice@a.test", "b.test=Alice <alice@b.test>" }, relayed);
@@ -137,6 +144,17 @@ namespace Expand.Net.Tests
             Assert.False(failed.IsSent);
             Assert.Null(failed.MailServer);
             Assert.Single(Mailbox("a"));
+        }
+
+        [Fact]
+        public void RelayKeepsADomainThatStartsWithAnotherOffItsExchanger()
+        {
+            SmtpRelay relay = Relay();
+            List<string> relayed = Relayed(relay);
+            relay.Send(Message("alice@a.test", "bob@a.testing"));
+
+            Assert.Equal(new[] { "a.test=alice@a.test" }, relayed);
+            Assert.False(relay.StatusList[1].IsSent);
         }
 
         EmailValidator Validator(EmailValidationLevel level)
