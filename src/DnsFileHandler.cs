@@ -18,7 +18,9 @@ namespace Expand.Net
 
 		/// <summary>
 		/// Dots become "_" and underscores become "__", so different names map to different files.
-		/// Example: "my_host.example" gives "my__host_example.txt".
+		/// Example: "my_host.example" gives "my__host_example.txt". A dot right after an underscore
+		/// stays a dot, so "a_.b" ("a__.b.txt") no longer shares the file of "a._b" ("a___b.txt");
+		/// every other name keeps the file it had.
 		/// </summary>
 		private string EncodeFileName(string name)
 		{
@@ -35,7 +37,7 @@ namespace Expand.Net
 				switch (ch)
 				{
 					case '.' :
-						result = result + "_";
+						result = result + ((offset > 0) && (source[offset - 1] == '_') ? "." : "_");
 						continue;
 					case '_' :
 						result = result + "__";

@@ -27,12 +27,12 @@ namespace Expand.Net
 
     private static void ExtractDnsNames(string values, StringCollectionEx list)
     {
-      // Both spaces and commas separate entries; duplicates are dropped, but empty parts from
-      // adjacent separators are not filtered out.
+      // Both spaces and commas separate entries; duplicates and empty parts from adjacent or
+      // trailing separators are dropped.
       string[] parts = values.Split(new char[] {' ', ','});
       foreach(string name in parts)
       {
-        if (list.IndexOf(name) < 0) list.Add(name);
+        if ((name.Length > 0) && (list.IndexOf(name) < 0)) list.Add(name);
       }
     }
 
@@ -176,7 +176,7 @@ namespace Expand.Net
 
     #endregion
 
-    private void InternalResolveIP(string host, string dns, DnsMessage query, DnsMessage response)
+    private void InternalResolveIP(string host, string dns, DnsMessage query, DnsMessage response, int nestLevel)
     {
       // Server is swapped only for the duration of this query and put back even if resolution
       // throws.
@@ -190,7 +190,7 @@ namespace Expand.Net
         query.Queries.Add(q);
         q.Name = host;
         q.RecordClass = DnsRecordClass.Internet;
-        Resolve(query, response);
+        ResolveRecursive(query, response, nestLevel);
       }
       finally
       {
@@ -228,8 +228,9 @@ namespace Expand.Net
     }
 
     /// <summary>
-    /// Each referral step calls this again with nestLevel one higher, so up to MaxRecursiveQueries
-    /// + 1 exchanges can take place; a negative limit means no query is sent at all.
+    /// Each referral step, and the lookup of a referred server's address, runs with nestLevel one
+    /// higher, so no chain goes past MaxRecursiveQueries + 1 exchanges; a negative limit means no
+    /// query is sent at all.
     /// </summary>
     private void ResolveRecursive(DnsMessage query, DnsMessage response, int nestLevel)
     {
@@ -271,7 +272,7 @@ namespace Expand.Net
           else
           {
             DnsMessage msgResponse = new DnsMessage();
-            InternalResolveIP(dns, Server, new DnsMessage(), msgResponse);
+            InternalResolveIP(dns, Server, new DnsMessage(), msgResponse, nestLevel + 1);
             if ((msgResponse.Answers.Count > 0) && (msgResponse.Answers[0] is DnsARecord))
             {
               Server = ((DnsARecord)msgResponse.Answers[0]).IPAddress;
@@ -341,8 +342,8 @@ namespace Expand.Net
                 ExtractDnsNames(dns, lst);
               }
             }
+            ik.Close();
           }
-          ik.Close();
         }
         itk.Close();
       }
@@ -403,7 +404,7 @@ namespace Expand.Net
     public HostInfo ResolveIP(string host)
     {
       Clear();
-      InternalResolveIP(host, Server, Query, Response);
+      InternalResolveIP(host, Server, Query, Response, 0);
       FillAInfo(Response.Answers);
       FillNSInfo(Response.NameServers);
       FillAliasInfo();
