@@ -256,7 +256,7 @@ namespace Expand.Net
                             if (lockNode.FirstChild.LocalName == "shared")
                                 theLock.lockScope = WebDavLockScope.Shared;
                 }
-                else result = ParseActiveLockValues(theLock, node);
+                else result = ParseActiveLockValues(theLock, node) || result;
             }
             return result;
         }
@@ -331,12 +331,11 @@ namespace Expand.Net
             {
                 throw new WebDavError("Bad server response", -201, new string[] {ex.Message});
             }
-            // The element after the first node is returned as the root, which assumes the response
-            // starts with an XML declaration. A body with no declaration returns the sibling of
-            // the root element, and a lone root element with no sibling throws.
-            if((dom.FirstChild == null) || (dom.FirstChild.NextSibling == null))
+            // The root element is returned, whether or not an XML declaration or a comment
+            // comes before it.
+            if(dom.DocumentElement == null)
                 throw new WebDavError("Bad server response", -201);
-            return dom.FirstChild.NextSibling;
+            return dom.DocumentElement;
         }
         //-------------
         private string GetPropertyNamesQuery(string[] propertyNames)
@@ -429,7 +428,10 @@ namespace Expand.Net
                 url = "<" + url + ">";
             StringCollectionEx lockTokenHeader = new StringCollectionEx();
             foreach (string token in lockTokens)
-                lockTokenHeader.Add("If: " + url + "(<" + token + ">)");
+                lockTokenHeader.Add("(<" + token + ">)");
+            // The If header may not be repeated, so one header carries the list of every token.
+            if (lockTokenHeader.Count > 0)
+                return new string[] {"If: " + url + String.Join("", lockTokenHeader.ToArray())};
             return lockTokenHeader.ToArray();
         }
         //-------------
@@ -488,7 +490,7 @@ namespace Expand.Net
         protected override void InternalPut(string url, Stream source, out string[] responseHeader, Stream responseBody)
         {
             HttpRequest request = GetRequest();
-            // Accept is cleared and the If headers for held lock tokens are added, so a PUT to a
+            // Accept is cleared and the If header for held lock tokens is added, so a PUT to a
             // locked resource can succeed.
             request.Header.Accept = String.Empty;
             request.Header.ExtraFields = GetExtraFields(request.Header.ExtraFields, GetLockTokenHeader());
@@ -817,9 +819,9 @@ namespace Expand.Net
             if(!StringUtils.IsEmpty(lockToken))
                 extraHeader.Add("If: (<" + lockToken + ">)");
             SendWebDavRequest(Method.Lock, url, String.Empty, extraHeader.ToArray());
-            // The token is added after the refresh even if it is already held, so LockTokens can
-            // hold duplicates. Unlock removes the token only after a successful request.
-            if(!StringUtils.IsEmpty(lockToken))
+            // The token is added after the refresh unless it is already held, so Unlock's removal
+            // leaves no copy behind. Unlock removes the token only after a successful request.
+            if(!StringUtils.IsEmpty(lockToken) && (lockTokens.IndexOf(lockToken) < 0))
                 lockTokens.Add(lockToken);
         }
 

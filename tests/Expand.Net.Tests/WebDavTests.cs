@@ -224,10 +224,14 @@ namespace Expand.Net.Tests
                 Assert.StartsWith("opaquelocktoken:", token);
                 dav.GetActiveLocks(file);
                 Assert.Equal(token, dav.ActiveLocks[0].LockToken);
+                // A refreshed token is held once; with a second lock held, both go in one If header.
+                dav.RefreshLock(file, token);
+                string second = dav.Lock(url + "/locked2.txt");
 
                 Assert.Equal(423, Assert.Throws<HttpError>(() => Put(other, file, "two")).ErrorCode);
                 Put(dav, file, "three");
 
+                dav.Unlock(url + "/locked2.txt", second);
                 dav.Unlock(file, token);
                 Assert.Empty(dav.LockTokens);
                 Put(other, file, "four");
@@ -235,6 +239,54 @@ namespace Expand.Net.Tests
 
                 dav.Delete(file);
                 Assert.Equal(404, Assert.Throws<HttpError>(() => Get(dav, file)).ErrorCode);
+            }
+        }
+
+        // A multistatus without an XML declaration, then one with a comment before its root.
+        [Fact]
+        public void ReadsMultistatusWhateverPrecedesTheRoot()
+        {
+            string body = "<D:multistatus xmlns:D=\"DAV:\"><D:response><D:href>/f</D:href><D:propstat><D:prop>" +
+                "<Z:color xmlns:Z=\"urn:test\">red</Z:color></D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response></D:multistatus>";
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var server = new Thread(() =>
+            {
+                try
+                {
+                    foreach (string reply in new[] { body, "<?xml version=\"1.0\"?><!-- list -->" + body })
+                        using (var client = listener.AcceptTcpClient())
+                        {
+                            var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                            int length = 0;
+                            for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                                if (line.StartsWith("Content-Length:"))
+                                    length = int.Parse(line.Substring(15));
+                            reader.ReadBlock(new char[length], 0, length);
+                            byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 207 Multi-Status\r\nContent-Type: text/xml\r\nContent-Length: " +
+                                reply.Length + "\r\nConnection: close\r\n\r\n" + reply);
+                            client.GetStream().Write(response, 0, response.Length);
+                        }
+                }
+                catch (Exception)
+                {
+                    // listener stopped
+                }
+            });
+            server.Start();
+            try
+            {
+                using (var dav = Client())
+                {
+                    string file = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/f";
+                    Assert.Equal("red", dav.GetProperty(file, "Z:color"));
+                    Assert.Equal("red", dav.GetProperty(file, "Z:color"));
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                server.Join();
             }
         }
 
