@@ -98,21 +98,22 @@ namespace Expand.Net
 				"Content-Disposition");
 			// File name lookup order: disposition filename, Content-Type filename, description,
 			// Content-Type name, then Subject plus ".eml" for message/rfc822.
-			FileName = MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValueItem(s, 
-				"filename="), MailMessage.CharSet);
+			FileName = FileUtils.NormalizeWin32Path(MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValueItem(s, 
+				"filename="), MailMessage.CharSet), MailMessage.DefaultFileNameChar);
 			if (StringUtils.IsEmpty(FileName))
 			{
 				s = HeaderFieldList.GetHeaderFieldValue(source, fieldList, "Content-Type");
-				FileName = MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValueItem(s, 
-					"filename="), MailMessage.CharSet);
+				FileName = FileUtils.NormalizeWin32Path(MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValueItem(s, 
+					"filename="), MailMessage.CharSet), MailMessage.DefaultFileNameChar);
 			}
 			if (StringUtils.IsEmpty(FileName))
 			{
-				FileName = MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValue(source, 
-					fieldList, "Content-Description"), MailMessage.CharSet);
-				// A name whose third-last character is not '.' gets ".dat"; for example "report"
-				// becomes "report.dat", while "a.gz" stays unchanged.
-				if (FileName.Length > 3 && FileName[FileName.Length - 3] != '.')
+				FileName = FileUtils.NormalizeWin32Path(MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValue(source, 
+					fieldList, "Content-Description"), MailMessage.CharSet), MailMessage.DefaultFileNameChar);
+				// A name with no '.' among its last five characters (an extension of up to four
+				// letters) gets ".dat"; for example "report" becomes "report.dat", while "a.gz" and
+				// "report.pdf" stay unchanged.
+				if (FileName.Length > 3 && FileName.IndexOf('.', Math.Max(0, FileName.Length - 5)) < 0)
 					FileName = FileUtils.NormalizeWin32Path(FileName + ".dat", MailMessage.DefaultFileNameChar);
 			}
 			if (StringUtils.IsEmpty(FileName))

@@ -12,7 +12,7 @@ namespace Expand.Net
 		{
 			// Made from the name, the current time and a random number, so two calls for the same
 			// file differ.
-			return string.Format("{0}@{1}.{2:0000}", fileName, DateTime.Now, 
+			return string.Format("{0}@{1}.{2:0000}", fileName, DateTime.Now.Ticks, 
 				new Random().NextDouble() * 1000d);
 		}
 		
@@ -55,9 +55,10 @@ namespace Expand.Net
 		{
 			base.ParseBodyHeader(bodyPos, source, fieldList);
 			string s = HeaderFieldList.GetHeaderFieldValue(source, fieldList, "Content-Type");
-			// Only the Content-Type name parameter is read here, replacing the file name the base
-			// found.
-			FileName = MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValueItem(s, "name="), MailMessage.CharSet);
+			// A Content-Type name parameter, when given, replaces the file name the base found.
+			string name = FileUtils.NormalizeWin32Path(MailMessage.DecodeField(HeaderFieldList.GetHeaderFieldValueItem(s, "name="), MailMessage.CharSet), MailMessage.DefaultFileNameChar);
+			if (! StringUtils.IsEmpty(name))
+				FileName = name;
 			ContentType = HeaderFieldList.GetHeaderFieldValueItem(s, string.Empty);
 			ContentID = GetBodyContentID(source, fieldList);
 		}

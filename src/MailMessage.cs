@@ -258,7 +258,7 @@ namespace Expand.Net
 					while (end < source.Count && source[end].TrimEnd() != "end")
 						end++;
 					AttachmentBody attachment = (AttachmentBody)CreateBody(Bodies, "application/octet-stream", "attachment");
-					attachment.FileName = match.Groups[1].Value.Trim();
+					attachment.FileName = FileUtils.NormalizeWin32Path(match.Groups[1].Value.Trim(), DefaultFileNameChar);
 					attachment.rawStart = i;
 					attachment.encodedStart = i + 1;
 					ParseBodyData(attachment, source, i + 1, end);

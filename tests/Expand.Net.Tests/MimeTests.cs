@@ -170,6 +170,43 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void AttachmentFileNamesAreReadAsPlainNames()
+        {
+            DataStringCollection source = Lines(
+                "From: a@example.org",
+                "MIME-Version: 1.0",
+                "Content-Type: multipart/mixed; boundary=\"B\"",
+                "",
+                "--B",
+                "Content-Type: application/pdf",
+                "Content-Disposition: attachment; filename=\"C:\\Users\\ann\\report.pdf\"",
+                "",
+                "one",
+                "--B",
+                "Content-Type: application/pdf; filename=\"old/notes.pdf\"",
+                "",
+                "two",
+                "--B",
+                "Content-Type: image/png; name=\"img/logo.png\"",
+                "",
+                "three",
+                "--B",
+                "Content-Type: application/pdf",
+                "Content-Description: summary.pdf",
+                "",
+                "four",
+                "--B--");
+
+            using (MailMessage message = new MailMessage())
+            {
+                Dictionary<string, MemoryStream> saved = Load(message, source);
+                Assert.Equal(new[] { "C__Users_ann_report.pdf", "old_notes.pdf", "img_logo.png", "summary.pdf" },
+                    message.Bodies.Cast<AttachmentBody>().Select(b => b.FileName));
+                Assert.Equal(new[] { "C__Users_ann_report.pdf", "old_notes.pdf", "img_logo.png", "summary.pdf" }, saved.Keys);
+            }
+        }
+
+        [Fact]
         public void UUEncodedAttachmentRoundTrips()
         {
             byte[] data = Binary(200, 3);
