@@ -55,8 +55,9 @@ namespace Expand.Net
             // lost.
             Deallocate();
             cbData = size;
-            // A size of zero or less allocates nothing and leaves Data at IntPtr.Zero.
-            if (cbData > 0)
+            // A size below zero allocates nothing and leaves Data at IntPtr.Zero; a size of zero
+            // gets a block too, so empty data copies like any other.
+            if (cbData >= 0)
             {
                 // AllocHGlobal memory is not zeroed and is not tracked by the garbage collector;
                 // only Deallocate releases it.
@@ -144,7 +145,10 @@ namespace Expand.Net
             // position 40 gives 60 bytes. The remaining length must fit in an int.
             int size = (int)(src.Length - src.Position);
             byte[] data = new byte[size];
-            src.Read(data, 0, size);
+            // Read may return fewer bytes than asked for, so it is called until all have come.
+            int read = 0, count;
+            while (read < size && (count = src.Read(data, read, size - read)) > 0)
+                read += count;
             Allocate(data.Length);
             Marshal.Copy(data, 0, Data, data.Length);
         }

@@ -124,10 +124,13 @@ namespace Expand.Net
 			set
 			{ 
 				// The previous data is disposed before the new value is stored. Assigning the same
-				// instance that is already set disposes it.
-				this.DisposeData();
-				this.data = value;
-				this.Update();
+				// instance that is already set changes nothing.
+				if (this.data != value)
+				{
+					this.DisposeData();
+					this.data = value;
+					this.Update();
+				}
 			}
         }
 	}

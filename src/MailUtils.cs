@@ -27,15 +27,15 @@ namespace Expand.Net
 		///<param name="hostName">A string that contains server host name</param>
 		public static string GenerateMessageID(string hostName)
 		{
-			Interlocked.Increment(ref MessageCounter);
+			int counter = Interlocked.Increment(ref MessageCounter);
 			DateTime date = DateTime.Now;
 			// Each field is padded to width 2 before spaces are replaced, so six fields give at
 			// least 12 characters; Substring(0,12) keeps that fixed length.
 			string s = String.Format("{0,2:x}{1,2:x}{2,2:x}{3,2:x}{4,2:x}{5,2:x}", date.Month, date.Day, date.Hour, date.Minute, 
 				date.Second, date.Millisecond);
 			// Padding spaces become '0', so month 3 formats as "03" rather than " 3".
-			return String.Format("<{0,8:x}{1}{2,3:x}{3,3:x}@{4}>", Environment.TickCount, s.Substring(0,12), MessageCounter, 
-				MessageCounter * 2, hostName).Replace(' ', '0');
+			return String.Format("<{0,8:x}{1}{2,3:x}{3,3:x}@{4}>", Environment.TickCount, s.Substring(0,12), counter, 
+				counter * 2, hostName).Replace(' ', '0');
 		}
 		
 		///<summary>Generates a Cram MD5 key string using server host name and current system time</summary>

@@ -184,7 +184,10 @@ namespace Expand.Net
 		public override void Clear()
 		{
 			base.Clear();
-			// Dropped so the next Bodies access makes a new list bound to the current owner.
+			// Disposed and dropped so the next Bodies access makes a new list bound to the current
+			// owner.
+			if (bodies != null)
+				bodies.Dispose();
 			bodies = null;
 			ContentType = "multipart/mixed";
 			ContentSubType = string.Empty;

@@ -207,6 +207,21 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void EmptyBinaryDataConverts()
+        {
+            using (BinaryData data = new BinaryData())
+            {
+                data.FromString(string.Empty);
+                Assert.Equal(0, data.DataSize);
+                Assert.Equal(string.Empty, data.ToString());
+                data.FromStream(new MemoryStream());
+                MemoryStream copy = new MemoryStream();
+                data.ToStream(copy);
+                Assert.Equal(0, copy.Length);
+            }
+        }
+
+        [Fact]
         public void UUEncodedAttachmentRoundTrips()
         {
             byte[] data = Binary(200, 3);
