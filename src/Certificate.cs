@@ -486,9 +486,11 @@ namespace Expand.Net
 
         public Certificate(IntPtr encoded, int length)
         {
-            this.certContext = CryptWin32.CertCreateCertificateContext(
+            IntPtr created = CryptWin32.CertCreateCertificateContext(
                 CryptData.ANS1_ENCODING_TYPE, encoded, length);
-            this.certContext = CryptWin32.CertDuplicateCertificateContext(this.certContext);
+            this.certContext = CryptWin32.CertDuplicateCertificateContext(created);
+            // The duplicate is the reference Dispose frees; the created one is released here.
+            CryptWin32.CertFreeCertificateContext(created);
             if (this.certContext == IntPtr.Zero)
             {
                 throw new CryptError(CryptWin32.GetLastErrorText(), CryptWin32.GetLastError());
@@ -524,7 +526,8 @@ namespace Expand.Net
             signMessagePara.cbSize = Marshal.SizeOf(typeof(CRYPT_SIGN_MESSAGE_PARA));
             signMessagePara.dwMsgEncodingType = CryptData.ANS1_ENCODING_TYPE;
             signMessagePara.pSigningCert = this.certContext;
-            signMessagePara.HashAlgorithm.pszObjId = "1.2.840.113549.1.1.5";
+            // SHA-256 (RFC 5751 requires receiving agents to verify it).
+            signMessagePara.HashAlgorithm.pszObjId = "2.16.840.1.101.3.4.2.1";
             signMessagePara.HashAlgorithm.Parameters.cbData = 0;
             signMessagePara.HashAlgorithm.Parameters.pbData = IntPtr.Zero;
             signMessagePara.pvHashAuxInfo = IntPtr.Zero;
@@ -732,7 +735,8 @@ namespace Expand.Net
             encryptMessagePara.cbSize = Marshal.SizeOf(typeof(CRYPT_ENCRYPT_MESSAGE_PARA));
             encryptMessagePara.dwMsgEncodingType = CryptData.ANS1_ENCODING_TYPE;
             encryptMessagePara.hCryptProv = IntPtr.Zero;
-            encryptMessagePara.ContentEncryptionAlgorithm.pszObjId = CryptApi.OID.RSA_RC2CBC;
+            // AES-128 in CBC mode, which RFC 5751 requires every receiving agent to decrypt.
+            encryptMessagePara.ContentEncryptionAlgorithm.pszObjId = "2.16.840.1.101.3.4.1.2";
             encryptMessagePara.ContentEncryptionAlgorithm.Parameters.cbData = 0;
             encryptMessagePara.ContentEncryptionAlgorithm.Parameters.pbData = IntPtr.Zero;
             encryptMessagePara.pvEncryptionAuxInfo = IntPtr.Zero;

@@ -59,11 +59,11 @@ namespace Expand.Net
       // copy the pszObjId
       objIdPtr=Marshal.StringToHGlobalAnsi(objId);
       Marshal.WriteIntPtr(extension,offset,objIdPtr);
-      offset+=Marshal.SizeOf(typeof(int));
-      // copy the fCritical
+      offset+=IntPtr.Size;
+      // copy the fCritical, padded to IntPtr.Size because the Value blob after it holds a pointer
       Marshal.WriteInt32(extension,offset,critical?1:0);
-      offset+=Marshal.SizeOf(typeof(int));
-      // copy the encoded value
+      offset+=IntPtr.Size;
+      // copy the encoded value: cbData, padded the same way, then pbData
       Marshal.WriteInt32(extension,offset,extValue.DataSize);
       offset+=Marshal.SizeOf(typeof(IntPtr));
       Marshal.WriteIntPtr(extension,offset,extValue.Data);

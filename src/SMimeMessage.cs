@@ -152,6 +152,8 @@ namespace Expand.Net
 				data.FromStrings(MessageSource);
 				this.Bodies.Clear();
 				EnvelopedBody signedBody = new EnvelopedBody();
+				signedBody.FileName = "smime.p7m";
+				signedBody.ContentType = "application/x-pkcs7-mime";
 				this.Bodies.Add(signedBody);
 				signedBody.Data = cert.Sign(data, IsDetachedSignature, IsIncludeCertificate, addonCerts);
 				ContentType = "application/x-pkcs7-mime";
@@ -188,8 +190,10 @@ namespace Expand.Net
 					string tmpStr = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length);
 					this.MessageSource = StringUtils.GetStringArray(tmpStr);
 					// Clearing the S/MIME type lets DecryptAndVerify see a message that was only
-					// encrypted as neither encrypted nor signed, so its loop stops.
-					SMimeContentType = String.Empty;
+					// encrypted as neither encrypted nor signed, so its loop stops; a signed-data
+					// type is kept, so that DecryptAndVerify verifies the signed message next.
+					if (!IsSigned)
+						SMimeContentType = String.Empty;
 				}
 			}
 			finally
@@ -360,8 +364,10 @@ namespace Expand.Net
 		protected override void AssignContentType(DataStringCollection source)
 		{
 			// Encrypted messages and enveloped signatures go out as a single smime.p7m attachment,
-			// while detached signatures use multipart/signed with a protocol and micalg parameter.
-			if (IsEncrypted || (IsSigned && !IsDetachedSignature))
+			// while detached signatures use multipart/signed with a protocol and micalg parameter;
+			// the content type tells them apart, as in CreateSingleBody.
+			if (IsEncrypted ||
+				(IsSigned && (String.Compare("multipart/signed", ContentType, true, CultureInfo.InvariantCulture) != 0)))
 			{
 				HeaderFieldList.AddHeaderArrayField(
 					source,
@@ -378,7 +384,7 @@ namespace Expand.Net
 				if (IsSigned && IsDetachedSignature)
 				HeaderFieldList.AddHeaderArrayField(
 					source,
-					new string[] { ContentType, "boundary=\"" + Boundary + "\"", "protocol=\"application/x-pkcs7-signature\"", "micalg=SHA1" },
+					new string[] { ContentType, "boundary=\"" + Boundary + "\"", "protocol=\"application/x-pkcs7-signature\"", "micalg=sha-256" },
 					"Content-Type",
 					";");
 			else
@@ -631,6 +637,8 @@ namespace Expand.Net
 						data.FromStrings(MessageSource);
 						this.Bodies.Clear();
 						EnvelopedBody encryptedBody = new EnvelopedBody();
+						encryptedBody.FileName = "smime.p7m";
+						encryptedBody.ContentType = "application/x-pkcs7-mime";
 						this.Bodies.Add(encryptedBody);
 						encryptedBody.Data = Certificate.Encrypt(data, certs);
 						ContentType = "application/x-pkcs7-mime";

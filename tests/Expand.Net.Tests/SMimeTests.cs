@@ -32,6 +32,24 @@ namespace Expand.Net.Tests
             return result;
         }
 
+        // An application/pkcs7-mime message of the given smime-type that carries Pkcs7.
+        private static DataStringCollection P7m(string smimeType)
+        {
+            DataStringCollection source = Lines(
+                "From: Ann <ann@example.com>",
+                "To: bob@example.com",
+                "Subject: " + smimeType,
+                "MIME-Version: 1.0",
+                "Content-Type: application/pkcs7-mime; smime-type=" + smimeType + ";",
+                "\tname=\"smime.p7m\"",
+                "Content-Transfer-Encoding: base64",
+                "Content-Disposition: attachment; filename=\"smime.p7m\"",
+                "");
+            source.AddRange(Base64Lines(Pkcs7));
+            source.Add("");
+            return source;
+        }
+
         private static SMimeMessage Load(DataStringCollection source)
         {
             SMimeMessage message = new SMimeMessage();
@@ -85,6 +103,7 @@ namespace Expand.Net.Tests
             // The signed part is written back byte for byte, or the signature would not match it.
             string text = string.Join("\r\n", saved.Cast<string>());
             Assert.Contains("\r\nContent-Type: text/plain; charset=\"us-ascii\"\r\nContent-Transfer-Encoding: 7bit\r\n\r\nHello Bob,\r\nthe signed text.\r\n\r\n--", text);
+            Assert.Contains("micalg=sha-256", text);
             using (SMimeMessage message = Load(saved))
             {
                 Assert.True(message.IsSigned);
@@ -96,21 +115,8 @@ namespace Expand.Net.Tests
         [Fact]
         public void EnvelopedMessageLoadsAndSavesWithItsStructure()
         {
-            DataStringCollection source = Lines(
-                "From: Ann <ann@example.com>",
-                "To: bob@example.com",
-                "Subject: encrypted",
-                "MIME-Version: 1.0",
-                "Content-Type: application/pkcs7-mime; smime-type=enveloped-data;",
-                "\tname=\"smime.p7m\"",
-                "Content-Transfer-Encoding: base64",
-                "Content-Disposition: attachment; filename=\"smime.p7m\"",
-                "");
-            source.AddRange(Base64Lines(Pkcs7));
-            source.Add("");
-
             DataStringCollection saved = new DataStringCollection();
-            using (SMimeMessage message = Load(source))
+            using (SMimeMessage message = Load(P7m("enveloped-data")))
             {
                 Assert.Equal("application/pkcs7-mime", message.ContentType);
                 Assert.Equal("enveloped-data", message.SMimeContentType);
@@ -125,6 +131,22 @@ namespace Expand.Net.Tests
             {
                 Assert.Equal("application/pkcs7-mime", message.ContentType);
                 Assert.Equal("enveloped-data", message.SMimeContentType);
+                Assert.Equal(Pkcs7, Bytes(Assert.IsType<EnvelopedBody>(Assert.Single(message.Bodies)).Data));
+            }
+        }
+
+        [Fact]
+        public void OpaqueSignedMessageSavesAsSignedData()
+        {
+            DataStringCollection saved = new DataStringCollection();
+            using (SMimeMessage message = Load(P7m("signed-data")))
+                message.SaveMessage(saved);
+
+            using (SMimeMessage message = Load(saved))
+            {
+                Assert.Equal("signed-data", message.SMimeContentType);
+                Assert.True(message.IsSigned);
+                Assert.False(message.IsEncrypted);
                 Assert.Equal(Pkcs7, Bytes(Assert.IsType<EnvelopedBody>(Assert.Single(message.Bodies)).Data));
             }
         }
