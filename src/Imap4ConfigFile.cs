@@ -30,7 +30,13 @@ namespace Expand.Net
 		{
 			if ( StringUtils.IsEmpty( mailBox ) || "INBOX" == mailBox.ToUpper( CultureInfo.InvariantCulture ) )
 				return string.Empty;
-			return mailBox.Replace( Server.MailBoxSeparator, '\\' );
+			string path = mailBox.Replace( Server.MailBoxSeparator, '\\' );
+			// The path is kept inside the folder it is joined to: a level of dots and spaces alone
+			// ("..", or ".. " that Windows reads as "..") would lead out of it, or back onto it.
+			foreach ( string level in path.Split( '\\', '/' ) )
+				if ( level.Length != 0 && level.Trim( '.', ' ' ).Length == 0 )
+					throw new UnauthorizedAccessException( "Invalid mailbox name: " + mailBox );
+			return path;
 		}
 
 		private string GetMailBoxPath( string userName, string mailBox )
@@ -39,6 +45,16 @@ namespace Expand.Net
 			if ( HasSharedFolders() && !Directory.Exists( path ) )
 				path = FileUtils.AddTrailingBackSlash( SharedFolders ) + FileUtils.AddTrailingBackSlash( MailBoxToPath( mailBox ) );
 			return path;
+		}
+
+		// A new mailbox is made in the user's folder: GetMailBoxPath's shared folder stands in
+		// only for a mailbox that is there already.
+		private string GetNewMailBoxPath( string userName, string mailBox )
+		{
+			string path = GetMailBoxPath( userName, mailBox );
+			if ( Directory.Exists( path ) )
+				return path;
+			return GetMailBoxRoot( userName ) + FileUtils.AddTrailingBackSlash( MailBoxToPath( mailBox ) );
 		}
 
 		private bool HasSharedFolders()
@@ -203,7 +219,7 @@ namespace Expand.Net
 				e.Success = false;
 				if ( "INBOX" == e.MailBox.ToUpper( CultureInfo.InvariantCulture ) )
 					return;
-				string path = GetMailBoxPath( e.Connection.UserName, e.MailBox );
+				string path = GetNewMailBoxPath( e.Connection.UserName, e.MailBox );
 				if ( Directory.Exists( path ) || IsSharedFolder( path ) )
 					return;
 				try
@@ -258,7 +274,7 @@ namespace Expand.Net
 					"INBOX" == e.NewName.ToUpper( CultureInfo.InvariantCulture ) )
 					return;
 				string path = GetMailBoxPath( e.Connection.UserName, e.CurrentName );
-				string newPath = GetMailBoxPath( e.Connection.UserName, e.NewName );
+				string newPath = GetNewMailBoxPath( e.Connection.UserName, e.NewName );
 				if ( !Directory.Exists( path ) || IsSharedFolder( path ) ||
 					Directory.Exists( newPath ) || IsSharedFolder( newPath ) )
 					return;

@@ -132,6 +132,20 @@ namespace Expand.Net.Tests
             Assert.True(Directory.Exists(Path.Combine(dir, "user", "Archive")));
         }
 
+        [Fact]
+        public void CreatesAndRenamesMailBoxesBesideSharedFolders()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "shared", "Team"));
+            handler.SharedFolders = Path.Combine(dir, "shared");
+            using (Imap4 client = Connect())
+            {
+                client.CreateMailBox("Mine");
+                client.RenameMailBox("Mine", "Yours");
+                Assert.Equal(new[] { "INBOX", "Team", "Yours" }, Sorted(client.GetMailBoxes()));
+            }
+            Assert.True(Directory.Exists(Path.Combine(dir, "user", "Yours")));
+        }
+
         static string[] Sorted(string[] names)
         {
             Array.Sort(names, StringComparer.Ordinal);
