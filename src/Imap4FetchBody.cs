@@ -41,6 +41,8 @@ namespace Expand.Net {
         size = message.StringsSize;
       }
       if (returnHeader) {
+        // The header runs to its empty line, whether or not the body has as many lines.
+        maxIndex = message.Count - firstIndex;
         size = 0;
         for (int i = 0; i < maxIndex; i++) {
           int j = i + firstIndex;

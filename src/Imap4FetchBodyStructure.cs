@@ -73,6 +73,10 @@ namespace Expand.Net {
           if (!StringUtils.IsEmpty(((TextBody)Body).CharSet)) {
             Value += String.Format("(\"charset\" \"{0}\") ", ((TextBody)Body).CharSet);
           }
+          else {
+            // The parameter list keeps its place, so the fields after it stay where they belong.
+            Value += "NIL ";
+          }
           Value += "NIL NIL " + Encodings[(int)Body.Encoding] + ' ';
           Value += GetMimeBodySize(Body);
           Value += "NIL NIL NIL";

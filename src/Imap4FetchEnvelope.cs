@@ -9,15 +9,15 @@ namespace Expand.Net {
   /// </summary>
   public sealed class Imap4FetchEnvelope {
     /// <summary>
-    /// Empty or null becomes the bare atom NIL; anything else is wrapped in double quotes with no
-    /// escaping of inner quotes.
+    /// Empty or null becomes the bare atom NIL; anything else is wrapped in double quotes, with
+    /// inner backslashes and quotes escaped by a backslash as IMAP quoted strings need.
     /// </summary>
     private static String Normalize(String source) {
       if (StringUtils.IsEmpty(source)) {
         return "NIL";
       }
       else {
-        return '\"' + source + '\"';
+        return '\"' + source.Replace("\\", "\\\\").Replace("\"", "\\\"") + '\"';
       }
     }
 

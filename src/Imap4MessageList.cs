@@ -49,6 +49,14 @@ namespace Expand.Net
 		}
 
 		/// <summary>
+		/// The UID one end of a UID range stands for: "*" is the highest UID in use.
+		/// </summary>
+		private int GetUidBound(string source, Hashtable uids)
+		{
+			return source == "*" && uids.Count > 0 ? this[uids.Count - 1].UID : StringUtils.StrToIntDef(source, 0);
+		}
+
+		/// <summary>
 		/// Maps each UID to its index. Add keeps messages with UIDs ahead of those without, so the
 		/// scan stops at the first negative UID.
 		/// </summary>
@@ -126,6 +134,20 @@ namespace Expand.Net
 					if (seqNum > -1)
 					{
 						result.Add(this[seqNum]);
+					}
+				}
+				else if (range.Length > 1 && useUid)
+				{
+					// A UID range holds each message whose UID lies between its ends, which need not
+					// be UIDs in use; "*" stands for the highest one.
+					int first = this.GetUidBound(range[0], uids);
+					int last  = this.GetUidBound(range[1], uids);
+					for (int j = 0; j < uids.Count; j++)
+					{
+						if (Math.Min(first, last) <= this[j].UID && this[j].UID <= Math.Max(first, last))
+						{
+							result.Add(this[j]);
+						}
 					}
 				}
 				else if (range.Length > 1)

@@ -693,7 +693,8 @@ namespace Expand.Net
                 }
 
                 bool isProcessed = false;
-                if(hasMessageText)
+                //  a mailbox opened with EXAMINE is read-only: reading a text leaves \Seen unset
+                if(hasMessageText && !connection.ReadOnlyAccess)
                 {
                     isProcessed = (messageItem.Flags & MailMessageFlags.Seen) == 0;
 
@@ -840,7 +841,8 @@ namespace Expand.Net
                         break;
 
                     default:
-                        criteriaRegex += chCur;
+                        //  only * and % are wildcards; every other character matches itself
+                        criteriaRegex += Regex.Escape(chCur.ToString());
                         break;
                 }
             }
@@ -959,6 +961,8 @@ namespace Expand.Net
             }
 
             Imap4MessageList removedMessages = execArgs.Messages.SelectByFlag(MailMessageFlags.Deleted);
+            //  each EXPUNGE reply numbers the message as it stands after the ones reported before it
+            int expunged = 0;
             foreach(Imap4MessageItem messageItem in removedMessages)
             {
                 Imap4MessageEventArgs deleteComand = new Imap4MessageEventArgs(connection, connection.CurrentMailBox, messageItem);
@@ -966,7 +970,7 @@ namespace Expand.Net
 
                 if(!isClose && deleteComand.Success)
                 {
-                    SendResponse(connection, parameters.Command, "* {0} EXPUNGE", new object[] { messageItem.ID });
+                    SendResponse(connection, parameters.Command, "* {0} EXPUNGE", new object[] { messageItem.ID - expunged++ });
                 }
             }
 

@@ -199,16 +199,16 @@ namespace Expand.Net
 
     /// <summary>
     /// Приведение даты и времени в один формат IMAP4 сервера.
-    /// В результате дата представлена в формате "8-Sep-2011 18:46:00 -0300".
+    /// В результате дата представлена в формате "08-Sep-2011 18:46:00 -0300".
     /// Предполагается, что дата и время представлены в локальном часовом поясе
     /// </summary>
     /// <param name="date"></param>
     /// <returns></returns>
     public static string DateTimeToImapTime(DateTime date)
     {
-      // InvariantCulture keeps month names in English whatever the local culture is. The day has
-      // no leading zero and the hour uses the 24-hour clock.
-      string dateText = date.ToString("d-MMM-yyyy H\\:mm\\:ss", System.Globalization.CultureInfo.InvariantCulture);
+      // InvariantCulture keeps month names in English whatever the local culture is. Day and hour
+      // take two digits each, as IMAP's date-time needs, and the hour uses the 24-hour clock.
+      string dateText = date.ToString("dd-MMM-yyyy HH\\:mm\\:ss", System.Globalization.CultureInfo.InvariantCulture);
       TimeSpan timeZone = System.TimeZone.CurrentTimeZone.GetUtcOffset(date);
 
       // The sign comes from Hours alone, so a negative offset of under one hour, such as -00:30,

@@ -71,6 +71,14 @@ namespace Expand.Net.Tests
             return client;
         }
 
+        Imap4 ConnectWithNotes(int count)
+        {
+            Imap4 client = Connect();
+            for (int i = 1; i <= count; i++)
+                client.AppendMessage("INBOX", Message("Note" + i), MailMessageFlags.None);
+            return client;
+        }
+
         static MailMessage Message(string subject)
         {
             MailMessage message = new MailMessage();
@@ -128,6 +136,10 @@ namespace Expand.Net.Tests
                 client.SubscribeMailBox("Work");
                 client.UnsubscribeMailBox("Work");
                 Assert.Equal(new[] { "Archive" }, client.GetSubscribedMailBoxes());
+
+                // Only * and % are wildcards in a LIST pattern; brackets match themselves.
+                client.CreateMailBox("Notes [2026]");
+                Assert.Equal(new[] { "Notes [2026]" }, client.GetMailBoxes("Notes [2026]"));
             }
             Assert.True(Directory.Exists(Path.Combine(dir, "user", "Archive")));
         }
@@ -204,12 +216,56 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
-        public void MessagesAreNumberedInAppendOrderWithRisingUids()
+        public void FetchesPartHeaderEnvelopeStructureAndDate()
         {
+            // A text part with no charset, and a subject holding a quote and a backslash.
+            string[] source = Array.ConvertAll(Source, line => line
+                .Replace("; charset=us-ascii", "").Replace("Hello IMAP", "Say \"hi\" \\ there"));
             using (Imap4 client = Connect())
             {
-                for (int i = 1; i <= 6; i++)
-                    client.AppendMessage("INBOX", Message("Note" + i), MailMessageFlags.None);
+                client.AppendMessage("INBOX", source, MailMessageFlags.None);
+                client.SelectMailBox("INBOX");
+
+                // The part's MIME header runs to its empty line, though the body has two lines.
+                client.SendTaggedCommand("FETCH 1 (BODY.PEEK[1.MIME])", new[] { Imap4.IMAP_OK });
+                string header = String.Join("\r\n", source, 0, 9) + "\r\n";
+                Assert.EndsWith(" {" + header.Length + "}", client.Response[0]);
+
+                client.SendTaggedCommand("FETCH 1 (ENVELOPE BODYSTRUCTURE)", new[] { Imap4.IMAP_OK });
+                Assert.Contains(" \"Say \\\"hi\\\" \\\\ there\" ", client.Response[0]);
+                Assert.Contains("(\"text\" \"plain\" NIL NIL NIL \"7bit\" ", client.Response[0]);
+            }
+            // IMAP's date-time takes two digits for the day and the hour.
+            Assert.StartsWith("01-Jul-2003 08:05:00 ", ImapUtils.DateTimeToImapTime(new DateTime(2003, 7, 1, 8, 5, 0)));
+        }
+
+        [Fact]
+        public void ExamineReadsWithoutSeenAndExpungeNumbersShift()
+        {
+            using (Imap4 client = ConnectWithNotes(4))
+            {
+                client.ExamineMailBox("INBOX");
+                client.SendTaggedCommand("FETCH 1 (BODY[])", new[] { Imap4.IMAP_OK });
+                client.SelectMailBox("INBOX");
+                Assert.Equal(MailMessageFlags.None, client.GetMessageFlags(1) & MailMessageFlags.Seen);
+
+                string uid1 = client.GetMessageUid(1), uid4 = client.GetMessageUid(4);
+                client.SetMessageFlags(2, SetFlagsMethod.Add, MailMessageFlags.Deleted);
+                client.SetMessageFlags(3, SetFlagsMethod.Add, MailMessageFlags.Deleted);
+                client.SendTaggedCommand("EXPUNGE", new[] { Imap4.IMAP_OK });
+                Assert.Equal(new[] { "* 2 EXPUNGE", "* 2 EXPUNGE" }, Array.FindAll(client.Response.ToArray(), line => line.EndsWith(" EXPUNGE")));
+
+                // The range's lower end is an expunged UID: only the last message lies in it.
+                client.SendTaggedCommand("UID FETCH " + (long.Parse(uid1) + 1) + ":" + uid4 + " (FLAGS)", new[] { Imap4.IMAP_OK });
+                Assert.Equal(new[] { "* 2 FETCH (FLAGS () UID " + uid4 + ")" }, Array.FindAll(client.Response.ToArray(), line => line.StartsWith("* ")));
+            }
+        }
+
+        [Fact]
+        public void MessagesAreNumberedInAppendOrderWithRisingUids()
+        {
+            using (Imap4 client = ConnectWithNotes(6))
+            {
                 client.SelectMailBox("INBOX");
                 long uid = 0;
                 for (int i = 1; i <= 6; i++)
