@@ -336,9 +336,9 @@ namespace Expand.Net {
         /// <summary>
         /// Extracts the literal from a FETCH reply. Response[0] carries the byte count {n}.
         /// Following lines are kept while their running length, counting CRLF, stays within n. The
-        /// line that crosses n is cut, and everything after it (the closing ")" and the tagged
-        /// status) is removed. Example: n = 10 with lines "abcd", "efgh", ")": 6 is kept; 12
-        /// exceeds 10 by 2, so "efgh" becomes "ef"; ")" is dropped.
+        /// line that crosses n is cut to the literal's last byte, and everything after it (the
+        /// closing ")" and the tagged status) is removed. Example: n = 9 with lines "abcd", "efg)":
+        /// 6 is kept; the literal ends 3 bytes into "efg)", so it becomes "efg" and nothing follows.
         /// </summary>
         void ParseMessage(string messageId, MailMessage message, bool isUid) {
             // Fewer than four lines cannot hold a FETCH line, data, the closing line and a status
@@ -362,7 +362,8 @@ namespace Expand.Net {
                     startSegment++;
                 }
                 else if (lineOffset - msgSize < Response[startSegment].Length + StringUtils.CrLf.Length) {
-                    Response[startSegment] = Response[startSegment].Substring(0, (int)(Response[startSegment].Length - (lineOffset - msgSize)));
+                    // The literal ends within this line, so the line's own CRLF is not part of it.
+                    Response[startSegment] = Response[startSegment].Substring(0, (int)Math.Min(Response[startSegment].Length, Response[startSegment].Length + StringUtils.CrLf.Length - (lineOffset - msgSize)));
                     startSegment++;
                 }
                 else {
@@ -463,7 +464,7 @@ namespace Expand.Net {
             string code = response.Substring(space + 1).Trim();
             space = code.IndexOf(' ');
             if (space < 0) {
-                space = code.Length - 1;
+                space = code.Length;
             }
 
             if (isTaggedCommand && ((response.ToUpper(CultureInfo.InvariantCulture).IndexOf(LastCommandTag.ToUpper(CultureInfo.InvariantCulture)) != 0))) {
@@ -804,10 +805,10 @@ namespace Expand.Net {
 
             string flagStr = ImapUtils.GetStrByImapMessageFlags(flags);
             if (!StringUtils.IsEmpty(flagStr)) {
-                flagStr = "(" + flagStr + ")";
+                flagStr = "(" + flagStr + ") ";
             }
             string msgSizeStr = "{" + message.StringsSize.ToString() + "}";
-            SendTaggedCommand("APPEND \"{0}\" {1} {2}", new int[] { IMAP_CONTINUE }, new object[] { QuoteString(mailBoxName), flagStr, msgSizeStr });
+            SendTaggedCommand("APPEND \"{0}\" {1}{2}", new int[] { IMAP_CONTINUE }, new object[] { QuoteString(mailBoxName), flagStr, msgSizeStr });
             SendMultipleData(message, "\r\n");
             WaitResponse(new int[] { Imap4.IMAP_OK });
         }

@@ -172,8 +172,12 @@ namespace Expand.Net.Tests
             original.SaveMessage(sent);
             using (Imap4 client = Connect())
             {
+                string commands = "";
+                client.CommandSent += (sender, e) => commands += e.Text;
                 client.AppendMessage("INBOX", original, MailMessageFlags.Seen | MailMessageFlags.Flagged);
                 client.AppendMessage("INBOX", Message("Other"), MailMessageFlags.None);
+                Assert.Contains(" APPEND \"INBOX\" (\\Flagged \\Seen) {", commands);
+                Assert.Contains(" APPEND \"INBOX\" {", commands);
                 client.SelectMailBox("INBOX");
                 Assert.Equal(Imap4ConnectionState.Selected, client.ConnectionState);
                 Assert.Equal(2, client.CurrentMailBox.ExistsMessages);
@@ -258,6 +262,23 @@ namespace Expand.Net.Tests
                 // The range's lower end is an expunged UID: only the last message lies in it.
                 client.SendTaggedCommand("UID FETCH " + (long.Parse(uid1) + 1) + ":" + uid4 + " (FLAGS)", new[] { Imap4.IMAP_OK });
                 Assert.Equal(new[] { "* 2 FETCH (FLAGS () UID " + uid4 + ")" }, Array.FindAll(client.Response.ToArray(), line => line.StartsWith("* ")));
+            }
+        }
+
+        [Fact]
+        public void StatusWordEndsTheLine()
+        {
+            ResponseCodes codes = new ResponseCodes();
+            Assert.Equal(Imap4.IMAP_OK, codes.Of("* OK"));
+            Assert.Equal(Imap4.IMAP_NO, codes.Of("a0001 NO"));
+            Assert.Equal(Imap4.IMAP_BAD, codes.Of("a0001 BAD"));
+        }
+
+        class ResponseCodes : Imap4
+        {
+            public int Of(string line)
+            {
+                return GetResponseCode(line);
             }
         }
 
