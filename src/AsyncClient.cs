@@ -63,9 +63,16 @@ namespace Expand.Net
 		private void ConnectCallback(IAsyncResult ar) {
 			lock (this) {
 				if (Socket != null) {
-					// EndConnect throws here if the connect failed, so Connected is raised only
-					// for a connection that really opened.
-					Socket.EndConnect(ar);
+					// A failed connect raises Disconnected instead of Connected, so Connected is
+					// raised only for a connection that really opened. Close releases the socket.
+					try {
+						Socket.EndConnect(ar);
+					} catch (SocketException) {
+						if (owner != null) {
+							owner.HandleClose();
+						}
+						return;
+					}
 
 					// Once Dispose has detached the owner, no reads start and no events are raised
 					// for a component that no longer exists.
@@ -249,8 +256,8 @@ namespace Expand.Net
 		/// <returns>true if successful.</returns>
 		/// <seealso cref="NetworkStreamWrite"/>
 		protected internal override bool NetworkStreamRead(Stream data) {
-			// Copies out whatever the last receive delivered and always posts the next receive,
-			// even when no bytes were pending.
+			// Copies out whatever the last receive delivered and then posts the next receive.
+			// With no bytes pending, a receive is still outstanding, so none is posted.
 			lock (this) {
 				if (readBytes > 0) {
 					data.Write(readBuffer, 0, readBytes);
@@ -261,9 +268,9 @@ namespace Expand.Net
 					// Cleared so the same bytes cannot be copied twice if this is called again
 					// before the next receive completes.
 					readBytes = 0;
-				}
 
-				BeginRead();
+					BeginRead();
+				}
 			}
 
 			return true;
@@ -421,8 +428,8 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Both Close and a zero-byte receive can end the connection. The isClosed flag makes
-		/// Disconnected fire only once per Open.
+		/// Close, a zero-byte receive and a failed connect can end the connection. The isClosed
+		/// flag makes Disconnected fire only once per Open.
 		/// </summary>
 		internal void HandleClose() {
 			if (!isClosed) {
@@ -434,9 +441,11 @@ namespace Expand.Net
 		/// <summary>Releases resources used by the AsyncClient.</summary>
 		protected override void Dispose(bool disposing) {
 			if (disposing) {
-				Close();
-
+				// Close goes through the Connection property, so a second Dispose, which finds
+				// it null, skips it.
 				if (connection != null) {
+					Close();
+
 					// Clears owner under the same lock the socket callbacks take, so any callback
 					// that has not yet run sees null and raises no events on a disposed component.
 					lock (connection) {

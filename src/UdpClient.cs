@@ -49,10 +49,10 @@ namespace Expand.Net
             if (disposing)
             {
                 // Close must run before the connection is released, because it goes through the
-                // Connection property, which is null afterwards.
-                Close();
+                // Connection property, which is null afterwards; a second Dispose skips both.
                 if (connection != null)
                 {
+                    Close();
                     connection.Dispose();
                     // Nulling the field keeps a second Dispose from disposing the connection
                     // again.

@@ -197,6 +197,8 @@ namespace Expand.Net.Tests
                 client.Connected += (s, e) =>
                 {
                     connected.Set();
+                    // Nothing has arrived yet: this read copies nothing and posts no second receive.
+                    client.Connection.ReadData(reply);
                     client.Connection.WriteData(new MemoryStream(Encoding.ASCII.GetBytes("hello")));
                 };
                 client.Read += (s, e) =>
@@ -254,6 +256,27 @@ namespace Expand.Net.Tests
                 Assert.False(client.Active);
                 Assert.Equal("221 bye", client.Response[0]);
             }
+        }
+
+        [Fact]
+        public void AsyncClientReportsRefusedConnectAndClientsSurviveSecondDispose()
+        {
+            var client = new AsyncClient { Server = "127.0.0.1", Port = FreePort() };
+            var connected = new ManualResetEvent(false);
+            var disconnected = new ManualResetEvent(false);
+            client.Connected += (s, e) => connected.Set();
+            client.Disconnected += (s, e) => disconnected.Set();
+            client.Open();
+
+            Assert.True(disconnected.WaitOne(10000), "Disconnected");
+            Assert.False(connected.WaitOne(0), "Connected");
+            Assert.False(client.Active);
+
+            client.Dispose();
+            client.Dispose();
+            var udpClient = new PingClient();
+            udpClient.Dispose();
+            udpClient.Dispose();
         }
 
         [Fact]
