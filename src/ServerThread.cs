@@ -27,7 +27,19 @@ namespace Expand.Net
           return;
         }
 
-        Socket clientSocket = serverSocket.EndAccept(ar);
+        Socket clientSocket;
+
+        try
+        {
+          clientSocket = serverSocket.EndAccept(ar);
+        }
+        catch(System.Net.Sockets.SocketException exc)
+        {
+          // A client that reset before its accept completed is reported, and accepting goes on.
+          AcceptConnection();
+          server.OnServerError(new ServerErrorEventArgs(exc));
+          return;
+        }
 
         // The next accept is posted before this client is set up, so one failing client does not
         // halt accepting.

@@ -206,13 +206,20 @@ namespace Expand.Net {
 
     /// <summary>
     /// Started is raised only after the server thread has been started; calling Start twice throws.
+    /// A thread that fails to start is disposed, so the server stays inactive and can start again.
     /// </summary>
     public void Start () {
       if (Active)
         throw new TcpServerError ("The server is already started", -300);
 
       serverThread = new ServerThread (this);
-      serverThread.Start ();
+      try {
+        serverThread.Start ();
+      } catch {
+        serverThread.Dispose ();
+        serverThread = null;
+        throw;
+      }
 
       OnStarted (EventArgs.Empty);
     }
