@@ -246,15 +246,15 @@ namespace Expand.Net {
 		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
-			// Only the first size bytes are loaded; when more bytes have arrived, unprocessedBytes
-			// is still set to 0.
+			// Only the first size bytes are loaded; bytes that arrived after them are left
+			// unprocessed for the next handler.
 			if(data.Length >= this.size) {
 				data.Seek(0, System.IO.SeekOrigin.Begin);
 
 				var result = new DataStringCollection();
 				result.LoadFromStream(data, this.size, false);
 
-				unprocessedBytes = 0;
+				unprocessedBytes = data.Length - this.size;
 
 				return new ProcessMultiLineContext(this.Command, result);
 			}
@@ -726,9 +726,8 @@ namespace Expand.Net {
 
 							// Each call sends at most one batch: one more line and its possible
 							// stuffed dot must still fit, or the loop stops here. A line that is
-							// longer than BatchSize never fits, so that line and all lines after
-							// it are never sent.
-							if(stream.Length + TcpCommandServer.EOL.Length + 1 + data.Length > this.BatchSize) {
+							// longer than BatchSize goes out alone in a batch of its own.
+							if(stream.Length > 0 && stream.Length + TcpCommandServer.EOL.Length + 1 + data.Length > this.BatchSize) {
 								break;
 							}
 

@@ -106,6 +106,16 @@ namespace Expand.Net.Tests
                     SendResponse(c, "DATA", "354 go on");
                     AcceptMultipleLines(c, store);
                 }));
+                Commands.Add(new Command("LONG", (c, p) =>
+                {
+                    SendResponse(c, "LONG", "150 list follows");
+                    SendMultipleLines(c, new[] { new string('x', BatchSize + 10), "b" }, ".");
+                }));
+                Commands.Add(new Command("BLOB", (c, p) =>
+                {
+                    AcceptFixedBytes(c, store, long.Parse(p.Parameters));
+                    SendResponse(c, "BLOB", "354 go on");
+                }));
                 Commands.Add(new Command("QUIT", (c, p) => SendResponseAndClose(c, "QUIT", "221 bye")));
             }
 
@@ -251,6 +261,25 @@ namespace Expand.Net.Tests
 
                 Assert.Throws<TcpClientError>(() => client.SendCommandSync("NOPE", new[] { 250 }));
                 Assert.Equal(500, client.LastResponseCode);
+
+                // A line longer than the batch size goes out in a batch of its own.
+                client.SendCommandSync("LONG", new[] { 150 });
+                client.WaitMultipleLines(0);
+                Assert.Equal(new[] { new string('x', server.BatchSize + 10), "b" }, client.Response.ToArray());
+
+                // A command sent in the same write as a 3-byte block is kept and answered first.
+                client.SendCommandSync("BLOB 3", new[] { 354 });
+                client.SendCommand("abcHELO one");
+                client.WaitResponse(new[] { 250 });
+                Assert.Equal(new[] { "abc" }, server.Received.ToArray());
+                client.SendCommandSync("HELO two", new[] { 250 });
+                var replies = new System.Collections.Generic.List<string>(client.Response.ToArray());
+                if (replies.Count < 2)
+                {
+                    client.WaitResponse(new[] { 250 });
+                    replies.AddRange(client.Response.ToArray());
+                }
+                Assert.Equal(new[] { "250 hello one", "250 hello two" }, replies);
 
                 client.Close();
                 Assert.False(client.Active);
