@@ -195,8 +195,11 @@ namespace Expand.Net
             // throwing.
             NetworkStreamAction result = base.WriteData(data);
             // owner is assigned only by UdpServer.CreateNewConnection; a connection created any
-            // other way has no owner to raise PacketWrite on.
-            owner.OnPacketWrite(new UdpConnectionDataEventArgs(this, data));
+            // other way has no owner to raise PacketWrite on, so none is raised.
+            if (owner != null)
+            {
+                owner.OnPacketWrite(new UdpConnectionDataEventArgs(this, data));
+            }
             return result;
         }
 
@@ -453,13 +456,33 @@ namespace Expand.Net
                 // AsyncState is the listen connection, passed as the state argument of
                 // BeginReceiveFrom in BeginRead.
                 UdpListenConnection conn = (UdpListenConnection)ar.AsyncState;
-                if (conn.EndRead(ar))
+                bool received = false;
+                try
+                {
+                    received = conn.EndRead(ar);
+                }
+                finally
+                {
+                    // An empty datagram or a failed receive still posts the next receive; once
+                    // Stop has closed the socket, none is posted.
+                    if (!received)
+                    {
+                        conn.BeginRead(ReadCallback);
+                    }
+                }
+                if (received)
                 {
                     using (MemoryStream stData = new MemoryStream())
                     {
+                        // The sender is taken before the next receive is posted, because the
+                        // next datagram's callback overwrites the listen connection's peer.
+                        IPAddress peerIP = null;
+                        int peerPort = 0;
                         try
                         {
                             conn.ReadData(stData);
+                            peerIP = conn.PeerIP;
+                            peerPort = conn.PeerPort;
                         }
                         finally
                         {
@@ -472,7 +495,7 @@ namespace Expand.Net
 
                         // Without a Guard every sender is accepted; otherwise Guard.Connect
                         // decides from the sender's IP and the server port.
-                        if ((server.Guard == null) || (server.Guard.Connect(conn.PeerIP, server.Port)))
+                        if ((server.Guard == null) || (server.Guard.Connect(peerIP, server.Port)))
                         {
                             // Copying left the position at the end; handlers read the datagram
                             // from its first byte.
@@ -485,7 +508,7 @@ namespace Expand.Net
                                 // Replies go through the listening socket, so they leave from
                                 // the port the client sent to.
                                 userConn.Socket = conn.Socket;
-                                userConn.Open(server.LocalBindingIP, server.Port, conn.PeerIP, conn.PeerPort);
+                                userConn.Open(server.LocalBindingIP, server.Port, peerIP, peerPort);
                                 server.OnPacketRead(new UdpConnectionDataEventArgs(userConn, stData));
                             }
                         }
@@ -724,9 +747,19 @@ namespace Expand.Net
                 throw new UdpServerError(UdpServerError.ServerStartedError, UdpServerError.ServerStartedErrorCode); 
             }
             serverThread = new UdpServerThread(this);
-            serverThread.Start();
+            try
+            {
+                serverThread.Start();
+            }
+            catch
+            {
+                serverThread.Dispose();
+                serverThread = null;
+                throw;
+            }
             // Started is raised only after the listen connection is bound and the first receive is
-            // posted; a failure there throws and raises no event.
+            // posted; a failure there closes the listen connection, leaves the server inactive,
+            // throws and raises no event.
             OnStarted(EventArgs.Empty);
         }
         /// <summary>

@@ -367,6 +367,53 @@ namespace Expand.Net.Tests
         }
 
         [Fact]
+        public void UdpServerStartsAfterFailedStartAndReadsOnAfterEmptyDatagram()
+        {
+            using (var server = new PongServer())
+            using (var socket = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Assert.Throws<SocketError>(() => server.Start());
+                Assert.False(server.Active);
+                server.Port = FreeUdpPort();
+                server.Start();
+
+                var endPoint = new IPEndPoint(IPAddress.Loopback, server.Port);
+                socket.Client.ReceiveTimeout = 10000;
+                socket.Send(new byte[0], 0, endPoint);
+                socket.Send(Encoding.ASCII.GetBytes("ping"), 4, endPoint);
+                Assert.Equal("PING", Encoding.ASCII.GetString(socket.Receive(ref endPoint)));
+            }
+        }
+
+        [Fact]
+        public void UdpServerRepliesToEachOfTwoSenders()
+        {
+            using (var server = new PongServer { Port = FreeUdpPort() })
+            using (var first = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var second = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                // The first datagram's reply waits until the second datagram has been answered.
+                var secondAnswered = new ManualResetEvent(false);
+                int count = 0;
+                server.CreateConnection += (s, e) =>
+                {
+                    if (Interlocked.Increment(ref count) == 1)
+                        secondAnswered.WaitOne(10000);
+                };
+                server.PacketWrite += (s, e) => secondAnswered.Set();
+                server.Start();
+
+                var endPoint = new IPEndPoint(IPAddress.Loopback, server.Port);
+                first.Client.ReceiveTimeout = 10000;
+                second.Client.ReceiveTimeout = 10000;
+                first.Send(Encoding.ASCII.GetBytes("one"), 3, endPoint);
+                second.Send(Encoding.ASCII.GetBytes("two"), 3, endPoint);
+                Assert.Equal("TWO", Encoding.ASCII.GetString(second.Receive(ref endPoint)));
+                Assert.Equal("ONE", Encoding.ASCII.GetString(first.Receive(ref endPoint)));
+            }
+        }
+
+        [Fact]
         public void OpenOnUnusedPortRaisesSocketError()
         {
             using (var client = new PlainClient { Server = "127.0.0.1", Port = FreePort(), TimeOut = 10000 })
