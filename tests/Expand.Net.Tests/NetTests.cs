@@ -106,6 +106,16 @@ namespace Expand.Net.Tests
                     SendResponse(c, "DATA", "354 go on");
                     AcceptMultipleLines(c, store);
                 }));
+                Commands.Add(new Command("LONG", (c, p) =>
+                {
+                    SendResponse(c, "LONG", "150 list follows");
+                    SendMultipleLines(c, new[] { new string('x', BatchSize + 10), "b" }, ".");
+                }));
+                Commands.Add(new Command("BLOB", (c, p) =>
+                {
+                    AcceptFixedBytes(c, store, long.Parse(p.Parameters));
+                    SendResponse(c, "BLOB", "354 go on");
+                }));
                 Commands.Add(new Command("QUIT", (c, p) => SendResponseAndClose(c, "QUIT", "221 bye")));
             }
 
@@ -197,6 +207,8 @@ namespace Expand.Net.Tests
                 client.Connected += (s, e) =>
                 {
                     connected.Set();
+                    // Nothing has arrived yet: this read copies nothing and posts no second receive.
+                    client.Connection.ReadData(reply);
                     client.Connection.WriteData(new MemoryStream(Encoding.ASCII.GetBytes("hello")));
                 };
                 client.Read += (s, e) =>
@@ -250,10 +262,50 @@ namespace Expand.Net.Tests
                 Assert.Throws<TcpClientError>(() => client.SendCommandSync("NOPE", new[] { 250 }));
                 Assert.Equal(500, client.LastResponseCode);
 
+                // A line longer than the batch size goes out in a batch of its own.
+                client.SendCommandSync("LONG", new[] { 150 });
+                client.WaitMultipleLines(0);
+                Assert.Equal(new[] { new string('x', server.BatchSize + 10), "b" }, client.Response.ToArray());
+
+                // A command sent in the same write as a 3-byte block is kept and answered first.
+                client.SendCommandSync("BLOB 3", new[] { 354 });
+                client.SendCommand("abcHELO one");
+                client.WaitResponse(new[] { 250 });
+                Assert.Equal(new[] { "abc" }, server.Received.ToArray());
+                client.SendCommandSync("HELO two", new[] { 250 });
+                var replies = new System.Collections.Generic.List<string>(client.Response.ToArray());
+                if (replies.Count < 2)
+                {
+                    client.WaitResponse(new[] { 250 });
+                    replies.AddRange(client.Response.ToArray());
+                }
+                Assert.Equal(new[] { "250 hello one", "250 hello two" }, replies);
+
                 client.Close();
                 Assert.False(client.Active);
                 Assert.Equal("221 bye", client.Response[0]);
             }
+        }
+
+        [Fact]
+        public void AsyncClientReportsRefusedConnectAndClientsSurviveSecondDispose()
+        {
+            var client = new AsyncClient { Server = "127.0.0.1", Port = FreePort() };
+            var connected = new ManualResetEvent(false);
+            var disconnected = new ManualResetEvent(false);
+            client.Connected += (s, e) => connected.Set();
+            client.Disconnected += (s, e) => disconnected.Set();
+            client.Open();
+
+            Assert.True(disconnected.WaitOne(10000), "Disconnected");
+            Assert.False(connected.WaitOne(0), "Connected");
+            Assert.False(client.Active);
+
+            client.Dispose();
+            client.Dispose();
+            var udpClient = new PingClient();
+            udpClient.Dispose();
+            udpClient.Dispose();
         }
 
         [Fact]
@@ -311,6 +363,53 @@ namespace Expand.Net.Tests
                 }
                 client.Close();
                 Assert.Equal("", errors.ToString());
+            }
+        }
+
+        [Fact]
+        public void UdpServerStartsAfterFailedStartAndReadsOnAfterEmptyDatagram()
+        {
+            using (var server = new PongServer())
+            using (var socket = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Assert.Throws<SocketError>(() => server.Start());
+                Assert.False(server.Active);
+                server.Port = FreeUdpPort();
+                server.Start();
+
+                var endPoint = new IPEndPoint(IPAddress.Loopback, server.Port);
+                socket.Client.ReceiveTimeout = 10000;
+                socket.Send(new byte[0], 0, endPoint);
+                socket.Send(Encoding.ASCII.GetBytes("ping"), 4, endPoint);
+                Assert.Equal("PING", Encoding.ASCII.GetString(socket.Receive(ref endPoint)));
+            }
+        }
+
+        [Fact]
+        public void UdpServerRepliesToEachOfTwoSenders()
+        {
+            using (var server = new PongServer { Port = FreeUdpPort() })
+            using (var first = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var second = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                // The first datagram's reply waits until the second datagram has been answered.
+                var secondAnswered = new ManualResetEvent(false);
+                int count = 0;
+                server.CreateConnection += (s, e) =>
+                {
+                    if (Interlocked.Increment(ref count) == 1)
+                        secondAnswered.WaitOne(10000);
+                };
+                server.PacketWrite += (s, e) => secondAnswered.Set();
+                server.Start();
+
+                var endPoint = new IPEndPoint(IPAddress.Loopback, server.Port);
+                first.Client.ReceiveTimeout = 10000;
+                second.Client.ReceiveTimeout = 10000;
+                first.Send(Encoding.ASCII.GetBytes("one"), 3, endPoint);
+                second.Send(Encoding.ASCII.GetBytes("two"), 3, endPoint);
+                Assert.Equal("TWO", Encoding.ASCII.GetString(second.Receive(ref endPoint)));
+                Assert.Equal("ONE", Encoding.ASCII.GetString(first.Receive(ref endPoint)));
             }
         }
 
