@@ -146,9 +146,7 @@ namespace Expand.Net
             int size = (int)(src.Length - src.Position);
             byte[] data = new byte[size];
             // Read may return fewer bytes than asked for, so it is called until all have come.
-            int read = 0, count;
-            while (read < size && (count = src.Read(data, read, size - read)) > 0)
-                read += count;
+            Encoder.ReadBlock(src, data);
             Allocate(data.Length);
             Marshal.Copy(data, 0, Data, data.Length);
         }

@@ -84,7 +84,7 @@ namespace Expand.Net
 			}
 		}
 
-		private static int ReadBlock(Stream source, byte[] buffer)
+		internal static int ReadBlock(Stream source, byte[] buffer)
 		{
 			int count = 0;
 			int read;
