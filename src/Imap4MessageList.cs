@@ -11,14 +11,13 @@ namespace Expand.Net
 	{
 		/// <summary>
 		/// Maps one message-set token to a zero-based index in this list, or -1 when it matches no
-		/// message. "*" gives the last index, but only when the list holds UIDs; otherwise it falls
-		/// through and parses as 0.
+		/// message. "*" gives the last message, or for UIDs the last one that has a UID.
 		/// </summary>
 		private int GetSeqNum(string source, Hashtable uids, bool useUid)
 		{
-			if (source == "*" && uids.Count > 0)
+			if (source == "*")
 			{
-				return uids.Count - 1;
+				return (useUid ? uids.Count : this.Count) - 1;
 			}
 
 			// Non-numeric input becomes 0, which never matches: as a sequence number it drops to
@@ -39,7 +38,7 @@ namespace Expand.Net
 				// Sequence numbers are one-based, so "3" selects index 2.
 				num--;
 
-				if (num > -1 && num < uids.Count)
+				if (num > -1 && num < this.Count)
 				{
 					return num;
 				}

@@ -92,8 +92,21 @@ namespace Expand.Net
       try
       {
         UserConnection connection = (UserConnection)ar.AsyncState;
+        bool hasData;
+
+        try
+        {
+          hasData = connection.EndRead(ar);
+        }
+        catch
+        {
+          // A failed receive (such as a reset by the peer) leaves no read pending, so the
+          // connection is closed before the error is reported.
+          CloseConnection(connection);
+          throw;
+        }
         
-        if (connection.EndRead(ar))
+        if (hasData)
         {
           server.ReadConnection(connection);
         }
