@@ -26,13 +26,8 @@ namespace Expand.Net
         {
             byte[] buffer = new byte[4];
 
-            for (int read = 0; read < 4; )
-            {
-                int count = stream.Read(buffer, read, 4 - read);
-                if (count < 1)
-                    throw new EndOfStreamException();
-                read += count;
-            }
+            if (Encoder.ReadBlock(stream, buffer) < 4)
+                throw new EndOfStreamException();
             return buffer[3] | (buffer[2] << 8) | (buffer[1] << 16) | (buffer[0] << 24);
         }
 
