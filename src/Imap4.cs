@@ -118,7 +118,7 @@ namespace Expand.Net {
                 CramMD5Authenticate();
             }
             else if (SaslOnly) {
-                RaiseError("Unable to logon to the server using Secure Password Authentication", -400);
+                RaiseError(MailClientError.AuthMethodInvalid, MailClientError.AuthMethodInvalidCode);
             }
             else {
                 Login();
@@ -401,7 +401,7 @@ namespace Expand.Net {
         }
         void CheckMessageValid(int index) {
             if (index < 1) {
-                RaiseError("Message number is invalid, must be greater than 0", -202);
+                RaiseError(Imap4Error.MailMessageNoInvalid, Imap4Error.MailMessageNoInvalidCode);
             }
         }
         /// <summary>
@@ -410,10 +410,10 @@ namespace Expand.Net {
         /// </summary>
         void CheckUidValid(string uid) {
             if (StringUtils.IsEmpty(uid)) {
-                RaiseError("Message UID is invalid, must be numeric and greater than 0", -203);
+                RaiseError(Imap4Error.MailMessageUidInvalid, Imap4Error.MailMessageUidInvalidCode);
             }
             if (StringUtils.StrToIntDef(uid, 0) < 1) {
-                RaiseError("Message UID is invalid, must be numeric and greater than 0", -203);
+                RaiseError(Imap4Error.MailMessageUidInvalid, Imap4Error.MailMessageUidInvalidCode);
             }
         }
         /// <summary>
@@ -431,7 +431,7 @@ namespace Expand.Net {
                     }
                 }
                 else {
-                    RaiseError("The command is not valid in this state", -204);
+                    RaiseError(Imap4Error.ConnectionStateInvalid, Imap4Error.ConnectionStateInvalidCode);
                 }
             }
         }
@@ -604,7 +604,7 @@ namespace Expand.Net {
             // An empty name, or one starting with the separator, is rejected before any command is
             // sent.
             if (StringUtils.IsEmpty(name) || name.Trim()[0] == MailBoxSeparator) {
-                RaiseError("Mailbox name is invalid, it must not be empty or begin with mailbox separator", -200);
+                RaiseError(Imap4Error.MailboxNameInvalid, Imap4Error.MailboxNameInvalidCode);
             }
             CheckConnection(new Imap4ConnectionState[] { Imap4ConnectionState.Authenticated, Imap4ConnectionState.Selected });
             SendTaggedCommand("CREATE \"{0}\"", new int[] { IMAP_OK }, new object[] { QuoteString(name) });
@@ -780,7 +780,7 @@ namespace Expand.Net {
         }
         public void AppendMessage(string mailBoxName, MailMessage mailMessage, MailMessageFlags flags) {
             if (mailMessage == null) {
-                RaiseError("Function arguments are invalid", -201);
+                RaiseError(Imap4Error.ArgumentInvalid, Imap4Error.ArgumentInvalidCode);
             }
             DataStringCollection message = new DataStringCollection();
             mailMessage.SaveMessage(message);
@@ -799,7 +799,7 @@ namespace Expand.Net {
         /// </summary>
         public void AppendMessage(string mailBoxName, DataStringCollection message, MailMessageFlags flags) {
             if (StringUtils.IsEmpty(mailBoxName)) {
-                RaiseError("Function arguments are invalid", -201);
+                RaiseError(Imap4Error.ArgumentInvalid, Imap4Error.ArgumentInvalidCode);
             }
             CheckConnection(new Imap4ConnectionState[] { Imap4ConnectionState.Authenticated, Imap4ConnectionState.Selected });
 
