@@ -440,7 +440,7 @@ namespace Expand.Net {
         }
 
         protected override int GetDefaultPort() {
-            return 143;
+            return MailUtils.DefaultImapPort;
         }
         /// <summary>
         /// "+ " or a lone "+" is a continuation. Otherwise the second word is the status. During a

@@ -1523,7 +1523,7 @@ namespace Expand.Net
         {
             userAccounts = new MailUserAccountList();
             userAccounts.CaseInsensitive = true;
-            Port = 143;
+            Port = MailUtils.DefaultImapPort;
             ServerName = "Contoso Mail IMAP4 service";
             useAuth = Imap4AuthMode.UseBoth;
             saslFlags = ServerSaslFlags.UseCramMD5 | ServerSaslFlags.UseNTLM;
