@@ -200,7 +200,7 @@ namespace Expand.Net {
                 string serverStr = line.ToUpper(CultureInfo.InvariantCulture);
                 if (serverStr.IndexOf("* CAPABILITY ") == 0) {
                     string caps = line.Substring("* CAPABILITY ".Length);
-                    caps = caps.Replace(" ", "\r\n"); ;
+                    caps = caps.Replace(" ", "\r\n");
                     imapCaps.AddTextStr(caps, false);
                 }
             }
