@@ -69,11 +69,11 @@ namespace Expand.Net {
       String[] Mails = StringUtils.GetStringArray(Value, ',');
       Value = String.Empty;
       foreach (String Mail in Mails) {
-        String Adr = String.Empty;
-        String Name = String.Empty;
-        MailMessage.GetEmailAddressParts(Mail, ref Adr, ref Name);
-        Value += '(' + Normalize(Adr) + " NIL " + Normalize(GetMBName(Name)) + ' ' +
-          Normalize(GetDName(Name)) + ')';
+        String DisplayName = String.Empty;
+        String Address = String.Empty;
+        MailMessage.GetEmailAddressParts(Mail, ref DisplayName, ref Address);
+        Value += '(' + Normalize(DisplayName) + " NIL " + Normalize(GetMBName(Address)) + ' ' +
+          Normalize(GetDName(Address)) + ')';
       }
       if (StringUtils.IsEmpty(Value)) {
         return "NIL";

@@ -61,7 +61,7 @@ namespace Expand.Net
 		/// </summary>
 		private Hashtable GetUidList()
 		{
-			Hashtable challenge = new Hashtable();
+			Hashtable uids = new Hashtable();
 
 			for (int i = 0; i < this.Count; i++) 
 			{
@@ -70,10 +70,10 @@ namespace Expand.Net
 					break;
 				}
 
-				challenge.Add(this[i].UID, i);
+				uids.Add(this[i].UID, i);
 			}
 
-			return challenge;
+			return uids;
 		}
 
 		private void InitMessageIDs()

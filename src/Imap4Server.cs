@@ -188,9 +188,9 @@ namespace Expand.Net
                 //  mailbox already exists
                 RaiseImapNoResponse(parameters, "Mailbox already exists");
             }
-            Imap4MailBoxEventArgs exesArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
-            OnCreateMailBox(exesArgs2);
-            if(!exesArgs2.Success)
+            Imap4MailBoxEventArgs execArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
+            OnCreateMailBox(execArgs2);
+            if(!execArgs2.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -1249,9 +1249,9 @@ namespace Expand.Net
                 {
                     message.Flags = flags;
                 }
-                Imap4MessageList execArgs = new Imap4MessageList();
-                execArgs.Add(message);
-                Imap4MessagesEventArgs messageArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, execArgs);
+                Imap4MessageList singleMessage = new Imap4MessageList();
+                singleMessage.Add(message);
+                Imap4MessagesEventArgs messageArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
                 OnUpdateMessages(messageArgs);
                 if(!silentMode && messageArgs.Success)
                 {
