@@ -59,7 +59,7 @@ namespace Expand.Net
 			}
 			else
 			{
-				writer.Write((int) 0);
+				writer.Write(0);
 			}
 		}
 

@@ -900,7 +900,7 @@ namespace Expand.Net
                 }
                 else
                 {
-                    message.Flags = (MailMessageFlags)((int)message.Flags & ~(int)MailMessageFlags.Recent);
+                    message.Flags = message.Flags & ~MailMessageFlags.Recent;
                 }
 
                 if(0 == (message.Flags & MailMessageFlags.Seen))
@@ -1243,7 +1243,7 @@ namespace Expand.Net
                 }
                 else if(method == SetFlagsMethod.Remove)
                 {
-                    message.Flags = (MailMessageFlags)((int)message.Flags & ~((int)flags));
+                    message.Flags = message.Flags & ~flags;
                 }
                 else
                 {
