@@ -115,14 +115,10 @@ namespace Expand.Net
 			}
 			else if (words.Count == 4)
 			{
-				string tag = words[0];
-				string command = words[1].ToUpper(CultureInfo.InvariantCulture) +  " " +
-								 words[2].ToUpper(CultureInfo.InvariantCulture);
-				string parameters = words[3];
-
-				this.Tag = tag;
-				this.Command = command;
-				this.Parameters = parameters;
+				this.Tag = words[0];
+				this.Command = words[1].ToUpper(CultureInfo.InvariantCulture) +  " " +
+							   words[2].ToUpper(CultureInfo.InvariantCulture);
+				this.Parameters = words[3];
 			}
 		}
 

@@ -118,11 +118,6 @@ namespace Expand.Net
     public static long ExtractMessageSize(string source)
     {
       /*
-       * Variable for actual size of message
-       */
-      long retval;
-
-      /*
        * Parsing for IMAP 'FETCH' command with arguments
        * '(RFC822 RFC822.HEADER RFC822.SIZE)'
        */
@@ -141,12 +136,7 @@ namespace Expand.Net
         return 0;
       }
 
-      retval = StringUtils.StrToInt64Def(source.Substring(nextPos + 1, pos - nextPos - 1), 0);
-
-      /*
-       * Return
-       */
-      return retval;
+      return StringUtils.StrToInt64Def(source.Substring(nextPos + 1, pos - nextPos - 1), 0);
     }
 
     /// <summary>
