@@ -188,9 +188,9 @@ namespace Expand.Net
                 //  mailbox already exists
                 RaiseImapNoResponse(parameters, "Mailbox already exists");
             }
-            Imap4MailBoxEventArgs exesArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
-            OnCreateMailBox(exesArgs2);
-            if(!exesArgs2.Success)
+            Imap4MailBoxEventArgs execArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
+            OnCreateMailBox(execArgs2);
+            if(!execArgs2.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -900,7 +900,7 @@ namespace Expand.Net
                 }
                 else
                 {
-                    message.Flags = (MailMessageFlags)((int)message.Flags & ~(int)MailMessageFlags.Recent);
+                    message.Flags = message.Flags & ~MailMessageFlags.Recent;
                 }
 
                 if(0 == (message.Flags & MailMessageFlags.Seen))
@@ -1243,15 +1243,15 @@ namespace Expand.Net
                 }
                 else if(method == SetFlagsMethod.Remove)
                 {
-                    message.Flags = (MailMessageFlags)((int)message.Flags & ~((int)flags));
+                    message.Flags = message.Flags & ~flags;
                 }
                 else
                 {
                     message.Flags = flags;
                 }
-                Imap4MessageList execArgs = new Imap4MessageList();
-                execArgs.Add(message);
-                Imap4MessagesEventArgs messageArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, execArgs);
+                Imap4MessageList singleMessage = new Imap4MessageList();
+                singleMessage.Add(message);
+                Imap4MessagesEventArgs messageArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
                 OnUpdateMessages(messageArgs);
                 if(!silentMode && messageArgs.Success)
                 {
@@ -1523,7 +1523,7 @@ namespace Expand.Net
         {
             userAccounts = new MailUserAccountList();
             userAccounts.CaseInsensitive = true;
-            Port = 143;
+            Port = MailUtils.DefaultImapPort;
             ServerName = "Contoso Mail IMAP4 service";
             useAuth = Imap4AuthMode.UseBoth;
             saslFlags = ServerSaslFlags.UseCramMD5 | ServerSaslFlags.UseNTLM;
