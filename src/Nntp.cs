@@ -242,7 +242,7 @@ namespace Expand.Net
 			canPost = false;
 			canStream = false;
 			responseLinesNeeded = 0;
-			newsAgent = @"Clever Internet Suite v 7.0";
+			newsAgent = MailUtils.DefaultMailAgent;
 		}
 		
 		/// <summary>
@@ -885,7 +885,7 @@ namespace Expand.Net
 		/// <summary>
 		/// Gets or sets the news agent name written to outgoing articles
 		/// </summary>
-		[DefaultValue(@"Clever Internet Suite v 7.0")]
+		[DefaultValue(MailUtils.DefaultMailAgent)]
 		public string NewsAgent
 		{
 			get { return newsAgent; }
