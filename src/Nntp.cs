@@ -180,7 +180,7 @@ namespace Expand.Net
 				if (response.Length > 2)
 					responseCode = StringUtils.StrToIntDef(response.Substring(0, 3), 0);
 				else if (response == ".")
-					responseCode = 1;
+					responseCode = SOCKET_DOT_RESPONSE;
 			}
 
 			return responseCode;
