@@ -94,7 +94,7 @@ namespace Expand.Net
 			{				
 				// Fields are split on tabs only; fields 0 to 7 are number, subject, from, date,
 				// message id, references, size and lines.
-				string[] data = (string[])new ArrayList(i.Split('\t')).ToArray(typeof(string));
+				string[] data = i.Split('\t');
 
 				// Lines with fewer than eight fields still raise an event, with all parsed values
 				// reset.
