@@ -19,8 +19,7 @@ namespace Expand.Net
 		/// <summary>
 		/// Dots become "_" and underscores become "__", so different names map to different files.
 		/// Example: "my_host.example" gives "my__host_example.txt". A dot right after an underscore
-		/// stays a dot, so "a_.b" ("a__.b.txt") no longer shares the file of "a._b" ("a___b.txt");
-		/// every other name keeps the file it had.
+		/// stays a dot, so "a_.b" ("a__.b.txt") does not share the file of "a._b" ("a___b.txt").
 		/// </summary>
 		private string EncodeFileName(string name)
 		{
