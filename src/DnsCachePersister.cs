@@ -26,8 +26,7 @@ namespace Expand.Net
 			DnsRecordPersisterFactory factory = new DnsRecordPersisterFactory();
 			while (count-- > 0)
 			{
-				DnsRecord record = factory.LoadRecord(source[index]);
-				records.Add(record);
+				records.Add(factory.LoadRecord(source[index]));
 				index++;
 			}
 		}
@@ -38,8 +37,7 @@ namespace Expand.Net
 			DnsRecordPersisterFactory factory = new DnsRecordPersisterFactory();
 			foreach (DnsRecord record in records)
 			{
-				string recordString = factory.SaveRecord(record);
-				destination.Add(recordString);
+				destination.Add(factory.SaveRecord(record));
 			}
 		}
 

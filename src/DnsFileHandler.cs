@@ -28,15 +28,14 @@ namespace Expand.Net
 				throw new DnsServerError(DnsError.BadMessageFormat);
 			}
 			string result = string.Empty;
-			string source = name;
 			
-			for (int offset = 0; offset < source.Length; offset++)
+			for (int offset = 0; offset < name.Length; offset++)
 			{
-				char ch = source[offset];
+				char ch = name[offset];
 				switch (ch)
 				{
 					case '.' :
-						result = result + ((offset > 0) && (source[offset - 1] == '_') ? "." : "_");
+						result = result + ((offset > 0) && (name[offset - 1] == '_') ? "." : "_");
 						continue;
 					case '_' :
 						result = result + "__";
@@ -93,8 +92,7 @@ namespace Expand.Net
 						// the remaining lines.
 						foreach (string item in source)
 						{
-							DnsRecord record = factory.LoadRecord(item);
-							e.Records.Add(record);
+							e.Records.Add(factory.LoadRecord(item));
 						}
 					}
 				}
