@@ -316,39 +316,39 @@ namespace Expand.Net
 
     public static string[] GetDnsList()
     {
-      StringCollectionEx lst = new StringCollectionEx();
+      StringCollectionEx list = new StringCollectionEx();
       // Per-interface TCP/IP settings; a DHCP-assigned server list takes precedence over a
       // statically configured one.
-      RegistryKey itk = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\");
-      if (itk != null) 
+      RegistryKey interfacesKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\");
+      if (interfacesKey != null) 
       {
-        string[] ifs = itk.GetSubKeyNames();
-        foreach(string ifName in ifs)
+        string[] interfaceNames = interfacesKey.GetSubKeyNames();
+        foreach(string ifName in interfaceNames)
         {
-          RegistryKey ik = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\" + ifName);
-          if (ik != null) 
+          RegistryKey interfaceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\" + ifName);
+          if (interfaceKey != null) 
           {
             // A value stored under a non-string registry type would make this cast throw.
-            string dns = (string)ik.GetValue("DhcpNameServer");
+            string dns = (string)interfaceKey.GetValue("DhcpNameServer");
             if (!StringUtils.IsEmpty(dns))
             {
-              ExtractDnsNames(dns, lst);
+              ExtractDnsNames(dns, list);
             }
             else
             {
-              dns = (string)ik.GetValue("NameServer");
+              dns = (string)interfaceKey.GetValue("NameServer");
               if (!StringUtils.IsEmpty(dns))
               {
-                ExtractDnsNames(dns, lst);
+                ExtractDnsNames(dns, list);
               }
             }
-            ik.Close();
+            interfaceKey.Close();
           }
         }
-        itk.Close();
+        interfacesKey.Close();
       }
       
-      return lst.ToArray();
+      return list.ToArray();
     }
 
     /// <summary>
