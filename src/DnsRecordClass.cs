@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
 	/// <summary>
-	/// Specifies the domain name system (DNS) resource record type.
+	/// Specifies the domain name system (DNS) resource record class.
 	/// </summary>
 	public enum DnsRecordClass
 	{
