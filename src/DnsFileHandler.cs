@@ -19,8 +19,7 @@ namespace Expand.Net
 		/// <summary>
 		/// Dots become "_" and underscores become "__", so different names map to different files.
 		/// Example: "my_host.example" gives "my__host_example.txt". A dot right after an underscore
-		/// stays a dot, so "a_.b" ("a__.b.txt") no longer shares the file of "a._b" ("a___b.txt");
-		/// every other name keeps the file it had.
+		/// stays a dot, so "a_.b" ("a__.b.txt") does not share the file of "a._b" ("a___b.txt").
 		/// </summary>
 		private string EncodeFileName(string name)
 		{
@@ -29,15 +28,14 @@ namespace Expand.Net
 				throw new DnsServerError(DnsError.BadMessageFormat);
 			}
 			string result = string.Empty;
-			string source = name;
 			
-			for (int offset = 0; offset < source.Length; offset++)
+			for (int offset = 0; offset < name.Length; offset++)
 			{
-				char ch = source[offset];
+				char ch = name[offset];
 				switch (ch)
 				{
 					case '.' :
-						result = result + ((offset > 0) && (source[offset - 1] == '_') ? "." : "_");
+						result = result + ((offset > 0) && (name[offset - 1] == '_') ? "." : "_");
 						continue;
 					case '_' :
 						result = result + "__";
@@ -94,8 +92,7 @@ namespace Expand.Net
 						// the remaining lines.
 						foreach (string item in source)
 						{
-							DnsRecord record = factory.LoadRecord(item);
-							e.Records.Add(record);
+							e.Records.Add(factory.LoadRecord(item));
 						}
 					}
 				}

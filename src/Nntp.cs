@@ -94,7 +94,7 @@ namespace Expand.Net
 			{				
 				// Fields are split on tabs only; fields 0 to 7 are number, subject, from, date,
 				// message id, references, size and lines.
-				string[] data = (string[])new ArrayList(i.Split('\t')).ToArray(typeof(string));
+				string[] data = i.Split('\t');
 
 				// Lines with fewer than eight fields still raise an event, with all parsed values
 				// reset.
@@ -180,7 +180,7 @@ namespace Expand.Net
 				if (response.Length > 2)
 					responseCode = StringUtils.StrToIntDef(response.Substring(0, 3), 0);
 				else if (response == ".")
-					responseCode = 1;
+					responseCode = SOCKET_DOT_RESPONSE;
 			}
 
 			return responseCode;
@@ -242,7 +242,7 @@ namespace Expand.Net
 			canPost = false;
 			canStream = false;
 			responseLinesNeeded = 0;
-			newsAgent = @"Clever Internet Suite v 7.0";
+			newsAgent = MailUtils.DefaultMailAgent;
 		}
 		
 		/// <summary>
@@ -261,7 +261,7 @@ namespace Expand.Net
 		public void Authenticate()
 		{
 			// 281 means the user name alone was accepted; 381 asks for the password.
-			int[] Responses = {(int)281,(int)381};
+			int[] Responses = {281,381};
 			SendCommandSync("AUTHINFO USER {0}", Responses, new object[] {UserName});
 			if (LastResponseCode == Responses[1])
 				SendCommandSync("AUTHINFO PASS {0}", new int[] { 281 }, new object[] {Password});
@@ -885,7 +885,7 @@ namespace Expand.Net
 		/// <summary>
 		/// Gets or sets the news agent name written to outgoing articles
 		/// </summary>
-		[DefaultValue(@"Clever Internet Suite v 7.0")]
+		[DefaultValue(MailUtils.DefaultMailAgent)]
 		public string NewsAgent
 		{
 			get { return newsAgent; }
