@@ -195,7 +195,7 @@ namespace Expand.Net
 				clone = new AttachmentBody();
 			if (clone is AttachmentBody)
 			{
-				AttachmentBody newClone = (AttachmentBody)(object)clone;
+				AttachmentBody newClone = (AttachmentBody)clone;
 				newClone.FileName = FileName;
 				newClone.ContentID = ContentID;
 			}

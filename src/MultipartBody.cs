@@ -166,7 +166,7 @@ namespace Expand.Net
 				clone = new MultipartBody();
 			if (clone is MultipartBody)
 			{
-				MultipartBody newClone = (MultipartBody)(object)clone;
+				MultipartBody newClone = (MultipartBody)clone;
 				// Children are copied into the clone's own list, not shared by reference.
 				Bodies.CopyTo(newClone.Bodies);
 				newClone.SetBoundary(Boundary);

@@ -86,7 +86,7 @@ namespace Expand.Net
 				clone = new TextBody();
 			if (clone is TextBody)
 			{
-				TextBody newClone = (TextBody)(object)clone;
+				TextBody newClone = (TextBody)clone;
 				newClone.Strings = Strings;
 				newClone.CharSet = CharSet;
 			}
