@@ -52,10 +52,10 @@ namespace Expand.Net
 			base.OnClear();
 			// Runs before the inner list is emptied, so every body is still reachable here to be
 			// disposed and detached.
-			foreach (MessageBody strongBody in InnerList)
+			foreach (MessageBody body in InnerList)
 			{
-				strongBody.Dispose();
-				strongBody.owner = null;
+				body.Dispose();
+				body.owner = null;
 			}
 		}
 
@@ -123,8 +123,8 @@ namespace Expand.Net
 		/// </summary>
 		public void AddRange(MessageBody[] bodies)
 		{
-			foreach (MessageBody strongBody in bodies)
-				Add(strongBody);
+			foreach (MessageBody body in bodies)
+				Add(body);
 		}
 
 		/// <summary>
