@@ -185,7 +185,7 @@ namespace Expand.Net
 				{
 					// When SaslOnly is set, the fallback to APOP is refused.
 					if (SaslOnly)
-						throw new TcpClientError("Unable to logon to the server using Secure Password Authentication", -400);
+						throw new TcpClientError(MailClientError.AuthMethodInvalid, MailClientError.AuthMethodInvalidCode);
 
 					/* Connection was successful but found not supported Authentication Mechanism */
 					APOP();
@@ -194,7 +194,7 @@ namespace Expand.Net
 			else
 			{
 				if (SaslOnly)
-					throw new TcpClientError("Unable to logon to the server using Secure Password Authentication", -400);
+					throw new TcpClientError(MailClientError.AuthMethodInvalid, MailClientError.AuthMethodInvalidCode);
 
 				/* Not supported authentication method. Lets try something else. */
 				APOP();

@@ -95,7 +95,7 @@ namespace Expand.Net
 				// When the server offers no AUTH and secure-only login was requested, the call
 				// fails with code -400 instead of sending the credentials in the clear.
 				if (UseSasl && SaslOnly)
-					throw new SmtpError("Unable to logon to the server using Secure Password Authentication", -400);
+					throw new SmtpError(SmtpError.AuthMethodInvalid, SmtpError.AuthMethodInvalidCode);
 				return;
 			}
 			if (UseSasl)
@@ -112,7 +112,7 @@ namespace Expand.Net
 					CramMD5Authenticate();
 				else
 					if (SaslOnly)
-					throw new SmtpError("Unable to logon to the server using Secure Password Authentication", -400);
+					throw new SmtpError(SmtpError.AuthMethodInvalid, SmtpError.AuthMethodInvalidCode);
 				else
 					LoginAuthenticate();
 			}
