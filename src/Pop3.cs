@@ -311,7 +311,7 @@ namespace Expand.Net
 		/// Gets the pop3 assigned port
 		/// </summary>
 		protected override int GetDefaultPort() 
-		{ return 110; }
+		{ return MailUtils.DefaultPop3Port; }
 
 		/// <summary>
 		/// Analyzes the response and return a known response code

@@ -329,7 +329,7 @@ namespace Expand.Net
 		/// <include file="Docs/CustomSmtp.xml" path='docs/member[@name="GetDefaultPort"]/*' />
 		protected override int GetDefaultPort()
 		{
-			return 25;
+			return MailUtils.DefaultSmtpPort;
 		}				
 		//---------------------------------------------------------------------
 		/// <include file="Docs/CustomSmtp.xml" path='docs/member[@name="GetResponseCode"]/*' />
