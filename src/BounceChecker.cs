@@ -436,21 +436,21 @@ namespace Expand.Net
 			ValidationMessageEventArgs args;
 
 			aborted = false;
-			foreach (string electrMailAdr in emailsToValidate)
+			foreach (string emailToValidate in emailsToValidate)
 			{
 				if (aborted)
 				{
 					break;
 				}
-				args = new ValidationMessageEventArgs(electrMailAdr,
+				args = new ValidationMessageEventArgs(emailToValidate,
 					emailFrom, DefaultValidationSubject, DefaultValidationBody);
 				OnGetValidationMessage(args);
 				if (args.Message.Count == 0)
 				{
-					GenValidationMessage(electrMailAdr,args.EmailFrom,args.Subject,args.Body,args.Message);
+					GenValidationMessage(emailToValidate,args.EmailFrom,args.Subject,args.Body,args.Message);
 				}
 				smtp.Send(args.Message);
-				OnValidationSent(new ValidationSentEventArgs(electrMailAdr));						
+				OnValidationSent(new ValidationSentEventArgs(emailToValidate));						
 			}			
 		}
 

@@ -101,15 +101,15 @@ namespace Expand.Net
         /// </summary>
         protected override EmailValidationResult ValidateEmail(string emailToValidate)
         {
-            EmailValidationResult op = base.ValidateEmail(emailToValidate);
-            if (op == EmailValidationResult.Invalid)
-                return op;
+            EmailValidationResult result = base.ValidateEmail(emailToValidate);
+            if (result == EmailValidationResult.Invalid)
+                return result;
 
             foreach (MailServerInfo server in this.Dns.MailServers)
             {
-                op = this.ValidateServer(emailToValidate, server.Name);
-                if (op != EmailValidationResult.Invalid)
-                    return op;
+                result = this.ValidateServer(emailToValidate, server.Name);
+                if (result != EmailValidationResult.Invalid)
+                    return result;
             }
 
             return EmailValidationResult.Invalid;

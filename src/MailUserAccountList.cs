@@ -11,10 +11,10 @@ namespace Expand.Net {
     /// Case-insensitive match on the e-mail address; returns null when no account matches.
     /// </summary>
     public MailUserAccountItem AccountByEmail(string email) {
-      foreach (MailUserAccountItem Account in this.InnerList) {
-        if (String.Compare(email, Account.Email, CaseInsensitive,
+      foreach (MailUserAccountItem account in this.InnerList) {
+        if (String.Compare(email, account.Email, CaseInsensitive,
           CultureInfo.InvariantCulture) == 0) {
-          return Account;
+          return account;
         }
       }
       return null;

@@ -152,19 +152,19 @@ namespace Expand.Net
 				{
 					while (true)
 					{
-						bool flag;
+						bool authenticated;
 						
 						if (StringUtils.IsEmpty(UserName))
-							flag = client.GenChallenge("NTLM", stream, Server);
+							authenticated = client.GenChallenge("NTLM", stream, Server);
 						else
 						{
 							Sspi.AuthIdentity id = new Sspi.AuthIdentity(UserName, Password);
-							flag = client.GenChallenge("NTLM", stream, Server, id);
+							authenticated = client.GenChallenge("NTLM", stream, Server, id);
 						}
 						
 						// GenChallenge returning true ends the exchange; the final token still in
 						// the stream, if any, is sent below and must get a 235.
-						if (flag)
+						if (authenticated)
 							break;
 
 						stream.Position = 0;

@@ -317,20 +317,20 @@ public class SmtpRelay: Smtp
     private void SendMx(string domain, DataStringCollection mailData, string mailFrom,
         ICollection mailToList, SmtpRelayStatus status)
     {
-        StringCollectionEx recepientList = new StringCollectionEx();
+        StringCollectionEx recipientList = new StringCollectionEx();
         foreach (string mailTo in mailToList)
         {
             // Only recipients whose domain, taken as ExtractDomains takes it, is this domain go to
             // this exchanger.
             if (ExtractDomains(new string[] { mailTo })[0] == domain)
             {
-                recepientList.Add(mailTo);
+                recipientList.Add(mailTo);
             }
         }
         
         try
         {
-            base.SendMessage(mailData, mailFrom, recepientList);
+            base.SendMessage(mailData, mailFrom, recipientList);
             status.isSent = true;
         }
         catch (Expand.Net.Sspi.SspiError exception)
@@ -347,7 +347,7 @@ public class SmtpRelay: Smtp
         // reason either way.
         status.responseCode = LastResponseCode;
         status.responseText = Response.ToString().Trim();
-        OnMessageRelayed(new RelayMessageEventArgs(domain, recepientList.ToArray(), status));
+        OnMessageRelayed(new RelayMessageEventArgs(domain, recipientList.ToArray(), status));
     }
     
     /// <summary>
