@@ -695,7 +695,6 @@ namespace Expand.Net
 		{
 			string temp = GetMailBoxPath(e.Connection.UserName);
 
-			// MailBox.Clear()
 			e.MailBox.Clear();
 
 			// An account that has never received mail has no folder yet: its mailbox is empty.

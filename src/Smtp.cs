@@ -8,17 +8,13 @@ namespace Expand.Net
 	[Serializable]
 	public class SmtpError : MailClientError
 	{
-		// "The data list is empty";
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="DataListInvalid"]/*' />
 		public const string DataListInvalid = "The data list is empty";
-		// "The recipient list is empty";
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="RcptListInvalid"]/*' />
 		public const string RcptListInvalid = "The recipient list is empty";
 		//---------------------------------------------------------------------
-		// -200
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="DataListInvalidCode"]/*' />
 		public const int DataListInvalidCode = -200;
-		// -201
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="RcptListInvalidCode"]/*' />
 		public const int RcptListInvalidCode = -201;
 		//---------------------------------------------------------------------
