@@ -185,7 +185,7 @@ namespace Expand.Net
 				{
 					// When SaslOnly is set, the fallback to APOP is refused.
 					if (SaslOnly)
-						throw new TcpClientError("Unable to logon to the server using Secure Password Authentication", -400);
+						throw new TcpClientError(MailClientError.AuthMethodInvalid, MailClientError.AuthMethodInvalidCode);
 
 					/* Connection was successful but found not supported Authentication Mechanism */
 					APOP();
@@ -194,7 +194,7 @@ namespace Expand.Net
 			else
 			{
 				if (SaslOnly)
-					throw new TcpClientError("Unable to logon to the server using Secure Password Authentication", -400);
+					throw new TcpClientError(MailClientError.AuthMethodInvalid, MailClientError.AuthMethodInvalidCode);
 
 				/* Not supported authentication method. Lets try something else. */
 				APOP();
@@ -311,7 +311,7 @@ namespace Expand.Net
 		/// Gets the pop3 assigned port
 		/// </summary>
 		protected override int GetDefaultPort() 
-		{ return 110; }
+		{ return MailUtils.DefaultPop3Port; }
 
 		/// <summary>
 		/// Analyzes the response and return a known response code
@@ -695,7 +695,6 @@ namespace Expand.Net
 		{
 			string temp = GetMailBoxPath(e.Connection.UserName);
 
-			// MailBox.Clear()
 			e.MailBox.Clear();
 
 			// An account that has never received mail has no folder yet: its mailbox is empty.

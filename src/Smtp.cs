@@ -8,17 +8,13 @@ namespace Expand.Net
 	[Serializable]
 	public class SmtpError : MailClientError
 	{
-		// "The data list is empty";
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="DataListInvalid"]/*' />
 		public const string DataListInvalid = "The data list is empty";
-		// "The recipient list is empty";
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="RcptListInvalid"]/*' />
 		public const string RcptListInvalid = "The recipient list is empty";
 		//---------------------------------------------------------------------
-		// -200
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="DataListInvalidCode"]/*' />
 		public const int DataListInvalidCode = -200;
-		// -201
 		/// <include file="Docs/SmtpError.xml" path='docs/member[@name="RcptListInvalidCode"]/*' />
 		public const int RcptListInvalidCode = -201;
 		//---------------------------------------------------------------------
@@ -95,7 +91,7 @@ namespace Expand.Net
 				// When the server offers no AUTH and secure-only login was requested, the call
 				// fails with code -400 instead of sending the credentials in the clear.
 				if (UseSasl && SaslOnly)
-					throw new SmtpError("Unable to logon to the server using Secure Password Authentication", -400);
+					throw new SmtpError(SmtpError.AuthMethodInvalid, SmtpError.AuthMethodInvalidCode);
 				return;
 			}
 			if (UseSasl)
@@ -112,7 +108,7 @@ namespace Expand.Net
 					CramMD5Authenticate();
 				else
 					if (SaslOnly)
-					throw new SmtpError("Unable to logon to the server using Secure Password Authentication", -400);
+					throw new SmtpError(SmtpError.AuthMethodInvalid, SmtpError.AuthMethodInvalidCode);
 				else
 					LoginAuthenticate();
 			}
@@ -152,19 +148,19 @@ namespace Expand.Net
 				{
 					while (true)
 					{
-						bool flag;
+						bool authenticated;
 						
 						if (StringUtils.IsEmpty(UserName))
-							flag = client.GenChallenge("NTLM", stream, Server);
+							authenticated = client.GenChallenge("NTLM", stream, Server);
 						else
 						{
 							Sspi.AuthIdentity id = new Sspi.AuthIdentity(UserName, Password);
-							flag = client.GenChallenge("NTLM", stream, Server, id);
+							authenticated = client.GenChallenge("NTLM", stream, Server, id);
 						}
 						
 						// GenChallenge returning true ends the exchange; the final token still in
 						// the stream, if any, is sent below and must get a 235.
-						if (flag)
+						if (authenticated)
 							break;
 
 						stream.Position = 0;
@@ -329,7 +325,7 @@ namespace Expand.Net
 		/// <include file="Docs/CustomSmtp.xml" path='docs/member[@name="GetDefaultPort"]/*' />
 		protected override int GetDefaultPort()
 		{
-			return 25;
+			return MailUtils.DefaultSmtpPort;
 		}				
 		//---------------------------------------------------------------------
 		/// <include file="Docs/CustomSmtp.xml" path='docs/member[@name="GetResponseCode"]/*' />
