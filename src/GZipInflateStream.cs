@@ -1,4 +1,5 @@
 using Expand.Net.ZLib;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using System;
 using System.IO;
@@ -185,7 +186,7 @@ namespace Expand.Net
                     destination.Write(unCmpData, 0, read);
 
                     // 更新校验值
-                    fileCrc.Update(unCmpData, 0, read);
+                    fileCrc.Update(new ArraySegment<byte>(unCmpData, 0, read));
 
                     // 更新文件大小
                     fileSize += read;
