@@ -67,23 +67,23 @@ namespace Expand.Net
         private void WriteHeader(int flags)
         {
             // Fixed 10-byte header; MTIME, XFL and OS stay 0.
-            byte[] footer = new byte[10];
+            byte[] header = new byte[10];
 
-            for (int i = 0; i < footer.Length; i++)
+            for (int i = 0; i < header.Length; i++)
             {
-                footer[i] = 0;
+                header[i] = 0;
             }
 
-            footer[0] = 0x1f; // ID1
-            footer[1] = 0x8b; // ID2
+            header[0] = 0x1f; // ID1
+            header[1] = 0x8b; // ID2
 
-            footer[2] = (byte)(Deflater.DEFLATED); // CM:压缩算法
+            header[2] = (byte)(Deflater.DEFLATED); // CM:压缩算法
             // No optional fields follow, so flags must not set FEXTRA, FNAME, FCOMMENT or FHCRC; a
             // reader would look for fields that are absent.
-            footer[3] = (byte)flags; // FLG:压缩方式
+            header[3] = (byte)flags; // FLG:压缩方式
 
             // 写入数据
-            destination.Write(footer, 0, footer.Length);
+            destination.Write(header, 0, header.Length);
         }
 
         // 写GZip文件尾
