@@ -210,7 +210,7 @@ namespace Expand.Net {
     /// </summary>
     public void Start () {
       if (Active)
-        throw new TcpServerError ("The server is already started", -300);
+        throw new TcpServerError (TcpServerError.ServerStartedError, TcpServerError.ServerStartedErrorCode);
 
       serverThread = new ServerThread (this);
       try {
@@ -242,7 +242,7 @@ namespace Expand.Net {
     public ArrayList Connections {
       get {
         if (!Active)
-          throw new TcpServerError ("The server is not started", -301);
+          throw new TcpServerError (TcpServerError.ServerStoppedError, TcpServerError.ServerStoppedErrorCode);
 
         return serverThread.Connections;
       }
