@@ -13,10 +13,9 @@ namespace Expand.Net {
   /// </summary>
   public abstract class TcpServer : Component {
     /// <summary>
-    /// Lowest non-zero session timeout in milliseconds accepted by SessionTimeOut (0x1388 = 5000
-    /// ms).
+    /// Lowest non-zero session timeout in milliseconds accepted by SessionTimeOut.
     /// </summary>
-    public const         int                         MinSessionTimeout         = 0x1388;
+    public const         int                         MinSessionTimeout         = 5000;
 
     private              ServerThread                serverThread              = null;
     private              string                      serverName;
