@@ -1115,7 +1115,7 @@ namespace Expand.Net
       using (MemoryStream memStream = new MemoryStream())
       {
         // Every response is terminated with CRLF and encoded in DefaultCharSet.
-        byte[] buffer = Translator.GetBytes(response + "\r\n", DefaultCharSet);
+        byte[] buffer = Translator.GetBytes(response + EOL, DefaultCharSet);
         
         memStream.Write(buffer, 0, buffer.Length);
         memStream.Seek(0, SeekOrigin.Begin);
@@ -1148,7 +1148,7 @@ namespace Expand.Net
     {
       using (MemoryStream memStream = new MemoryStream())
       {
-        byte[] buffer = Translator.GetBytes(response + "\r\n", DefaultCharSet);
+        byte[] buffer = Translator.GetBytes(response + EOL, DefaultCharSet);
         
         memStream.Write(buffer, 0, buffer.Length);
         memStream.Seek(0, SeekOrigin.Begin);
