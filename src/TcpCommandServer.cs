@@ -853,12 +853,10 @@ namespace Expand.Net
     protected void HandleCommandData(CommandConnection connection, ProcessDataContext context)
     {
       ProcessCommandContext ctx = (ProcessCommandContext)context;
-      int index = 0;
 
       // One read can carry several pipelined commands; each is dispatched in arrival order.
       foreach (TcpCommandParams cmdParams in ctx.Commands)
       {
-        index++;
         // Unknown command names fall back to the subclass's null command, so every entry is
         // executed.
         TcpCommandInfo cmd = Commands[cmdParams.Command];
