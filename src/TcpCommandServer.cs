@@ -912,13 +912,13 @@ namespace Expand.Net
           cmdConnection.ReadData(cmdConnection.RawData);
           OnConnectionRead(new ConnectionDataEventArgs(cmdConnection, cmdConnection.RawData));
           
-          long canRead = 0;
+          long unprocessedBytes = 0;
   
           try
           {
-            // canRead is the count of trailing bytes not consumed by the handler and kept for the
-            // next read.
-            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref canRead, MaxDataSize);
+            // unprocessedBytes is the count of trailing bytes not consumed by the handler and kept
+            // for the next read.
+            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref unprocessedBytes, MaxDataSize);
           }
           catch
           {
@@ -929,16 +929,16 @@ namespace Expand.Net
           }
 
           // Everything was consumed, so the buffer is emptied.
-          if (canRead <= 0)
+          if (unprocessedBytes <= 0)
           {
             cmdConnection.RawData.SetLength(0);
           }
-          else if (canRead < cmdConnection.RawData.Length)
+          else if (unprocessedBytes < cmdConnection.RawData.Length)
           {
-            // Only the unconsumed tail is kept. For example, with 100 buffered bytes and canRead
-            // 30, the last 30 bytes move to the start and the length becomes 30.
-            cmdConnection.RawData.Seek(-canRead, SeekOrigin.End);
-            byte[] memBuffer = new byte[canRead];
+            // Only the unconsumed tail is kept. For example, with 100 buffered bytes and
+            // unprocessedBytes 30, the last 30 bytes move to the start and the length becomes 30.
+            cmdConnection.RawData.Seek(-unprocessedBytes, SeekOrigin.End);
+            byte[] memBuffer = new byte[unprocessedBytes];
           
             cmdConnection.RawData.Read(memBuffer, 0, memBuffer.Length);
             cmdConnection.RawData.SetLength(0);
