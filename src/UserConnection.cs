@@ -71,15 +71,15 @@ namespace Expand.Net
       {
         // A nonempty writeData means a send is already running; new data is appended and that send
         // carries it on.
-        bool NeedInit = writeData.Length > 0;
-        long Position = writeData.Position;
+        bool sending = writeData.Length > 0;
+        long position = writeData.Position;
       
         writeData.Seek(0, SeekOrigin.End);
         StreamUtils.Copy(data, writeData, 0);
         // The read position is restored so bytes not yet sent are not skipped.
-        writeData.Position = Position;
+        writeData.Position = position;
 
-        if (!NeedInit)
+        if (!sending)
         {
           InitProgress(0, 0);
           BeginWrite(new AsyncCallback(owner.WriteCallback));
