@@ -273,7 +273,7 @@ namespace Expand.Net
           
           writeData.Read(buffer, 0, writeBytes);
           Socket.BeginSend(buffer, 0, writeBytes, System.Net.Sockets.SocketFlags.None,
-            new AsyncCallback(writeCallback), this);
+            writeCallback, this);
         }
       }
     }
