@@ -324,8 +324,7 @@ namespace Expand.Net {
 
 					// In dot-block mode GetResponseCode decides completion, so a reply code that
 					// does not match is not an error and reading continues.
-					if(okResponses.Length == 1)
-						if(okResponses[0] == TcpCommandClient.SOCKET_DOT_RESPONSE) {
+					if(okResponses.Length == 1 && okResponses[0] == TcpCommandClient.SOCKET_DOT_RESPONSE) {
 						continue;
 					}
 
