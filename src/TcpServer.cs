@@ -13,10 +13,9 @@ namespace Expand.Net {
   /// </summary>
   public abstract class TcpServer : Component {
     /// <summary>
-    /// Lowest non-zero session timeout in milliseconds accepted by SessionTimeOut (0x1388 = 5000
-    /// ms).
+    /// Lowest non-zero session timeout in milliseconds accepted by SessionTimeOut.
     /// </summary>
-    public const         int                         MinSessionTimeout         = 0x1388;
+    public const         int                         MinSessionTimeout         = 5000;
 
     private              ServerThread                serverThread              = null;
     private              string                      serverName;
@@ -210,7 +209,7 @@ namespace Expand.Net {
     /// </summary>
     public void Start () {
       if (Active)
-        throw new TcpServerError ("The server is already started", -300);
+        throw new TcpServerError (TcpServerError.ServerStartedError, TcpServerError.ServerStartedErrorCode);
 
       serverThread = new ServerThread (this);
       try {
@@ -242,7 +241,7 @@ namespace Expand.Net {
     public ArrayList Connections {
       get {
         if (!Active)
-          throw new TcpServerError ("The server is not started", -301);
+          throw new TcpServerError (TcpServerError.ServerStoppedError, TcpServerError.ServerStoppedErrorCode);
 
         return serverThread.Connections;
       }
