@@ -1288,7 +1288,7 @@ namespace Expand.Net.Sspi
 			tlsFlags = TlsFlags.UseTLS;
 			// The initial status is a fixed non-zero code, so StatusCode is not OK before any
 			// provider call is made.
-			statusCode = 0x00090312;
+			statusCode = (int)SspiReturnCode.TokenContinueNeeded;
 			credHandle = 0;
 			ctxtHandle = 0;
 			// Packages are enumerated during construction, so an unsupported system throws here,
