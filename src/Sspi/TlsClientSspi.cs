@@ -223,7 +223,7 @@ namespace Expand.Net.Sspi
 			SspiError.SetSspiErrorIf(statusCode, SspiReturnCode.AcqCredFailed);
 
 			// Prepare the output buffer.
-			SecBuffer outSecBuffer = new SecBuffer(2, null);
+			SecBuffer outSecBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, null);
 			SecBufferDesc outSecBufferDesc = new SecBufferDesc(0, outSecBuffer);
 
 			try
@@ -293,7 +293,7 @@ namespace Expand.Net.Sspi
 				outControlBuffer.DisposeMembers();
 			}
 
-			SecBuffer outSecBuffer = new SecBuffer(2, null);
+			SecBuffer outSecBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, null);
 			SecBufferDesc outSecBuffers = new SecBufferDesc(0, outSecBuffer);
 
 			try
