@@ -1308,7 +1308,7 @@ namespace Expand.Net.Sspi
 		{
 			if ( peerCertificate != null )
 			{
-				((IDisposable)peerCertificate).Dispose();
+				peerCertificate.Dispose();
 				peerCertificate = null;
 			}
 		}
@@ -1422,7 +1422,7 @@ namespace Expand.Net.Sspi
 					sb[ 0 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_STREAM_HEADER, new byte[ StreamSizes.cbHeader ] );
 					sb[ 1 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_DATA, new byte[ cnt ] );
 					sb[ 2 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_STREAM_TRAILER, new byte[ StreamSizes.cbTrailer ] );
-					sb[ 3 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
+					sb[ 3 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, null );
 					source.Read( sb[ 1 ].Buffer, 0, cnt );
 					pos += cnt;
 				
@@ -1539,9 +1539,9 @@ namespace Expand.Net.Sspi
 				// header, plaintext, trailer and any unused Extra bytes are in the four returned
 				// buffers, so three Empty slots must be supplied.
 				sb[ 0 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_DATA, extraData );
-				sb[ 1 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
-				sb[ 2 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
-				sb[ 3 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, ( byte [] ) null );
+				sb[ 1 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, null );
+				sb[ 2 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, null );
+				sb[ 3 ] = new SecBuffer( ( int ) SecBufferType.SECBUFFER_EMPTY, null );
 				SecBufferDesc sbd = new SecBufferDesc( ( int ) BufferAttributeFlags.SECURITY_NULL, sb );
 
 				try
