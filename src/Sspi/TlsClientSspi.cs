@@ -265,7 +265,6 @@ namespace Expand.Net.Sspi
 			targetName = DateTime.Now.Ticks.ToString(CultureInfo.InvariantCulture);
 			newConversation = true;
 			certified = false;
-			return;
 		}
 
 		public override SspiReturnCode EndSession(Stream buffer)

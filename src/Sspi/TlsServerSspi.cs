@@ -34,7 +34,6 @@ namespace Expand.Net.Sspi
 		{
 			newConversation = true;
 			requireClientCertificate = false;
-			return;
 		}
 
 		public override SspiReturnCode EndSession(Stream buffer)
