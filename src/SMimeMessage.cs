@@ -164,12 +164,12 @@ namespace Expand.Net
 		//---------------------------------------------------------------------
 		private void InternalDecrypt()
 		{
-			// Error code -5. IsEncrypted is derived from ContentType and SMimeContentType, not
+			// IsEncrypted is derived from ContentType and SMimeContentType, not
 			// from the bodies.
 			if (!this.IsEncrypted)
 				throw new SMimeMessageError(
-					"The message is not encrypted",
-					-5);
+					SMimeMessageError.MessageNotEncrypted,
+					SMimeMessageError.MessageNotEncryptedCode);
 			// isSecuring stops Clear from closing Certificates while the message source is
 			// replaced between BeginInit and EndInit.
 			this.isSecuring = true;
@@ -207,8 +207,8 @@ namespace Expand.Net
 		{
 			if (!this.IsSigned)
 				throw new SMimeMessageError(
-					"The message is not signed",
-					-3);
+					SMimeMessageError.MessageNotSigned,
+					SMimeMessageError.MessageNotSignedCode);
 			this.isSecuring = true;
 			BeginInit();
 			try
@@ -588,8 +588,8 @@ namespace Expand.Net
 		{
 			if (this.IsSigned)
 				throw new SMimeMessageError(
-					"The message is already signed",
-					-2);
+					SMimeMessageError.MessageSigned,
+					SMimeMessageError.MessageSignedCode);
 			this.isSecuring = true;
 			BeginInit();
 			try
@@ -622,8 +622,8 @@ namespace Expand.Net
 		{
 			if (IsEncrypted)
 				throw new SMimeMessageError(
-					"The message is already encrypted",
-					-4);
+					SMimeMessageError.MessageEncrypted,
+					SMimeMessageError.MessageEncryptedCode);
 			this.isSecuring = true;
 			BeginInit();
 			try
