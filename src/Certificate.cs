@@ -139,7 +139,7 @@ namespace Expand.Net
             int dataLen = 0, ivEntry;
 
             certInfo = (CERT_INFO)Marshal.PtrToStructure(Context.pCertInfo, typeof(CERT_INFO));
-            pExt = CryptWin32.CertFindExtension(CryptApi.OID._CERT_ALT_NAME2, 
+            pExt = CryptWin32.CertFindExtension(CryptApi.OID.SUBJECT_ALT_NAME2, 
                 certInfo.cExtension, 
                 certInfo.rgExtension);
             if (pExt != IntPtr.Zero)
@@ -147,7 +147,7 @@ namespace Expand.Net
                 certExt = (CERT_EXTENSION)Marshal.PtrToStructure(pExt, typeof(CERT_EXTENSION));
                 if (CryptWin32.CryptDecodeObject(
                     CryptData.ANS1_ENCODING_TYPE,
-                    CryptApi.OID._CERT_ALT_NAME2,
+                    CryptApi.OID.SUBJECT_ALT_NAME2,
                     certExt.Value.pbData,
                     certExt.Value.cbData,
                     0,
@@ -158,7 +158,7 @@ namespace Expand.Net
                     {
                         CryptWin32.CryptDecodeObject(
                             CryptData.ANS1_ENCODING_TYPE,
-                            CryptApi.OID._CERT_ALT_NAME2,
+                            CryptApi.OID.SUBJECT_ALT_NAME2,
                             certExt.Value.pbData,
                             certExt.Value.cbData,
                             0,

@@ -10,7 +10,7 @@ namespace Expand.Net.CryptApi
 		{
 		}
 
-		public const string _CERT_ALT_NAME2 = "2.5.29.17";
+		public const string SUBJECT_ALT_NAME2 = "2.5.29.17";
 		public const string RSA_RC2CBC = "1.2.840.113549.3.2";
 	}
 }
