@@ -557,18 +557,18 @@ namespace Expand.Net
                 signMessagePara.dwFlags = 0;
                 signMessagePara.dwInnerContentType = 0;
 
-                IntPtr pArr1 = Marshal.AllocHGlobal(IntPtr.Size);
-                IntPtr pArr2 = Marshal.AllocHGlobal(IntPtr.Size);
+                IntPtr toBeSigned = Marshal.AllocHGlobal(IntPtr.Size);
+                IntPtr toBeSignedSizes = Marshal.AllocHGlobal(IntPtr.Size);
                 try
                 {
-                    Marshal.WriteIntPtr(pArr1, data.Data);
-                    Marshal.WriteInt32(pArr2, data.DataSize);
+                    Marshal.WriteIntPtr(toBeSigned, data.Data);
+                    Marshal.WriteInt32(toBeSignedSizes, data.DataSize);
 
                     int sigSize = 0;
-                    if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, pArr1, pArr2, IntPtr.Zero, ref sigSize))
+                    if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, toBeSigned, toBeSignedSizes, IntPtr.Zero, ref sigSize))
                     {
                         CryptData cdSignature = new CryptData(sigSize);
-                        if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, pArr1, pArr2, 
+                        if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, toBeSigned, toBeSignedSizes, 
                             cdSignature.Data, ref sigSize))
                         {
                             cdSignature.Reduce(sigSize);
@@ -583,8 +583,8 @@ namespace Expand.Net
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(pArr2);
-                    Marshal.FreeHGlobal(pArr1);
+                    Marshal.FreeHGlobal(toBeSignedSizes);
+                    Marshal.FreeHGlobal(toBeSigned);
                 }
             }
             finally
