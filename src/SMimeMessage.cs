@@ -123,8 +123,8 @@ namespace Expand.Net
 					// example, with 10 lines and the header ending at pos 3, the source holds
 					// lines 4 to 9, six in all.
 					body.Source = new string[tmpData.Count - pos - 1];
-					for (int I = pos + 1; I < tmpData.Count; I++)
-						body.Source[I - pos - 1] = tmpData[I];
+					for (int i = pos + 1; i < tmpData.Count; i++)
+						body.Source[i - pos - 1] = tmpData[i];
 					// Becomes the second body part, holding the signature. VerifyDetached reads
 					// the content from Bodies[0] and the signature from Bodies[1].
 					EnvelopedBody signedBody = new EnvelopedBody();
