@@ -55,7 +55,7 @@ namespace Expand.Net
 								algorithmName=info.pwszName;
 							}
 						}
-						// KP_LENGTH returns the key size in bits as an Int32, for example 2048.
+						// KP_KEYLEN returns the key size in bits as an Int32, for example 2048.
 						if (CryptWin32.CryptGetKeyParam(hKey,KP_KEYLEN,aBuffer,ref iSize,0)) {
               length=BitConverter.ToInt32(aBuffer,0);
             }
