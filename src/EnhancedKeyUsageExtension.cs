@@ -6,7 +6,6 @@ namespace Expand.Net
 {
   public class EnhancedKeyUsageExtension:CertificateExtension
   {
-    const int ASN_ENCODING=0x00010001; // X509_ASN_ENCODING | PKCS_7_ASN_ENCODING
     const int X509_ENHANCED_KEY_USAGE=36;
 
     string[] usage;
@@ -46,12 +45,12 @@ namespace Expand.Net
           CryptData encoded=AllocateValue();
           // This is the same two-call pattern: query the size, allocate, encode, then trim to the
           // actual size.
-          if (!CryptWin32.CryptEncodeObject(ASN_ENCODING,X509_ENHANCED_KEY_USAGE,
+          if (!CryptWin32.CryptEncodeObject(CryptData.ANS1_ENCODING_TYPE,X509_ENHANCED_KEY_USAGE,
                                             ref ekt,IntPtr.Zero,ref size)) {
             throw new CryptError(CryptWin32.GetLastErrorText(),CryptWin32.GetLastError());
           }
           encoded.Allocate(size);
-          if (!CryptWin32.CryptEncodeObject(ASN_ENCODING,X509_ENHANCED_KEY_USAGE,
+          if (!CryptWin32.CryptEncodeObject(CryptData.ANS1_ENCODING_TYPE,X509_ENHANCED_KEY_USAGE,
                                             ref ekt,encoded.Data,ref size)) {
             throw new CryptError(CryptWin32.GetLastErrorText(),CryptWin32.GetLastError());
           }

@@ -6,7 +6,6 @@ namespace Expand.Net
 {
   public class KeyUsageExtension:CertificateExtension
   {
-    const int ASN_ENCODING=0x00010001; // X509_ASN_ENCODING | PKCS_7_ASN_ENCODING
     const int X509_KEY_USAGE=14;
 
     int usage;
@@ -32,7 +31,7 @@ namespace Expand.Net
         int size=0;
         CryptData encoded=AllocateValue();
         // This first call passes no buffer, so it only reports the size needed for the encoding.
-        if (!CryptWin32.CryptEncodeObject(ASN_ENCODING,
+        if (!CryptWin32.CryptEncodeObject(CryptData.ANS1_ENCODING_TYPE,
                                           X509_KEY_USAGE,
                                           ref blob,IntPtr.Zero,ref size)) {
           throw new CryptError(CryptWin32.GetLastErrorText(),CryptWin32.GetLastError());
@@ -40,7 +39,7 @@ namespace Expand.Net
         encoded.Allocate(size);
         // This second call fills the buffer. The size may come back smaller than the first call
         // reported, so Reduce trims to it.
-        if (!CryptWin32.CryptEncodeObject(ASN_ENCODING,
+        if (!CryptWin32.CryptEncodeObject(CryptData.ANS1_ENCODING_TYPE,
                                           X509_KEY_USAGE,
                                           ref blob,encoded.Data,ref size)) {
           throw new CryptError(CryptWin32.GetLastErrorText(),CryptWin32.GetLastError());
