@@ -139,7 +139,7 @@ namespace Expand.Net
             int dataLen = 0, ivEntry;
 
             certInfo = (CERT_INFO)Marshal.PtrToStructure(Context.pCertInfo, typeof(CERT_INFO));
-            pExt = CryptWin32.CertFindExtension(CryptApi.OID._CERT_ALT_NAME2, 
+            pExt = CryptWin32.CertFindExtension(CryptApi.OID.SUBJECT_ALT_NAME2, 
                 certInfo.cExtension, 
                 certInfo.rgExtension);
             if (pExt != IntPtr.Zero)
@@ -147,7 +147,7 @@ namespace Expand.Net
                 certExt = (CERT_EXTENSION)Marshal.PtrToStructure(pExt, typeof(CERT_EXTENSION));
                 if (CryptWin32.CryptDecodeObject(
                     CryptData.ANS1_ENCODING_TYPE,
-                    CryptApi.OID._CERT_ALT_NAME2,
+                    CryptApi.OID.SUBJECT_ALT_NAME2,
                     certExt.Value.pbData,
                     certExt.Value.cbData,
                     0,
@@ -158,7 +158,7 @@ namespace Expand.Net
                     {
                         CryptWin32.CryptDecodeObject(
                             CryptData.ANS1_ENCODING_TYPE,
-                            CryptApi.OID._CERT_ALT_NAME2,
+                            CryptApi.OID.SUBJECT_ALT_NAME2,
                             certExt.Value.pbData,
                             certExt.Value.cbData,
                             0,
@@ -557,18 +557,18 @@ namespace Expand.Net
                 signMessagePara.dwFlags = 0;
                 signMessagePara.dwInnerContentType = 0;
 
-                IntPtr pArr1 = Marshal.AllocHGlobal(IntPtr.Size);
-                IntPtr pArr2 = Marshal.AllocHGlobal(IntPtr.Size);
+                IntPtr toBeSigned = Marshal.AllocHGlobal(IntPtr.Size);
+                IntPtr toBeSignedSizes = Marshal.AllocHGlobal(IntPtr.Size);
                 try
                 {
-                    Marshal.WriteIntPtr(pArr1, data.Data);
-                    Marshal.WriteInt32(pArr2, data.DataSize);
+                    Marshal.WriteIntPtr(toBeSigned, data.Data);
+                    Marshal.WriteInt32(toBeSignedSizes, data.DataSize);
 
                     int sigSize = 0;
-                    if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, pArr1, pArr2, IntPtr.Zero, ref sigSize))
+                    if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, toBeSigned, toBeSignedSizes, IntPtr.Zero, ref sigSize))
                     {
                         CryptData cdSignature = new CryptData(sigSize);
-                        if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, pArr1, pArr2, 
+                        if (CryptWin32.CryptSignMessage(ref signMessagePara, detachedSignature, 1, toBeSigned, toBeSignedSizes, 
                             cdSignature.Data, ref sigSize))
                         {
                             cdSignature.Reduce(sigSize);
@@ -583,8 +583,8 @@ namespace Expand.Net
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(pArr2);
-                    Marshal.FreeHGlobal(pArr1);
+                    Marshal.FreeHGlobal(toBeSignedSizes);
+                    Marshal.FreeHGlobal(toBeSigned);
                 }
             }
             finally
