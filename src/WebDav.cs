@@ -92,7 +92,7 @@ namespace Expand.Net
                     // from the parent (propstat). This follows the multistatus layout response >
                     // propstat > prop.
                     if((node.ParentNode == null) || (node.ParentNode.ParentNode == null))
-                        throw new WebDavError("Bad server response", -201, Response.ToArray());
+                        throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     string uri = XmlUtils.GetNodeValueByName(node.ParentNode.ParentNode, "href", "DAV:");
                     int statusCode = ExtractStatusCode(XmlUtils.GetNodeValueByName(node.ParentNode, "status", "DAV:"));
                     string description = ExtractStatusDescription(
@@ -191,7 +191,7 @@ namespace Expand.Net
                 if ((node.LocalName == "prop") && (node.NamespaceURI == "DAV:"))
                 {
                     if((node.ParentNode == null) || (node.ParentNode.ParentNode == null))
-                        throw new WebDavError("Bad server response", -201, Response.ToArray());
+                        throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     WebDavLock theLock = new WebDavLock();
                     theLock.uri = XmlUtils.GetNodeValueByName(node.ParentNode.ParentNode, "href", "DAV:");
                     theLock.statusCode = ExtractStatusCode(XmlUtils.GetNodeValueByName(node.ParentNode, "status", "DAV:"));
@@ -234,7 +234,7 @@ namespace Expand.Net
                     // locktoken is required while the other fields are optional. An activelock
                     // with no locktoken makes the whole response count as malformed.
                     if (lockNode == null)
-                        throw new WebDavError("Bad server response", -201, Response.ToArray());
+                        throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     theLock.lockToken = XmlUtils.GetNodeValueByName(lockNode, "href", "DAV:");
 
                     // lock typr
@@ -329,12 +329,12 @@ namespace Expand.Net
             }
             catch(Exception ex)
             {
-                throw new WebDavError("Bad server response", -201, new string[] {ex.Message});
+                throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, new string[] {ex.Message});
             }
             // The root element is returned, whether or not an XML declaration or a comment
             // comes before it.
             if(dom.DocumentElement == null)
-                throw new WebDavError("Bad server response", -201);
+                throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode);
             return dom.DocumentElement;
         }
         //-------------
@@ -350,9 +350,9 @@ namespace Expand.Net
         private string GetPropertyValuesQuery(string[] propertyNames, string[] propertyValies)
         {
             if ((propertyNames == null) || (propertyValies == null))
-                throw new WebDavError("The property set is invalid", -202);
+                throw new WebDavError(WebDavError.PropertySetError, WebDavError.PropertySetErrorCode);
             if (propertyNames.Length != propertyValies.Length)
-                throw new WebDavError("The property set is invalid", -202);
+                throw new WebDavError(WebDavError.PropertySetError, WebDavError.PropertySetErrorCode);
             string davPrefix = NameSpaces.GetDavPrefix();
             string result = String.Empty;
             for (int i = 0; i < propertyNames.Length; i++)
@@ -370,7 +370,7 @@ namespace Expand.Net
             // check for internal errors
             foreach (WebDavProperty prop in properties)
                 if (prop.StatusCode >= (int)WebDavStatus.BadRequest)
-                    throw new WebDavError(string.Format("{0} - error occured while processing {1} {2}", prop.Description, prop.Uri, prop.Name), prop.StatusCode, Response.ToArray());
+                    throw new WebDavError(string.Format(WebDavError.MultiResponseError, prop.Description, prop.Uri, prop.Name), prop.StatusCode, Response.ToArray());
         }
         //-------------
         private void CheckMultiResponseError(WebDavLockList locks)
@@ -378,7 +378,7 @@ namespace Expand.Net
             // check for internal errors
             foreach (WebDavLock theLock in locks)
                 if (theLock.StatusCode >= (int)WebDavStatus.BadRequest)
-                    throw new WebDavError(string.Format("{0} - error occured while processing {1} {2}", theLock.Description, theLock.Uri, theLock.LockToken), theLock.StatusCode, Response.ToArray());
+                    throw new WebDavError(string.Format(WebDavError.MultiResponseError, theLock.Description, theLock.Uri, theLock.LockToken), theLock.StatusCode, Response.ToArray());
         }
         //-------------
         private string GetFullPropertyName(string name, string defaultNameSpace)
