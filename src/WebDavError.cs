@@ -27,7 +27,7 @@ namespace Expand.Net
     /// <summary>
     /// Used when no server response text is available.
     /// </summary>
-    public WebDavError(string message, int errorCode) : base(message, errorCode, (string[])null)
+    public WebDavError(string message, int errorCode) : base(message, errorCode, null)
     {
     }
 

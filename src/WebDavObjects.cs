@@ -241,9 +241,9 @@ namespace Expand.Net
       HeaderFieldList fieldList = new HeaderFieldList();
       HeaderFieldList.GetHeaderFieldList(0, header, fieldList);
       Clear();
-      webDavClass = HeaderFieldList.GetHeaderFieldValue((IList)header, fieldList, "DAV");
-      publicMethods = ParseMethods(HeaderFieldList.GetHeaderFieldValue((IList)header, fieldList, "Public"));
-      allowedMethods = ParseMethods(HeaderFieldList.GetHeaderFieldValue((IList)header, fieldList, "Allow"));
+      webDavClass = HeaderFieldList.GetHeaderFieldValue(header, fieldList, "DAV");
+      publicMethods = ParseMethods(HeaderFieldList.GetHeaderFieldValue(header, fieldList, "Public"));
+      allowedMethods = ParseMethods(HeaderFieldList.GetHeaderFieldValue(header, fieldList, "Allow"));
     }
 
     /// <summary>
