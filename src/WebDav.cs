@@ -347,11 +347,11 @@ namespace Expand.Net
             return result;
         }
         //-------------
-        private string GetPropertyValuesQuery(string[] propertyNames, string[] propertyValies)
+        private string GetPropertyValuesQuery(string[] propertyNames, string[] propertyValues)
         {
-            if ((propertyNames == null) || (propertyValies == null))
+            if ((propertyNames == null) || (propertyValues == null))
                 throw new WebDavError(WebDavError.PropertySetError, WebDavError.PropertySetErrorCode);
-            if (propertyNames.Length != propertyValies.Length)
+            if (propertyNames.Length != propertyValues.Length)
                 throw new WebDavError(WebDavError.PropertySetError, WebDavError.PropertySetErrorCode);
             string davPrefix = NameSpaces.GetDavPrefix();
             string result = String.Empty;
@@ -360,7 +360,7 @@ namespace Expand.Net
                 string name = GetFullPropertyName(propertyNames[i], davPrefix);
                 // Values are placed into the XML without escaping, so the caller must pass
                 // well-formed XML content.
-                result = result + "<" + name + ">" + propertyValies[i] + "</" + name + ">";
+                result = result + "<" + name + ">" + propertyValues[i] + "</" + name + ">";
             }
             return result;
         }
@@ -686,11 +686,11 @@ namespace Expand.Net
             WebDavPropertyList properties = new WebDavPropertyList(ResourceNameSpaces);
             InternalGetAllProperties(url, properties);
             ResourceProperties.Clear();
-            string previosUri = string.Empty;
+            string previousUri = string.Empty;
             // allprop returns one entry per property, in URI order. Only the first entry for each
             // URI is kept, compared case-insensitively, so each resource appears once.
             foreach (WebDavProperty prop in properties)
-                if (string.Compare(previosUri, prop.Uri, true, CultureInfo.InvariantCulture) != 0)
+                if (string.Compare(previousUri, prop.Uri, true, CultureInfo.InvariantCulture) != 0)
                 {
                     // create absolute URL if necessary
                     string uri = prop.Uri;
@@ -699,7 +699,7 @@ namespace Expand.Net
                     ResourceProperties.Add(new WebDavProperty(uri, prop.Name, prop.Value, prop.StatusCode, prop.Description));
                     // The raw href is stored, not the resolved one, so the duplicate check
                     // compares like with like.
-                    previosUri = prop.Uri;
+                    previousUri = prop.Uri;
                 }
         }
 
