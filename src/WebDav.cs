@@ -237,7 +237,7 @@ namespace Expand.Net
                         throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     theLock.lockToken = XmlUtils.GetNodeValueByName(lockNode, "href", "DAV:");
 
-                    // lock typr
+                    // lock type
                     lockNode = XmlUtils.GetNodeByName(node, "locktype", "DAV:");
                     if ((lockNode != null) && (lockNode.FirstChild != null))
                         theLock.lockType = lockNode.FirstChild.LocalName;
