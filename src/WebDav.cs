@@ -202,7 +202,6 @@ namespace Expand.Net
                     // lockdiscovery results with no active lock are dropped.
                     if (ParseActiveLockValues(theLock, node))
                         locks.Add(theLock);
-                    theLock = null;
                 }
                 else InternalParseActiveLocks(nameSpaces, locks, node);
             }
