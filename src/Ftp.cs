@@ -62,7 +62,7 @@ namespace Expand.Net
 		{
 			// The port is appended only when it is not 21, e.g. "host:2121", for proxy commands
 			// that name the target site.
-			if (Port == 21) return Server;
+			if (Port == FtpUtils.DefaultFtpPort) return Server;
 			return Server + ':' + Port.ToString();
 		}
 
@@ -465,7 +465,7 @@ namespace Expand.Net
 		/// <returns>Returns 21.</returns>
 		protected override int GetDefaultPort()
 		{
-			return 21;
+			return FtpUtils.DefaultFtpPort;
 		}
 
 		/// <summary>
@@ -634,7 +634,7 @@ namespace Expand.Net
 			EventHandler handler = (EventHandler) Events[customFtpProxy];
 			// The custom proxy type requires a handler. Without one, sign-in fails with code -200.
 			if (handler != null) handler(this, e);
-			else throw new FtpError("CustomFtpProxy event required but not assigned", -200);
+			else throw new FtpError(FtpError.CustomFtpProxyRequired, FtpError.CustomFtpProxyRequiredCode);
 		}
 
 
