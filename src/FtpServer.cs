@@ -228,7 +228,7 @@ namespace Expand.Net
       // LIST sends one line per entry in DirListingStyle, NLST the bare names.
       StringBuilder list = new StringBuilder();
       foreach (FtpFileInfo info in e.FileList)
-        list.Append((command == "LIST" ? info.Build(DirListingStyle) : info.FileName) + "\r\n");
+        list.Append((command == "LIST" ? info.Build(DirListingStyle) : info.FileName) + EOL);
       TransferData(connection, parameters, "file list", new MemoryStream(Translator.GetBytes(list.ToString(), DefaultCharSet)), false, false);
     }
 
@@ -537,7 +537,7 @@ namespace Expand.Net
       // Every line but the last reads "code-text" and the last "code text" (RFC 959).
       StringBuilder response = new StringBuilder();
       for (int i = 0; i < lines.Length - 1; i++)
-        response.Append(code + "-" + lines[i] + "\r\n");
+        response.Append(code + "-" + lines[i] + EOL);
       SendResponse(connection, command, response.ToString() + code + " " + lines[lines.Length - 1]);
     }
 
