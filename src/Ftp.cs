@@ -750,7 +750,7 @@ namespace Expand.Net
 			// The final line is dropped if it mentions HELP, so only the help body is returned.
 			if (Response.Count > 0)
 				if (Response[Response.Count-1].IndexOf("HELP") >= 0) Response.RemoveAt(Response.Count-1);
-			return (string[]) Response.ToArray();
+			return Response.ToArray();
 		}
 
 		/// <summary>
