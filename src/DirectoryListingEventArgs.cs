@@ -3,7 +3,7 @@ namespace Expand.Net
     using System;
 
     /// <summary>
-    /// Provides data for a <see cref="FtpClient.DirectoryListing"/> event.
+    /// Provides data for a <see cref="Ftp.DirectoryListing"/> event.
     /// </summary>
     public class DirectoryListingEventArgs : EventArgs
     {

@@ -1106,7 +1106,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;access&gt; setting.
+        /// DCP &lt;access&gt; setting.
         /// </summary>
         [DefaultValue("<all/>")]
         public string Access
@@ -1123,7 +1123,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;purpose&gt; setting.
+        /// DCP &lt;purpose&gt; setting.
         /// </summary>
         [DefaultValue("<admin/><other/><prov/>")]
         public string Purpose
@@ -1140,7 +1140,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;recipient&gt; setting.
+        /// DCP &lt;recipient&gt; setting.
         /// </summary>
         [DefaultValue("<ours/><public/><unrelated/>")]
         public string Recipient
@@ -1157,7 +1157,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;retention&gt; setting.
+        /// DCP &lt;retention&gt; setting.
         /// </summary>
         [DefaultValue("<indefinite/>")]
         public string Retention
