@@ -646,37 +646,33 @@ namespace Expand.Net
 
         private string GetServerDate()
         {
-            DateTime now = DateTime.UtcNow;
-            return now.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         }
 
         private void HandleGreeting(EppCommandConnection connection)
         {
-            using (MemoryStream memStream = new MemoryStream())
-            {
-                DataXmlCollection response = new DataXmlCollection();
-                response.Add(GetResponseTitle());
-                response.Add("<greeting>");
-                response.Add("<svID>" + ServerName + "</svID>");
-                response.Add("<svDate>" + GetServerDate() + "</svDate>");
-                response.Add("<svcMenu>");
-                response.Add("<version>" + Version + "</version>");
-                response.Add(GetResponseLanguages());
-                response.Add(GetManagedServices());
-                response.Add("</svcMenu>");
-                response.Add("<dcp>");
-                response.Add("<access>" + Access + "</access>");
-                response.Add("<statement>");
-                response.Add("<purpose>" + Purpose + "</purpose>");
-                response.Add("<recipient>" + Recipient + "</recipient>");
-                response.Add("<retention>" + Retention + "</retention>");
-                response.Add("</statement>");
-                response.Add("</dcp>");
-                response.Add("</greeting>");
-                response.Add("</epp>");
+            DataXmlCollection response = new DataXmlCollection();
+            response.Add(GetResponseTitle());
+            response.Add("<greeting>");
+            response.Add("<svID>" + ServerName + "</svID>");
+            response.Add("<svDate>" + GetServerDate() + "</svDate>");
+            response.Add("<svcMenu>");
+            response.Add("<version>" + Version + "</version>");
+            response.Add(GetResponseLanguages());
+            response.Add(GetManagedServices());
+            response.Add("</svcMenu>");
+            response.Add("<dcp>");
+            response.Add("<access>" + Access + "</access>");
+            response.Add("<statement>");
+            response.Add("<purpose>" + Purpose + "</purpose>");
+            response.Add("<recipient>" + Recipient + "</recipient>");
+            response.Add("<retention>" + Retention + "</retention>");
+            response.Add("</statement>");
+            response.Add("</dcp>");
+            response.Add("</greeting>");
+            response.Add("</epp>");
 
-                this.SendResponse(connection, response);
-            }
+            this.SendResponse(connection, response);
         }
 
         private void HandleLogin(EppCommandConnection connection, XmlNode command)

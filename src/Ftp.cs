@@ -193,8 +193,7 @@ namespace Expand.Net
 					dataConnection = new TcpClientConnection();
 					if (UseTls != ClientTlsMode.None) {
 						SendSilentCommand("PBSZ 0", new int[] {200});
-						string s = DataProtection ? "P" : "C";
-						SendSilentCommand("PROT " + s, new int[] {200});
+						SendSilentCommand("PROT " + (DataProtection ? "P" : "C"), new int[] {200});
 					}
 					SetDataPassiveMode(ref host, ref dataPort);
 					InitPassiveConnection(dataConnection, maxReadSize, dataSize, host, dataPort);
@@ -286,8 +285,7 @@ namespace Expand.Net
 					dataConnection = new TcpClientConnection();
 					if (UseTls != ClientTlsMode.None) {
 						SendSilentCommand("PBSZ 0", new int[] {200});
-						string s = DataProtection ? "P" : "C";
-						SendSilentCommand("PROT " + s, new int[] {200});
+						SendSilentCommand("PROT " + (DataProtection ? "P" : "C"), new int[] {200});
 					}
 					SetDataPassiveMode(ref host, ref dataPort);
 					// The source's total length is passed as the progress size, and progress
