@@ -1,6 +1,3 @@
-using System.Resources;
-using System.Net.Sockets;
-
 namespace Expand.Net
 {
     public sealed class HttpUtils
