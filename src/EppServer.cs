@@ -646,37 +646,33 @@ namespace Expand.Net
 
         private string GetServerDate()
         {
-            DateTime now = DateTime.UtcNow;
-            return now.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         }
 
         private void HandleGreeting(EppCommandConnection connection)
         {
-            using (MemoryStream memStream = new MemoryStream())
-            {
-                DataXmlCollection response = new DataXmlCollection();
-                response.Add(GetResponseTitle());
-                response.Add("<greeting>");
-                response.Add("<svID>" + ServerName + "</svID>");
-                response.Add("<svDate>" + GetServerDate() + "</svDate>");
-                response.Add("<svcMenu>");
-                response.Add("<version>" + Version + "</version>");
-                response.Add(GetResponseLanguages());
-                response.Add(GetManagedServices());
-                response.Add("</svcMenu>");
-                response.Add("<dcp>");
-                response.Add("<access>" + Access + "</access>");
-                response.Add("<statement>");
-                response.Add("<purpose>" + Purpose + "</purpose>");
-                response.Add("<recipient>" + Recipient + "</recipient>");
-                response.Add("<retention>" + Retention + "</retention>");
-                response.Add("</statement>");
-                response.Add("</dcp>");
-                response.Add("</greeting>");
-                response.Add("</epp>");
+            DataXmlCollection response = new DataXmlCollection();
+            response.Add(GetResponseTitle());
+            response.Add("<greeting>");
+            response.Add("<svID>" + ServerName + "</svID>");
+            response.Add("<svDate>" + GetServerDate() + "</svDate>");
+            response.Add("<svcMenu>");
+            response.Add("<version>" + Version + "</version>");
+            response.Add(GetResponseLanguages());
+            response.Add(GetManagedServices());
+            response.Add("</svcMenu>");
+            response.Add("<dcp>");
+            response.Add("<access>" + Access + "</access>");
+            response.Add("<statement>");
+            response.Add("<purpose>" + Purpose + "</purpose>");
+            response.Add("<recipient>" + Recipient + "</recipient>");
+            response.Add("<retention>" + Retention + "</retention>");
+            response.Add("</statement>");
+            response.Add("</dcp>");
+            response.Add("</greeting>");
+            response.Add("</epp>");
 
-                this.SendResponse(connection, response);
-            }
+            this.SendResponse(connection, response);
         }
 
         private void HandleLogin(EppCommandConnection connection, XmlNode command)
@@ -1106,7 +1102,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;access&gt; setting.
+        /// DCP &lt;access&gt; setting.
         /// </summary>
         [DefaultValue("<all/>")]
         public string Access
@@ -1123,7 +1119,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;purpose&gt; setting.
+        /// DCP &lt;purpose&gt; setting.
         /// </summary>
         [DefaultValue("<admin/><other/><prov/>")]
         public string Purpose
@@ -1140,7 +1136,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;recipient&gt; setting.
+        /// DCP &lt;recipient&gt; setting.
         /// </summary>
         [DefaultValue("<ours/><public/><unrelated/>")]
         public string Recipient
@@ -1157,7 +1153,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// DTC &lt;retention&gt; setting.
+        /// DCP &lt;retention&gt; setting.
         /// </summary>
         [DefaultValue("<indefinite/>")]
         public string Retention

@@ -62,7 +62,7 @@ namespace Expand.Net
 		{
 			// The port is appended only when it is not 21, e.g. "host:2121", for proxy commands
 			// that name the target site.
-			if (Port == 21) return Server;
+			if (Port == FtpUtils.DefaultFtpPort) return Server;
 			return Server + ':' + Port.ToString();
 		}
 
@@ -193,8 +193,7 @@ namespace Expand.Net
 					dataConnection = new TcpClientConnection();
 					if (UseTls != ClientTlsMode.None) {
 						SendSilentCommand("PBSZ 0", new int[] {200});
-						string s = DataProtection ? "P" : "C";
-						SendSilentCommand("PROT " + s, new int[] {200});
+						SendSilentCommand("PROT " + (DataProtection ? "P" : "C"), new int[] {200});
 					}
 					SetDataPassiveMode(ref host, ref dataPort);
 					InitPassiveConnection(dataConnection, maxReadSize, dataSize, host, dataPort);
@@ -286,8 +285,7 @@ namespace Expand.Net
 					dataConnection = new TcpClientConnection();
 					if (UseTls != ClientTlsMode.None) {
 						SendSilentCommand("PBSZ 0", new int[] {200});
-						string s = DataProtection ? "P" : "C";
-						SendSilentCommand("PROT " + s, new int[] {200});
+						SendSilentCommand("PROT " + (DataProtection ? "P" : "C"), new int[] {200});
 					}
 					SetDataPassiveMode(ref host, ref dataPort);
 					// The source's total length is passed as the progress size, and progress
@@ -465,7 +463,7 @@ namespace Expand.Net
 		/// <returns>Returns 21.</returns>
 		protected override int GetDefaultPort()
 		{
-			return 21;
+			return FtpUtils.DefaultFtpPort;
 		}
 
 		/// <summary>
@@ -634,7 +632,7 @@ namespace Expand.Net
 			EventHandler handler = (EventHandler) Events[customFtpProxy];
 			// The custom proxy type requires a handler. Without one, sign-in fails with code -200.
 			if (handler != null) handler(this, e);
-			else throw new FtpError("CustomFtpProxy event required but not assigned", -200);
+			else throw new FtpError(FtpError.CustomFtpProxyRequired, FtpError.CustomFtpProxyRequiredCode);
 		}
 
 
@@ -750,7 +748,7 @@ namespace Expand.Net
 			// The final line is dropped if it mentions HELP, so only the help body is returned.
 			if (Response.Count > 0)
 				if (Response[Response.Count-1].IndexOf("HELP") >= 0) Response.RemoveAt(Response.Count-1);
-			return (string[]) Response.ToArray();
+			return Response.ToArray();
 		}
 
 		/// <summary>

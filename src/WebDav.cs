@@ -92,7 +92,7 @@ namespace Expand.Net
                     // from the parent (propstat). This follows the multistatus layout response >
                     // propstat > prop.
                     if((node.ParentNode == null) || (node.ParentNode.ParentNode == null))
-                        throw new WebDavError("Bad server response", -201, Response.ToArray());
+                        throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     string uri = XmlUtils.GetNodeValueByName(node.ParentNode.ParentNode, "href", "DAV:");
                     int statusCode = ExtractStatusCode(XmlUtils.GetNodeValueByName(node.ParentNode, "status", "DAV:"));
                     string description = ExtractStatusDescription(
@@ -191,7 +191,7 @@ namespace Expand.Net
                 if ((node.LocalName == "prop") && (node.NamespaceURI == "DAV:"))
                 {
                     if((node.ParentNode == null) || (node.ParentNode.ParentNode == null))
-                        throw new WebDavError("Bad server response", -201, Response.ToArray());
+                        throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     WebDavLock theLock = new WebDavLock();
                     theLock.uri = XmlUtils.GetNodeValueByName(node.ParentNode.ParentNode, "href", "DAV:");
                     theLock.statusCode = ExtractStatusCode(XmlUtils.GetNodeValueByName(node.ParentNode, "status", "DAV:"));
@@ -202,7 +202,6 @@ namespace Expand.Net
                     // lockdiscovery results with no active lock are dropped.
                     if (ParseActiveLockValues(theLock, node))
                         locks.Add(theLock);
-                    theLock = null;
                 }
                 else InternalParseActiveLocks(nameSpaces, locks, node);
             }
@@ -234,10 +233,10 @@ namespace Expand.Net
                     // locktoken is required while the other fields are optional. An activelock
                     // with no locktoken makes the whole response count as malformed.
                     if (lockNode == null)
-                        throw new WebDavError("Bad server response", -201, Response.ToArray());
+                        throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, Response.ToArray());
                     theLock.lockToken = XmlUtils.GetNodeValueByName(lockNode, "href", "DAV:");
 
-                    // lock typr
+                    // lock type
                     lockNode = XmlUtils.GetNodeByName(node, "locktype", "DAV:");
                     if ((lockNode != null) && (lockNode.FirstChild != null))
                         theLock.lockType = lockNode.FirstChild.LocalName;
@@ -329,12 +328,12 @@ namespace Expand.Net
             }
             catch(Exception ex)
             {
-                throw new WebDavError("Bad server response", -201, new string[] {ex.Message});
+                throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode, new string[] {ex.Message});
             }
             // The root element is returned, whether or not an XML declaration or a comment
             // comes before it.
             if(dom.DocumentElement == null)
-                throw new WebDavError("Bad server response", -201);
+                throw new WebDavError(WebDavError.ResponseError, WebDavError.ResponseErrorCode);
             return dom.DocumentElement;
         }
         //-------------
@@ -347,12 +346,12 @@ namespace Expand.Net
             return result;
         }
         //-------------
-        private string GetPropertyValuesQuery(string[] propertyNames, string[] propertyValies)
+        private string GetPropertyValuesQuery(string[] propertyNames, string[] propertyValues)
         {
-            if ((propertyNames == null) || (propertyValies == null))
-                throw new WebDavError("The property set is invalid", -202);
-            if (propertyNames.Length != propertyValies.Length)
-                throw new WebDavError("The property set is invalid", -202);
+            if ((propertyNames == null) || (propertyValues == null))
+                throw new WebDavError(WebDavError.PropertySetError, WebDavError.PropertySetErrorCode);
+            if (propertyNames.Length != propertyValues.Length)
+                throw new WebDavError(WebDavError.PropertySetError, WebDavError.PropertySetErrorCode);
             string davPrefix = NameSpaces.GetDavPrefix();
             string result = String.Empty;
             for (int i = 0; i < propertyNames.Length; i++)
@@ -360,7 +359,7 @@ namespace Expand.Net
                 string name = GetFullPropertyName(propertyNames[i], davPrefix);
                 // Values are placed into the XML without escaping, so the caller must pass
                 // well-formed XML content.
-                result = result + "<" + name + ">" + propertyValies[i] + "</" + name + ">";
+                result = result + "<" + name + ">" + propertyValues[i] + "</" + name + ">";
             }
             return result;
         }
@@ -370,7 +369,7 @@ namespace Expand.Net
             // check for internal errors
             foreach (WebDavProperty prop in properties)
                 if (prop.StatusCode >= (int)WebDavStatus.BadRequest)
-                    throw new WebDavError(string.Format("{0} - error occured while processing {1} {2}", prop.Description, prop.Uri, prop.Name), prop.StatusCode, Response.ToArray());
+                    throw new WebDavError(string.Format(WebDavError.MultiResponseError, prop.Description, prop.Uri, prop.Name), prop.StatusCode, Response.ToArray());
         }
         //-------------
         private void CheckMultiResponseError(WebDavLockList locks)
@@ -378,7 +377,7 @@ namespace Expand.Net
             // check for internal errors
             foreach (WebDavLock theLock in locks)
                 if (theLock.StatusCode >= (int)WebDavStatus.BadRequest)
-                    throw new WebDavError(string.Format("{0} - error occured while processing {1} {2}", theLock.Description, theLock.Uri, theLock.LockToken), theLock.StatusCode, Response.ToArray());
+                    throw new WebDavError(string.Format(WebDavError.MultiResponseError, theLock.Description, theLock.Uri, theLock.LockToken), theLock.StatusCode, Response.ToArray());
         }
         //-------------
         private string GetFullPropertyName(string name, string defaultNameSpace)
@@ -686,11 +685,11 @@ namespace Expand.Net
             WebDavPropertyList properties = new WebDavPropertyList(ResourceNameSpaces);
             InternalGetAllProperties(url, properties);
             ResourceProperties.Clear();
-            string previosUri = string.Empty;
+            string previousUri = string.Empty;
             // allprop returns one entry per property, in URI order. Only the first entry for each
             // URI is kept, compared case-insensitively, so each resource appears once.
             foreach (WebDavProperty prop in properties)
-                if (string.Compare(previosUri, prop.Uri, true, CultureInfo.InvariantCulture) != 0)
+                if (string.Compare(previousUri, prop.Uri, true, CultureInfo.InvariantCulture) != 0)
                 {
                     // create absolute URL if necessary
                     string uri = prop.Uri;
@@ -699,7 +698,7 @@ namespace Expand.Net
                     ResourceProperties.Add(new WebDavProperty(uri, prop.Name, prop.Value, prop.StatusCode, prop.Description));
                     // The raw href is stored, not the resolved one, so the duplicate check
                     // compares like with like.
-                    previosUri = prop.Uri;
+                    previousUri = prop.Uri;
                 }
         }
 
