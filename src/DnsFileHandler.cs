@@ -81,7 +81,7 @@ namespace Expand.Net
 			lock (this)
 			{
 				string fileName = GetZoneFilePath(HandedZonesPath, EncodeFileName(e.Name));
-				if (System.IO.File.Exists(fileName))
+				if (File.Exists(fileName))
 				{
 					using (Stream stream = new FileStream(fileName,FileMode.Open,FileAccess.Read,FileShare.Read))
 					{
@@ -104,7 +104,7 @@ namespace Expand.Net
 			lock (this)
 			{
 				string fileName = GetZoneFilePath(CachedZonesPath, EncodeCacheFileName(e.Name,e.RecordType));
-				if (System.IO.File.Exists(fileName))
+				if (File.Exists(fileName))
 				{
 					FileInfo fileInfo = new FileInfo(fileName);
 					using (Stream stream = new FileStream(fileName,FileMode.Open,FileAccess.Read,FileShare.Read))
@@ -131,7 +131,7 @@ namespace Expand.Net
 				string fileName = GetZoneFilePath(CachedZonesPath, EncodeCacheFileName(e.Name,e.RecordType));
 				// The folder is created on the first write. Reads and deletes only check whether
 				// the file exists.
-				System.IO.Directory.CreateDirectory(CachedZonesPath);
+				Directory.CreateDirectory(CachedZonesPath);
 
 				using (Stream stream = new FileStream(fileName,FileMode.Create,FileAccess.Write,FileShare.Read))
 				{
@@ -148,9 +148,9 @@ namespace Expand.Net
 			lock (this)
 			{
 				string fileName = GetZoneFilePath(CachedZonesPath, EncodeCacheFileName(e.Name,e.RecordType));
-				if (System.IO.File.Exists(fileName))
+				if (File.Exists(fileName))
 				{
-					System.IO.File.Delete(fileName);
+					File.Delete(fileName);
 				}
 			}
 		}
