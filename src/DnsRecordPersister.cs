@@ -41,7 +41,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsARecord result = (DnsARecord)(base.LoadRecord(parameters));
+			DnsARecord result = (DnsARecord)base.LoadRecord(parameters);
 			result.IPAddress = parameters[3];
 			return result;
 		}
@@ -49,7 +49,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			destination.Add(((DnsARecord)(record)).IPAddress);
+			destination.Add(((DnsARecord)record).IPAddress);
 		}
 	}
 
@@ -66,7 +66,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsNSRecord result = (DnsNSRecord)(base.LoadRecord(parameters));
+			DnsNSRecord result = (DnsNSRecord)base.LoadRecord(parameters);
 			result.NameServer = parameters[3];
 			return result;
 		}
@@ -74,7 +74,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			destination.Add(((DnsNSRecord)(record)).NameServer);
+			destination.Add(((DnsNSRecord)record).NameServer);
 		}
 	}
 
@@ -91,7 +91,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsCNAMERecord result = (DnsCNAMERecord)(base.LoadRecord(parameters));
+			DnsCNAMERecord result = (DnsCNAMERecord)base.LoadRecord(parameters);
 			result.PrimaryName = parameters[3];
 			return result;
 		}
@@ -99,7 +99,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			destination.Add(((DnsCNAMERecord)(record)).PrimaryName);
+			destination.Add(((DnsCNAMERecord)record).PrimaryName);
 		}
 	}
 
@@ -120,7 +120,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsSOARecord result = (DnsSOARecord)(base.LoadRecord(parameters));
+			DnsSOARecord result = (DnsSOARecord)base.LoadRecord(parameters);
 			result.PrimaryNameServer = parameters[3];
 			result.ResponsibleMailbox = parameters[4];
 			// Numeric fields that cannot be parsed become 0 and do not throw.
@@ -135,7 +135,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			DnsSOARecord soaRecord = (DnsSOARecord)(record);
+			DnsSOARecord soaRecord = (DnsSOARecord)record;
 			destination.Add(soaRecord.PrimaryNameServer);
 			destination.Add(soaRecord.ResponsibleMailbox);
 			destination.Add(soaRecord.SerialNumber.ToString());
@@ -159,7 +159,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsPTRRecord result = (DnsPTRRecord)(base.LoadRecord(parameters));
+			DnsPTRRecord result = (DnsPTRRecord)base.LoadRecord(parameters);
 			result.DomainName = parameters[3];
 			return result;
 		}
@@ -167,7 +167,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			destination.Add(((DnsPTRRecord)(record)).DomainName);
+			destination.Add(((DnsPTRRecord)record).DomainName);
 		}
 
 	}
@@ -188,7 +188,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsMXRecord result = (DnsMXRecord)(base.LoadRecord(parameters));
+			DnsMXRecord result = (DnsMXRecord)base.LoadRecord(parameters);
 			result.Preference = StringUtils.StrToIntDef(parameters[3],1);
 			result.MailServer = parameters[4];
 			return result;
@@ -197,7 +197,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			DnsMXRecord mxRecord = (DnsMXRecord)(record);
+			DnsMXRecord mxRecord = (DnsMXRecord)record;
 			destination.Add(mxRecord.Preference.ToString());
 			destination.Add(mxRecord.MailServer);
 		}
@@ -217,7 +217,7 @@ namespace Expand.Net
 			{
 				throw new DnsServerError(DnsError.BadMessageFormatIncompletedHeader);
 			}
-			DnsTXTRecord result = (DnsTXTRecord)(base.LoadRecord(parameters));
+			DnsTXTRecord result = (DnsTXTRecord)base.LoadRecord(parameters);
 			result.Text = parameters[3];
 			return result;
 		}
@@ -225,7 +225,7 @@ namespace Expand.Net
 		public override void SaveRecord(DnsRecord record, DataStringCollection destination)
 		{
 			base.SaveRecord(record,destination);
-			destination.Add(((DnsTXTRecord)(record)).Text);
+			destination.Add(((DnsTXTRecord)record).Text);
 		}
 	}
 }
