@@ -38,14 +38,12 @@ namespace Expand.Net
 
     private void FillAInfo(DnsRecordList recordList)
     {
-      DnsRecord r;
-      DnsARecord a;
       for(int i=0; i < recordList.Count; i++)
       {
-        r = recordList[i];
+        DnsRecord r = recordList[i];
         if (r is DnsARecord)
         {
-          a = (DnsARecord)r;
+          DnsARecord a = (DnsARecord)r;
           Hosts.Add(new HostInfo(a.IPAddress, a.Name));
         }
       }
@@ -53,16 +51,14 @@ namespace Expand.Net
 
     private void FillMXInfo()
     {
-      DnsMXRecord m;
-      HostInfo h;
       for(int i=0; i < Response.Answers.Count; i++)
       {
-        m = (Response.Answers[i] as DnsMXRecord);
+        DnsMXRecord m = Response.Answers[i] as DnsMXRecord;
         if (m != null)
         {
           // Hosts must already hold the A records from the additional section, so FillAInfo has to
           // run before this; mail servers with no matching host get an empty address.
-          h = Hosts[m.MailServer];
+          HostInfo h = Hosts[m.MailServer];
           MailServerInfo item = new MailServerInfo(
             h != null ? h.IPAddress : String.Empty, 
             m.MailServer, 
