@@ -29,8 +29,7 @@ namespace Expand.Net
     {
       // Both spaces and commas separate entries; duplicates and empty parts from adjacent or
       // trailing separators are dropped.
-      string[] parts = values.Split(new char[] {' ', ','});
-      foreach(string name in parts)
+      foreach(string name in values.Split(new char[] {' ', ','}))
       {
         if ((name.Length > 0) && (list.IndexOf(name) < 0)) list.Add(name);
       }
@@ -318,8 +317,7 @@ namespace Expand.Net
       RegistryKey interfacesKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\");
       if (interfacesKey != null) 
       {
-        string[] interfaceNames = interfacesKey.GetSubKeyNames();
-        foreach(string ifName in interfaceNames)
+        foreach(string ifName in interfacesKey.GetSubKeyNames())
         {
           RegistryKey interfaceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\" + ifName);
           if (interfaceKey != null) 
