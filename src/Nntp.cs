@@ -63,9 +63,9 @@ namespace Expand.Net
 			// One info object is reused and overwritten for every line, so handlers see the same
 			// instance each time.
 			NewsGroupInfo info = new NewsGroupInfo();
-			foreach (string i in Response)
+			foreach (string line in Response)
 			{
-				string[] words = StringUtils.ExtractWords(i, new char[] { ' ', '\t' });
+				string[] words = StringUtils.ExtractWords(line, new char[] { ' ', '\t' });
 				info.GroupName = (words.Length > 0) ? words[0] : string.Empty;
 				info.LastArticle = (words.Length > 1) ? StringUtils.StrToIntDef(words[1], 0) : 0;
 				info.FirstArticle = (words.Length > 2) ? StringUtils.StrToIntDef(words[2], 0) : 0;
@@ -74,7 +74,7 @@ namespace Expand.Net
 				info.AllowPost = (words.Length > 3) ? words[3].Trim().ToUpper(CultureInfo.InvariantCulture) == "Y" : false;
 				OnGetGroupInfo(new GroupInfoEventArgs(info));
 				if (details)
-					list.Add(i);
+					list.Add(line);
 				else
 					list.Add(info.GroupName);
 			}
@@ -90,24 +90,24 @@ namespace Expand.Net
 			string subject = string.Empty, from = string.Empty, date = string.Empty, messageID = string.Empty;
 			string[] references = null;
 
-			foreach (string i in Response)
+			foreach (string overviewLine in Response)
 			{				
 				// Fields are split on tabs only; fields 0 to 7 are number, subject, from, date,
 				// message id, references, size and lines.
-				string[] data = i.Split('\t');
+				string[] fields = overviewLine.Split('\t');
 
 				// Lines with fewer than eight fields still raise an event, with all parsed values
 				// reset.
-				if (data.Length >= 8)
+				if (fields.Length >= 8)
 				{
-					articleNo = StringUtils.StrToIntDef(data[0].Trim(), 0);
-					subject = MailMessage.DecodeField(data[1].Trim(), string.Empty);
-					from = MailMessage.DecodeEmail(data[2].Trim(), string.Empty);			
-					date = data[3].Trim();
-					messageID = data[4].Trim();
-					references = StringUtils.GetStringArray(data[5].Trim(), ' ');
-					size = StringUtils.StrToInt64Def(data[6].Trim(), 0);
-					lines = StringUtils.StrToIntDef(data[7].Trim(), 0);              
+					articleNo = StringUtils.StrToIntDef(fields[0].Trim(), 0);
+					subject = MailMessage.DecodeField(fields[1].Trim(), string.Empty);
+					from = MailMessage.DecodeEmail(fields[2].Trim(), string.Empty);			
+					date = fields[3].Trim();
+					messageID = fields[4].Trim();
+					references = StringUtils.GetStringArray(fields[5].Trim(), ' ');
+					size = StringUtils.StrToInt64Def(fields[6].Trim(), 0);
+					lines = StringUtils.StrToIntDef(fields[7].Trim(), 0);              
 				}
 				else
 				{					
@@ -120,7 +120,7 @@ namespace Expand.Net
 					size = 0;
 					lines = 0;
 				}
-				OnGroupOverviewing(new GroupOverviewEventArgs(articleNo, subject, from, date, messageID, references, size, lines, i));
+				OnGroupOverviewing(new GroupOverviewEventArgs(articleNo, subject, from, date, messageID, references, size, lines, overviewLine));
 			}
 		}
 
@@ -729,8 +729,8 @@ namespace Expand.Net
 			// All CHECK commands are sent before any reply is read, so replies are collected in
 			// Response in order.
 			Response.Clear();
-			foreach (string i in messageIds)
-				SendCommand("CHECK " + NntpUtils.GetNormMessageID(i));
+			foreach (string messageID in messageIds)
+				SendCommand("CHECK " + NntpUtils.GetNormMessageID(messageID));
 
 			// GetResponseCode reports code 10 once this many lines have arrived.
 			responseLinesNeeded = messageIds.Length;
