@@ -23,16 +23,16 @@ namespace Expand.Net {
     /// Dots in group names become underscores; the directory is created on first use.
     /// </summary>
     private string GetGroupPath(String groupName) {
-      String Result = FileUtils.AddTrailingBackSlash(RootDir);
+      String result = FileUtils.AddTrailingBackSlash(RootDir);
       if (!StringUtils.IsEmpty(groupName)) {
-        Result += groupName.Replace('.', '_');
+        result += groupName.Replace('.', '_');
       }
       lock (this) {
-        if (!Directory.Exists(Result)) {
-          Directory.CreateDirectory(Result);
+        if (!Directory.Exists(result)) {
+          Directory.CreateDirectory(result);
         }
       }
-      return Result;
+      return result;
     }
 
     /// <summary>
@@ -40,25 +40,25 @@ namespace Expand.Net {
     /// exactly two parts, a number under 1 or an empty id give null.
     /// </summary>
     private NntpArticleItem CreateArticleItem(String fileName) {
-      String[] Words = StringUtils.ExtractWords(Path.GetFileNameWithoutExtension(fileName), new char[] { '_' });
-      if (Words.Length != 2) {
+      String[] words = StringUtils.ExtractWords(Path.GetFileNameWithoutExtension(fileName), new char[] { '_' });
+      if (words.Length != 2) {
         return null;
       }
-      int ArticleNo = StringUtils.StrToIntDef(Words[0], 0);
-      String MessageID = Encoder.Decode(Words[1].Replace('-', '/'), EncodeMethod.Base64);
-      if (ArticleNo < 1 || StringUtils.IsEmpty(MessageID)) {
+      int articleNo = StringUtils.StrToIntDef(words[0], 0);
+      String messageID = Encoder.Decode(words[1].Replace('-', '/'), EncodeMethod.Base64);
+      if (articleNo < 1 || StringUtils.IsEmpty(messageID)) {
         return null;
       }
-      return new NntpArticleItem(ArticleNo, MessageID);
+      return new NntpArticleItem(articleNo, messageID);
     }
 
     private void CollectArticles(NntpArticleList articles, String path, DateTime date, Boolean gmt) {
-      foreach (String FileName in Directory.GetFileSystemEntries(path, "*.MSG")) {
-        FileInfo Info = new FileInfo(FileName);
-        if ((gmt ? Info.LastWriteTimeUtc : Info.LastWriteTime) >= date) {
-          NntpArticleItem Item = CreateArticleItem(FileName);
-          if (Item != null) {
-            articles.Add(Item);
+      foreach (String fileName in Directory.GetFileSystemEntries(path, "*.MSG")) {
+        FileInfo info = new FileInfo(fileName);
+        if ((gmt ? info.LastWriteTimeUtc : info.LastWriteTime) >= date) {
+          NntpArticleItem item = CreateArticleItem(fileName);
+          if (item != null) {
+            articles.Add(item);
           }
         }
       }
@@ -71,67 +71,67 @@ namespace Expand.Net {
     }
 
     private void DoGetGroupInfo(object sender, NntpGetGroupInfoEventArgs e) {
-      String Path = GetGroupPath(e.Group.Name);
-      NntpArticleList Articles = new NntpArticleList();
-      CollectArticles(Articles, Path, DateTime.MinValue, false);
-      e.ArticleCount = Articles.Count;
+      String groupPath = GetGroupPath(e.Group.Name);
+      NntpArticleList articles = new NntpArticleList();
+      CollectArticles(articles, groupPath, DateTime.MinValue, false);
+      e.ArticleCount = articles.Count;
       // Zero for both when the group has no articles.
       e.FirstArticle = 0;
       e.LastArticle = 0;
-      if (Articles.Count > 0) {
-        Articles.Sort();
-        e.FirstArticle = Articles[0].ArticleNo;
-        e.LastArticle = Articles[Articles.Count - 1].ArticleNo;
+      if (articles.Count > 0) {
+        articles.Sort();
+        e.FirstArticle = articles[0].ArticleNo;
+        e.LastArticle = articles[articles.Count - 1].ArticleNo;
       }
     }
 
     private void DoGetArticles(object sender, NntpGetArticlesEventArgs e) {
-      String Path = GetGroupPath(e.Group.Name);
-      CollectArticles(e.Articles, Path, e.Date, e.GMT);
+      String groupPath = GetGroupPath(e.Group.Name);
+      CollectArticles(e.Articles, groupPath, e.Date, e.GMT);
     }
 
     private void DoGetArticleSource(object sender, NntpGetArticleSourceEventArgs e) {
-      String Path = GetGroupPath(e.Group.Name);
-      NntpArticleList Articles = new NntpArticleList();
-      CollectArticles(Articles, Path, DateTime.MinValue, false);
-      NntpArticleItem Item = null;
+      String groupPath = GetGroupPath(e.Group.Name);
+      NntpArticleList articles = new NntpArticleList();
+      CollectArticles(articles, groupPath, DateTime.MinValue, false);
+      NntpArticleItem item = null;
       if (e.ArticleNo > 0) {
-        Item = Articles.FindArticle(e.ArticleNo);
+        item = articles.FindArticle(e.ArticleNo);
       }
       else if (!StringUtils.IsEmpty(e.MessageID)) {
-        Item = Articles.FindArticle(e.MessageID);
+        item = articles.FindArticle(e.MessageID);
       }
-      if (Item == null) {
+      if (item == null) {
         e.Success = false;
         return;
       }
       // Number and id are taken from the stored file so the reply carries both even if only one
       // was asked for.
-      e.ArticleNo = Item.ArticleNo;
-      e.MessageID = Item.MessageID;
-      using (FileStream Source = new FileStream(FileUtils.AddTrailingBackSlash(Path) +
+      e.ArticleNo = item.ArticleNo;
+      e.MessageID = item.MessageID;
+      using (FileStream source = new FileStream(FileUtils.AddTrailingBackSlash(groupPath) +
         GenerateArticleName(e.ArticleNo, e.MessageID), FileMode.Open, FileAccess.Read,
         FileShare.Read)) {
-        e.ArticleSource.LoadFromStream(Source);
+        e.ArticleSource.LoadFromStream(source);
       }
       e.Success = true;
     }
 
     private void DoArticleReceived(object sender, NntpArticleReceivedEventArgs e) {
-      String Path = FileUtils.AddTrailingBackSlash(GetGroupPath(e.Group.Name));
+      String groupPath = FileUtils.AddTrailingBackSlash(GetGroupPath(e.Group.Name));
       // Lock keeps counter increments and file creation from racing between connections.
       lock (this) {
-        int TryCount = 0;
+        int tryCount = 0;
         do {
           counter++;
-          String FileName = Path + GenerateArticleName(counter, e.MessageID);
+          String fileName = groupPath + GenerateArticleName(counter, e.MessageID);
           try {
-            if (Directory.GetFiles(Path, counter.ToString("0000000") + "_*.MSG").Length == 0) {
+            if (Directory.GetFiles(groupPath, counter.ToString("0000000") + "_*.MSG").Length == 0) {
               // CreateNew fails when the file already exists, so a name taken meanwhile is skipped
               // rather than overwritten.
-              using (Stream Destination = new FileStream(FileName, FileMode.CreateNew,
+              using (Stream destination = new FileStream(fileName, FileMode.CreateNew,
                 FileAccess.Write)) {
-                e.ArticleSource.SaveToStream(Destination);
+                e.ArticleSource.SaveToStream(destination);
                 e.Success = true;
                 return;
               }
@@ -140,8 +140,8 @@ namespace Expand.Net {
           catch (IOException) {
             // continue searching
           }
-          TryCount++;
-        } while (TryCount <= MaxTryCount);
+          tryCount++;
+        } while (tryCount <= MaxTryCount);
         // Reached after MaxTryCount + 1 failed names.
         throw new Exception("Cannot save new message");
       }
