@@ -188,13 +188,13 @@ namespace Expand.Net {
       }
     }
 
-    [System.ComponentModel.DefaultValue("")]
+    [DefaultValue("")]
     public string RootDir {
       get { return rootDir; }
       set { lock (this) { rootDir = value; } }
     }
 
-    [System.ComponentModel.DefaultValue(0)]
+    [DefaultValue(0)]
     public int Counter {
       get { return counter; }
       set { lock (this) { counter = value; } }
