@@ -261,9 +261,9 @@ namespace Expand.Net
 		public void Authenticate()
 		{
 			// 281 means the user name alone was accepted; 381 asks for the password.
-			int[] Responses = {281,381};
-			SendCommandSync("AUTHINFO USER {0}", Responses, new object[] {UserName});
-			if (LastResponseCode == Responses[1])
+			int[] responses = {281,381};
+			SendCommandSync("AUTHINFO USER {0}", responses, new object[] {UserName});
+			if (LastResponseCode == responses[1])
 				SendCommandSync("AUTHINFO PASS {0}", new int[] { 281 }, new object[] {Password});
 		}
 
