@@ -29,8 +29,7 @@ namespace Expand.Net
     {
       // Both spaces and commas separate entries; duplicates and empty parts from adjacent or
       // trailing separators are dropped.
-      string[] parts = values.Split(new char[] {' ', ','});
-      foreach(string name in parts)
+      foreach(string name in values.Split(new char[] {' ', ','}))
       {
         if ((name.Length > 0) && (list.IndexOf(name) < 0)) list.Add(name);
       }
@@ -38,14 +37,12 @@ namespace Expand.Net
 
     private void FillAInfo(DnsRecordList recordList)
     {
-      DnsRecord r;
-      DnsARecord a;
       for(int i=0; i < recordList.Count; i++)
       {
-        r = recordList[i];
+        DnsRecord r = recordList[i];
         if (r is DnsARecord)
         {
-          a = (DnsARecord)r;
+          DnsARecord a = (DnsARecord)r;
           Hosts.Add(new HostInfo(a.IPAddress, a.Name));
         }
       }
@@ -53,16 +50,14 @@ namespace Expand.Net
 
     private void FillMXInfo()
     {
-      DnsMXRecord m;
-      HostInfo h;
       for(int i=0; i < Response.Answers.Count; i++)
       {
-        m = (Response.Answers[i] as DnsMXRecord);
+        DnsMXRecord m = Response.Answers[i] as DnsMXRecord;
         if (m != null)
         {
           // Hosts must already hold the A records from the additional section, so FillAInfo has to
           // run before this; mail servers with no matching host get an empty address.
-          h = Hosts[m.MailServer];
+          HostInfo h = Hosts[m.MailServer];
           MailServerInfo item = new MailServerInfo(
             h != null ? h.IPAddress : String.Empty, 
             m.MailServer, 
@@ -322,8 +317,7 @@ namespace Expand.Net
       RegistryKey interfacesKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\");
       if (interfacesKey != null) 
       {
-        string[] interfaceNames = interfacesKey.GetSubKeyNames();
-        foreach(string ifName in interfaceNames)
+        foreach(string ifName in interfacesKey.GetSubKeyNames())
         {
           RegistryKey interfaceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\" + ifName);
           if (interfaceKey != null) 
