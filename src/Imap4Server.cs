@@ -181,16 +181,16 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs);
-            if(0 != execArgs.MailBoxes.Count)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(0 != mailBoxesArgs.MailBoxes.Count)
             {
                 //  mailbox already exists
                 RaiseImapNoResponse(parameters, "Mailbox already exists");
             }
-            Imap4MailBoxEventArgs execArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
-            OnCreateMailBox(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MailBoxEventArgs createArgs = new Imap4MailBoxEventArgs(connection, words[0]);
+            OnCreateMailBox(createArgs);
+            if(!createArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -214,16 +214,16 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist -- access denied
                 RaiseImapNoResponse(parameters, "Access denied");
             }
-            Imap4MailBoxEventArgs execArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
-            OnDeleteMailBox(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MailBoxEventArgs deleteArgs = new Imap4MailBoxEventArgs(connection, words[0]);
+            OnDeleteMailBox(deleteArgs);
+            if(!deleteArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -249,24 +249,24 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs);
-            if(execArgs.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            execArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
-            OnGetMailBoxes(execArgs);
-            if(execArgs.MailBoxes.Count != 0)
+            mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 0)
             {
                 //  mailbox already exists
                 RaiseImapNoResponse(parameters, "Mailbox already exists");
             }
 
-            Imap4RenameMailBoxEventArgs execArgs2 = new Imap4RenameMailBoxEventArgs(connection, words[0], words[1]);
-            OnRenameMailBox(execArgs2);
-            if(!execArgs2.Success)
+            Imap4RenameMailBoxEventArgs renameArgs = new Imap4RenameMailBoxEventArgs(connection, words[0], words[1]);
+            OnRenameMailBox(renameArgs);
+            if(!renameArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -313,22 +313,22 @@ namespace Expand.Net
             string mailboxName = words[0];
             words = StringUtils.ExtractQuotedWords(words[1], ' ');  //  statusNames
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), mailboxName);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), mailboxName);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, mailboxName, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, mailboxName, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 //  permission denied -- may be secured mailbox
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, execArgs1.MailBoxes[0], execArgs2.Messages);
+            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, mailBoxesArgs.MailBoxes[0], messagesArgs.Messages);
             string response = CollectStatusResponse(mailBoxInfo, words);
             SendTaggedResponse(connection, "*", parameters.Command, response);
             SendTaggedResponse(connection, parameters, Imap4Server.OkResponse + " STATUS completed");
@@ -444,9 +444,9 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.appendInfo.MailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.appendInfo.MailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "[TRYCREATE] Mailbox does not exist");
@@ -945,30 +945,30 @@ namespace Expand.Net
                 RaiseImapNoResponse(parameters, "Mailbox is read-only");
             }
 
-            Imap4GetMailBoxesEventArgs mailBoxExecArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(mailBoxExecArgs);
-            if(mailBoxExecArgs.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 SendTaggedResponse(connection, parameters, "{0} {1} completed", new object[] { OkResponse, parameters.Command });
                 return;
             }
 
-            Imap4MessagesEventArgs execArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs);
-            if(!execArgs.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            Imap4MessageList removedMessages = execArgs.Messages.SelectByFlag(MailMessageFlags.Deleted);
+            Imap4MessageList removedMessages = messagesArgs.Messages.SelectByFlag(MailMessageFlags.Deleted);
             //  each EXPUNGE reply numbers the message as it stands after the ones reported before it
             int expunged = 0;
             foreach(Imap4MessageItem messageItem in removedMessages)
             {
-                Imap4MessageEventArgs deleteComand = new Imap4MessageEventArgs(connection, connection.CurrentMailBox, messageItem);
-                OnDeleteMessage(deleteComand);
+                Imap4MessageEventArgs deleteArgs = new Imap4MessageEventArgs(connection, connection.CurrentMailBox, messageItem);
+                OnDeleteMessage(deleteArgs);
 
-                if(!isClose && deleteComand.Success)
+                if(!isClose && deleteArgs.Success)
                 {
                     SendResponse(connection, parameters.Command, "* {0} EXPUNGE", new object[] { messageItem.ID - expunged++ });
                 }
@@ -995,18 +995,18 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist - access denied
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            execArgs1.MailBoxes[0].IsSubscribed = isSubscribe;
-            Imap4UpdateMailBoxEventArgs execArgs2 = new Imap4UpdateMailBoxEventArgs(connection, execArgs1.MailBoxes[0]);
-            OnUpdateMailBox(execArgs2);
-            if(!execArgs2.Success)
+            mailBoxesArgs.MailBoxes[0].IsSubscribed = isSubscribe;
+            Imap4UpdateMailBoxEventArgs updateArgs = new Imap4UpdateMailBoxEventArgs(connection, mailBoxesArgs.MailBoxes[0]);
+            OnUpdateMailBox(updateArgs);
+            if(!updateArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -1059,22 +1059,22 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, words[0], new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, words[0], new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 //  permission denied -- may be secured mailbox
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, execArgs1.MailBoxes[0], execArgs2.Messages);
+            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, mailBoxesArgs.MailBoxes[0], messagesArgs.Messages);
             DataStringCollection list = new DataStringCollection(DefaultCharSet);
             CollectMailBoxInfoResponse(mailBoxInfo, list);
 
@@ -1090,38 +1090,38 @@ namespace Expand.Net
             CheckConnectionState(connection, parameters, new Imap4ConnectionState[] {
                                  Imap4ConnectionState.Selected });
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "SEARCH error");
             }
 
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "SEARCH error");
             }
 
             string searchResult = "";
             int msgID = 1;
-            foreach(Imap4MessageItem message in execArgs2.Messages)
+            foreach(Imap4MessageItem message in messagesArgs.Messages)
             {
                 if(message.UID > -1)
                 {
-                    Imap4GetMessageSourceEventArgs execArgs3 = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
-                    OnGetMessageSource(execArgs3);
-                    if(execArgs3.Success)
+                    Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
+                    OnGetMessageSource(sourceArgs);
+                    if(sourceArgs.Success)
                     {
-                        Imap4SearchMessageEventArgs execArgs4 = new Imap4SearchMessageEventArgs(connection, parameters.Parameters, message, execArgs3.MessageSource);
-                        OnSearchMessage(execArgs4);
-                        if(!execArgs4.Handled)
+                        Imap4SearchMessageEventArgs searchArgs = new Imap4SearchMessageEventArgs(connection, parameters.Parameters, message, sourceArgs.MessageSource);
+                        OnSearchMessage(searchArgs);
+                        if(!searchArgs.Handled)
                         {
-                            CheckSearchCriteria(execArgs4);
+                            CheckSearchCriteria(searchArgs);
                         }
 
-                        if(execArgs4.Matches)
+                        if(searchArgs.Matches)
                         {
                             if(useUid)
                             {
@@ -1154,35 +1154,35 @@ namespace Expand.Net
                 RaiseImapError(parameters, "COPY parse error");
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "[TRYCREATE] Mailbox does not exist");
             }
 
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "COPY error");
             }
-            Imap4MessageList flaggedMessages = execArgs2.Messages.SelectMessages(words[0], useUid);
+            Imap4MessageList flaggedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
             foreach(Imap4MessageItem message in flaggedMessages)
             {
-                Imap4GetMessageSourceEventArgs execArgs3 = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
-                OnGetMessageSource(execArgs3);
-                if(execArgs3.Success)
+                Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
+                OnGetMessageSource(sourceArgs);
+                if(sourceArgs.Success)
                 {
-                    Imap4AppendMessageEventArgs execArgs4 = new Imap4AppendMessageEventArgs(connection, words[1], message.Flags, message.Date, execArgs3.MessageSource);
-                    OnAppendMessage(execArgs4);
-                    if(!execArgs4.Success)
+                    Imap4AppendMessageEventArgs appendArgs = new Imap4AppendMessageEventArgs(connection, words[1], message.Flags, message.Date, sourceArgs.MessageSource);
+                    OnAppendMessage(appendArgs);
+                    if(!appendArgs.Success)
                     {
                         RaiseImapNoResponse(parameters, "COPY error");
                     }
@@ -1221,20 +1221,20 @@ namespace Expand.Net
             bool silentMode = words[1].ToUpper(CultureInfo.InvariantCulture).IndexOf(".SILENT") > -1;
             MailMessageFlags flags = ImapUtils.GetImapMessageFlagsByStr(words[2].ToUpper(CultureInfo.InvariantCulture));
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "STORE error");
             }
 
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "STORE error");
             }
-            Imap4MessageList flaggedMessages = execArgs2.Messages.SelectMessages(words[0], useUid);
+            Imap4MessageList flaggedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
             foreach(Imap4MessageItem message in flaggedMessages)
             {
                 if(method == SetFlagsMethod.Add)
@@ -1251,9 +1251,9 @@ namespace Expand.Net
                 }
                 Imap4MessageList singleMessage = new Imap4MessageList();
                 singleMessage.Add(message);
-                Imap4MessagesEventArgs messageArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
-                OnUpdateMessages(messageArgs);
-                if(!silentMode && messageArgs.Success)
+                Imap4MessagesEventArgs updateArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
+                OnUpdateMessages(updateArgs);
+                if(!silentMode && updateArgs.Success)
                 {
                     SendResponse(connection, parameters.Command, "* {0} FETCH (FLAGS ({1}){2})", new object[] { message.ID, ImapUtils.GetStrByImapMessageFlags(message.Flags), useUid ? " UID " + message.UID : String.Empty });
                 }
@@ -1275,33 +1275,33 @@ namespace Expand.Net
                 RaiseImapError(parameters, "FETCH parse error");
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "FETCH error");
             }
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "FETCH error");
             }
-            Imap4MessageList fetchedMessages = execArgs2.Messages.SelectMessages(words[0], useUid);
+            Imap4MessageList fetchedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
             Imap4FetchList fetchItems = new Imap4FetchList();
             fetchItems.Parse(words[1]);
             foreach(Imap4MessageItem message in fetchedMessages)
             {
-                Imap4GetMessageSourceEventArgs execArgs3 = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
-                OnGetMessageSource(execArgs3);
-                if(execArgs3.Success)
+                Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
+                OnGetMessageSource(sourceArgs);
+                if(sourceArgs.Success)
                 {
                     using(MailMessage msg = new MailMessage())
                     {
-                        msg.LoadHeader(execArgs3.MessageSource);
-                        execArgs3.MessageSource.CharSet = msg.CharSet;
+                        msg.LoadHeader(sourceArgs.MessageSource);
+                        sourceArgs.MessageSource.CharSet = msg.CharSet;
                     }
-                    FetchMessage(connection, parameters, fetchItems, message, execArgs3.MessageSource, useUid);
+                    FetchMessage(connection, parameters, fetchItems, message, sourceArgs.MessageSource, useUid);
                 }
             }
 
