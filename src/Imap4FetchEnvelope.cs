@@ -30,7 +30,7 @@ namespace Expand.Net {
     /// Returns the part before the first '@', or empty when there is no '@', so an address without
     /// '@' yields NIL as mailbox name.
     /// </summary>
-    private static String GetMBName(String email) {
+    private static String GetMailboxName(String email) {
       if (StringUtils.IsEmpty(email)) {
         return String.Empty;
       }
@@ -49,7 +49,7 @@ namespace Expand.Net {
     /// Returns the part after the first '@'; without an '@' the whole input is returned as the host
     /// part.
     /// </summary>
-    private static String GetDName(String email) {
+    private static String GetHostName(String email) {
       if (StringUtils.IsEmpty(email)) {
         return String.Empty;
       }
@@ -72,8 +72,8 @@ namespace Expand.Net {
         String DisplayName = String.Empty;
         String Address = String.Empty;
         MailMessage.GetEmailAddressParts(Mail, ref DisplayName, ref Address);
-        Value += '(' + Normalize(DisplayName) + " NIL " + Normalize(GetMBName(Address)) + ' ' +
-          Normalize(GetDName(Address)) + ')';
+        Value += '(' + Normalize(DisplayName) + " NIL " + Normalize(GetMailboxName(Address)) + ' ' +
+          Normalize(GetHostName(Address)) + ')';
       }
       if (StringUtils.IsEmpty(Value)) {
         return "NIL";
