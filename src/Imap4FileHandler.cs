@@ -126,10 +126,10 @@ namespace Expand.Net
 					store.Load( stream );
 		}
 
-		private void UpdateMailBoxInfo( string mailBoxPath, Imap4MailBoxItem mailBox )
+		private void UpdateMailBoxInfo( string infoFile, Imap4MailBoxItem mailBox )
 		{
 			Imap4MailBoxStore store = new Imap4MailBoxStore( mailBox );
-			using ( Stream stream = new FileStream( mailBoxPath,
+			using ( Stream stream = new FileStream( infoFile,
 				FileMode.Create, FileAccess.Write ) )
 				store.Save( stream );
 		}
@@ -206,9 +206,9 @@ namespace Expand.Net
 		{
 			lock ( this )
 			{
-				string mailboxPath = GetMailBoxPath( e.Connection.UserName, e.MailBox.Name ) + MailBoxInfoFile;
-				if ( File.Exists( mailboxPath ) )
-					UpdateMailBoxInfo( mailboxPath, e.MailBox );
+				string infoFile = GetMailBoxPath( e.Connection.UserName, e.MailBox.Name ) + MailBoxInfoFile;
+				if ( File.Exists( infoFile ) )
+					UpdateMailBoxInfo( infoFile, e.MailBox );
 			}
 		}
 
@@ -325,15 +325,15 @@ namespace Expand.Net
 					foreach ( string file in msgs )
 					{
 						Imap4MessageItem msg = msgList.FindByName( file );
-						Imap4MessageItem part = new Imap4MessageItem( file );
+						Imap4MessageItem message = new Imap4MessageItem( file );
 						if ( msg != null )
 						{
-							part.UID = msg.UID;
-							part.Flags = msg.Flags;
+							message.UID = msg.UID;
+							message.Flags = msg.Flags;
 						}
 						FileInfo info = new FileInfo( file );
-						part.Date = info.LastWriteTime;
-						e.Messages.Add( part );
+						message.Date = info.LastWriteTime;
+						e.Messages.Add( message );
 					}
 					e.Success = true;
 				}

@@ -692,11 +692,11 @@ namespace Expand.Net
                     }
                 }
 
-                bool isProcessed = false;
+                bool seenChanged = false;
                 //  a mailbox opened with EXAMINE is read-only: reading a text leaves \Seen unset
                 if(hasMessageText && !connection.ReadOnlyAccess)
                 {
-                    isProcessed = (messageItem.Flags & MailMessageFlags.Seen) == 0;
+                    seenChanged = (messageItem.Flags & MailMessageFlags.Seen) == 0;
 
                     messageItem.Flags = messageItem.Flags | MailMessageFlags.Seen;
                     Imap4MessageList singleMessage = new Imap4MessageList();
@@ -705,7 +705,7 @@ namespace Expand.Net
                     OnUpdateMessages(execArgs);
                 }
 
-                if(hasMessageFlags || isProcessed)
+                if(hasMessageFlags || seenChanged)
                 {
                     WriteFetchResponse(response, ref isFirst, "FLAGS (" + ImapUtils.GetStrByImapMessageFlags(messageItem.Flags) + ")");
                 }
@@ -1173,8 +1173,8 @@ namespace Expand.Net
             {
                 RaiseImapNoResponse(parameters, "COPY error");
             }
-            Imap4MessageList flaggedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
-            foreach(Imap4MessageItem message in flaggedMessages)
+            Imap4MessageList copiedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
+            foreach(Imap4MessageItem message in copiedMessages)
             {
                 Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
                 OnGetMessageSource(sourceArgs);
@@ -1398,21 +1398,21 @@ namespace Expand.Net
                 return;
             }
 
-            string metaData = words[0].ToUpper(CultureInfo.InvariantCulture);
-            if(metaData == "ALL")
+            string searchKey = words[0].ToUpper(CultureInfo.InvariantCulture);
+            if(searchKey == "ALL")
             {
                 searchArgs.Matches = true;
                 return;
             }
 
-            if(metaData == "FROM" || metaData == "TO" || metaData == "SUBJECT")
+            if(searchKey == "FROM" || searchKey == "TO" || searchKey == "SUBJECT")
             {
                 if(words.Length > 1)
                 {
                     HeaderFieldList headerFields = new HeaderFieldList();
                     HeaderFieldList.GetHeaderFieldList(0, searchArgs.MessageSource, headerFields);
 
-                    string hdrValue = HeaderFieldList.GetHeaderFieldValue(searchArgs.MessageSource, headerFields, metaData);
+                    string hdrValue = HeaderFieldList.GetHeaderFieldValue(searchArgs.MessageSource, headerFields, searchKey);
                     hdrValue = hdrValue.ToUpper(CultureInfo.InvariantCulture);
                     searchArgs.Matches = hdrValue.IndexOf(words[1].ToUpper(CultureInfo.InvariantCulture)) > -1;
                 }
