@@ -200,7 +200,7 @@ namespace Expand.Net {
                 string serverStr = line.ToUpper(CultureInfo.InvariantCulture);
                 if (serverStr.IndexOf("* CAPABILITY ") == 0) {
                     string caps = line.Substring("* CAPABILITY ".Length);
-                    caps = caps.Replace(" ", "\r\n");
+                    caps = caps.Replace(" ", StringUtils.CrLf);
                     imapCaps.AddTextStr(caps, false);
                 }
             }
@@ -809,7 +809,7 @@ namespace Expand.Net {
             }
             string msgSizeStr = "{" + message.StringsSize.ToString() + "}";
             SendTaggedCommand("APPEND \"{0}\" {1}{2}", new int[] { IMAP_CONTINUE }, new object[] { QuoteString(mailBoxName), flagStr, msgSizeStr });
-            SendMultipleData(message, "\r\n");
+            SendMultipleData(message, StringUtils.CrLf);
             WaitResponse(new int[] { Imap4.IMAP_OK });
         }
 

@@ -119,7 +119,7 @@ namespace Expand.Net {
             // uppercased in Build.
             if (Array.IndexOf(IncludedFields, Field.Name.ToUpper(CultureInfo.InvariantCulture)) < 0) {
               Value += Field.Name;
-              Value = Value + ": " + HeaderFieldList.GetHeaderFieldValue(Msg, Field) + "\r\n";
+              Value = Value + ": " + HeaderFieldList.GetHeaderFieldValue(Msg, Field) + StringUtils.CrLf;
             }
           }
         }
@@ -129,13 +129,13 @@ namespace Expand.Net {
             if (Field != null) {
               // Takes the name as written in the stored line to keep its original case.
               Value += ((String)Msg[Field.Index]).Substring(0, Field.Name.Length);
-              Value = Value + ": " + HeaderFieldList.GetHeaderFieldValue(Msg, Field) + "\r\n";
+              Value = Value + ": " + HeaderFieldList.GetHeaderFieldValue(Msg, Field) + StringUtils.CrLf;
             }
           }
         }
         if (!StringUtils.IsEmpty(Value)) {
           // A blank line ends the header block, as IMAP header sections include it.
-          Value += "\r\n";
+          Value += StringUtils.CrLf;
         }
       }
       if (StringUtils.IsEmpty(Value)) {

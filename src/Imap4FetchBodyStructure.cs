@@ -20,7 +20,7 @@ namespace Expand.Net {
       bool sizeOnly = false;
       for (int i = 0; i < message.Count; i++) {
         if (sizeOnly) {
-          size += message.GetData(i).Length + "\r\n".Length;
+          size += message.GetData(i).Length + StringUtils.CrLf.Length;
         }
         else {
           if (message.GetData(i).Length == 0) {

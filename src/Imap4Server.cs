@@ -452,7 +452,7 @@ namespace Expand.Net
                 RaiseImapNoResponse(parameters, "[TRYCREATE] Mailbox does not exist");
             }
 
-            AcceptFixedBytes(connection, new Imap4CommandInfo(parameters.Tag, parameters.Command, HandleAppendDone), msgSize + "\r\n".Length);
+            AcceptFixedBytes(connection, new Imap4CommandInfo(parameters.Tag, parameters.Command, HandleAppendDone), msgSize + EOL.Length);
             SendResponse(connection, parameters.Command, "+ Ready for append literal");
         }
 
