@@ -1545,7 +1545,7 @@ namespace Expand.Net
         {
             base.OnConnectionAccepted(e);
 
-            string buff = "OK IMAP4rev1 " + ServerName + " Ready";
+            string buff = OkResponse + " IMAP4rev1 " + ServerName + " Ready";
             SendTaggedResponse((Imap4CommandConnection)e.Connection, "*", String.Empty, buff);
         }
 
@@ -1567,7 +1567,7 @@ namespace Expand.Net
         /// </summary>
         protected override void ProcessUnhandledError(CommandConnection connection, TcpCommandParams parameters, System.Exception ex)
         {
-            SendTaggedResponse(connection, (Imap4CommandParams)parameters, "BAD " + ex.Message.Trim());
+            SendTaggedResponse(connection, (Imap4CommandParams)parameters, BadResponse + " " + ex.Message.Trim());
         }
 
         /// <summary>
