@@ -701,8 +701,7 @@ namespace Expand.Net
                     messageItem.Flags = messageItem.Flags | MailMessageFlags.Seen;
                     Imap4MessageList singleMessage = new Imap4MessageList();
                     singleMessage.Add(messageItem);
-                    Imap4MessagesEventArgs execArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
-                    OnUpdateMessages(execArgs);
+                    OnUpdateMessages(new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage));
                 }
 
                 if(hasMessageFlags || seenChanged)
@@ -918,8 +917,7 @@ namespace Expand.Net
                 msgID++;
             }
 
-            Imap4MessagesEventArgs execArgs = new Imap4MessagesEventArgs(connection, mailBox, messages);
-            OnUpdateMessages(execArgs);
+            OnUpdateMessages(new Imap4MessagesEventArgs(connection, mailBox, messages));
         }
 
         private void CollectMailBoxInfoResponse(Imap4MailBoxInfo info, DataStringCollection list)
@@ -1545,8 +1543,7 @@ namespace Expand.Net
         {
             base.OnConnectionAccepted(e);
 
-            string buff = OkResponse + " IMAP4rev1 " + ServerName + " Ready";
-            SendTaggedResponse((Imap4CommandConnection)e.Connection, "*", String.Empty, buff);
+            SendTaggedResponse((Imap4CommandConnection)e.Connection, "*", String.Empty, OkResponse + " IMAP4rev1 " + ServerName + " Ready");
         }
 
         /// <summary>
