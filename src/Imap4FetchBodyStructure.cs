@@ -148,7 +148,7 @@ namespace Expand.Net {
     public static void Build(DataStringCollection message, Stream response) {
       using (MailMessage Message = new MailMessage()) {
         Message.LoadMessage(message);
-        String Value = String.Empty;
+        String Value;
         byte[] Buffer;
         if (Message.MessageFormat == MessageFormat.UUEncode) {
           int Size = 0;

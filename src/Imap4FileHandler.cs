@@ -457,7 +457,7 @@ namespace Expand.Net
 					Imap4MailBoxItem mailBox = new Imap4MailBoxItem( e.MailBox );
 					CollectMailBoxInfo( mailBox, mailBoxPath );
 					int counter = GetCounter( mailBox );
-					string msgPath = string.Empty;
+					string msgPath;
 					int i = 0;
 					do
 					{
