@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
     /// <summary>
-    /// Represents the method that will handle the Imap4Create, Imap4Delete and Imap4Select events.
+    /// Represents the method that will handle the Imap4CreateMailBox and Imap4DeleteMailBox events.
     /// </summary>
     public delegate void Imap4MailBoxEventHandler(object sender, Imap4MailBoxEventArgs e);
 }
