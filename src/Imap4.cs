@@ -1,9 +1,6 @@
 using System;
-using System.Text;
 using System.Drawing;
-using System.Net.Sockets;
 using System.Collections;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Globalization;

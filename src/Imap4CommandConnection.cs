@@ -1,8 +1,6 @@
 namespace Expand.Net
 {
 	using System;
-	using System.Net.Sockets;
-	using System.Security.Principal;
 	using Expand.Net.Sspi;
 
 	internal class AppendMessageInfo 

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Collections;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace Expand.Net {
