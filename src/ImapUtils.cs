@@ -130,13 +130,13 @@ namespace Expand.Net
       }
       // Looks for the opening brace only before the last closing brace. For example, "... {1234}"
       // gives 1234.
-      int nextPos = source.LastIndexOf('{', pos);
-      if (nextPos < 0)
+      int openPos = source.LastIndexOf('{', pos);
+      if (openPos < 0)
       {
         return 0;
       }
 
-      return StringUtils.StrToInt64Def(source.Substring(nextPos + 1, pos - nextPos - 1), 0);
+      return StringUtils.StrToInt64Def(source.Substring(openPos + 1, pos - openPos - 1), 0);
     }
 
     /// <summary>
