@@ -68,7 +68,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <b>IMAP4CommandConnection</b> class.
+		/// Initializes a new instance of the <b>Imap4CommandConnection</b> class.
 		/// </summary>
 		public Imap4CommandConnection()
 		{
