@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Globalization;
 
 namespace Expand.Net {
@@ -20,7 +19,7 @@ namespace Expand.Net {
       bool sizeOnly = false;
       for (int i = 0; i < message.Count; i++) {
         if (sizeOnly) {
-          size += message.GetData(i).Length + "\r\n".Length;
+          size += message.GetData(i).Length + StringUtils.CrLf.Length;
         }
         else {
           if (message.GetData(i).Length == 0) {
@@ -148,7 +147,7 @@ namespace Expand.Net {
     public static void Build(DataStringCollection message, Stream response) {
       using (MailMessage Message = new MailMessage()) {
         Message.LoadMessage(message);
-        String Value = String.Empty;
+        String Value;
         byte[] Buffer;
         if (Message.MessageFormat == MessageFormat.UUEncode) {
           int Size = 0;

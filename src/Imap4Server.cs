@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.ComponentModel.Design.Serialization;
 using System.Drawing;
 using System.IO;
 using System.Globalization;
@@ -181,16 +180,16 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs);
-            if(0 != execArgs.MailBoxes.Count)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(0 != mailBoxesArgs.MailBoxes.Count)
             {
                 //  mailbox already exists
                 RaiseImapNoResponse(parameters, "Mailbox already exists");
             }
-            Imap4MailBoxEventArgs execArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
-            OnCreateMailBox(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MailBoxEventArgs createArgs = new Imap4MailBoxEventArgs(connection, words[0]);
+            OnCreateMailBox(createArgs);
+            if(!createArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -214,16 +213,16 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist -- access denied
                 RaiseImapNoResponse(parameters, "Access denied");
             }
-            Imap4MailBoxEventArgs execArgs2 = new Imap4MailBoxEventArgs(connection, words[0]);
-            OnDeleteMailBox(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MailBoxEventArgs deleteArgs = new Imap4MailBoxEventArgs(connection, words[0]);
+            OnDeleteMailBox(deleteArgs);
+            if(!deleteArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -249,24 +248,24 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs);
-            if(execArgs.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            execArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
-            OnGetMailBoxes(execArgs);
-            if(execArgs.MailBoxes.Count != 0)
+            mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 0)
             {
                 //  mailbox already exists
                 RaiseImapNoResponse(parameters, "Mailbox already exists");
             }
 
-            Imap4RenameMailBoxEventArgs execArgs2 = new Imap4RenameMailBoxEventArgs(connection, words[0], words[1]);
-            OnRenameMailBox(execArgs2);
-            if(!execArgs2.Success)
+            Imap4RenameMailBoxEventArgs renameArgs = new Imap4RenameMailBoxEventArgs(connection, words[0], words[1]);
+            OnRenameMailBox(renameArgs);
+            if(!renameArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -313,22 +312,22 @@ namespace Expand.Net
             string mailboxName = words[0];
             words = StringUtils.ExtractQuotedWords(words[1], ' ');  //  statusNames
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), mailboxName);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), mailboxName);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, mailboxName, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, mailboxName, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 //  permission denied -- may be secured mailbox
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, execArgs1.MailBoxes[0], execArgs2.Messages);
+            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, mailBoxesArgs.MailBoxes[0], messagesArgs.Messages);
             string response = CollectStatusResponse(mailBoxInfo, words);
             SendTaggedResponse(connection, "*", parameters.Command, response);
             SendTaggedResponse(connection, parameters, Imap4Server.OkResponse + " STATUS completed");
@@ -444,15 +443,15 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.appendInfo.MailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.appendInfo.MailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "[TRYCREATE] Mailbox does not exist");
             }
 
-            AcceptFixedBytes(connection, new Imap4CommandInfo(parameters.Tag, parameters.Command, HandleAppendDone), msgSize + "\r\n".Length);
+            AcceptFixedBytes(connection, new Imap4CommandInfo(parameters.Tag, parameters.Command, HandleAppendDone), msgSize + EOL.Length);
             SendResponse(connection, parameters.Command, "+ Ready for append literal");
         }
 
@@ -692,20 +691,19 @@ namespace Expand.Net
                     }
                 }
 
-                bool isProcessed = false;
+                bool seenChanged = false;
                 //  a mailbox opened with EXAMINE is read-only: reading a text leaves \Seen unset
                 if(hasMessageText && !connection.ReadOnlyAccess)
                 {
-                    isProcessed = (messageItem.Flags & MailMessageFlags.Seen) == 0;
+                    seenChanged = (messageItem.Flags & MailMessageFlags.Seen) == 0;
 
                     messageItem.Flags = messageItem.Flags | MailMessageFlags.Seen;
                     Imap4MessageList singleMessage = new Imap4MessageList();
                     singleMessage.Add(messageItem);
-                    Imap4MessagesEventArgs execArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
-                    OnUpdateMessages(execArgs);
+                    OnUpdateMessages(new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage));
                 }
 
-                if(hasMessageFlags || isProcessed)
+                if(hasMessageFlags || seenChanged)
                 {
                     WriteFetchResponse(response, ref isFirst, "FLAGS (" + ImapUtils.GetStrByImapMessageFlags(messageItem.Flags) + ")");
                 }
@@ -918,8 +916,7 @@ namespace Expand.Net
                 msgID++;
             }
 
-            Imap4MessagesEventArgs execArgs = new Imap4MessagesEventArgs(connection, mailBox, messages);
-            OnUpdateMessages(execArgs);
+            OnUpdateMessages(new Imap4MessagesEventArgs(connection, mailBox, messages));
         }
 
         private void CollectMailBoxInfoResponse(Imap4MailBoxInfo info, DataStringCollection list)
@@ -945,30 +942,30 @@ namespace Expand.Net
                 RaiseImapNoResponse(parameters, "Mailbox is read-only");
             }
 
-            Imap4GetMailBoxesEventArgs mailBoxExecArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(mailBoxExecArgs);
-            if(mailBoxExecArgs.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 SendTaggedResponse(connection, parameters, "{0} {1} completed", new object[] { OkResponse, parameters.Command });
                 return;
             }
 
-            Imap4MessagesEventArgs execArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs);
-            if(!execArgs.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            Imap4MessageList removedMessages = execArgs.Messages.SelectByFlag(MailMessageFlags.Deleted);
+            Imap4MessageList removedMessages = messagesArgs.Messages.SelectByFlag(MailMessageFlags.Deleted);
             //  each EXPUNGE reply numbers the message as it stands after the ones reported before it
             int expunged = 0;
             foreach(Imap4MessageItem messageItem in removedMessages)
             {
-                Imap4MessageEventArgs deleteComand = new Imap4MessageEventArgs(connection, connection.CurrentMailBox, messageItem);
-                OnDeleteMessage(deleteComand);
+                Imap4MessageEventArgs deleteArgs = new Imap4MessageEventArgs(connection, connection.CurrentMailBox, messageItem);
+                OnDeleteMessage(deleteArgs);
 
-                if(!isClose && deleteComand.Success)
+                if(!isClose && deleteArgs.Success)
                 {
                     SendResponse(connection, parameters.Command, "* {0} EXPUNGE", new object[] { messageItem.ID - expunged++ });
                 }
@@ -995,18 +992,18 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist - access denied
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            execArgs1.MailBoxes[0].IsSubscribed = isSubscribe;
-            Imap4UpdateMailBoxEventArgs execArgs2 = new Imap4UpdateMailBoxEventArgs(connection, execArgs1.MailBoxes[0]);
-            OnUpdateMailBox(execArgs2);
-            if(!execArgs2.Success)
+            mailBoxesArgs.MailBoxes[0].IsSubscribed = isSubscribe;
+            Imap4UpdateMailBoxEventArgs updateArgs = new Imap4UpdateMailBoxEventArgs(connection, mailBoxesArgs.MailBoxes[0]);
+            OnUpdateMailBox(updateArgs);
+            if(!updateArgs.Success)
             {
                 //  opereation has been rejected
                 //  send negative response
@@ -1059,22 +1056,22 @@ namespace Expand.Net
                 RaiseParseError(parameters);
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[0]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 //  mailbox does not exist
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, words[0], new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, words[0], new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 //  permission denied -- may be secured mailbox
                 RaiseImapNoResponse(parameters, "Access denied");
             }
 
-            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, execArgs1.MailBoxes[0], execArgs2.Messages);
+            Imap4MailBoxInfo mailBoxInfo = GetActualMailBoxInfo(connection, parameters, mailBoxesArgs.MailBoxes[0], messagesArgs.Messages);
             DataStringCollection list = new DataStringCollection(DefaultCharSet);
             CollectMailBoxInfoResponse(mailBoxInfo, list);
 
@@ -1090,38 +1087,38 @@ namespace Expand.Net
             CheckConnectionState(connection, parameters, new Imap4ConnectionState[] {
                                  Imap4ConnectionState.Selected });
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "SEARCH error");
             }
 
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "SEARCH error");
             }
 
             string searchResult = "";
             int msgID = 1;
-            foreach(Imap4MessageItem message in execArgs2.Messages)
+            foreach(Imap4MessageItem message in messagesArgs.Messages)
             {
                 if(message.UID > -1)
                 {
-                    Imap4GetMessageSourceEventArgs execArgs3 = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
-                    OnGetMessageSource(execArgs3);
-                    if(execArgs3.Success)
+                    Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
+                    OnGetMessageSource(sourceArgs);
+                    if(sourceArgs.Success)
                     {
-                        Imap4SearchMessageEventArgs execArgs4 = new Imap4SearchMessageEventArgs(connection, parameters.Parameters, message, execArgs3.MessageSource);
-                        OnSearchMessage(execArgs4);
-                        if(!execArgs4.Handled)
+                        Imap4SearchMessageEventArgs searchArgs = new Imap4SearchMessageEventArgs(connection, parameters.Parameters, message, sourceArgs.MessageSource);
+                        OnSearchMessage(searchArgs);
+                        if(!searchArgs.Handled)
                         {
-                            CheckSearchCriteria(execArgs4);
+                            CheckSearchCriteria(searchArgs);
                         }
 
-                        if(execArgs4.Matches)
+                        if(searchArgs.Matches)
                         {
                             if(useUid)
                             {
@@ -1154,35 +1151,35 @@ namespace Expand.Net
                 RaiseImapError(parameters, "COPY parse error");
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "Mailbox does not exist");
             }
-            execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), words[1]);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "[TRYCREATE] Mailbox does not exist");
             }
 
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "COPY error");
             }
-            Imap4MessageList flaggedMessages = execArgs2.Messages.SelectMessages(words[0], useUid);
-            foreach(Imap4MessageItem message in flaggedMessages)
+            Imap4MessageList copiedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
+            foreach(Imap4MessageItem message in copiedMessages)
             {
-                Imap4GetMessageSourceEventArgs execArgs3 = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
-                OnGetMessageSource(execArgs3);
-                if(execArgs3.Success)
+                Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
+                OnGetMessageSource(sourceArgs);
+                if(sourceArgs.Success)
                 {
-                    Imap4AppendMessageEventArgs execArgs4 = new Imap4AppendMessageEventArgs(connection, words[1], message.Flags, message.Date, execArgs3.MessageSource);
-                    OnAppendMessage(execArgs4);
-                    if(!execArgs4.Success)
+                    Imap4AppendMessageEventArgs appendArgs = new Imap4AppendMessageEventArgs(connection, words[1], message.Flags, message.Date, sourceArgs.MessageSource);
+                    OnAppendMessage(appendArgs);
+                    if(!appendArgs.Success)
                     {
                         RaiseImapNoResponse(parameters, "COPY error");
                     }
@@ -1221,20 +1218,20 @@ namespace Expand.Net
             bool silentMode = words[1].ToUpper(CultureInfo.InvariantCulture).IndexOf(".SILENT") > -1;
             MailMessageFlags flags = ImapUtils.GetImapMessageFlagsByStr(words[2].ToUpper(CultureInfo.InvariantCulture));
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "STORE error");
             }
 
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "STORE error");
             }
-            Imap4MessageList flaggedMessages = execArgs2.Messages.SelectMessages(words[0], useUid);
+            Imap4MessageList flaggedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
             foreach(Imap4MessageItem message in flaggedMessages)
             {
                 if(method == SetFlagsMethod.Add)
@@ -1251,9 +1248,9 @@ namespace Expand.Net
                 }
                 Imap4MessageList singleMessage = new Imap4MessageList();
                 singleMessage.Add(message);
-                Imap4MessagesEventArgs messageArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
-                OnUpdateMessages(messageArgs);
-                if(!silentMode && messageArgs.Success)
+                Imap4MessagesEventArgs updateArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, singleMessage);
+                OnUpdateMessages(updateArgs);
+                if(!silentMode && updateArgs.Success)
                 {
                     SendResponse(connection, parameters.Command, "* {0} FETCH (FLAGS ({1}){2})", new object[] { message.ID, ImapUtils.GetStrByImapMessageFlags(message.Flags), useUid ? " UID " + message.UID : String.Empty });
                 }
@@ -1275,33 +1272,33 @@ namespace Expand.Net
                 RaiseImapError(parameters, "FETCH parse error");
             }
 
-            Imap4GetMailBoxesEventArgs execArgs1 = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
-            OnGetMailBoxes(execArgs1);
-            if(execArgs1.MailBoxes.Count != 1)
+            Imap4GetMailBoxesEventArgs mailBoxesArgs = new Imap4GetMailBoxesEventArgs(connection, new Imap4MailBoxList(), connection.CurrentMailBox);
+            OnGetMailBoxes(mailBoxesArgs);
+            if(mailBoxesArgs.MailBoxes.Count != 1)
             {
                 RaiseImapNoResponse(parameters, "FETCH error");
             }
-            Imap4MessagesEventArgs execArgs2 = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
-            OnGetMessages(execArgs2);
-            if(!execArgs2.Success)
+            Imap4MessagesEventArgs messagesArgs = new Imap4MessagesEventArgs(connection, connection.CurrentMailBox, new Imap4MessageList());
+            OnGetMessages(messagesArgs);
+            if(!messagesArgs.Success)
             {
                 RaiseImapNoResponse(parameters, "FETCH error");
             }
-            Imap4MessageList fetchedMessages = execArgs2.Messages.SelectMessages(words[0], useUid);
+            Imap4MessageList fetchedMessages = messagesArgs.Messages.SelectMessages(words[0], useUid);
             Imap4FetchList fetchItems = new Imap4FetchList();
             fetchItems.Parse(words[1]);
             foreach(Imap4MessageItem message in fetchedMessages)
             {
-                Imap4GetMessageSourceEventArgs execArgs3 = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
-                OnGetMessageSource(execArgs3);
-                if(execArgs3.Success)
+                Imap4GetMessageSourceEventArgs sourceArgs = new Imap4GetMessageSourceEventArgs(connection, connection.CurrentMailBox, message.Name, new DataStringCollection(DefaultCharSet));
+                OnGetMessageSource(sourceArgs);
+                if(sourceArgs.Success)
                 {
                     using(MailMessage msg = new MailMessage())
                     {
-                        msg.LoadHeader(execArgs3.MessageSource);
-                        execArgs3.MessageSource.CharSet = msg.CharSet;
+                        msg.LoadHeader(sourceArgs.MessageSource);
+                        sourceArgs.MessageSource.CharSet = msg.CharSet;
                     }
-                    FetchMessage(connection, parameters, fetchItems, message, execArgs3.MessageSource, useUid);
+                    FetchMessage(connection, parameters, fetchItems, message, sourceArgs.MessageSource, useUid);
                 }
             }
 
@@ -1398,21 +1395,21 @@ namespace Expand.Net
                 return;
             }
 
-            string metaData = words[0].ToUpper(CultureInfo.InvariantCulture);
-            if(metaData == "ALL")
+            string searchKey = words[0].ToUpper(CultureInfo.InvariantCulture);
+            if(searchKey == "ALL")
             {
                 searchArgs.Matches = true;
                 return;
             }
 
-            if(metaData == "FROM" || metaData == "TO" || metaData == "SUBJECT")
+            if(searchKey == "FROM" || searchKey == "TO" || searchKey == "SUBJECT")
             {
                 if(words.Length > 1)
                 {
                     HeaderFieldList headerFields = new HeaderFieldList();
                     HeaderFieldList.GetHeaderFieldList(0, searchArgs.MessageSource, headerFields);
 
-                    string hdrValue = HeaderFieldList.GetHeaderFieldValue(searchArgs.MessageSource, headerFields, metaData);
+                    string hdrValue = HeaderFieldList.GetHeaderFieldValue(searchArgs.MessageSource, headerFields, searchKey);
                     hdrValue = hdrValue.ToUpper(CultureInfo.InvariantCulture);
                     searchArgs.Matches = hdrValue.IndexOf(words[1].ToUpper(CultureInfo.InvariantCulture)) > -1;
                 }
@@ -1545,8 +1542,7 @@ namespace Expand.Net
         {
             base.OnConnectionAccepted(e);
 
-            string buff = "OK IMAP4rev1 " + ServerName + " Ready";
-            SendTaggedResponse((Imap4CommandConnection)e.Connection, "*", String.Empty, buff);
+            SendTaggedResponse((Imap4CommandConnection)e.Connection, "*", String.Empty, OkResponse + " IMAP4rev1 " + ServerName + " Ready");
         }
 
         /// <summary>
@@ -1567,7 +1563,7 @@ namespace Expand.Net
         /// </summary>
         protected override void ProcessUnhandledError(CommandConnection connection, TcpCommandParams parameters, System.Exception ex)
         {
-            SendTaggedResponse(connection, (Imap4CommandParams)parameters, "BAD " + ex.Message.Trim());
+            SendTaggedResponse(connection, (Imap4CommandParams)parameters, BadResponse + " " + ex.Message.Trim());
         }
 
         /// <summary>
@@ -1583,34 +1579,34 @@ namespace Expand.Net
         /// </summary>
         protected override void GetCommands()
         {
-            Commands.Add(new Imap4CommandInfo("LOGIN", new Imap4CommandHandler(HandleLOGIN)));
-            Commands.Add(new Imap4CommandInfo("AUTHENTICATE", new Imap4CommandHandler(HandleAUTHENTICATE)));
-            Commands.Add(new Imap4CommandInfo("LOGOUT", new Imap4CommandHandler(HandleLOGOUT)));
-            Commands.Add(new Imap4CommandInfo("CAPABILITY", new Imap4CommandHandler(HandleCAPABILITY)));
-            Commands.Add(new Imap4CommandInfo("LIST", new Imap4CommandHandler(HandleLIST)));
-            Commands.Add(new Imap4CommandInfo("CREATE", new Imap4CommandHandler(HandleCREATE)));
-            Commands.Add(new Imap4CommandInfo("DELETE", new Imap4CommandHandler(HandleDELETE)));
-            Commands.Add(new Imap4CommandInfo("RENAME", new Imap4CommandHandler(HandleRENAME)));
-            Commands.Add(new Imap4CommandInfo("LSUB", new Imap4CommandHandler(HandleLSUB)));
-            Commands.Add(new Imap4CommandInfo("SUBSCRIBE", new Imap4CommandHandler(HandleSUBSCRIBE)));
-            Commands.Add(new Imap4CommandInfo("UNSUBSCRIBE", new Imap4CommandHandler(HandleUNSUBSCRIBE)));
-            Commands.Add(new Imap4CommandInfo("SELECT", new Imap4CommandHandler(HandleSELECT)));
-            Commands.Add(new Imap4CommandInfo("EXAMINE", new Imap4CommandHandler(HandleEXAMINE)));
-            Commands.Add(new Imap4CommandInfo("STATUS", new Imap4CommandHandler(HandleSTATUS)));
-            Commands.Add(new Imap4CommandInfo("NOOP", new Imap4CommandHandler(HandleNOOP)));
-            Commands.Add(new Imap4CommandInfo("CHECK", new Imap4CommandHandler(HandleCHECK)));
-            Commands.Add(new Imap4CommandInfo("STARTTLS", new Imap4CommandHandler(HandleSTARTTLS)));
-            Commands.Add(new Imap4CommandInfo("SEARCH", new Imap4CommandHandler(HandleSEARCH)));
-            Commands.Add(new Imap4CommandInfo("COPY", new Imap4CommandHandler(HandleCOPY)));
-            Commands.Add(new Imap4CommandInfo("STORE", new Imap4CommandHandler(HandleSTORE)));
-            Commands.Add(new Imap4CommandInfo("APPEND", new Imap4CommandHandler(HandleAPPEND)));
-            Commands.Add(new Imap4CommandInfo("CLOSE", new Imap4CommandHandler(HandleCLOSE)));
-            Commands.Add(new Imap4CommandInfo("EXPUNGE", new Imap4CommandHandler(HandleEXPUNGE)));
-            Commands.Add(new Imap4CommandInfo("FETCH", new Imap4CommandHandler(HandleFETCH)));
-            Commands.Add(new Imap4CommandInfo("UID SEARCH", new Imap4CommandHandler(HandleUIDSEARCH)));
-            Commands.Add(new Imap4CommandInfo("UID COPY", new Imap4CommandHandler(HandleUIDCOPY)));
-            Commands.Add(new Imap4CommandInfo("UID STORE", new Imap4CommandHandler(HandleUIDSTORE)));
-            Commands.Add(new Imap4CommandInfo("UID FETCH", new Imap4CommandHandler(HandleUIDFETCH)));
+            Commands.Add(new Imap4CommandInfo("LOGIN", HandleLOGIN));
+            Commands.Add(new Imap4CommandInfo("AUTHENTICATE", HandleAUTHENTICATE));
+            Commands.Add(new Imap4CommandInfo("LOGOUT", HandleLOGOUT));
+            Commands.Add(new Imap4CommandInfo("CAPABILITY", HandleCAPABILITY));
+            Commands.Add(new Imap4CommandInfo("LIST", HandleLIST));
+            Commands.Add(new Imap4CommandInfo("CREATE", HandleCREATE));
+            Commands.Add(new Imap4CommandInfo("DELETE", HandleDELETE));
+            Commands.Add(new Imap4CommandInfo("RENAME", HandleRENAME));
+            Commands.Add(new Imap4CommandInfo("LSUB", HandleLSUB));
+            Commands.Add(new Imap4CommandInfo("SUBSCRIBE", HandleSUBSCRIBE));
+            Commands.Add(new Imap4CommandInfo("UNSUBSCRIBE", HandleUNSUBSCRIBE));
+            Commands.Add(new Imap4CommandInfo("SELECT", HandleSELECT));
+            Commands.Add(new Imap4CommandInfo("EXAMINE", HandleEXAMINE));
+            Commands.Add(new Imap4CommandInfo("STATUS", HandleSTATUS));
+            Commands.Add(new Imap4CommandInfo("NOOP", HandleNOOP));
+            Commands.Add(new Imap4CommandInfo("CHECK", HandleCHECK));
+            Commands.Add(new Imap4CommandInfo("STARTTLS", HandleSTARTTLS));
+            Commands.Add(new Imap4CommandInfo("SEARCH", HandleSEARCH));
+            Commands.Add(new Imap4CommandInfo("COPY", HandleCOPY));
+            Commands.Add(new Imap4CommandInfo("STORE", HandleSTORE));
+            Commands.Add(new Imap4CommandInfo("APPEND", HandleAPPEND));
+            Commands.Add(new Imap4CommandInfo("CLOSE", HandleCLOSE));
+            Commands.Add(new Imap4CommandInfo("EXPUNGE", HandleEXPUNGE));
+            Commands.Add(new Imap4CommandInfo("FETCH", HandleFETCH));
+            Commands.Add(new Imap4CommandInfo("UID SEARCH", HandleUIDSEARCH));
+            Commands.Add(new Imap4CommandInfo("UID COPY", HandleUIDCOPY));
+            Commands.Add(new Imap4CommandInfo("UID STORE", HandleUIDSTORE));
+            Commands.Add(new Imap4CommandInfo("UID FETCH", HandleUIDFETCH));
         }
 
         /// <summary>
@@ -1618,7 +1614,7 @@ namespace Expand.Net
         /// </summary>
         protected override TcpCommandInfo GetNullCommand(TcpCommandParams parameters)
         {
-            return new Imap4CommandInfo(parameters.Command, new Imap4CommandHandler(HandleNullCommand));
+            return new Imap4CommandInfo(parameters.Command, HandleNullCommand);
         }
 
         /// <summary>
