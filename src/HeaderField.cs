@@ -1,15 +1,15 @@
 namespace Expand.Net
 {
     /// <summary>
-    /// Types of http headers fileds.
+    /// A header field: its name and the index of the line it starts on.
     /// </summary>
     public class HeaderField
     {
         /// <summary>
-        /// Creates header field with chosed filed name and type.
+        /// Creates a header field with the given name and line index.
         /// </summary>
         /// <param name="name">Name of header field.</param>
-        /// <param name="index">Type of header fields.</param>
+        /// <param name="index">Index of the line the field starts on.</param>
         public HeaderField(string name, int index)
         {
             // Name and index are fixed here and have no setters; nothing checks the index range or
@@ -18,14 +18,14 @@ namespace Expand.Net
             this.index = index;
         }
         /// <summary>
-        /// Name of current type header field. 
+        /// Name of the header field.
         /// </summary>
         public string Name
         {
             get { return name; }
         }
         /// <summary>
-        /// Type of current header field. 
+        /// Index of the line the header field starts on.
         /// </summary>
         public int Index
         {
