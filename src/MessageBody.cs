@@ -198,7 +198,7 @@ namespace Expand.Net
 			// constructors, so overrides must not depend on derived state.
 			encoder = new Encoder();
 			encoder.SuppressCrlf = false;
-			encoder.Progress += new EncoderProgressEventHandler(DoEncoderProgress);
+			encoder.Progress += DoEncoderProgress;
 			extraFields = null;
 			knownFields = new StringCollectionEx();
 			// Subclasses add their own names through RegisterFields; the check in RegisterField

@@ -153,9 +153,9 @@ namespace Expand.Net
 		{
 			base.Init();
 			mailMessage = new MailMessage();
-			mailMessage.SaveAttachment += new GetBodyStreamEventHandler(DoSaveAttachment);
-			mailMessage.LoadAttachment += new GetBodyStreamEventHandler(DoLoadAttachment);
-			mailMessage.DataAdded += new BodyDataAddedEventHandler(DoDataAdded);
+			mailMessage.SaveAttachment += DoSaveAttachment;
+			mailMessage.LoadAttachment += DoLoadAttachment;
+			mailMessage.DataAdded += DoDataAdded;
 			bodies = null;
 		}
 		
