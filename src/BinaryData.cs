@@ -112,7 +112,7 @@ namespace Expand.Net
         {
             // Lines are joined with CR LF and no trailing break: {"a", "b"} becomes "a\r\nb", 4
             // bytes in ASCII.
-            string src = string.Join("\r\n", strings, 0, strings.Length);
+            string src = string.Join(StringUtils.CrLf, strings, 0, strings.Length);
             FromString(src);
         }
         /// <summary>
