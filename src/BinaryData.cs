@@ -112,8 +112,7 @@ namespace Expand.Net
         {
             // Lines are joined with CR LF and no trailing break: {"a", "b"} becomes "a\r\nb", 4
             // bytes in ASCII.
-            string src = string.Join(StringUtils.CrLf, strings, 0, strings.Length);
-            FromString(src);
+            FromString(string.Join(StringUtils.CrLf, strings, 0, strings.Length));
         }
         /// <summary>
         /// Converts a strings set to the binary data.
