@@ -143,11 +143,11 @@ namespace Expand.Net
             // Only bytes from the current position to the end are taken; a 100-byte stream at
             // position 40 gives 60 bytes. The remaining length must fit in an int.
             int size = (int)(src.Length - src.Position);
-            byte[] data = new byte[size];
+            byte[] bytes = new byte[size];
             // Read may return fewer bytes than asked for, so it is called until all have come.
-            Encoder.ReadBlock(src, data);
-            Allocate(data.Length);
-            Marshal.Copy(data, 0, Data, data.Length);
+            Encoder.ReadBlock(src, bytes);
+            Allocate(bytes.Length);
+            Marshal.Copy(bytes, 0, Data, bytes.Length);
         }
         /// <summary>
         /// Converts a binary data back to string set.
@@ -182,9 +182,9 @@ namespace Expand.Net
         public string ToString(string charSet)
         {
             // DataSize bytes are copied, so after Reduce only the reduced length is converted.
-            byte[] data = new byte[DataSize];
-            Marshal.Copy(Data, data, 0, data.Length);
-            return Translator.GetString(data, charSet);
+            byte[] bytes = new byte[DataSize];
+            Marshal.Copy(Data, bytes, 0, bytes.Length);
+            return Translator.GetString(bytes, charSet);
         }
         /// <summary>
         /// Converts a binary data to stream.
@@ -192,9 +192,9 @@ namespace Expand.Net
         /// <param name="dst">Data stream.</param>
         public void ToStream(System.IO.Stream dst)
         {
-            byte[] data = new byte[DataSize];
-            Marshal.Copy(Data, data, 0, data.Length);
-            dst.Write(data, 0, data.Length);
+            byte[] bytes = new byte[DataSize];
+            Marshal.Copy(Data, bytes, 0, bytes.Length);
+            dst.Write(bytes, 0, bytes.Length);
         }
         /// <summary>
         /// Binary data pointer.
