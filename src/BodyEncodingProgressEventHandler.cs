@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
 	/// <summary>
-	/// Represents the method that will handle the BodyEncodingProgress event.
+	/// Represents the method that will handle the EncodingProgress event of MailMessage.
 	/// </summary>
 	public delegate void BodyEncodingProgressEventHandler(object sender, BodyEncodingProgressEventArgs e);
 }

@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
     /// <summary>
-    /// Represents the method that will handle the EncodeProgress event.
+    /// Represents the method that will handle the Progress event of Encoder.
     /// </summary>
     public delegate void EncoderProgressEventHandler(object sender, EncoderProgressEventArgs e);
 }
