@@ -45,7 +45,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Overring OnClear method
+		/// Overriding OnClear method
 		/// </summary>
 		protected override void OnClear()
 		{
@@ -82,7 +82,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Overriding OmInsertComplete method
+		/// Overriding OnInsertComplete method
 		/// </summary>
 		protected override void OnInsertComplete(int index, object theValue)
 		{
@@ -229,7 +229,7 @@ namespace Expand.Net
 		}
 		
 		/// <summary>
-		/// Get attachment by its index
+		/// Get body by its index
 		/// </summary>
 		public MessageBody this[int index]
 		{
