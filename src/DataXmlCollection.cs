@@ -61,7 +61,8 @@ namespace Expand.Net
         }
         //-------------
         /// <summary>
-        /// Loads the data from the Stream object. Returns the number of bytes it has read
+        /// Loads the data from the Stream object. Returns the byte length of the unfinished last
+        /// line, 0 when the data ended with a line end
         /// </summary>
         public override int LoadFromStream(Stream stream, long count, bool addToLastString)
         {
