@@ -4,7 +4,6 @@ namespace Expand.Net
 {
     /// <summary>
     /// Represents XML collection string on Sender/Receiver emiting&amp;receiving data
-    /// Level: 2
     /// </summary>
     public class DataXmlCollection : DataStringCollection
     {
