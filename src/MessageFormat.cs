@@ -16,7 +16,7 @@ namespace Expand.Net
 		Mime = 1,
 
 		/// <summary>
-		/// Specifies unix to dos encoding. Do not use this. Later versions will remove this format. 
+		/// Specifies unix to unix encoding (uuencode). Do not use this. Later versions will remove this format. 
 		/// </summary>
 		UUEncode = 2
 	}
