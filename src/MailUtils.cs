@@ -1,7 +1,5 @@
 using System;
 using System.Threading;
-using Microsoft.Win32;
-using System.Drawing.Imaging;
 
 namespace Expand.Net
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.ComponentModel;
-using System.Drawing.Design;
 
 namespace Expand.Net
 {	

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections;
 using System.ComponentModel;
-using System.Drawing.Design;
 
 namespace Expand.Net
 {

@@ -1,6 +1,5 @@
 namespace Expand.Net {
 	using System;
-  using System.Net.Mime;
   using System.Text;
 
   public sealed class Translator {
