@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.ComponentModel;
-using System.Drawing.Design;
 
 namespace Expand.Net
 {	
@@ -198,7 +197,7 @@ namespace Expand.Net
 			// constructors, so overrides must not depend on derived state.
 			encoder = new Encoder();
 			encoder.SuppressCrlf = false;
-			encoder.Progress += new EncoderProgressEventHandler(DoEncoderProgress);
+			encoder.Progress += DoEncoderProgress;
 			extraFields = null;
 			knownFields = new StringCollectionEx();
 			// Subclasses add their own names through RegisterFields; the check in RegisterField

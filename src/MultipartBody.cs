@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections;
 using System.ComponentModel;
-using System.Drawing.Design;
 
 namespace Expand.Net
 {
@@ -153,9 +152,9 @@ namespace Expand.Net
 		{
 			base.Init();
 			mailMessage = new MailMessage();
-			mailMessage.SaveAttachment += new GetBodyStreamEventHandler(DoSaveAttachment);
-			mailMessage.LoadAttachment += new GetBodyStreamEventHandler(DoLoadAttachment);
-			mailMessage.DataAdded += new BodyDataAddedEventHandler(DoDataAdded);
+			mailMessage.SaveAttachment += DoSaveAttachment;
+			mailMessage.LoadAttachment += DoLoadAttachment;
+			mailMessage.DataAdded += DoDataAdded;
 			bodies = null;
 		}
 		
