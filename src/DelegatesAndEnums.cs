@@ -1,7 +1,3 @@
-using System;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-
 namespace Expand.Net
 {
 	#region Delegates

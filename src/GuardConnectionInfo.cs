@@ -1,7 +1,5 @@
 namespace Expand.Net
 {
-	using System;
-
 	/// <summary>
 	/// Connection attempts from one address, counted by ServerGuard from Time on.
 	/// </summary>

@@ -1,7 +1,5 @@
 namespace Expand.Net
 {
-	using System;
-
 	/// <summary>
 	/// Failed logins of one user name from one address, with the delay last given.
 	/// </summary>
