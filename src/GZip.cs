@@ -49,7 +49,7 @@ namespace Expand.Net
 		#region Private methods
 		void CopyFrom(Stream source, Stream destination)
 		{
-			int _batchSize = BatchSize;
+			int bufferSize = BatchSize;
 			long bytesProceed = 0;
       
 			// Only the bytes from the current position onwards are counted, so the source must
@@ -57,27 +57,27 @@ namespace Expand.Net
 			long streamSize = source.Length - source.Position;
 			// Shrinks the buffer for short streams. An empty source gives a 0-length buffer, so
 			// the first read returns 0 and the loop stops with no progress event.
-			if (streamSize < _batchSize)
-				_batchSize = (int) streamSize;
+			if (streamSize < bufferSize)
+				bufferSize = (int) streamSize;
 
-			byte[] buffer = new byte[_batchSize];
+			byte[] buffer = new byte[bufferSize];
 
-			int readed;
+			int read;
 			do 
 			{
-				readed = source.Read(buffer, 0, _batchSize);
+				read = source.Read(buffer, 0, bufferSize);
 
-				if( readed > 0 )
+				if( read > 0 )
 				{
-					destination.Write(buffer, 0, readed);
-					bytesProceed += readed;
+					destination.Write(buffer, 0, read);
+					bytesProceed += read;
 
 					// Raised after each written chunk with the running total against the size
 					// measured up front.
 					OnProgress(new GZipProgressEventArgs(bytesProceed, streamSize));
 				}
 			}
-			while(readed != 0);
+			while(read != 0);
 		}
 		#endregion
 
