@@ -31,7 +31,7 @@ namespace Expand.Net
 
 	/// <include file='Docs/GZip.xml' path='docs/class[@name="GZip"]/*' />
 	[ToolboxBitmap(typeof(GZip), "GZip.bmp")]
-	public class GZip : System.ComponentModel.Component
+	public class GZip : Component
 	{
 		#region Fields
 		int batchSize;
@@ -130,7 +130,7 @@ namespace Expand.Net
 		{
 			// Disposing the deflate stream ends the compressed data, so it must happen before the
 			// destination is read.
-			using(Stream zipped = new Expand.Net.GZipDeflateStream(destination, CompressionLevel, Strategy, Flags))
+			using(Stream zipped = new GZipDeflateStream(destination, CompressionLevel, Strategy, Flags))
 			{
 				CopyFrom(source, zipped);
 			}
