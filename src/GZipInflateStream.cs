@@ -230,20 +230,20 @@ namespace Expand.Net
 
             if (rawData.Length >= 8)
             {
-                byte[] crc32 = new byte[4];
+                byte[] bytes = new byte[4];
 
-                rawData.Read(crc32, 0, crc32.Length);
+                rawData.Read(bytes, 0, bytes.Length);
 
-                long crc2 = crc32[0] + crc32[1] * 256L + crc32[2] * 65536L + crc32[3] * 16777216L;
+                long crc = bytes[0] + bytes[1] * 256L + bytes[2] * 65536L + bytes[3] * 16777216L;
 
-                rawData.Read(crc32, 0, crc32.Length);
+                rawData.Read(bytes, 0, bytes.Length);
 
-                ulong size = (ulong)crc32[0] +
-                             (ulong)crc32[1] * 256 +
-                             (ulong)crc32[2] * 65536 +
-                             (ulong)crc32[3] * 16777216;
+                ulong size = (ulong)bytes[0] +
+                             (ulong)bytes[1] * 256 +
+                             (ulong)bytes[2] * 65536 +
+                             (ulong)bytes[3] * 16777216;
 
-                if (crc2 != fileCrc.Value)
+                if (crc != fileCrc.Value)
                 {
                     throw new ZLibError("Uncompressing error - invalid crc");
                 }
