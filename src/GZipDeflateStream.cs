@@ -28,14 +28,14 @@ namespace Expand.Net
         private long totalWritten;
 
         // 写Long类型数据到目标
-        private void ByteArrayWriteLong(long data, byte[] destination)
+        private void ByteArrayWriteLong(long data, byte[] buffer)
         {
             // Low 32 bits, little-endian: 70000 (0x11170) becomes 70 11 01 00. Larger sizes keep
             // only the low 32 bits, as the gzip ISIZE field does.
-            destination[0] = (byte)(data & 0x00ff);
-            destination[1] = (byte)((data / 0x100L) & 0x00ff);
-            destination[2] = (byte)((data / 0x10000L) & 0x00ff);
-            destination[3] = (byte)((data / 0x1000000L) & 0x00ff);
+            buffer[0] = (byte)(data & 0x00ff);
+            buffer[1] = (byte)((data / 0x100L) & 0x00ff);
+            buffer[2] = (byte)((data / 0x10000L) & 0x00ff);
+            buffer[3] = (byte)((data / 0x1000000L) & 0x00ff);
         }
 
         // 初始化流
