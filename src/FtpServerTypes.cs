@@ -383,7 +383,7 @@ namespace Expand.Net
     }
   }
 
-  // Contains information for the FtpFileTransferCompleted event.
+  // Contains information for the FileTransferCompleted event.
   public class FtpFileTransferEventArgs : FtpConnectionEventArgs
   {
     private FtpFileTransferStatus status;

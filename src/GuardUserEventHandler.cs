@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
 	/// <summary>
-	/// Represents the method that will handle the ConnectionAdded event.
+	/// Represents the method that will handle the UserAdded event.
 	/// </summary>
 	public delegate void GuardUserEventHandler(object sender, GuardUserEventArgs e);
 }

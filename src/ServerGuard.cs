@@ -559,7 +559,7 @@ namespace Expand.Net
 		/// <summary>
 		/// Raises the CanConnect event.
 		/// </summary>
-		/// <param name="e">A CanConnectEventArgs that contains the event data.</param>
+		/// <param name="e">A GuardCanConnectEventArgs that contains the event data.</param>
 		protected virtual void OnCanConnect(GuardCanConnectEventArgs e)
 		{
 			GuardCanConnectEventHandler eventHandler = (GuardCanConnectEventHandler)Events[ServerGuard.canConnect];
@@ -614,7 +614,7 @@ namespace Expand.Net
 		/// <summary>
 		/// Raises the CanLogin event.
 		/// </summary>
-		/// <param name="e">A CanLoginEventArgs that contains the event data.</param>
+		/// <param name="e">A GuardCanLoginEventArgs that contains the event data.</param>
 		protected virtual void OnCanLogin(GuardCanLoginEventArgs e)
 		{
 			GuardCanLoginEventHandler eventHandler = (GuardCanLoginEventHandler)Events[ServerGuard.canLogin];
