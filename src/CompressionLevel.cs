@@ -26,7 +26,7 @@ namespace Expand.Net
 		BestSpeed = Deflater.BEST_SPEED,
 
 		/// <summary>
-		/// Use best compression compression.
+		/// Use best compression.
 		/// </summary>
 		BestCompression = Deflater.BEST_COMPRESSION
 	}

@@ -290,7 +290,7 @@ namespace Expand.Net
     }
 
     /// <summary>
-    /// Gets or sets a boolean value indicating if this operation succeded.
+    /// Gets or sets a boolean value indicating if this operation succeeded.
     /// </summary>
     public bool Success
     {
@@ -1037,7 +1037,7 @@ namespace Expand.Net
     }
 
     /// <summary>
-    /// Provides the fransfer mode currently active in the connection.
+    /// Provides the transfer mode currently active in the connection.
     /// </summary>
     public FtpTransferMode TransferMode
     {

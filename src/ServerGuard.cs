@@ -71,7 +71,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Gets or set a value indicating whether event is handled.
+		/// Gets or sets a value indicating whether event is handled.
 		/// </summary>
 		public bool Handled
 		{
@@ -137,7 +137,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Gets or set a value indicating whether event is handled.
+		/// Gets or sets a value indicating whether event is handled.
 		/// </summary>
 		public bool Handled
 		{
