@@ -151,7 +151,7 @@ namespace Expand.Net
             }
         }
         /// <summary>
-        /// Returns the selected account user name.
+        /// Returns the account with the given user name.
         /// </summary>
         /// <param name="userName">User name</param>
         public UserAccountItem AccountByUserName(string userName)
