@@ -1,6 +1,5 @@
 using Expand.Net.CryptApi;
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Globalization;

@@ -1,6 +1,4 @@
 using System;
-using Expand.Net;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.IO;
 using Expand.Net.CryptApi;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Expand.Net.Sspi
 {
     using System;
