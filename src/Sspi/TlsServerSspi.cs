@@ -12,18 +12,18 @@ namespace Expand.Net.Sspi
 
 		void GetClientCertificate()
 		{
-			IntPtr serverCert = IntPtr.Zero;
+			IntPtr clientCert = IntPtr.Zero;
 			try
 			{
-				statusCode = QueryContextAttributes(ref ctxtHandle, (int)ContextAttributes.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref serverCert);
+				statusCode = QueryContextAttributes(ref ctxtHandle, (int)ContextAttributes.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref clientCert);
 				SspiError.CheckSspiError(statusCode);
 
-				peerCertificate = new Certificate(serverCert);
+				peerCertificate = new Certificate(clientCert);
 			}
 			finally
 			{
-				if (serverCert != IntPtr.Zero)
-					CryptWin32.CertFreeCertificateContext(serverCert);
+				if (clientCert != IntPtr.Zero)
+					CryptWin32.CertFreeCertificateContext(clientCert);
 			}
 		}
 
