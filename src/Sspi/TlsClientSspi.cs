@@ -280,19 +280,19 @@ namespace Expand.Net.Sspi
 				| ClientContextReq.ISC_REQ_STREAM;
 
 			SecBuffer controlBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, new byte[] { 1, 0, 0, 0 });
-			SecBufferDesc outControlBuffer = new SecBufferDesc(0, controlBuffer);
+			SecBufferDesc controlBufferDesc = new SecBufferDesc(0, controlBuffer);
 			try
 			{
-				statusCode = ApplyControlToken(ref ctxtHandle, ref outControlBuffer);
+				statusCode = ApplyControlToken(ref ctxtHandle, ref controlBufferDesc);
 				SspiError.CheckSspiError(statusCode);
 			}
 			finally
 			{
-				outControlBuffer.DisposeMembers();
+				controlBufferDesc.DisposeMembers();
 			}
 
 			SecBuffer outSecBuffer = new SecBuffer((int)SecBufferType.SECBUFFER_TOKEN, null);
-			SecBufferDesc outSecBuffers = new SecBufferDesc(0, outSecBuffer);
+			SecBufferDesc outSecBufferDesc = new SecBufferDesc(0, outSecBuffer);
 
 			try
 			{
@@ -300,12 +300,12 @@ namespace Expand.Net.Sspi
 				int tokenAttributes = 0;
 
 				statusCode = InitializeSecurityContext(ref credHandle, ref ctxtHandle, IntPtr.Zero, (int)contextFlags,
-					0, 0, IntPtr.Zero, 0, ref ctxtHandle, ref outSecBuffers,
+					0, 0, IntPtr.Zero, 0, ref ctxtHandle, ref outSecBufferDesc,
 					ref tokenAttributes, ref tokenTimestamp);
 
 				result = SspiError.CheckSspiError(statusCode);
 
-				outSecBuffer = new SecBuffer(outSecBuffers.pBuffers);
+				outSecBuffer = new SecBuffer(outSecBufferDesc.pBuffers);
 				if (outSecBuffer.Buffer != null)
 				{
 					buffer.SetLength(0);
@@ -316,7 +316,7 @@ namespace Expand.Net.Sspi
 			}
 			finally
 			{
-				outSecBuffers.DisposeMembers();
+				outSecBufferDesc.DisposeMembers();
 				if (outSecBuffer.pBuffer != IntPtr.Zero)
 					FreeContextBuffer(outSecBuffer.pBuffer);
 				DeleteContext();
