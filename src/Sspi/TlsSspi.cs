@@ -63,7 +63,7 @@ namespace Expand.Net.Sspi
 
 		private int packageNo;
 
-		private SecPkgContext_StreamSizes streamSizes_;
+		private SecPkgContext_StreamSizes streamSizes;
 
 		#endregion
 
@@ -1659,7 +1659,7 @@ namespace Expand.Net.Sspi
 			{
 				// Stream sizes are queried once and cached. A zero header size marks the cache as
 				// not yet filled, which requires a completed context handle at first use.
-				if ( streamSizes_.cbHeader == 0 )
+				if ( streamSizes.cbHeader == 0 )
 				{
 					SspiError.SetSspiErrorIf
 						(
@@ -1667,12 +1667,12 @@ namespace Expand.Net.Sspi
 							(
 								ref ctxtHandle, 
 								( int ) ContextAttributes.SECPKG_ATTR_STREAM_SIZES, 
-								ref streamSizes_
+								ref streamSizes
 							) != ( int ) SspiReturnCode.OK,
 							SspiReturnCode.QueryAttributesFailed
 						);
 				}
-				return streamSizes_;
+				return streamSizes;
 			}
 		}
 
