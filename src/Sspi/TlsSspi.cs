@@ -1494,7 +1494,7 @@ namespace Expand.Net.Sspi
 		/// <returns>The SSPI return code.</returns>
 		public SspiReturnCode Decrypt( Stream source, Stream destination, Stream extraBuffer )
 		{
-			bool dataDecrypted = false;
+			bool extraDataPending = false;
 			bool decryptedBlock = false;
 			SspiReturnCode rc = SspiReturnCode.OK;
 			// Only the unread part of source is taken. Source is rewound afterwards, so this
@@ -1602,8 +1602,8 @@ namespace Expand.Net.Sspi
 
 								}
 								// A Data buffer alone ends the loop. Only an Extra buffer found
-								// later in the same pass sets dataDecrypted again.
-								dataDecrypted = false;
+								// later in the same pass sets extraDataPending again.
+								extraDataPending = false;
 								break;
 							// Extra holds bytes of the next record that followed the one just
 							// decrypted. They become the input of the next pass, which makes the
@@ -1611,7 +1611,7 @@ namespace Expand.Net.Sspi
 							case ( int ) SecBufferType.SECBUFFER_EXTRA:
 								extraDataLen = sb[ n ].Buffer.Length;
 								extraData = sb[ n ].Buffer;
-								dataDecrypted = true;
+								extraDataPending = true;
 								break;
 							// Missing means the last record is incomplete. Handling matches the
 							// short-input case above, and n is set past the end to skip any
@@ -1629,7 +1629,7 @@ namespace Expand.Net.Sspi
 								}
 								else
 									rc = SspiReturnCode.MoreDataNeeded;
-								dataDecrypted = false;
+								extraDataPending = false;
 								n = sb.Length;
 								break;
 						}
@@ -1642,7 +1642,7 @@ namespace Expand.Net.Sspi
 					// a stream write throws.
 					sbd.DisposeMembers();
 				}
-			}while ( dataDecrypted );
+			}while ( extraDataPending );
 			return rc;
 		}
 
