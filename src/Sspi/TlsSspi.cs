@@ -498,7 +498,7 @@ namespace Expand.Net.Sspi
 		/// <param name="targetName">The DNS name of the server to authenticate.</param>
 		/// <param name="requirements">Flags indicating required context attributes.</param>
 		/// <param name="reservedI">Must be 0.</param>
-		/// <param name="targetDataRep">Must be SECURITY_NETWORK_DREP.</param>
+		/// <param name="endianness">Must be SECURITY_NETWORK_DREP.</param>
 		/// <param name="inputBuffer">A buffer with the data received from the server.</param>
 		/// <param name="reservedII">Must be 0.</param>
 		/// <param name="newContext">A reference to the new context handle.</param>
@@ -568,7 +568,7 @@ namespace Expand.Net.Sspi
 		/// <param name="targetName">The DNS name of the server to authenticate.</param>
 		/// <param name="requirements">Flags indicating required context attributes.</param>
 		/// <param name="reservedI">Must be 0.</param>
-		/// <param name="targetDataRep">Must be SECURITY_NETWORK_DREP.</param>
+		/// <param name="endianness">Must be SECURITY_NETWORK_DREP.</param>
 		/// <param name="inputBuffer">A buffer with the data received from the server.</param>
 		/// <param name="reservedII">Must be 0.</param>
 		/// <param name="newContext">A reference to the new context handle.</param>
@@ -638,7 +638,7 @@ namespace Expand.Net.Sspi
 		/// <param name="targetName">The DNS name of the server to authenticate.</param>
 		/// <param name="requirements">Flags indicating required context attributes.</param>
 		/// <param name="reservedI">Must be 0.</param>
-		/// <param name="targetDataRep">Must be SECURITY_NETWORK_DREP.</param>
+		/// <param name="endianness">Must be SECURITY_NETWORK_DREP.</param>
 		/// <param name="inputBuffer">A buffer with the data received from the server.</param>
 		/// <param name="reservedII">Must be 0.</param>
 		/// <param name="newContext">A reference to the new context handle.</param>
