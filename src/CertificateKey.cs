@@ -6,11 +6,6 @@ namespace Expand.Net
 {
   public class CertificateKey
   {
-    const int PROV_RSA_FULL=1;
-    const int KP_ALGID=7;
-    const int KP_KEYLEN=9;
-    const int CRYPT_OID_INFO_ALGID_KEY=3;
-
     string name;
     CertificateKeyType type_;
     int length;
@@ -28,7 +23,7 @@ namespace Expand.Net
 			try {
 				// Acquisition failure throws, so a constructed CertificateKey always refers to a
 				// container that could be opened.
-				if (!CryptWin32.CryptAcquireContext(ref hProv,name,csp,PROV_RSA_FULL,0)) {
+				if (!CryptWin32.CryptAcquireContext(ref hProv,name,csp,PROV.RSA_FULL,0)) {
 					throw new CryptError(CryptWin32.GetLastErrorText(),CryptWin32.GetLastError());
 				}
 				IntPtr hKey=IntPtr.Zero;
@@ -46,9 +41,9 @@ namespace Expand.Net
 						int iSize=aBuffer.Length;
 						// The ALG_ID is mapped to its OID and name. When no OID info is found,
 						// both stay null.
-						if (CryptWin32.CryptGetKeyParam(hKey,KP_ALGID,aBuffer,ref iSize,0)) {
+						if (CryptWin32.CryptGetKeyParam(hKey,(int)GetKeyParamFlags.KP_ALGID,aBuffer,ref iSize,0)) {
 							IntPtr pOidInfo;
-							pOidInfo=CryptWin32.CryptFindOIDInfo(CRYPT_OID_INFO_ALGID_KEY,aBuffer,0);
+							pOidInfo=CryptWin32.CryptFindOIDInfo((int)OidInfoFlags.CRYPT_OID_INFO_ALGID_KEY,aBuffer,0);
 							if (pOidInfo!=IntPtr.Zero) {
 								CRYPT_OID_INFO info=(CRYPT_OID_INFO)Marshal.PtrToStructure(pOidInfo,typeof(CRYPT_OID_INFO));
 								algorithm=info.pszOID;
@@ -56,7 +51,7 @@ namespace Expand.Net
 							}
 						}
 						// KP_KEYLEN returns the key size in bits as an Int32, for example 2048.
-						if (CryptWin32.CryptGetKeyParam(hKey,KP_KEYLEN,aBuffer,ref iSize,0)) {
+						if (CryptWin32.CryptGetKeyParam(hKey,(int)GetKeyParamFlags.KP_KEYLEN,aBuffer,ref iSize,0)) {
               length=BitConverter.ToInt32(aBuffer,0);
             }
 				  }
