@@ -7,7 +7,7 @@ namespace Expand.Net
   public class CertificateKey
   {
     string name;
-    CertificateKeyType type_;
+    CertificateKeyType type;
     int length;
     string algorithm;
     string algorithmName;
@@ -32,9 +32,9 @@ namespace Expand.Net
 					// key read. If neither exists, Type keeps its default and Algorithm,
 					// AlgorithmName and Length stay unset.
 					if (CryptWin32.CryptGetUserKey(hProv,ALG_ID.AT_KEYEXCHANGE,ref hKey)) {
-						type_=CertificateKeyType.KeyExchange;
+						type=CertificateKeyType.KeyExchange;
 					} else if (CryptWin32.CryptGetUserKey(hProv,ALG_ID.AT_SIGNATURE,ref hKey)) {
-						type_=CertificateKeyType.Signature;
+						type=CertificateKeyType.Signature;
 					}
 					if (hKey!=IntPtr.Zero) {
 						byte[] aBuffer=new byte[256];
@@ -81,7 +81,7 @@ namespace Expand.Net
 
     public CertificateKeyType Type { 
       get {
-        return type_;
+        return type;
       }
     } // Type
 
