@@ -1044,7 +1044,7 @@ namespace Expand.Net
         }
         /// <summary>
         /// Gets a <see cref="Certificate"/> object from the
-        /// CertificateCollection by its index.
+        /// CertificateList by its index.
         /// </summary>
         public Certificate this[int index]
         {
@@ -1052,7 +1052,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// Add a <see cref="Certificate"/> object to the CertificateCollection.  
+        /// Add a <see cref="Certificate"/> object to the CertificateList.  
         /// </summary>
         public void Add(Certificate certificate)
         {
@@ -1061,7 +1061,7 @@ namespace Expand.Net
 
         /// <summary>
         /// Adds an array of <see cref="Certificate"/> instances to the 
-        /// CertificateCollection.
+        /// CertificateList.
         /// </summary>
         /// <param name="certificates">The Certificate instances to add.</param>
         public void AddRange(Certificate[] certificates)
