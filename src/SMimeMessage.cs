@@ -100,14 +100,14 @@ namespace Expand.Net
 			{
 				using (CryptData data = new CryptData())
 				{
-					DataStringCollection tmpData = new DataStringCollection();
+					DataStringCollection signedContent = new DataStringCollection();
 					IncludeRfc822Header = false;
-					InternalAssignHeader(tmpData);
-					InternalAssignBodies(tmpData);
+					InternalAssignHeader(signedContent);
+					InternalAssignBodies(signedContent);
 					//end of message header
-					tmpData.Add(String.Empty);
-					data.FromStrings(tmpData);
-					// tmpData is the same content that was signed, and it is re-parsed into the
+					signedContent.Add(String.Empty);
+					data.FromStrings(signedContent);
+					// signedContent is the same content that was signed, and it is re-parsed into the
 					// first body part so the signature still matches what is sent; its last, empty
 					// line gives the CRLF that ends the signed content.
 					//Create body parts
@@ -115,16 +115,16 @@ namespace Expand.Net
 					SMimeBody body = new SMimeBody();
 					this.Bodies.Add(body);
 					HeaderFieldList fieldList = new HeaderFieldList();
-					int pos = HeaderFieldList.GetHeaderFieldList(0, tmpData, fieldList);
-					body.ParseBodyHeader(pos, tmpData, fieldList);
-					pos = ParseAllHeaders(0, tmpData, body.RawHeader);
+					int pos = HeaderFieldList.GetHeaderFieldList(0, signedContent, fieldList);
+					body.ParseBodyHeader(pos, signedContent, fieldList);
+					pos = ParseAllHeaders(0, signedContent, body.RawHeader);
 					body.ExtraFields = ParseExtraFields(body.RawHeader, body.KnownFields);
 					// The source skips the header lines and the blank separator at pos. For
 					// example, with 10 lines and the header ending at pos 3, the source holds
 					// lines 4 to 9, six in all.
-					body.Source = new string[tmpData.Count - pos - 1];
-					for (int i = pos + 1; i < tmpData.Count; i++)
-						body.Source[i - pos - 1] = tmpData[i];
+					body.Source = new string[signedContent.Count - pos - 1];
+					for (int i = pos + 1; i < signedContent.Count; i++)
+						body.Source[i - pos - 1] = signedContent[i];
 					// Becomes the second body part, holding the signature. VerifyDetached reads
 					// the content from Bodies[0] and the signature from Bodies[1].
 					EnvelopedBody signedBody = new EnvelopedBody();
@@ -236,18 +236,18 @@ namespace Expand.Net
 		{
 			using (CryptData data = new CryptData())
 			{
-				DataStringCollection tmpStr = new DataStringCollection();
+				DataStringCollection signedContent = new DataStringCollection();
 				SMimeBody body = (SMimeBody)this.Bodies[0];
 				// The data is rebuilt as header, blank line, then source, which is the same layout
 				// SignDetached hashed.
 				if (body.Header != null)
 				{
-					tmpStr.AddRange(body.Header);
-					tmpStr.Add(String.Empty);
+					signedContent.AddRange(body.Header);
+					signedContent.Add(String.Empty);
 				}
 				if (body.Source != null)
-					tmpStr.AddRange(body.Source);
-				data.FromStrings(tmpStr);
+					signedContent.AddRange(body.Source);
+				data.FromStrings(signedContent);
 				Certificates.ImportFromMessage(((EnvelopedBody)this.Bodies[1]).Data);
 				// Verification uses the sender's certificate from the address book. The message is
 				// rebuilt only if VerifyDetached returns without throwing.
@@ -257,7 +257,7 @@ namespace Expand.Net
 				// lists are re-parsed as the original unsigned message.
 				this.SetBoundary(body.Boundary);
 				this.Bodies.Clear();
-				this.ParseBodies(tmpStr);
+				this.ParseBodies(signedContent);
 			}
 		}
 		//---------------------------------------------------------------------
