@@ -187,8 +187,7 @@ namespace Expand.Net
 					System.Runtime.InteropServices.Marshal.Copy(data.Data, buffer, 0, data.DataSize);
 					// The decrypted bytes are read as ASCII, so any non-ASCII byte does not
 					// survive this conversion.
-					string tmpStr = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length);
-					this.MessageSource = StringUtils.GetStringArray(tmpStr);
+					this.MessageSource = StringUtils.GetStringArray(System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length));
 					// Clearing the S/MIME type lets DecryptAndVerify see a message that was only
 					// encrypted as neither encrypted nor signed, so its loop stops; a signed-data
 					// type is kept, so that DecryptAndVerify verifies the signed message next.
@@ -268,8 +267,7 @@ namespace Expand.Net
 			{
 				byte[] buffer = new byte[data.DataSize];
 				System.Runtime.InteropServices.Marshal.Copy(data.Data, buffer, 0, data.DataSize);
-				string tmpStr = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length);
-				this.MessageSource = StringUtils.GetStringArray(tmpStr);
+				this.MessageSource = StringUtils.GetStringArray(System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length));
 			}
 		}
 		//---------------------------------------------------------------------
