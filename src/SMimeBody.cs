@@ -71,9 +71,9 @@ namespace Expand.Net
 
 			// The CRLF is trimmed only when the text is longer than two bytes. A source of exactly
 			// "\r\n" or shorter is written whole.
-			if(srcLength - "\r\n".Length > 0)
+			if(srcLength - StringUtils.CrLf.Length > 0)
 			{
-				srcLength -= "\r\n".Length;
+				srcLength -= StringUtils.CrLf.Length;
 			}
 
 			ms.Write(srcBytes,0,srcLength);
