@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography.X509Certificates;
-using Expand.Net.CryptApi;
 
 namespace Expand.Net
 {
