@@ -599,7 +599,7 @@ namespace Expand.Net
             verifyMessagePara.cbSize = Marshal.SizeOf(typeof(CRYPT_VERIFY_MESSAGE_PARA));
             verifyMessagePara.dwMsgAndCertEncodingType = CryptData.ANS1_ENCODING_TYPE;
             verifyMessagePara.hCryptProv = IntPtr.Zero;
-            verifyMessagePara.pfnGetSignerCertificate = new PFN_CRYPT_GET_SIGNER_CERTIFICATE(GetSignerCertificate);
+            verifyMessagePara.pfnGetSignerCertificate = GetSignerCertificate;
             verifyMessagePara.pvGetArg = this.certContext;
 
             int dataLen = 0;
@@ -637,7 +637,7 @@ namespace Expand.Net
             verifyMessagePara.cbSize = Marshal.SizeOf(typeof(CRYPT_VERIFY_MESSAGE_PARA));
             verifyMessagePara.dwMsgAndCertEncodingType = CryptData.ANS1_ENCODING_TYPE;
             verifyMessagePara.hCryptProv = IntPtr.Zero;
-            verifyMessagePara.pfnGetSignerCertificate = new PFN_CRYPT_GET_SIGNER_CERTIFICATE(GetSignerCertificate);
+            verifyMessagePara.pfnGetSignerCertificate = GetSignerCertificate;
             verifyMessagePara.pvGetArg = this.certContext;
 
             using (CryptData cdPData = new CryptData(IntPtr.Size))
@@ -1044,7 +1044,7 @@ namespace Expand.Net
         }
         /// <summary>
         /// Gets a <see cref="Certificate"/> object from the
-        /// CertificateCollection by its index.
+        /// CertificateList by its index.
         /// </summary>
         public Certificate this[int index]
         {
@@ -1052,7 +1052,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// Add a <see cref="Certificate"/> object to the CertificateCollection.  
+        /// Add a <see cref="Certificate"/> object to the CertificateList.  
         /// </summary>
         public void Add(Certificate certificate)
         {
@@ -1061,7 +1061,7 @@ namespace Expand.Net
 
         /// <summary>
         /// Adds an array of <see cref="Certificate"/> instances to the 
-        /// CertificateCollection.
+        /// CertificateList.
         /// </summary>
         /// <param name="certificates">The Certificate instances to add.</param>
         public void AddRange(Certificate[] certificates)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.ComponentModel;
 using System.Collections;
 
@@ -71,9 +70,9 @@ namespace Expand.Net
 
 			// The CRLF is trimmed only when the text is longer than two bytes. A source of exactly
 			// "\r\n" or shorter is written whole.
-			if(srcLength - "\r\n".Length > 0)
+			if(srcLength - StringUtils.CrLf.Length > 0)
 			{
-				srcLength -= "\r\n".Length;
+				srcLength -= StringUtils.CrLf.Length;
 			}
 
 			ms.Write(srcBytes,0,srcLength);

@@ -1,8 +1,6 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace Expand.Net.Sspi
 {
@@ -65,7 +63,7 @@ namespace Expand.Net.Sspi
 
 		private int packageNo;
 
-		private SecPkgContext_StreamSizes streamSizes_;
+		private SecPkgContext_StreamSizes streamSizes;
 
 		#endregion
 
@@ -500,7 +498,7 @@ namespace Expand.Net.Sspi
 		/// <param name="targetName">The DNS name of the server to authenticate.</param>
 		/// <param name="requirements">Flags indicating required context attributes.</param>
 		/// <param name="reservedI">Must be 0.</param>
-		/// <param name="targetDataRep">Must be SECURITY_NETWORK_DREP.</param>
+		/// <param name="endianness">Must be SECURITY_NETWORK_DREP.</param>
 		/// <param name="inputBuffer">A buffer with the data received from the server.</param>
 		/// <param name="reservedII">Must be 0.</param>
 		/// <param name="newContext">A reference to the new context handle.</param>
@@ -570,7 +568,7 @@ namespace Expand.Net.Sspi
 		/// <param name="targetName">The DNS name of the server to authenticate.</param>
 		/// <param name="requirements">Flags indicating required context attributes.</param>
 		/// <param name="reservedI">Must be 0.</param>
-		/// <param name="targetDataRep">Must be SECURITY_NETWORK_DREP.</param>
+		/// <param name="endianness">Must be SECURITY_NETWORK_DREP.</param>
 		/// <param name="inputBuffer">A buffer with the data received from the server.</param>
 		/// <param name="reservedII">Must be 0.</param>
 		/// <param name="newContext">A reference to the new context handle.</param>
@@ -640,7 +638,7 @@ namespace Expand.Net.Sspi
 		/// <param name="targetName">The DNS name of the server to authenticate.</param>
 		/// <param name="requirements">Flags indicating required context attributes.</param>
 		/// <param name="reservedI">Must be 0.</param>
-		/// <param name="targetDataRep">Must be SECURITY_NETWORK_DREP.</param>
+		/// <param name="endianness">Must be SECURITY_NETWORK_DREP.</param>
 		/// <param name="inputBuffer">A buffer with the data received from the server.</param>
 		/// <param name="reservedII">Must be 0.</param>
 		/// <param name="newContext">A reference to the new context handle.</param>
@@ -1496,7 +1494,7 @@ namespace Expand.Net.Sspi
 		/// <returns>The SSPI return code.</returns>
 		public SspiReturnCode Decrypt( Stream source, Stream destination, Stream extraBuffer )
 		{
-			bool dataDecrypted = false;
+			bool extraDataPending = false;
 			bool decryptedBlock = false;
 			SspiReturnCode rc = SspiReturnCode.OK;
 			// Only the unread part of source is taken. Source is rewound afterwards, so this
@@ -1604,8 +1602,8 @@ namespace Expand.Net.Sspi
 
 								}
 								// A Data buffer alone ends the loop. Only an Extra buffer found
-								// later in the same pass sets dataDecrypted again.
-								dataDecrypted = false;
+								// later in the same pass sets extraDataPending again.
+								extraDataPending = false;
 								break;
 							// Extra holds bytes of the next record that followed the one just
 							// decrypted. They become the input of the next pass, which makes the
@@ -1613,7 +1611,7 @@ namespace Expand.Net.Sspi
 							case ( int ) SecBufferType.SECBUFFER_EXTRA:
 								extraDataLen = sb[ n ].Buffer.Length;
 								extraData = sb[ n ].Buffer;
-								dataDecrypted = true;
+								extraDataPending = true;
 								break;
 							// Missing means the last record is incomplete. Handling matches the
 							// short-input case above, and n is set past the end to skip any
@@ -1631,7 +1629,7 @@ namespace Expand.Net.Sspi
 								}
 								else
 									rc = SspiReturnCode.MoreDataNeeded;
-								dataDecrypted = false;
+								extraDataPending = false;
 								n = sb.Length;
 								break;
 						}
@@ -1644,7 +1642,7 @@ namespace Expand.Net.Sspi
 					// a stream write throws.
 					sbd.DisposeMembers();
 				}
-			}while ( dataDecrypted );
+			}while ( extraDataPending );
 			return rc;
 		}
 
@@ -1661,7 +1659,7 @@ namespace Expand.Net.Sspi
 			{
 				// Stream sizes are queried once and cached. A zero header size marks the cache as
 				// not yet filled, which requires a completed context handle at first use.
-				if ( streamSizes_.cbHeader == 0 )
+				if ( streamSizes.cbHeader == 0 )
 				{
 					SspiError.SetSspiErrorIf
 						(
@@ -1669,12 +1667,12 @@ namespace Expand.Net.Sspi
 							(
 								ref ctxtHandle, 
 								( int ) ContextAttributes.SECPKG_ATTR_STREAM_SIZES, 
-								ref streamSizes_
+								ref streamSizes
 							) != ( int ) SspiReturnCode.OK,
 							SspiReturnCode.QueryAttributesFailed
 						);
 				}
-				return streamSizes_;
+				return streamSizes;
 			}
 		}
 
