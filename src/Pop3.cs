@@ -49,27 +49,27 @@ namespace Expand.Net
 		{
 			timeStamp = string.Empty;
 
-			string tmp = Response.ToString();
+			string greeting = Response.ToString();
 
-			int p1 = tmp.IndexOf('<');
-			int p2 = tmp.IndexOf('>');
+			int start = greeting.IndexOf('<');
+			int end = greeting.IndexOf('>');
 
 			// A '<' at position 0 is not accepted, and a '>' that comes before the first '<'
 			// yields no timestamp.
-			if (p1 > 0 && p2 > 0 && p1 < p2)
+			if (start > 0 && end > 0 && start < end)
 			{
-				timeStamp = tmp.Substring(p1, p2 - p1 + 1);
+				timeStamp = greeting.Substring(start, end - start + 1);
 			}
 		}
 
 		int GetMsgCount()
 		{
-			string[] lst = StringUtils.ExtractWords(Response.ToString(),' ');
+			string[] words = StringUtils.ExtractWords(Response.ToString(),' ');
 			// A STAT reply such as "+OK 2 320" splits into exactly three words, and the count is
 			// the second one. Any other shape, or a count that does not parse, gives 0.
-			if (lst.Length == 3)
+			if (words.Length == 3)
 			{
-				return StringUtils.StrToIntDef(lst[1], 0);
+				return StringUtils.StrToIntDef(words[1], 0);
 			}
 
 			return 0;
@@ -82,10 +82,10 @@ namespace Expand.Net
 
 			foreach (string line in Response)
 			{
-				string[] l = StringUtils.ExtractWords(line,' ');
+				string[] words = StringUtils.ExtractWords(line,' ');
 				// Only two-word lines such as "1 abc" are taken, and the id is the second word.
-				if (l.Length == 2)
-					UIDLs.Add(l[1]);
+				if (words.Length == 2)
+					UIDLs.Add(words[1]);
 			}
 		}
 
@@ -515,15 +515,15 @@ namespace Expand.Net
 			currentMessage = index;
 			LIST();
 
-			string temp = Response.ToString();
+			string reply = Response.ToString();
 
-			temp = temp.Replace("\n", "").Replace("\r", "");
+			reply = reply.Replace("\n", "").Replace("\r", "");
 
 			// For "+OK 2 320", this keeps the text after the second space, "320". If a space is
 			// missing, the whole line is kept, fails to parse and yields 0.
-			temp = temp.Substring(temp.IndexOf(' ', temp.IndexOf(' ')+1) + 1);
+			reply = reply.Substring(reply.IndexOf(' ', reply.IndexOf(' ')+1) + 1);
 
-			return StringUtils.StrToInt64Def(temp, 0);
+			return StringUtils.StrToInt64Def(reply, 0);
 		}
 
 		/// <summary>
@@ -551,9 +551,9 @@ namespace Expand.Net
 			
 			// A single-message reply "+OK 1 abc" splits into three words, and the id is the third.
 			// Any other shape gives an empty string.
-			string[] lst = StringUtils.ExtractWords(Response.ToString().Trim(), ' ');
-			if (lst.Length == 3)
-				return lst[2];
+			string[] words = StringUtils.ExtractWords(Response.ToString().Trim(), ' ');
+			if (words.Length == 3)
+				return words[2];
 			else
 				return string.Empty;
 		}
@@ -693,17 +693,17 @@ namespace Expand.Net
 
 		private void DoGetMailBoxInfo(object sender, Pop3MailBoxEventArgs e)
 		{
-			string temp = GetMailBoxPath(e.Connection.UserName);
+			string mailBoxPath = GetMailBoxPath(e.Connection.UserName);
 
 			e.MailBox.Clear();
 
 			// An account that has never received mail has no folder yet: its mailbox is empty.
-			if (!Directory.Exists(temp))
+			if (!Directory.Exists(mailBoxPath))
 				return;
 
 			// Only entries matching *.MSG are listed. Directories with that pattern are skipped
 			// just below.
-			foreach( string path in Directory.GetFileSystemEntries(temp, "*.MSG"))
+			foreach( string path in Directory.GetFileSystemEntries(mailBoxPath, "*.MSG"))
 			{
 				FileInfo fi = new FileInfo(path);
 
@@ -712,19 +712,19 @@ namespace Expand.Net
 					continue;
 
 				// Tell the event we're adding a item from this file directory.
-				Pop3LoadMessageEventArgs ew = 
-					new Pop3LoadMessageEventArgs(e.Connection, temp, fi.Name, true);
+				Pop3LoadMessageEventArgs loadArgs = 
+					new Pop3LoadMessageEventArgs(e.Connection, mailBoxPath, fi.Name, true);
 
 				// Handlers may clear CanLoad to leave a file out of the mailbox; it is loaded by
 				// default.
-				OnMessageLoading(ew);
+				OnMessageLoading(loadArgs);
 
-				if (ew.CanLoad)
+				if (loadArgs.CanLoad)
 				{
-					// temp + fi.Name forms a valid path because GetMailBoxPath ends the folder
+					// mailBoxPath + fi.Name forms a valid path because GetMailBoxPath ends the folder
 					// with a trailing backslash.
 					e.MailBox.Add(new Pop3FileMessageItem(GetMessageUid(fi.Name, fi.Length), 
-						fi.Length, temp + fi.Name));
+						fi.Length, mailBoxPath + fi.Name));
 
 				}
 			}
@@ -831,8 +831,8 @@ namespace Expand.Net
 		/// </summary>
 		protected virtual void OnMessageLoading(Pop3LoadMessageEventArgs e)
 		{
-			Pop3LoadMessageEventHandler temp = (Pop3LoadMessageEventHandler)(Events[messageLoading]);
-			if (temp != null) temp(this, e);
+			Pop3LoadMessageEventHandler handler = (Pop3LoadMessageEventHandler)(Events[messageLoading]);
+			if (handler != null) handler(this, e);
 		}
 
 
