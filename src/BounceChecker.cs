@@ -108,9 +108,7 @@ namespace Expand.Net
 		/// </summary>
 		protected virtual bool CheckSignature(string[] signatures, DataStringCollection message) 
 		{
-			CheckingSignatureEventArgs e;
-
-			e = new CheckingSignatureEventArgs(signatures,message);
+			CheckingSignatureEventArgs e = new CheckingSignatureEventArgs(signatures,message);
 			OnCheckingSignature(e);
 			if (e.Handled)
 			{
@@ -155,9 +153,7 @@ namespace Expand.Net
 		/// </summary>
 		protected virtual BounceReason CheckMessage(string emailToValidate, DataStringCollection message) 
 		{
-			CheckingBouncedEventArgs e;
-
-			e = new CheckingBouncedEventArgs(emailToValidate,message);
+			CheckingBouncedEventArgs e = new CheckingBouncedEventArgs(emailToValidate,message);
 			OnCheckingBounced(e);
 			if (e.Handled)
 			{
@@ -290,8 +286,7 @@ namespace Expand.Net
 			BounceReason result = BounceReason.None;
 			foreach (string email in emailsToValidate)
 			{
-				BounceReason reason;
-				reason = CheckMessage(email,message);
+				BounceReason reason = CheckMessage(email,message);
 				switch (reason)
 				{
 					case BounceReason.None :
@@ -350,8 +345,6 @@ namespace Expand.Net
 		/// </summary>
 		public bool CheckBounced(string[] emailsToValidate, Pop3 pop, int startFromMessage)
 		{
-			BounceReason currentResult;
-
 			aborted = false;
 			bool result = true;
 			// A connection that was already open is left open; only a connection opened here is
@@ -372,7 +365,7 @@ namespace Expand.Net
 					}
 					currentMessage = msgIndex;
 					pop.Retrieve(msgIndex);
-					currentResult = CheckBounced(emailsToValidate,pop.Response);
+					BounceReason currentResult = CheckBounced(emailsToValidate,pop.Response);
 					// A second check, so that after Abort from a MessageChecked handler the
 					// current message is not deleted.
 					if (aborted)
@@ -432,8 +425,6 @@ namespace Expand.Net
 		/// </summary>
 		public void Send(string[] emailsToValidate, string emailFrom, Smtp smtp)
 		{
-			ValidationMessageEventArgs args;
-
 			aborted = false;
 			foreach (string emailToValidate in emailsToValidate)
 			{
@@ -441,7 +432,7 @@ namespace Expand.Net
 				{
 					break;
 				}
-				args = new ValidationMessageEventArgs(emailToValidate,
+				ValidationMessageEventArgs args = new ValidationMessageEventArgs(emailToValidate,
 					emailFrom, DefaultValidationSubject, DefaultValidationBody);
 				OnGetValidationMessage(args);
 				if (args.Message.Count == 0)
