@@ -278,8 +278,7 @@ namespace Expand.Net
 						return;
 					}
 
-					string result = Encoder.EncodeToString(stream, EncodeMethod.Base64);
-					SendResponse(connection, command, "+ " + result);
+					SendResponse(connection, command, "+ " + Encoder.EncodeToString(stream, EncodeMethod.Base64));
 				}
 				catch (EncoderError)
 				{
