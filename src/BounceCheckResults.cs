@@ -139,7 +139,7 @@ namespace Expand.Net
 		}
 	}
 
-	/// <summary>Provides data for the ValidationMessage event.</summary>
+	/// <summary>Provides data for the GetValidationMessage event.</summary>
 	public class ValidationMessageEventArgs : EventArgs
 	{
 		private DataStringCollection message;

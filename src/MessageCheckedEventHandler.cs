@@ -2,7 +2,7 @@ namespace Expand.Net
 {
 	/// <summary>
 	/// Represents the method that will handle the MessageChecked event
-	/// of the Pop3 class.
+	/// of the BounceChecker class.
 	/// </summary>
 	public delegate void MessageCheckedEventHandler(object sender, MessageCheckedEventArgs e);
 }

@@ -636,7 +636,7 @@ namespace Expand.Net
 	}
 	#endregion
 
-	#region Pop3MailBoxMessageItem
+	#region Pop3FileMessageItem
 	/// <summary>
 	/// Defines an item for the Mailbox messages list.
 	/// </summary>
