@@ -264,11 +264,11 @@ namespace Expand.Net
 				throw new SmtpError(
 					SmtpError.RcptListInvalid, 
 					SmtpError.RcptListInvalidCode);
-			foreach (string sLine in recipients)
+			foreach (string recipient in recipients)
 			{
 				string aliasName = null;
 				string email = null;
-				MailMessage.GetEmailAddressParts(sLine, ref aliasName, ref email);
+				MailMessage.GetEmailAddressParts(recipient, ref aliasName, ref email);
 				SendCommandSync("RCPT TO: <{0}>", new int[] { 250 }, new object[] { email });
 			}
 		}
