@@ -1,7 +1,5 @@
 using System;
-using System.Drawing.Design;
 using System.ComponentModel;
-using System.ComponentModel.Design;
 
 namespace Expand.Net
 {

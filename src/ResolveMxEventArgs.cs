@@ -1,5 +1,3 @@
-using System;
-
 namespace Expand.Net
 {
 	/// <include file="Docs/ResolveMxEventArgs" path='docs/member[@name="ResolveMxEventArgs"]/*' />

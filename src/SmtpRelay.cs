@@ -1,6 +1,5 @@
 namespace Expand.Net {
 using System;
-using System.Net;
 using System.Collections;
 
 using System.ComponentModel;
