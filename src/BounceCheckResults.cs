@@ -1,7 +1,5 @@
 using System;
-using System.Drawing.Design;
 using System.ComponentModel;
-using System.ComponentModel.Design;
 
 namespace Expand.Net
 {
@@ -139,7 +137,7 @@ namespace Expand.Net
 		}
 	}
 
-	/// <summary>Provides data for the ValidationMessage event.</summary>
+	/// <summary>Provides data for the GetValidationMessage event.</summary>
 	public class ValidationMessageEventArgs : EventArgs
 	{
 		private DataStringCollection message;
