@@ -326,7 +326,7 @@ namespace Expand.Net
 		public AsyncConnection() : base() {
 			// Owned by this connection for its whole lifetime and emptied after each completed
 			// batch rather than replaced.
-			writeData = new System.IO.MemoryStream();
+			writeData = new MemoryStream();
 		}
 
 		/// <summary>

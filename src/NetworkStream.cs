@@ -115,8 +115,8 @@ namespace Expand.Net
 
 		void Broadcast() 
 		{
-			Connection.Socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket,
-				System.Net.Sockets.SocketOptionName.Broadcast, true);
+			Connection.Socket.SetSocketOption(SocketOptionLevel.Socket,
+				SocketOptionName.Broadcast, true);
 		}
 
 		public virtual void Listen()
@@ -151,7 +151,7 @@ namespace Expand.Net
 
 		public virtual void StreamReady()
 		{
-			Connection.OnReady(new System.EventArgs());
+			Connection.OnReady(new EventArgs());
 		}
 
 		public virtual bool Read(Stream data)

@@ -33,7 +33,7 @@ namespace Expand.Net
         {
           clientSocket = serverSocket.EndAccept(ar);
         }
-        catch(System.Net.Sockets.SocketException exc)
+        catch(SocketException exc)
         {
           // A client that reset before its accept completed is reported, and accepting goes on.
           AcceptConnection();
@@ -212,7 +212,7 @@ namespace Expand.Net
         serverSocket.Bind(endPoint);
         serverSocket.Listen(server.MaxConnectionQueue);
       }
-      catch(System.Net.Sockets.SocketException exc)
+      catch(SocketException exc)
       {
         throw new SocketError(exc.Message, exc.ErrorCode, exc);
       }

@@ -31,11 +31,11 @@ namespace Expand.Net {
 
 			string s = command + EOL;
 
-			using(var stream = new System.IO.MemoryStream()) {
+			using(var stream = new MemoryStream()) {
 				var data = Translator.GetBytes(s, DefaultCharSet);
 
 				stream.Write(data, 0, data.Length);
-				stream.Seek(0, System.IO.SeekOrigin.Begin);
+				stream.Seek(0, SeekOrigin.Begin);
 				this.Connection.WriteData(stream);
 			}
 
@@ -118,7 +118,7 @@ namespace Expand.Net {
 			// empty trailers are passed through and nothing is sent after the data.
 			byte[] trailer = this.GetLinesTrailer(linesTrailer);
 
-			using(var stream = new System.IO.MemoryStream()) {
+			using(var stream = new MemoryStream()) {
 				this.Connection.Progress += new SocketProgressEventHandler(DataProgress);
 				this.InProgress = true;
 
@@ -143,7 +143,7 @@ namespace Expand.Net {
 						// GetTotalBytes has already rejected any line too long to fit alone, so
 						// this cannot loop forever.
 						if(stream.Length + TcpCommandClient.EOL.Length + 1 + data.Length > this.BatchSize) {
-							stream.Seek(0, System.IO.SeekOrigin.Begin);
+							stream.Seek(0, SeekOrigin.Begin);
 							this.Connection.WriteData(stream);
 							stream.SetLength(0);
 
@@ -173,7 +173,7 @@ namespace Expand.Net {
 					}
 
 					if(stream.Length > 0) {
-						stream.Seek(0, System.IO.SeekOrigin.Begin);
+						stream.Seek(0, SeekOrigin.Begin);
 						this.Connection.WriteData(stream);
 					}
 
@@ -182,7 +182,7 @@ namespace Expand.Net {
 					if(trailer != null && trailer.Length > 0) {
 						stream.SetLength(0);
 						stream.Write(trailer, 0, trailer.Length);
-						stream.Seek(0, System.IO.SeekOrigin.Begin);
+						stream.Seek(0, SeekOrigin.Begin);
 						this.Connection.WriteData(stream);
 					}
 				}
@@ -256,9 +256,9 @@ namespace Expand.Net {
 		private bool ReceiveResponse(bool addToLastString) {
 			bool result = false;
 
-			using(var mem = new System.IO.MemoryStream()) {
+			using(var mem = new MemoryStream()) {
 				this.Connection.ReadData(mem);
-				mem.Seek(0, System.IO.SeekOrigin.Begin);
+				mem.Seek(0, SeekOrigin.Begin);
 				result = Response.LoadFromStream(mem, 0, addToLastString) > 0;
 			}
 

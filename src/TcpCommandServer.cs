@@ -96,13 +96,13 @@ namespace Expand.Net {
 		public ProcessLineHandler(TcpCommandInfo command, ProcessDataEventHandler handler)
 			: base(command, handler) {}
 
-		private bool CheckEof(System.IO.Stream data) {
+		private bool CheckEof(Stream data) {
 			// Needs at least two bytes so that the CR LF check can read the stream's last two
 			// bytes.
 			if(data.Length > 1) {
 				// в конце строки должно быть \r\n
 
-				data.Seek(-TcpCommandClient.EOL.Length, System.IO.SeekOrigin.End);
+				data.Seek(-TcpCommandClient.EOL.Length, SeekOrigin.End);
 
 				if(data.ReadByte() == 0x0D) {
 					if(data.ReadByte() == 0x0A) {
@@ -115,11 +115,11 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			if(this.CheckEof(data)) {
-				data.Seek(0, System.IO.SeekOrigin.Begin);
+				data.Seek(0, SeekOrigin.Begin);
 
 				// The line returned excludes the trailing CR LF. If the stream holds more than one
 				// line, they all come back as one buffer.
@@ -157,7 +157,7 @@ namespace Expand.Net {
 		public ProcessMultiLineHandler(TcpCommandInfo command, ProcessDataEventHandler handler)
 			: base(command, handler) {}
 
-		private bool CheckEof(System.IO.Stream data) {
+		private bool CheckEof(Stream data) {
 			long bytesToSeek = data.Length;
 
 			// A complete block ends with CR LF "." CR LF, or is only ".\r\n" when the body is
@@ -171,7 +171,7 @@ namespace Expand.Net {
 				return false;
 			}
 
-			data.Seek(-bytesToSeek, System.IO.SeekOrigin.End);
+			data.Seek(-bytesToSeek, SeekOrigin.End);
 
 			var buf = new byte[(int)bytesToSeek];
 			data.Read(buf, 0, buf.Length);
@@ -209,11 +209,11 @@ namespace Expand.Net {
 			}
 		}
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			if(this.CheckEof(data)) {
-				data.Seek(0, System.IO.SeekOrigin.Begin);
+				data.Seek(0, SeekOrigin.Begin);
 
 				var result = new DataStringCollection();
 				// The final three bytes (".\r\n") are excluded; the CR LF in front of them ends
@@ -243,13 +243,13 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			// Only the first size bytes are loaded; bytes that arrived after them are left
 			// unprocessed for the next handler.
 			if(data.Length >= this.size) {
-				data.Seek(0, System.IO.SeekOrigin.Begin);
+				data.Seek(0, SeekOrigin.Begin);
 
 				var result = new DataStringCollection();
 				result.LoadFromStream(data, this.size, false);
@@ -345,13 +345,13 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			var result = this.CreateCommandContext();
 
 			result.CharSet = this.CharSet;
-			data.Seek(0, System.IO.SeekOrigin.Begin);
+			data.Seek(0, SeekOrigin.Begin);
 			unprocessedBytes = result.LoadFromStream(data);
 
 			result.ParseCommands(this.Connection, this._parameterCreator);
@@ -720,7 +720,7 @@ namespace Expand.Net {
 		internal void NextMultipleLines() {
 			lock(this) {
 				if(this.lines != null) {
-					using(System.IO.Stream stream = new System.IO.MemoryStream()) {
+					using(Stream stream = new MemoryStream()) {
 						while(this.currentLine < this.linesCount) {
 							byte[] data = this.lines.GetData(this.currentLine);
 

@@ -75,7 +75,7 @@ namespace Expand.Net
             get { return exception; }
         }
 
-        private System.Exception exception;
+        private Exception exception;
     }
 
     /// <summary>
@@ -117,7 +117,7 @@ namespace Expand.Net
         /// </summary>
         /// <param name="connection"> Instance of UdpUserConnection that is occur event.</param>
         /// <param name="data">Data that is getted by occured connection.</param>
-        public UdpConnectionDataEventArgs(UdpUserConnection connection, System.IO.Stream data)
+        public UdpConnectionDataEventArgs(UdpUserConnection connection, Stream data)
         {
             // The stream is whatever the raiser passes; for PacketRead it is disposed as soon as
             // the handlers return.
@@ -142,7 +142,7 @@ namespace Expand.Net
         /// <summary>
         /// Recieved data for current event.
         /// </summary>
-        private System.IO.Stream data;
+        private Stream data;
     }
 
     /// <summary>
