@@ -90,7 +90,6 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.SocketError"/>
-		/// <exception cref="Expand.Net.SocketError"/>
 		public void SendMultipleLines(System.Collections.IList lines, string linesTrailer) {
 			var data = new DataStringCollection();
 
