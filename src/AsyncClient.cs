@@ -7,7 +7,7 @@ using Expand.Net.Sspi;
 
 namespace Expand.Net
 {
-	/// <summary>Provides data for the Conncted event.</summary>
+	/// <summary>Provides data for the Connected event.</summary>
 	/// <remarks>
 	/// <para>The <see cref="AsyncClient.Connected">Connected</see> event signals the state of the
 	/// connection to an AsyncClient component.  It indicates that the connection to another computer on

@@ -18,7 +18,7 @@ namespace Expand.Net
         /// </summary>
         private static readonly object packetSent = new object();
         /// <summary>
-        /// PackeyReceived event
+        /// PacketReceived event
         /// </summary>
         private static readonly object packetReceived = new object();
 
@@ -89,7 +89,7 @@ namespace Expand.Net
             }
         }
         /// <summary>
-        /// Invokes the PacketReceved event.
+        /// Invokes the PacketReceived event.
         /// </summary>
         /// <param name="e"> A <see cref="UdpPacketEventArgs"/> that contains the event datra.</param>
         protected virtual void OnPacketReceived(UdpPacketEventArgs e)

@@ -677,7 +677,7 @@ namespace Expand.Net
             }
         }
         /// <summary>
-        /// OnPacketRead invokes server event "PackedRead"
+        /// OnPacketRead invokes server event "PacketRead"
         /// </summary>
         protected internal virtual void OnPacketRead(UdpConnectionDataEventArgs e)
         {
