@@ -34,7 +34,7 @@ namespace Expand.Net
 		/// <summary>Informs the action the connection should perform after it is established.</summary>
 		/// <remarks>
 		/// <para>When using the FtpsClient or SmtpsClient classes for secure connections, this parameter
-		/// should be NetworkStreamAction.Authenticate.  Other implementations based on the AsyncClient and
+		/// should be NetworkStreamAction.Write.  Other implementations based on the AsyncClient and
 		/// TlsNetworkStream classes should also follow this rule.</para>
 		/// </remarks>
 		public NetworkStreamAction NextAction {
