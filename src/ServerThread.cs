@@ -76,7 +76,7 @@ namespace Expand.Net
           }
           
           // Reading starts before AcceptDone so the handshake or session can receive data.
-          connection.BeginRead(new AsyncCallback(ReadCallback));
+          connection.BeginRead(ReadCallback);
           connection.AcceptDone();
         }
         catch(Exception exc)
@@ -190,7 +190,7 @@ namespace Expand.Net
       {
         if (serverSocket != null)
         {
-          serverSocket.BeginAccept(new AsyncCallback(AcceptCallback), this);
+          serverSocket.BeginAccept(AcceptCallback, this);
         }
       }
     }
@@ -296,7 +296,7 @@ namespace Expand.Net
 
         if (server.SessionTimeOut > 0)
         {
-          sessionTimer = new Timer(new TimerCallback(SessionTimerCallback), null,
+          sessionTimer = new Timer(SessionTimerCallback, null,
             server.SessionTimeOut, 0);
         }
       }

@@ -882,8 +882,8 @@ namespace Expand.Net
     protected virtual ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
     {
       return new ProcessCommandHandler(
-        new ProcessDataEventHandler(HandleCommandData),
-        new CreateCommandParameterHandler(DoCreateCommandParams)
+        HandleCommandData,
+        DoCreateCommandParams
         );
     }
     
@@ -1267,7 +1267,7 @@ namespace Expand.Net
         connection,
         new ProcessLineHandler(
           command,
-          new ProcessDataEventHandler(HandleLineData)
+          HandleLineData
         )
       );
     }
@@ -1283,7 +1283,7 @@ namespace Expand.Net
         connection,
         new ProcessMultiLineHandler(
           command,
-          new ProcessDataEventHandler(HandleMultiLineData)
+          HandleMultiLineData
           )
         );
     }
@@ -1300,7 +1300,7 @@ namespace Expand.Net
         connection,
         new ProcessFixedBytesHandler(
         command,
-        new ProcessDataEventHandler(HandleMultiLineData),
+        HandleMultiLineData,
         size)
       );
     }

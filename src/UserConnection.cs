@@ -82,7 +82,7 @@ namespace Expand.Net
         if (!sending)
         {
           InitProgress(0, 0);
-          BeginWrite(new AsyncCallback(owner.WriteCallback));
+          BeginWrite(owner.WriteCallback);
         }
       }
       
@@ -307,7 +307,7 @@ namespace Expand.Net
         // reset.
         if (totalWriteBytes < writeData.Length && !NeedStop())
         {
-          BeginWrite(new AsyncCallback(owner.WriteCallback));
+          BeginWrite(owner.WriteCallback);
           return false;
         }
 
