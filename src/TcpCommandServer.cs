@@ -901,7 +901,7 @@ namespace Expand.Net
     protected internal override void ReadConnection(UserConnection connection)
     {
       CommandConnection cmdConnection = (CommandConnection)connection;
-      ProcessDataContext data = null;
+      ProcessDataContext context = null;
   
       try
       {
@@ -918,7 +918,7 @@ namespace Expand.Net
           {
             // unprocessedBytes is the count of trailing bytes not consumed by the handler and kept
             // for the next read.
-            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref unprocessedBytes, MaxDataSize);
+            context = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref unprocessedBytes, MaxDataSize);
           }
           catch
           {
@@ -958,7 +958,7 @@ namespace Expand.Net
       
       // Commands run outside the lock and after the next read is posted, so a slow command does
       // not block receiving.
-      cmdConnection.dataHandler.ProcessData(data);
+      cmdConnection.dataHandler.ProcessData(context);
     }
   
     /// <summary>
