@@ -262,7 +262,7 @@ namespace Expand.Net
 
           // The connection closes if it will be idle past SessionTimeOut within the next 5000 ms,
           // allowing for the 5 s minimum timer period.
-          if ((delta + 5000) > server.SessionTimeOut)
+          if ((delta + TcpServer.MinSessionTimeout) > server.SessionTimeOut)
           {
             CloseConnection(conn);
           }
@@ -277,9 +277,9 @@ namespace Expand.Net
         if (sessionTimer != null)
         {
           // The timer is clamped to at least 5000 ms so it does not fire in a tight loop.
-          if (timeOut < 5000)
+          if (timeOut < TcpServer.MinSessionTimeout)
           {
-            timeOut = 5000;
+            timeOut = TcpServer.MinSessionTimeout;
           }
 
           // A period of 0 makes this one-shot, and each callback reschedules it.
