@@ -223,7 +223,7 @@ namespace Expand.Net
 			base.Dispose(disposing);
 		}
 
-		/// <summary>Implements an asyncronous connection method for a transport protocol.</summary>
+		/// <summary>Implements an asynchronous connection method for a transport protocol.</summary>
 		/// <remarks>
 		/// <para>Methods such as ConnectTo or AcceptFrom and open handles should call this method.
 		/// All exceptions that occur before this connection is made should be reported.</para>
@@ -242,7 +242,7 @@ namespace Expand.Net
 			return true;
 		}
 
-		/// <summary>Implements an asyncronous accept connection method for a transport protocol.</summary>
+		/// <summary>Implements an asynchronous accept connection method for a transport protocol.</summary>
 		/// <seealso cref="NetworkStreamConnect"/>
 		protected internal override void NetworkStreamAccept() {
 		}
@@ -280,7 +280,7 @@ namespace Expand.Net
 		/// <remarks>
 		/// <para>Derived classes that need only to implement an asynchronous communication method
 		/// should overwrite this call. It indicates that the component should send a block of data
-		/// already contained in the InternalStream object to the peer accross the communication channel.</para>
+		/// already contained in the InternalStream object to the peer across the communication channel.</para>
 		/// </remarks>
 		/// <returns>true when successful</returns>
 		/// <seealso cref="NetworkStreamRead"/>

@@ -19,7 +19,7 @@ namespace Expand.Net
     }
     
     /// <summary>
-    /// This property contail user connection
+    /// This property contains user connection
     /// </summary>
     public UserConnection Connection 
     { 

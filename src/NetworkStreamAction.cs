@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
 	/// <summary>
-	/// Specifies last IO operation in an SSl/TLS connection.
+	/// Specifies last IO operation in an SSL/TLS connection.
 	/// </summary>
 	public enum NetworkStreamAction
     {

@@ -21,7 +21,7 @@ namespace Expand.Net
     }
 
     /// <summary>
-    /// This property contail exception
+    /// This property contains exception
     /// </summary>
     public Exception Exception
     {

@@ -7,7 +7,7 @@ namespace Expand.Net
 		/// </summary>
 		Hello,
 		/// <summary>
-		/// Only used in UserPass autentication, V.5
+		/// Only used in UserPass authentication, V.5
 		/// </summary>
 		Authenticate,
 		/// <summary>
@@ -15,7 +15,7 @@ namespace Expand.Net
 		/// </summary>
 		Command,
 		/// <summary>
-		/// When all the negotiation and creating new connection and bind are over and data is transfereing between this proxy and remote host.
+		/// When all the negotiation and creating new connection and bind are over and data is transferring between this proxy and remote host.
 		/// </summary>
 		Data
 	}

@@ -1013,8 +1013,8 @@ namespace Expand.Net
     private static readonly object responseSent = new Object();
 
     /// <summary>
-    /// This event is raised after succesful response send on commands
-    /// input strean.
+    /// This event is raised after successful response send on commands
+    /// input stream.
     /// </summary>
     protected virtual void OnResponseSent(ResponseSentEventArgs e)
     {  
@@ -1199,7 +1199,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Command connection</param>
     /// <param name="lines">Lines collection</param>
-    /// <param name="linesTrailer">Lines tariler</param>
+    /// <param name="linesTrailer">Lines trailer</param>
     public void SendMultipleData(CommandConnection connection, DataStringCollection lines, string linesTrailer)
     {
       connection.BeginMultipleLines(lines, Translator.GetBytes(linesTrailer, DefaultCharSet), 0);
@@ -1210,7 +1210,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Command connection</param>
     /// <param name="lines">Lines collection</param>
-    /// <param name="linesTrailer">Lines tariler</param>
+    /// <param name="linesTrailer">Lines trailer</param>
     public void SendMultipleData(CommandConnection connection, DataStringCollection lines, byte[] linesTrailer)
     {
       connection.BeginMultipleLines(lines, linesTrailer, 0);
@@ -1221,7 +1221,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Command connection</param>
     /// <param name="lines">Lines collection</param>
-    /// <param name="linesTrailer">Lines tariler</param>
+    /// <param name="linesTrailer">Lines trailer</param>
     /// <param name="linesCount">Lines count</param>
     public void SendMultipleData(CommandConnection connection, DataStringCollection lines, byte[] linesTrailer, int linesCount)
     {

@@ -23,7 +23,7 @@ namespace Expand.Net
         private static readonly object packetReceived = new object();
 
         /// <summary>
-        /// Connects to the particul Server and Port.
+        /// Connects to the particular Server and Port.
         /// </summary>
         /// <param name="server">An IP address or host name.</param>
         /// <param name="port">Port number.</param>
@@ -39,9 +39,9 @@ namespace Expand.Net
         /// </summary>
         protected abstract int GetDefaultPort();
         /// <summary>
-        /// Releases the unmanage resources.
+        /// Releases the unmanaged resources.
         /// </summary>
-        /// <param name="disposing">If <c>true</c> frees all managed resourses.</param>
+        /// <param name="disposing">If <c>true</c> frees all managed resources.</param>
         protected override void Dispose(bool disposing)
         {
             // Only the disposing path releases the connection; the finalizer path has nothing of
@@ -65,7 +65,7 @@ namespace Expand.Net
         /// <summary>
         /// Invokes the changed event.
         /// </summary>
-        /// <param name="e"> A <see cref="PropertyChangedEventArgs"/> that contains the event datra.</param>
+        /// <param name="e"> A <see cref="PropertyChangedEventArgs"/> that contains the event data.</param>
         protected virtual void OnChanged(PropertyChangedEventArgs e)
         {
             // Handlers are stored in the component's Events list under a static key object, so the
@@ -79,7 +79,7 @@ namespace Expand.Net
         /// <summary>
         /// Invokes the PacketSent event.
         /// </summary>
-        /// <param name="e"> A <see cref="UdpPacketEventArgs"/> that contains the event datra.</param>
+        /// <param name="e"> A <see cref="UdpPacketEventArgs"/> that contains the event data.</param>
         protected virtual void OnPacketSent(UdpPacketEventArgs e)
         {
             UdpPacketEventHandler eh = (UdpPacketEventHandler)Events[packetSent];
@@ -91,7 +91,7 @@ namespace Expand.Net
         /// <summary>
         /// Invokes the PacketReceived event.
         /// </summary>
-        /// <param name="e"> A <see cref="UdpPacketEventArgs"/> that contains the event datra.</param>
+        /// <param name="e"> A <see cref="UdpPacketEventArgs"/> that contains the event data.</param>
         protected virtual void OnPacketReceived(UdpPacketEventArgs e)
         {
             UdpPacketEventHandler eh = (UdpPacketEventHandler)Events[packetReceived];
@@ -244,7 +244,7 @@ namespace Expand.Net
         /// Type: <see cref="System.Int32"/>
         /// </para>
         /// <para>
-        ///  Default: web standart value for the client type
+        ///  Default: web standard value for the client type
         /// </para>
         /// </summary>
         public int Port

@@ -116,7 +116,7 @@ namespace Expand.Net
         /// Initializes a new instance of the <see cref="UdpConnectionDataEventArgs"/> class.
         /// </summary>
         /// <param name="connection"> Instance of UdpUserConnection that is occur event.</param>
-        /// <param name="data">Data that is getted by occured connection.</param>
+        /// <param name="data">Data that is getted by occurred connection.</param>
         public UdpConnectionDataEventArgs(UdpUserConnection connection, Stream data)
         {
             // The stream is whatever the raiser passes; for PacketRead it is disposed as soon as
@@ -131,16 +131,16 @@ namespace Expand.Net
         public UdpUserConnection Connection { get { return connection; } }
 
         /// <summary>
-        /// Gets recieved data.
+        /// Gets received data.
         /// </summary>
         public Stream Data { get { return data; } }
 
         /// <summary>
-        /// current occured connnection.
+        /// current occurred connection.
         /// </summary>
         private UdpUserConnection connection;
         /// <summary>
-        /// Recieved data for current event.
+        /// Received data for current event.
         /// </summary>
         private Stream data;
     }
@@ -225,7 +225,7 @@ namespace Expand.Net
     /// <param name="e"> Arguments that needs to be sent for current event.</param>
     public delegate void UdpConnectionDataEventHandler(object invoker, UdpConnectionDataEventArgs e);
     /// <summary>
-    /// Created new connecion delegate/method.
+    /// Created new connection delegate/method.
     /// </summary>
     /// <param name="invoker"> Instance of object that is invoke current event.</param>
     /// <param name="e"> Arguments that needs to be sent for current event.</param>
@@ -316,7 +316,7 @@ namespace Expand.Net
                 soc.BeginReceiveFrom(readBuffer, 0, readBuffer.Length, SocketFlags.None, ref peerEP, readCallback, this);
         }
         /// <summary>
-        /// Method that is inicialize ends of asynch reading operation.
+        /// Method that is initialize ends of asynch reading operation.
         /// </summary>
         /// <param name="ar"> The result of executing asynch operation.</param>
         /// <returns> True if reading is success.</returns>
@@ -335,7 +335,7 @@ namespace Expand.Net
         /// <summary>
         /// NetworkStreamConnect
         /// </summary>
-        /// <param name="endPoint">Netcpoint.</param>
+        /// <param name="endPoint">End point.</param>
         protected internal override bool NetworkStreamConnect(EndPoint endPoint)
         {
             // The listen connection never connects, reads or writes through these hooks; only the
@@ -574,7 +574,7 @@ namespace Expand.Net
         }
         /// <summary>
         /// manage the connection to the client and begin reading the
-        /// listener of an incomming request to the server.
+        /// listener of an incoming request to the server.
         /// </summary>
         public void Start()
         {
