@@ -1,7 +1,6 @@
 namespace Expand.Net
 {
   using System;
-  using System.IO;
   using System.Net;
   using System.Threading;
   using System.Net.Sockets;

@@ -1,6 +1,5 @@
 namespace Expand.Net {
 	using System;
-	using System.Text;
 	using System.IO;
 
 	public abstract class ProcessDataContext {
