@@ -1,7 +1,6 @@
 namespace Expand.Net
 {
   using System;
-  using System.Net;
   using System.Threading;
   using System.Net.Sockets;
   using System.Collections;
@@ -206,9 +205,7 @@ namespace Expand.Net
         serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         serverSocket.Blocking = false;
 
-        EndPoint endPoint = NetworkStream.CreateEndPoint(server.LocalBindingIP, server.Port);
-
-        serverSocket.Bind(endPoint);
+        serverSocket.Bind(NetworkStream.CreateEndPoint(server.LocalBindingIP, server.Port));
         serverSocket.Listen(server.MaxConnectionQueue);
       }
       catch(SocketException exc)
