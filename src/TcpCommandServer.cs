@@ -101,7 +101,7 @@ namespace Expand.Net {
 			if(data.Length > 1) {
 				// в конце строки должно быть \r\n
 
-				data.Seek(-TcpCommandClient.EOL.Length, SeekOrigin.End);
+				data.Seek(-TcpCommandServer.EOL.Length, SeekOrigin.End);
 
 				if(data.ReadByte() == 0x0D) {
 					if(data.ReadByte() == 0x0A) {
@@ -122,7 +122,7 @@ namespace Expand.Net {
 
 				// The line returned excludes the trailing CR LF. If the stream holds more than one
 				// line, they all come back as one buffer.
-				var buf = new byte[data.Length - TcpCommandClient.EOL.Length];
+				var buf = new byte[data.Length - TcpCommandServer.EOL.Length];
 				data.Read(buf, 0, buf.Length);
 				unprocessedBytes = 0;
 
