@@ -7,7 +7,7 @@ using Expand.Net.Sspi;
 
 namespace Expand.Net
 {
-	/// <summary>Provides data for the Conncted event.</summary>
+	/// <summary>Provides data for the Connected event.</summary>
 	/// <remarks>
 	/// <para>The <see cref="AsyncClient.Connected">Connected</see> event signals the state of the
 	/// connection to an AsyncClient component.  It indicates that the connection to another computer on
@@ -34,7 +34,7 @@ namespace Expand.Net
 		/// <summary>Informs the action the connection should perform after it is established.</summary>
 		/// <remarks>
 		/// <para>When using the FtpsClient or SmtpsClient classes for secure connections, this parameter
-		/// should be NetworkStreamAction.Authenticate.  Other implementations based on the AsyncClient and
+		/// should be NetworkStreamAction.Write.  Other implementations based on the AsyncClient and
 		/// TlsNetworkStream classes should also follow this rule.</para>
 		/// </remarks>
 		public NetworkStreamAction NextAction {
@@ -179,7 +179,7 @@ namespace Expand.Net
 				readBytes = 0;
 
 				Socket.BeginReceive(readBuffer, 0, readBuffer.Length, SocketFlags.None,
-					new AsyncCallback(ReadCallback), this);
+					ReadCallback, this);
 			}
 		}
 
@@ -207,7 +207,7 @@ namespace Expand.Net
 					writeData.Read(buffer, 0, writeBytes);
 
 					Socket.BeginSend(buffer, 0, writeBytes, SocketFlags.None, 
-						new AsyncCallback(WriteCallback), this);
+						WriteCallback, this);
 				}
 			}
 		}
@@ -223,7 +223,7 @@ namespace Expand.Net
 			base.Dispose(disposing);
 		}
 
-		/// <summary>Implements an asyncronous connection method for a transport protocol.</summary>
+		/// <summary>Implements an asynchronous connection method for a transport protocol.</summary>
 		/// <remarks>
 		/// <para>Methods such as ConnectTo or AcceptFrom and open handles should call this method.
 		/// All exceptions that occur before this connection is made should be reported.</para>
@@ -238,11 +238,11 @@ namespace Expand.Net
 		protected internal override bool NetworkStreamConnect(System.Net.EndPoint endPoint) {
 			// Returns before the connection exists. Success or failure surfaces in
 			// ConnectCallback, so true here only means the attempt was started.
-			Socket.BeginConnect(endPoint, new AsyncCallback(ConnectCallback), this);
+			Socket.BeginConnect(endPoint, ConnectCallback, this);
 			return true;
 		}
 
-		/// <summary>Implements an asyncronous accept connection method for a transport protocol.</summary>
+		/// <summary>Implements an asynchronous accept connection method for a transport protocol.</summary>
 		/// <seealso cref="NetworkStreamConnect"/>
 		protected internal override void NetworkStreamAccept() {
 		}
@@ -280,7 +280,7 @@ namespace Expand.Net
 		/// <remarks>
 		/// <para>Derived classes that need only to implement an asynchronous communication method
 		/// should overwrite this call. It indicates that the component should send a block of data
-		/// already contained in the InternalStream object to the peer accross the communication channel.</para>
+		/// already contained in the InternalStream object to the peer across the communication channel.</para>
 		/// </remarks>
 		/// <returns>true when successful</returns>
 		/// <seealso cref="NetworkStreamRead"/>
@@ -326,7 +326,7 @@ namespace Expand.Net
 		public AsyncConnection() : base() {
 			// Owned by this connection for its whole lifetime and emptied after each completed
 			// batch rather than replaced.
-			writeData = new System.IO.MemoryStream();
+			writeData = new MemoryStream();
 		}
 
 		/// <summary>

@@ -1,8 +1,6 @@
 namespace Expand.Net
 {
   using System;
-  using System.IO;
-  using System.Net;
   using System.Threading;
   using System.Net.Sockets;
   using System.Collections;
@@ -33,7 +31,7 @@ namespace Expand.Net
         {
           clientSocket = serverSocket.EndAccept(ar);
         }
-        catch(System.Net.Sockets.SocketException exc)
+        catch(SocketException exc)
         {
           // A client that reset before its accept completed is reported, and accepting goes on.
           AcceptConnection();
@@ -76,7 +74,7 @@ namespace Expand.Net
           }
           
           // Reading starts before AcceptDone so the handshake or session can receive data.
-          connection.BeginRead(new AsyncCallback(ReadCallback));
+          connection.BeginRead(ReadCallback);
           connection.AcceptDone();
         }
         catch(Exception exc)
@@ -190,7 +188,7 @@ namespace Expand.Net
       {
         if (serverSocket != null)
         {
-          serverSocket.BeginAccept(new AsyncCallback(AcceptCallback), this);
+          serverSocket.BeginAccept(AcceptCallback, this);
         }
       }
     }
@@ -207,12 +205,10 @@ namespace Expand.Net
         serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         serverSocket.Blocking = false;
 
-        EndPoint endPoint = NetworkStream.CreateEndPoint(server.LocalBindingIP, server.Port);
-
-        serverSocket.Bind(endPoint);
+        serverSocket.Bind(NetworkStream.CreateEndPoint(server.LocalBindingIP, server.Port));
         serverSocket.Listen(server.MaxConnectionQueue);
       }
-      catch(System.Net.Sockets.SocketException exc)
+      catch(SocketException exc)
       {
         throw new SocketError(exc.Message, exc.ErrorCode, exc);
       }
@@ -262,7 +258,7 @@ namespace Expand.Net
 
           // The connection closes if it will be idle past SessionTimeOut within the next 5000 ms,
           // allowing for the 5 s minimum timer period.
-          if ((delta + 5000) > server.SessionTimeOut)
+          if ((delta + TcpServer.MinSessionTimeout) > server.SessionTimeOut)
           {
             CloseConnection(conn);
           }
@@ -277,9 +273,9 @@ namespace Expand.Net
         if (sessionTimer != null)
         {
           // The timer is clamped to at least 5000 ms so it does not fire in a tight loop.
-          if (timeOut < 5000)
+          if (timeOut < TcpServer.MinSessionTimeout)
           {
-            timeOut = 5000;
+            timeOut = TcpServer.MinSessionTimeout;
           }
 
           // A period of 0 makes this one-shot, and each callback reschedules it.
@@ -296,7 +292,7 @@ namespace Expand.Net
 
         if (server.SessionTimeOut > 0)
         {
-          sessionTimer = new Timer(new TimerCallback(SessionTimerCallback), null,
+          sessionTimer = new Timer(SessionTimerCallback, null,
             server.SessionTimeOut, 0);
         }
       }

@@ -1,6 +1,5 @@
 namespace Expand.Net {
 	using System;
-	using System.Text;
 	using System.IO;
 
 	public abstract class ProcessDataContext {
@@ -96,13 +95,13 @@ namespace Expand.Net {
 		public ProcessLineHandler(TcpCommandInfo command, ProcessDataEventHandler handler)
 			: base(command, handler) {}
 
-		private bool CheckEof(System.IO.Stream data) {
+		private bool CheckEof(Stream data) {
 			// Needs at least two bytes so that the CR LF check can read the stream's last two
 			// bytes.
 			if(data.Length > 1) {
 				// в конце строки должно быть \r\n
 
-				data.Seek(-TcpCommandClient.EOL.Length, System.IO.SeekOrigin.End);
+				data.Seek(-TcpCommandServer.EOL.Length, SeekOrigin.End);
 
 				if(data.ReadByte() == 0x0D) {
 					if(data.ReadByte() == 0x0A) {
@@ -115,15 +114,15 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			if(this.CheckEof(data)) {
-				data.Seek(0, System.IO.SeekOrigin.Begin);
+				data.Seek(0, SeekOrigin.Begin);
 
 				// The line returned excludes the trailing CR LF. If the stream holds more than one
 				// line, they all come back as one buffer.
-				var buf = new byte[data.Length - TcpCommandClient.EOL.Length];
+				var buf = new byte[data.Length - TcpCommandServer.EOL.Length];
 				data.Read(buf, 0, buf.Length);
 				unprocessedBytes = 0;
 
@@ -157,7 +156,7 @@ namespace Expand.Net {
 		public ProcessMultiLineHandler(TcpCommandInfo command, ProcessDataEventHandler handler)
 			: base(command, handler) {}
 
-		private bool CheckEof(System.IO.Stream data) {
+		private bool CheckEof(Stream data) {
 			long bytesToSeek = data.Length;
 
 			// A complete block ends with CR LF "." CR LF, or is only ".\r\n" when the body is
@@ -171,7 +170,7 @@ namespace Expand.Net {
 				return false;
 			}
 
-			data.Seek(-bytesToSeek, System.IO.SeekOrigin.End);
+			data.Seek(-bytesToSeek, SeekOrigin.End);
 
 			var buf = new byte[(int)bytesToSeek];
 			data.Read(buf, 0, buf.Length);
@@ -209,11 +208,11 @@ namespace Expand.Net {
 			}
 		}
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			if(this.CheckEof(data)) {
-				data.Seek(0, System.IO.SeekOrigin.Begin);
+				data.Seek(0, SeekOrigin.Begin);
 
 				var result = new DataStringCollection();
 				// The final three bytes (".\r\n") are excluded; the CR LF in front of them ends
@@ -243,13 +242,13 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			// Only the first size bytes are loaded; bytes that arrived after them are left
 			// unprocessed for the next handler.
 			if(data.Length >= this.size) {
-				data.Seek(0, System.IO.SeekOrigin.Begin);
+				data.Seek(0, SeekOrigin.Begin);
 
 				var result = new DataStringCollection();
 				result.LoadFromStream(data, this.size, false);
@@ -345,13 +344,13 @@ namespace Expand.Net {
 		}
 
 		/// <exception cref="Expand.Net.TcpCommandServerError"/>
-		public override ProcessDataContext ExtractData(System.IO.Stream data, ref long unprocessedBytes, long maxDataSize) {
+		public override ProcessDataContext ExtractData(Stream data, ref long unprocessedBytes, long maxDataSize) {
 			this.CheckMaxDataSize(data.Length, maxDataSize);
 
 			var result = this.CreateCommandContext();
 
 			result.CharSet = this.CharSet;
-			data.Seek(0, System.IO.SeekOrigin.Begin);
+			data.Seek(0, SeekOrigin.Begin);
 			unprocessedBytes = result.LoadFromStream(data);
 
 			result.ParseCommands(this.Connection, this._parameterCreator);
@@ -720,7 +719,7 @@ namespace Expand.Net {
 		internal void NextMultipleLines() {
 			lock(this) {
 				if(this.lines != null) {
-					using(System.IO.Stream stream = new System.IO.MemoryStream()) {
+					using(Stream stream = new MemoryStream()) {
 						while(this.currentLine < this.linesCount) {
 							byte[] data = this.lines.GetData(this.currentLine);
 
@@ -882,8 +881,8 @@ namespace Expand.Net
     protected virtual ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
     {
       return new ProcessCommandHandler(
-        new ProcessDataEventHandler(HandleCommandData),
-        new CreateCommandParameterHandler(DoCreateCommandParams)
+        HandleCommandData,
+        DoCreateCommandParams
         );
     }
     
@@ -901,7 +900,7 @@ namespace Expand.Net
     protected internal override void ReadConnection(UserConnection connection)
     {
       CommandConnection cmdConnection = (CommandConnection)connection;
-      ProcessDataContext data = null;
+      ProcessDataContext context = null;
   
       try
       {
@@ -918,7 +917,7 @@ namespace Expand.Net
           {
             // unprocessedBytes is the count of trailing bytes not consumed by the handler and kept
             // for the next read.
-            data = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref unprocessedBytes, MaxDataSize);
+            context = cmdConnection.dataHandler.ExtractData(cmdConnection.RawData, ref unprocessedBytes, MaxDataSize);
           }
           catch
           {
@@ -958,7 +957,7 @@ namespace Expand.Net
       
       // Commands run outside the lock and after the next read is posted, so a slow command does
       // not block receiving.
-      cmdConnection.dataHandler.ProcessData(data);
+      cmdConnection.dataHandler.ProcessData(context);
     }
   
     /// <summary>
@@ -1013,8 +1012,8 @@ namespace Expand.Net
     private static readonly object responseSent = new Object();
 
     /// <summary>
-    /// This event is raised after succesful response send on commands
-    /// input strean.
+    /// This event is raised after successful response send on commands
+    /// input stream.
     /// </summary>
     protected virtual void OnResponseSent(ResponseSentEventArgs e)
     {  
@@ -1199,7 +1198,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Command connection</param>
     /// <param name="lines">Lines collection</param>
-    /// <param name="linesTrailer">Lines tariler</param>
+    /// <param name="linesTrailer">Lines trailer</param>
     public void SendMultipleData(CommandConnection connection, DataStringCollection lines, string linesTrailer)
     {
       connection.BeginMultipleLines(lines, Translator.GetBytes(linesTrailer, DefaultCharSet), 0);
@@ -1210,7 +1209,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Command connection</param>
     /// <param name="lines">Lines collection</param>
-    /// <param name="linesTrailer">Lines tariler</param>
+    /// <param name="linesTrailer">Lines trailer</param>
     public void SendMultipleData(CommandConnection connection, DataStringCollection lines, byte[] linesTrailer)
     {
       connection.BeginMultipleLines(lines, linesTrailer, 0);
@@ -1221,7 +1220,7 @@ namespace Expand.Net
     /// </summary>
     /// <param name="connection">Command connection</param>
     /// <param name="lines">Lines collection</param>
-    /// <param name="linesTrailer">Lines tariler</param>
+    /// <param name="linesTrailer">Lines trailer</param>
     /// <param name="linesCount">Lines count</param>
     public void SendMultipleData(CommandConnection connection, DataStringCollection lines, byte[] linesTrailer, int linesCount)
     {
@@ -1267,7 +1266,7 @@ namespace Expand.Net
         connection,
         new ProcessLineHandler(
           command,
-          new ProcessDataEventHandler(HandleLineData)
+          HandleLineData
         )
       );
     }
@@ -1283,7 +1282,7 @@ namespace Expand.Net
         connection,
         new ProcessMultiLineHandler(
           command,
-          new ProcessDataEventHandler(HandleMultiLineData)
+          HandleMultiLineData
           )
         );
     }
@@ -1300,7 +1299,7 @@ namespace Expand.Net
         connection,
         new ProcessFixedBytesHandler(
         command,
-        new ProcessDataEventHandler(HandleMultiLineData),
+        HandleMultiLineData,
         size)
       );
     }
