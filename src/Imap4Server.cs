@@ -1579,34 +1579,34 @@ namespace Expand.Net
         /// </summary>
         protected override void GetCommands()
         {
-            Commands.Add(new Imap4CommandInfo("LOGIN", HandleLOGIN));
-            Commands.Add(new Imap4CommandInfo("AUTHENTICATE", HandleAUTHENTICATE));
-            Commands.Add(new Imap4CommandInfo("LOGOUT", HandleLOGOUT));
-            Commands.Add(new Imap4CommandInfo("CAPABILITY", HandleCAPABILITY));
-            Commands.Add(new Imap4CommandInfo("LIST", HandleLIST));
-            Commands.Add(new Imap4CommandInfo("CREATE", HandleCREATE));
-            Commands.Add(new Imap4CommandInfo("DELETE", HandleDELETE));
-            Commands.Add(new Imap4CommandInfo("RENAME", HandleRENAME));
-            Commands.Add(new Imap4CommandInfo("LSUB", HandleLSUB));
-            Commands.Add(new Imap4CommandInfo("SUBSCRIBE", HandleSUBSCRIBE));
-            Commands.Add(new Imap4CommandInfo("UNSUBSCRIBE", HandleUNSUBSCRIBE));
-            Commands.Add(new Imap4CommandInfo("SELECT", HandleSELECT));
-            Commands.Add(new Imap4CommandInfo("EXAMINE", HandleEXAMINE));
-            Commands.Add(new Imap4CommandInfo("STATUS", HandleSTATUS));
-            Commands.Add(new Imap4CommandInfo("NOOP", HandleNOOP));
-            Commands.Add(new Imap4CommandInfo("CHECK", HandleCHECK));
-            Commands.Add(new Imap4CommandInfo("STARTTLS", HandleSTARTTLS));
-            Commands.Add(new Imap4CommandInfo("SEARCH", HandleSEARCH));
-            Commands.Add(new Imap4CommandInfo("COPY", HandleCOPY));
-            Commands.Add(new Imap4CommandInfo("STORE", HandleSTORE));
-            Commands.Add(new Imap4CommandInfo("APPEND", HandleAPPEND));
-            Commands.Add(new Imap4CommandInfo("CLOSE", HandleCLOSE));
-            Commands.Add(new Imap4CommandInfo("EXPUNGE", HandleEXPUNGE));
-            Commands.Add(new Imap4CommandInfo("FETCH", HandleFETCH));
-            Commands.Add(new Imap4CommandInfo("UID SEARCH", HandleUIDSEARCH));
-            Commands.Add(new Imap4CommandInfo("UID COPY", HandleUIDCOPY));
-            Commands.Add(new Imap4CommandInfo("UID STORE", HandleUIDSTORE));
-            Commands.Add(new Imap4CommandInfo("UID FETCH", HandleUIDFETCH));
+            Commands.Add(new Imap4CommandInfo("LOGIN", new Imap4CommandHandler(HandleLOGIN)));
+            Commands.Add(new Imap4CommandInfo("AUTHENTICATE", new Imap4CommandHandler(HandleAUTHENTICATE)));
+            Commands.Add(new Imap4CommandInfo("LOGOUT", new Imap4CommandHandler(HandleLOGOUT)));
+            Commands.Add(new Imap4CommandInfo("CAPABILITY", new Imap4CommandHandler(HandleCAPABILITY)));
+            Commands.Add(new Imap4CommandInfo("LIST", new Imap4CommandHandler(HandleLIST)));
+            Commands.Add(new Imap4CommandInfo("CREATE", new Imap4CommandHandler(HandleCREATE)));
+            Commands.Add(new Imap4CommandInfo("DELETE", new Imap4CommandHandler(HandleDELETE)));
+            Commands.Add(new Imap4CommandInfo("RENAME", new Imap4CommandHandler(HandleRENAME)));
+            Commands.Add(new Imap4CommandInfo("LSUB", new Imap4CommandHandler(HandleLSUB)));
+            Commands.Add(new Imap4CommandInfo("SUBSCRIBE", new Imap4CommandHandler(HandleSUBSCRIBE)));
+            Commands.Add(new Imap4CommandInfo("UNSUBSCRIBE", new Imap4CommandHandler(HandleUNSUBSCRIBE)));
+            Commands.Add(new Imap4CommandInfo("SELECT", new Imap4CommandHandler(HandleSELECT)));
+            Commands.Add(new Imap4CommandInfo("EXAMINE", new Imap4CommandHandler(HandleEXAMINE)));
+            Commands.Add(new Imap4CommandInfo("STATUS", new Imap4CommandHandler(HandleSTATUS)));
+            Commands.Add(new Imap4CommandInfo("NOOP", new Imap4CommandHandler(HandleNOOP)));
+            Commands.Add(new Imap4CommandInfo("CHECK", new Imap4CommandHandler(HandleCHECK)));
+            Commands.Add(new Imap4CommandInfo("STARTTLS", new Imap4CommandHandler(HandleSTARTTLS)));
+            Commands.Add(new Imap4CommandInfo("SEARCH", new Imap4CommandHandler(HandleSEARCH)));
+            Commands.Add(new Imap4CommandInfo("COPY", new Imap4CommandHandler(HandleCOPY)));
+            Commands.Add(new Imap4CommandInfo("STORE", new Imap4CommandHandler(HandleSTORE)));
+            Commands.Add(new Imap4CommandInfo("APPEND", new Imap4CommandHandler(HandleAPPEND)));
+            Commands.Add(new Imap4CommandInfo("CLOSE", new Imap4CommandHandler(HandleCLOSE)));
+            Commands.Add(new Imap4CommandInfo("EXPUNGE", new Imap4CommandHandler(HandleEXPUNGE)));
+            Commands.Add(new Imap4CommandInfo("FETCH", new Imap4CommandHandler(HandleFETCH)));
+            Commands.Add(new Imap4CommandInfo("UID SEARCH", new Imap4CommandHandler(HandleUIDSEARCH)));
+            Commands.Add(new Imap4CommandInfo("UID COPY", new Imap4CommandHandler(HandleUIDCOPY)));
+            Commands.Add(new Imap4CommandInfo("UID STORE", new Imap4CommandHandler(HandleUIDSTORE)));
+            Commands.Add(new Imap4CommandInfo("UID FETCH", new Imap4CommandHandler(HandleUIDFETCH)));
         }
 
         /// <summary>
@@ -1614,7 +1614,7 @@ namespace Expand.Net
         /// </summary>
         protected override TcpCommandInfo GetNullCommand(TcpCommandParams parameters)
         {
-            return new Imap4CommandInfo(parameters.Command, HandleNullCommand);
+            return new Imap4CommandInfo(parameters.Command, new Imap4CommandHandler(HandleNullCommand));
         }
 
         /// <summary>
