@@ -807,9 +807,9 @@ namespace Expand.Net
 		{
 			if (server != null)
 			{
-				server.StateChanged -= DoStateChanged;
-				server.GetMailBoxInfo -= DoGetMailBoxInfo;
-				server.Retrieve -= DoRetrieve;
+				server.StateChanged -= new Pop3ConnectionEventHandler(DoStateChanged);
+				server.GetMailBoxInfo -= new Pop3MailBoxEventHandler(DoGetMailBoxInfo);
+				server.Retrieve -= new Pop3RetrieveEventHandler(DoRetrieve);
 			}
 		}
 
@@ -820,9 +820,9 @@ namespace Expand.Net
 		{
 			if (server != null)
 			{
-				server.StateChanged += DoStateChanged;
-				server.GetMailBoxInfo += DoGetMailBoxInfo;
-				server.Retrieve += DoRetrieve;
+				server.StateChanged += new Pop3ConnectionEventHandler(DoStateChanged);
+				server.GetMailBoxInfo += new Pop3MailBoxEventHandler(DoGetMailBoxInfo);
+				server.Retrieve += new Pop3RetrieveEventHandler(DoRetrieve);
 			}
 		}
 

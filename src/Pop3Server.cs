@@ -105,13 +105,13 @@ namespace Expand.Net
 				connection.cramMD5Key = GenCramMD5Key();
 				string authData = Encoder.EncodeToString(connection.cramMD5Key, EncodeMethod.Base64);
 
-				AcceptLines(connection, new Pop3CommandInfo(command, HandleCramMD5));
+				AcceptLines(connection, new Pop3CommandInfo(command, new Pop3CommandHandler(HandleCramMD5)));
 				SendResponse(connection, command, "+ " + authData);
 			}
 			else if (authType == "NTLM" && (SaslFlags & ServerSaslFlags.UseNTLM) != 0)
 			{
 				connection.AssignNtlm(new NtAuthServerSspi());
-				AcceptLines(connection, new Pop3CommandInfo(command, HandleNtlm));
+				AcceptLines(connection, new Pop3CommandInfo(command, new Pop3CommandHandler(HandleNtlm)));
 				SendResponse(connection, command, "+");
 			}
 			else
@@ -543,20 +543,20 @@ namespace Expand.Net
 		/// </summary>
 		protected override void GetCommands()
 		{
-			Commands.Add(new Pop3CommandInfo("USER", HandleUSER));
-			Commands.Add(new Pop3CommandInfo("PASS", HandlePASS));
-			Commands.Add(new Pop3CommandInfo("APOP", HandleAPOP));
-			Commands.Add(new Pop3CommandInfo("AUTH", HandleAUTH));
-			Commands.Add(new Pop3CommandInfo("STLS", HandleSTLS));
-			Commands.Add(new Pop3CommandInfo("STAT", HandleSTAT));
-			Commands.Add(new Pop3CommandInfo("LIST", HandleLIST));
-			Commands.Add(new Pop3CommandInfo("UIDL", HandleUIDL));
-			Commands.Add(new Pop3CommandInfo("RETR", HandleRETR));
-			Commands.Add(new Pop3CommandInfo("TOP", HandleTOP));
-			Commands.Add(new Pop3CommandInfo("DELE", HandleDELE));
-			Commands.Add(new Pop3CommandInfo("RSET", HandleRSET));
-			Commands.Add(new Pop3CommandInfo("NOOP", HandleNOOP));
-			Commands.Add(new Pop3CommandInfo("QUIT", HandleQUIT));
+			Commands.Add(new Pop3CommandInfo("USER", new Pop3CommandHandler(HandleUSER)));
+			Commands.Add(new Pop3CommandInfo("PASS", new Pop3CommandHandler(HandlePASS)));
+			Commands.Add(new Pop3CommandInfo("APOP", new Pop3CommandHandler(HandleAPOP)));
+			Commands.Add(new Pop3CommandInfo("AUTH", new Pop3CommandHandler(HandleAUTH)));
+			Commands.Add(new Pop3CommandInfo("STLS", new Pop3CommandHandler(HandleSTLS)));
+			Commands.Add(new Pop3CommandInfo("STAT", new Pop3CommandHandler(HandleSTAT)));
+			Commands.Add(new Pop3CommandInfo("LIST", new Pop3CommandHandler(HandleLIST)));
+			Commands.Add(new Pop3CommandInfo("UIDL", new Pop3CommandHandler(HandleUIDL)));
+			Commands.Add(new Pop3CommandInfo("RETR", new Pop3CommandHandler(HandleRETR)));
+			Commands.Add(new Pop3CommandInfo("TOP", new Pop3CommandHandler(HandleTOP)));
+			Commands.Add(new Pop3CommandInfo("DELE", new Pop3CommandHandler(HandleDELE)));
+			Commands.Add(new Pop3CommandInfo("RSET", new Pop3CommandHandler(HandleRSET)));
+			Commands.Add(new Pop3CommandInfo("NOOP", new Pop3CommandHandler(HandleNOOP)));
+			Commands.Add(new Pop3CommandInfo("QUIT", new Pop3CommandHandler(HandleQUIT)));
 		}
 
 		/// <summary>
@@ -564,7 +564,7 @@ namespace Expand.Net
 		/// </summary>
 		protected override TcpCommandInfo GetNullCommand(TcpCommandParams parameters)
 		{
-			return new Pop3CommandInfo(parameters.Command, HandleNullCommand);
+			return new Pop3CommandInfo(parameters.Command, new Pop3CommandHandler(HandleNullCommand));
 		}
 
 		/// <summary>

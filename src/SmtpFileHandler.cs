@@ -147,14 +147,14 @@ namespace Expand.Net
 		protected virtual void CleanEventHandlers()
 		{
 			if (server != null)
-				server.MessageReceived -= DoMessageReceived;
+				server.MessageReceived -= new SmtpMessageReceivedEventHandler(DoMessageReceived);
 		}
 		//---------------------------------------------------------------------
 		/// <include file="Docs/SmtpFileHandler.xml" path='docs/member[@name="InitEventHandlers"]/*' />
 		protected virtual void InitEventHandlers()
 		{
 			if (server != null)
-				server.MessageReceived += DoMessageReceived;
+				server.MessageReceived += new SmtpMessageReceivedEventHandler(DoMessageReceived);
 		}
 		//---------------------------------------------------------------------
 		/// <include file="Docs/SmtpFileHandler.xml" path='docs/member[@name="Constructor"]/*' />

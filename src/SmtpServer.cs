@@ -418,19 +418,19 @@ public class SmtpServer: TcpCommandServer
                 HandleLoginUser(connection, command, new TcpCommandParams(command, words[1]));
                 return;
             }
-            AcceptLines(connection, new SmtpCommandInfo(command, HandleLoginUser));
+            AcceptLines(connection, new SmtpCommandInfo(command, new SmtpCommandHandler(HandleLoginUser)));
             SendResponse(connection, command, "334 " + Encoder.EncodeToString("Username:", EncodeMethod.Base64));
         }
         else if(authType == "CRAM-MD5" && 0 != (SaslFlags & ServerSaslFlags.UseCramMD5))
         {
             connection.cramMD5Key = GenCramMD5Key();
-            AcceptLines(connection, new SmtpCommandInfo(command, HandleCramMD5));
+            AcceptLines(connection, new SmtpCommandInfo(command, new SmtpCommandHandler(HandleCramMD5)));
             SendResponse(connection, command, "334 " + Encoder.EncodeToString(connection.cramMD5Key, EncodeMethod.Base64));
         }
         else if(authType == "NTLM" && 0 != (SaslFlags & ServerSaslFlags.UseNTLM))
         {
             connection.AssignNtlm(new NtAuthServerSspi());
-            AcceptLines(connection, new SmtpCommandInfo(command, HandleNtlm));
+            AcceptLines(connection, new SmtpCommandInfo(command, new SmtpCommandHandler(HandleNtlm)));
             SendResponse(connection, command, "334 ");
         }
         else
@@ -502,7 +502,7 @@ public class SmtpServer: TcpCommandServer
         CheckConnectionState(connection, command, SmtpConnectionState.Rcpt, SmtpConnectionState.Rcpt);
 
         ChangeState(connection, SmtpConnectionState.Data);
-        AcceptMultipleLines(connection, new SmtpCommandInfo(command, HandleDataDone));
+        AcceptMultipleLines(connection, new SmtpCommandInfo(command, new SmtpCommandHandler(HandleDataDone)));
         SendResponse(connection, command, "354 Start mail input; end with <CRLF>.<CRLF>");
     }
 
@@ -567,7 +567,7 @@ public class SmtpServer: TcpCommandServer
         try
         {
             connection.userName = GetAuthData(command, parameters);
-            AcceptLines(connection, new SmtpCommandInfo(command, HandleLoginPassword));
+            AcceptLines(connection, new SmtpCommandInfo(command, new SmtpCommandHandler(HandleLoginPassword)));
             SendResponse(connection, command, "334 " + Encoder.EncodeToString("Password:", EncodeMethod.Base64));
         }
         catch
@@ -897,16 +897,16 @@ public class SmtpServer: TcpCommandServer
     /// </summary>
     protected override void GetCommands()
     {
-        Commands.Add(new SmtpCommandInfo("HELO", HandleHELO));
-        Commands.Add(new SmtpCommandInfo("EHLO", HandleEHLO));
-        Commands.Add(new SmtpCommandInfo("AUTH", HandleAUTH));
-        Commands.Add(new SmtpCommandInfo("STARTTLS", HandleSTARTTLS));
-        Commands.Add(new SmtpCommandInfo("MAIL", HandleMAIL));
-        Commands.Add(new SmtpCommandInfo("RCPT", HandleRCPT));
-        Commands.Add(new SmtpCommandInfo("DATA", HandleDATA));
-        Commands.Add(new SmtpCommandInfo("RSET", HandleRSET));
-        Commands.Add(new SmtpCommandInfo("NOOP", HandleNOOP));
-        Commands.Add(new SmtpCommandInfo("QUIT", HandleQUIT));
+        Commands.Add(new SmtpCommandInfo("HELO", new SmtpCommandHandler(HandleHELO)));
+        Commands.Add(new SmtpCommandInfo("EHLO", new SmtpCommandHandler(HandleEHLO)));
+        Commands.Add(new SmtpCommandInfo("AUTH", new SmtpCommandHandler(HandleAUTH)));
+        Commands.Add(new SmtpCommandInfo("STARTTLS", new SmtpCommandHandler(HandleSTARTTLS)));
+        Commands.Add(new SmtpCommandInfo("MAIL", new SmtpCommandHandler(HandleMAIL)));
+        Commands.Add(new SmtpCommandInfo("RCPT", new SmtpCommandHandler(HandleRCPT)));
+        Commands.Add(new SmtpCommandInfo("DATA", new SmtpCommandHandler(HandleDATA)));
+        Commands.Add(new SmtpCommandInfo("RSET", new SmtpCommandHandler(HandleRSET)));
+        Commands.Add(new SmtpCommandInfo("NOOP", new SmtpCommandHandler(HandleNOOP)));
+        Commands.Add(new SmtpCommandInfo("QUIT", new SmtpCommandHandler(HandleQUIT)));
     }
 
     /// <summary>
@@ -914,7 +914,7 @@ public class SmtpServer: TcpCommandServer
     /// </summary>
     protected override TcpCommandInfo GetNullCommand(TcpCommandParams parameters)
     {
-        return new SmtpCommandInfo(parameters.Command, HandleNullCommand);
+        return new SmtpCommandInfo(parameters.Command, new SmtpCommandHandler(HandleNullCommand));
     }
 
     /// <summary>
