@@ -197,7 +197,7 @@ namespace Expand.Net
 			// constructors, so overrides must not depend on derived state.
 			encoder = new Encoder();
 			encoder.SuppressCrlf = false;
-			encoder.Progress += DoEncoderProgress;
+			encoder.Progress += new EncoderProgressEventHandler(DoEncoderProgress);
 			extraFields = null;
 			knownFields = new StringCollectionEx();
 			// Subclasses add their own names through RegisterFields; the check in RegisterField

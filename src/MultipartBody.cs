@@ -152,9 +152,9 @@ namespace Expand.Net
 		{
 			base.Init();
 			mailMessage = new MailMessage();
-			mailMessage.SaveAttachment += DoSaveAttachment;
-			mailMessage.LoadAttachment += DoLoadAttachment;
-			mailMessage.DataAdded += DoDataAdded;
+			mailMessage.SaveAttachment += new GetBodyStreamEventHandler(DoSaveAttachment);
+			mailMessage.LoadAttachment += new GetBodyStreamEventHandler(DoLoadAttachment);
+			mailMessage.DataAdded += new BodyDataAddedEventHandler(DoDataAdded);
 			bodies = null;
 		}
 		
