@@ -179,7 +179,7 @@ namespace Expand.Net
 				readBytes = 0;
 
 				Socket.BeginReceive(readBuffer, 0, readBuffer.Length, SocketFlags.None,
-					ReadCallback, this);
+					new AsyncCallback(ReadCallback), this);
 			}
 		}
 
@@ -207,7 +207,7 @@ namespace Expand.Net
 					writeData.Read(buffer, 0, writeBytes);
 
 					Socket.BeginSend(buffer, 0, writeBytes, SocketFlags.None, 
-						WriteCallback, this);
+						new AsyncCallback(WriteCallback), this);
 				}
 			}
 		}
@@ -238,7 +238,7 @@ namespace Expand.Net
 		protected internal override bool NetworkStreamConnect(System.Net.EndPoint endPoint) {
 			// Returns before the connection exists. Success or failure surfaces in
 			// ConnectCallback, so true here only means the attempt was started.
-			Socket.BeginConnect(endPoint, ConnectCallback, this);
+			Socket.BeginConnect(endPoint, new AsyncCallback(ConnectCallback), this);
 			return true;
 		}
 

@@ -74,7 +74,7 @@ namespace Expand.Net
           }
           
           // Reading starts before AcceptDone so the handshake or session can receive data.
-          connection.BeginRead(ReadCallback);
+          connection.BeginRead(new AsyncCallback(ReadCallback));
           connection.AcceptDone();
         }
         catch(Exception exc)
@@ -188,7 +188,7 @@ namespace Expand.Net
       {
         if (serverSocket != null)
         {
-          serverSocket.BeginAccept(AcceptCallback, this);
+          serverSocket.BeginAccept(new AsyncCallback(AcceptCallback), this);
         }
       }
     }
@@ -292,7 +292,7 @@ namespace Expand.Net
 
         if (server.SessionTimeOut > 0)
         {
-          sessionTimer = new Timer(SessionTimerCallback, null,
+          sessionTimer = new Timer(new TimerCallback(SessionTimerCallback), null,
             server.SessionTimeOut, 0);
         }
       }

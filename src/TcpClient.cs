@@ -97,7 +97,7 @@ namespace Expand.Net {
 				this.lastActivity = Environment.TickCount;
 
 				if(this.keepAliveInactivityTimeout > 0) {
-					this.keepAliveTimer = new Timer(KeepAliveCallback, null,
+					this.keepAliveTimer = new Timer(new TimerCallback(KeepAliveCallback), null,
 						this.keepAliveInactivityTimeout, Timeout.Infinite);
 				}
 			}

@@ -881,8 +881,8 @@ namespace Expand.Net
     protected virtual ProcessCommandHandler DoCreateCommandHandler(CommandConnection connection)
     {
       return new ProcessCommandHandler(
-        HandleCommandData,
-        DoCreateCommandParams
+        new ProcessDataEventHandler(HandleCommandData),
+        new CreateCommandParameterHandler(DoCreateCommandParams)
         );
     }
     
@@ -1266,7 +1266,7 @@ namespace Expand.Net
         connection,
         new ProcessLineHandler(
           command,
-          HandleLineData
+          new ProcessDataEventHandler(HandleLineData)
         )
       );
     }
@@ -1282,7 +1282,7 @@ namespace Expand.Net
         connection,
         new ProcessMultiLineHandler(
           command,
-          HandleMultiLineData
+          new ProcessDataEventHandler(HandleMultiLineData)
           )
         );
     }
@@ -1299,7 +1299,7 @@ namespace Expand.Net
         connection,
         new ProcessFixedBytesHandler(
         command,
-        HandleMultiLineData,
+        new ProcessDataEventHandler(HandleMultiLineData),
         size)
       );
     }

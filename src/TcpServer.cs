@@ -69,7 +69,7 @@ namespace Expand.Net {
     /// </summary>
     protected void BeginRead (UserConnection connection) {
       try {
-        connection.BeginRead (serverThread.ReadCallback);
+        connection.BeginRead (new AsyncCallback (serverThread.ReadCallback));
       } catch (SocketException) {
         serverThread.CloseConnection (connection);
         throw;

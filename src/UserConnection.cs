@@ -82,7 +82,7 @@ namespace Expand.Net
         if (!sending)
         {
           InitProgress(0, 0);
-          BeginWrite(owner.WriteCallback);
+          BeginWrite(new AsyncCallback(owner.WriteCallback));
         }
       }
       
@@ -307,7 +307,7 @@ namespace Expand.Net
         // reset.
         if (totalWriteBytes < writeData.Length && !NeedStop())
         {
-          BeginWrite(owner.WriteCallback);
+          BeginWrite(new AsyncCallback(owner.WriteCallback));
           return false;
         }
 
