@@ -599,7 +599,7 @@ namespace Expand.Net
             verifyMessagePara.cbSize = Marshal.SizeOf(typeof(CRYPT_VERIFY_MESSAGE_PARA));
             verifyMessagePara.dwMsgAndCertEncodingType = CryptData.ANS1_ENCODING_TYPE;
             verifyMessagePara.hCryptProv = IntPtr.Zero;
-            verifyMessagePara.pfnGetSignerCertificate = GetSignerCertificate;
+            verifyMessagePara.pfnGetSignerCertificate = new PFN_CRYPT_GET_SIGNER_CERTIFICATE(GetSignerCertificate);
             verifyMessagePara.pvGetArg = this.certContext;
 
             int dataLen = 0;
@@ -637,7 +637,7 @@ namespace Expand.Net
             verifyMessagePara.cbSize = Marshal.SizeOf(typeof(CRYPT_VERIFY_MESSAGE_PARA));
             verifyMessagePara.dwMsgAndCertEncodingType = CryptData.ANS1_ENCODING_TYPE;
             verifyMessagePara.hCryptProv = IntPtr.Zero;
-            verifyMessagePara.pfnGetSignerCertificate = GetSignerCertificate;
+            verifyMessagePara.pfnGetSignerCertificate = new PFN_CRYPT_GET_SIGNER_CERTIFICATE(GetSignerCertificate);
             verifyMessagePara.pvGetArg = this.certContext;
 
             using (CryptData cdPData = new CryptData(IntPtr.Size))
