@@ -160,35 +160,35 @@ namespace Expand.Net {
 
 		private void WriteRequest(string method, Uri uri, string[] header, Stream source) {
 			bool useProxy = !StringUtils.IsEmpty(this.ProxySettings.Server);
-			var s = new StringBuilder();
+			var requestHeader = new StringBuilder();
 
-			s.Append(method + " " + (useProxy ? uri.AbsoluteUri : uri.PathAndQuery)
+			requestHeader.Append(method + " " + (useProxy ? uri.AbsoluteUri : uri.PathAndQuery)
 				+ (this.HttpVersion == HttpVersion.Http1_0 ? " HTTP/1.0" : " HTTP/1.1") + EOL);
-			s.Append("Host: " + uri.Authority + EOL);
+			requestHeader.Append("Host: " + uri.Authority + EOL);
 
 			if(!StringUtils.IsEmpty(this.UserAgent)) {
-				s.Append("User-Agent: " + this.UserAgent + EOL);
+				requestHeader.Append("User-Agent: " + this.UserAgent + EOL);
 			}
 
 			if(useProxy && !StringUtils.IsEmpty(this.ProxySettings.UserName)) {
 				string userPass = this.ProxySettings.UserName + ":" + this.ProxySettings.Password;
-				s.Append("Proxy-Authorization: Basic " + Convert.ToBase64String(Translator.GetBytes(userPass, this.DefaultCharSet)) + EOL);
+				requestHeader.Append("Proxy-Authorization: Basic " + Convert.ToBase64String(Translator.GetBytes(userPass, this.DefaultCharSet)) + EOL);
 			}
 
 			if(header != null) {
 				foreach(string field in header) {
-					s.Append(field + EOL);
+					requestHeader.Append(field + EOL);
 				}
 			}
 
 			if(source != null) {
-				s.Append("Content-Length: " + (source.Length - source.Position) + EOL);
+				requestHeader.Append("Content-Length: " + (source.Length - source.Position) + EOL);
 			}
 
 			// The connection is closed after each response.
-			s.Append("Connection: close" + EOL + EOL);
+			requestHeader.Append("Connection: close" + EOL + EOL);
 
-			using(var data = new MemoryStream(Translator.GetBytes(s.ToString(), this.DefaultCharSet))) {
+			using(var data = new MemoryStream(Translator.GetBytes(requestHeader.ToString(), this.DefaultCharSet))) {
 				this.Connection.WriteData(data);
 			}
 
