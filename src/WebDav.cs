@@ -1,10 +1,8 @@
 using System;
 using System.ComponentModel;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using System.Xml;
 
 namespace Expand.Net
