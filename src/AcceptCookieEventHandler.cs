@@ -1,7 +1,7 @@
 namespace Expand.Net
 {
 	/// <summary>
-	/// Represents the method that will handle the AcceptCookie event of the HttpRequest class.
+	/// Represents the method that will handle the AcceptCookie event.
 	/// </summary>
 	public delegate void AcceptCookieEventHandler(object sender, AcceptCookieEventArgs args);
 }
