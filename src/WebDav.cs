@@ -751,7 +751,7 @@ namespace Expand.Net
 
         //-------------
         /// <summary>
-        /// Retreives the most recent locks. For example take a look at the samples file
+        /// Retrieves the most recent locks. For example take a look at the samples file
         /// </summary>
         public void GetActiveLocks(string url) 
         {
@@ -901,7 +901,7 @@ namespace Expand.Net
         
         //-------------
         /// <summary>
-        /// The server capabilites (via calling GetCapabilities method)
+        /// The server capabilities (via calling GetCapabilities method)
         /// </summary>
         [Browsable(false)]
         public WebDavCapabilities Capabilities
@@ -990,7 +990,7 @@ namespace Expand.Net
 
         //-------------
         /// <summary>
-        /// The namespace determines the say the http request is build and how WebDAV extensions are treated
+        /// The namespace determines the way the http request is built and how WebDAV extensions are treated
         /// </summary>
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
         public WebDavNameSpaceList NameSpaces
