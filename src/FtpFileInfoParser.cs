@@ -43,24 +43,24 @@ namespace Expand.Net
 		{
 			// The AM/PM marker is found case-insensitively and cut off before the remaining digits
 			// are split.
-			string _src = src.ToUpper( CultureInfo.InvariantCulture);
-			int _posPM = _src.IndexOf("PM");
-			int _posAM = _src.IndexOf("AM");
+			string time = src.ToUpper( CultureInfo.InvariantCulture);
+			int pmPos = time.IndexOf("PM");
+			int amPos = time.IndexOf("AM");
 
 			// The check is "> 0" rather than ">= 0", so a marker at position 0 is ignored and no
 			// 12-hour correction is applied.
-			if (_posPM > 0)
+			if (pmPos > 0)
 			{
-				_src = _src.Substring(0, _posPM);
+				time = time.Substring(0, pmPos);
 			}
-			if (_posAM > 0)
+			if (amPos > 0)
 			{
-				_src = _src.Substring(0, _posAM);
+				time = time.Substring(0, amPos);
 			}
-			_src = _src.Trim();
+			time = time.Trim();
 
-			char delimiter = GetDelimiter( _src);
-			string[] parts = StringUtils.ExtractWords( _src, new char[]{delimiter});
+			char delimiter = GetDelimiter( time);
+			string[] parts = StringUtils.ExtractWords( time, new char[]{delimiter});
 
 			// Hours and minutes are set only when at least two parts were found. Otherwise the
 			// caller's values stay unchanged.
@@ -76,12 +76,12 @@ namespace Expand.Net
 			}
 
 			// Converts to 24-hour time: "02:15PM" gives hour 14, and "12:05AM" gives hour 0.
-			if ( (_posPM > 0) && (h < 12) )
+			if ( (pmPos > 0) && (h < 12) )
 			{
 				h = h + 12;
 			}
 
-			if ( (_posAM > 0) && (h == 12) )
+			if ( (amPos > 0) && (h == 12) )
 			{
 				h = 0;
 			}
@@ -231,35 +231,35 @@ namespace Expand.Net
 		/// <include file='Docs/UnixFileInfoParser.xml' path='docs/method[@name="IsSixMonth(DateTime)"]/*' />
 		static private bool IsSixMonth(DateTime date)
 		{
-			int month_;
-			int year_;
+			int startMonth;
+			int startYear;
 			if (DateTime.Now.Month - 6 < 1)
 			{
-				month_ = 12 + (DateTime.Now.Month - 6);
-				year_  = DateTime.Now.Year -1;
+				startMonth = 12 + (DateTime.Now.Month - 6);
+				startYear  = DateTime.Now.Year -1;
 			}
 			else
 			{
-				month_ = DateTime.Now.Month - 6;
-				year_  = DateTime.Now.Year;
+				startMonth = DateTime.Now.Month - 6;
+				startYear  = DateTime.Now.Year;
 			}
 
-			bool result_ = true;
+			bool result = true;
 
-			if (date.Year < year_)
+			if (date.Year < startYear)
 			{
-				result_ = false;
+				result = false;
 			}
-			else if (date.Year == year_)
+			else if (date.Year == startYear)
 			{
-				result_ = date.Month >= month_;
+				result = date.Month >= startMonth;
 
-				if ( result_ && (date.Month == month_) )
+				if ( result && (date.Month == startMonth) )
 				{
-					result_ = date.Day >= DateTime.Now.Day;
+					result = date.Day >= DateTime.Now.Day;
 				}
 			}
-			return result_;
+			return result;
 		}
 
 		/// <include file='Docs/UnixFileInfoParser.xml' path='docs/method[@name="GetMissingYear(Int32, Int32)"]/*' />
@@ -300,14 +300,14 @@ namespace Expand.Net
 			if ( permissions.Length < 3)
 				return result;
 
-			string _permissions = permissions.ToLower(CultureInfo.InvariantCulture);
-			if ( _permissions[0] == 'r')
+			string lowered = permissions.ToLower(CultureInfo.InvariantCulture);
+			if ( lowered[0] == 'r')
 				result = result | FtpFilePermissions.Read;
 
-			if ( _permissions[1] == 'w')
+			if ( lowered[1] == 'w')
 				result = result | FtpFilePermissions.Write;
 
-			if ( _permissions[2] == 'x')
+			if ( lowered[2] == 'x')
 				result = result | FtpFilePermissions.Execute;
 
 			return result;
@@ -323,17 +323,17 @@ namespace Expand.Net
 			if (parts.Length < 6)
 				return;
 
-			string _attr = parts[0].Trim().ToUpper( CultureInfo.InvariantCulture);
-			fileInfo.IsDirectory = (_attr[0] == 'D');
-			fileInfo.IsLink      = (_attr[0] == 'L');
+			string attributes = parts[0].Trim().ToUpper( CultureInfo.InvariantCulture);
+			fileInfo.IsDirectory = (attributes[0] == 'D');
+			fileInfo.IsLink      = (attributes[0] == 'L');
 			// A line counts as read-only when no 'w' appears anywhere in the mode string,
 			// whichever of owner, group or other it belongs to.
-			fileInfo.IsReadOnly  = (_attr.IndexOf('W') < 0) ;
-			if (_attr.Length >= 10)
+			fileInfo.IsReadOnly  = (attributes.IndexOf('W') < 0) ;
+			if (attributes.Length >= 10)
 			{
-				fileInfo.Owner = ParsePermissionsStr( _attr.Substring(1, 3));
-				fileInfo.Group = ParsePermissionsStr( _attr.Substring(4, 3));
-				fileInfo.Other = ParsePermissionsStr( _attr.Substring(7, 3));
+				fileInfo.Owner = ParsePermissionsStr( attributes.Substring(1, 3));
+				fileInfo.Group = ParsePermissionsStr( attributes.Substring(4, 3));
+				fileInfo.Other = ParsePermissionsStr( attributes.Substring(7, 3));
 			}
 
 			// The number of owner and group columns varies, so the size is tried at word 4, then
@@ -543,10 +543,10 @@ namespace Expand.Net
 					/*skip*/
 				}
 
-				string _desc = parts[4].Trim();
+				string description = parts[4].Trim();
 				// Only an exact "*FILE" or "DIR" marks a directory, while Check accepts any
 				// description that starts with '*'.
-				fileInfo.IsDirectory =  (_desc == "*FILE") || (_desc == "DIR");
+				fileInfo.IsDirectory =  (description == "*FILE") || (description == "DIR");
 
 				fileInfo.FileName = String.Join(" ", parts, 5, parts.Length - 5).Trim();
 				return;
@@ -555,8 +555,8 @@ namespace Expand.Net
 			// name description fileName
 			if (parts.Length > 2)
 			{
-				string _desc = parts[1].Trim();
-				fileInfo.IsDirectory =  (_desc == "*FILE") || (_desc == "DIR");
+				string description = parts[1].Trim();
+				fileInfo.IsDirectory =  (description == "*FILE") || (description == "DIR");
 
 				fileInfo.FileName = String.Join(" ", parts, 2, parts.Length - 2).Trim();
 				return;
@@ -577,15 +577,15 @@ namespace Expand.Net
 
 			if (parts.Length > 5)
 			{
-				string _desc = parts[4].Trim();
+				string description = parts[4].Trim();
 				// Indexing [0] throws when the description word is empty.
-				return (_desc[0] == '*') || (_desc == "DIR");
+				return (description[0] == '*') || (description == "DIR");
 			}
 
 			if (parts.Length > 2)
 			{
-				string _desc = parts[1].Trim();
-				return (_desc[0] == '*') || (_desc == "DIR");
+				string description = parts[1].Trim();
+				return (description[0] == '*') || (description == "DIR");
 			}
 			return false;
 		}
