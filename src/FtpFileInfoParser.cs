@@ -523,20 +523,20 @@ namespace Expand.Net
 				// name part is unused
 				fileInfo.Size = StringUtils.StrToInt64Def( parts[1].Trim(), 0L);
 
-				int y = 0;
-				int m = 0;
-				int d = 0;
-				int h = 0;
-				int mm = 0;
-				int sec = 0;
-				ParseDate(parts[2].Trim(), ref y, ref m, ref d);
+				int year = 0;
+				int month = 0;
+				int day = 0;
+				int hour = 0;
+				int minute = 0;
+				int second = 0;
+				ParseDate(parts[2].Trim(), ref year, ref month, ref day);
 
-				FtpFileInfoParser.ParseTime( parts[3].Trim(), ref h, ref mm, ref sec);
+				FtpFileInfoParser.ParseTime( parts[3].Trim(), ref hour, ref minute, ref second);
 
 				// An unusable date leaves ModifiedDate at MinValue instead of failing the parse.
 				try
 				{
-					fileInfo.ModifiedDate = new DateTime(y, m, d, h, mm, sec, 0);
+					fileInfo.ModifiedDate = new DateTime(year, month, day, hour, minute, second, 0);
 				}
 				catch (Exception)
 				{
