@@ -397,11 +397,11 @@ namespace Expand.Net
 		/// <include file='Docs/UnixFileInfoParser.xml' path='docs/method[@name="Build(FtpFileInfo)"]/*' />
 		override public string Build(FtpFileInfo fileInfo)
 		{
-			long size = 0L;
-			string result = String.Empty;
-			string owner = String.Empty;
-			string group = String.Empty;
-			string other = String.Empty;
+			long size;
+			string result;
+			string owner;
+			string group;
+			string other;
 			if (fileInfo.IsDirectory)
 			{
 				// Directories are always written with size 512, whatever Size holds.
