@@ -74,9 +74,9 @@ namespace Expand.Net
 		{
 			if (StringUtils.IsEmpty(source))
 				return null;
-			foreach(FtpFileInfoParser Parser in FtpFileInfo.RegisteredParsers)
-				if ( Parser.Check( source))
-					return Parser;
+			foreach(FtpFileInfoParser parser in FtpFileInfo.RegisteredParsers)
+				if ( parser.Check( source))
+					return parser;
 			return null;
 		}
 		#endregion
@@ -104,9 +104,9 @@ namespace Expand.Net
 			// Fields are cleared before parsing, so when no parser matches the object is left
 			// empty instead of keeping the old entry.
 			Clear();
-			FtpFileInfoParser Parser = GetParser(src);
-			if (Parser != null)
-				Parser.Parse(this, src);
+			FtpFileInfoParser parser = GetParser(src);
+			if (parser != null)
+				parser.Parse(this, src);
 		}
 
 
