@@ -7,7 +7,7 @@ namespace Expand.Net
 	{
 		#region Fields
 
-		private static System.Collections.ArrayList list;
+		private static System.Collections.ArrayList registeredParsers;
 
 		private string fileName       = String.Empty;
 		private DateTime modifiedDate = DateTime.MinValue;
@@ -31,7 +31,7 @@ namespace Expand.Net
 		{
 			lock (typeof(FtpFileInfo))
 			{
-				list = new System.Collections.ArrayList();
+				registeredParsers = new System.Collections.ArrayList();
 				RegisterParsers();
 			}
 		}
@@ -181,7 +181,7 @@ namespace Expand.Net
 		/// <include file='Docs/FtpFileInfo.xml' path='docs/property[@name="RegisteredParsers"]/*' />
 		public static System.Collections.ArrayList RegisteredParsers
 		{
-			get { return list; }
+			get { return registeredParsers; }
 		}
 
 
