@@ -365,12 +365,12 @@ namespace Expand.Net
 			sourceSite.ClearResponse();
 			sourceSite.SendCommand("RETR " + sourceFile);
 			sourceSite.WaitMultipleResponses(new int[]{125, 150, 154});
-			string s = destinationFile;
+			string command = destinationFile;
 			// STOU is sent without a name when destinationFile is empty, e.g. "STOU". Otherwise
 			// the result is e.g. "STOR a.txt".
-			if (!StringUtils.IsEmpty(s)) s = ' ' + s; s = putMethod + s;
+			if (!StringUtils.IsEmpty(command)) command = ' ' + command; command = putMethod + command;
 			destinationSite.ClearResponse();
-			destinationSite.SendCommand(s);
+			destinationSite.SendCommand(command);
 			destinationSite.WaitMultipleResponses(new int[]{110, 125, 150});
 
 			// Completion replies are read from both sites, the source first, including the extra
