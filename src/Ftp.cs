@@ -395,7 +395,6 @@ namespace Expand.Net
 				try {
 					return GetFileSize(fileName);
 				} catch (SocketError) {
-					;
 				}
 			}
 			return 0;
