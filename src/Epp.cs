@@ -63,11 +63,11 @@ namespace Expand.Net
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(Response.ToString());
 
-            XmlNode epp = XmlUtils.GetNodeByName(doc.DocumentElement, "response");
-            if (epp == null)
+            XmlNode responseNode = XmlUtils.GetNodeByName(doc.DocumentElement, "response");
+            if (responseNode == null)
                 throw new EppError("The response is invalid.", -201);
 
-            XmlNode result = XmlUtils.GetNodeByName(epp, "result");
+            XmlNode result = XmlUtils.GetNodeByName(responseNode, "result");
             statusCode = StringUtils.StrToIntDef(XmlUtils.GetAttributeValue(result, "code"), 0);
             statusText = XmlUtils.GetNodeValueByName(result, "msg");
 
@@ -80,11 +80,11 @@ namespace Expand.Net
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(Response.ToString());
 
-            XmlNode epp = XmlUtils.GetNodeByName(doc.DocumentElement, "greeting");
-            if (epp == null)
+            XmlNode greetingNode = XmlUtils.GetNodeByName(doc.DocumentElement, "greeting");
+            if (greetingNode == null)
                 throw new EppError("The response is invalid.", -201);
 
-            serverInfo.Parse(epp);
+            serverInfo.Parse(greetingNode);
         }
 
         private string GetRequestTitle()

@@ -747,15 +747,15 @@ namespace Expand.Net
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(connection.Request.ToString());
 
-                XmlNode epp = XmlUtils.GetNodeByName(doc.DocumentElement, "command");
-                if (epp != null)
+                XmlNode node = XmlUtils.GetNodeByName(doc.DocumentElement, "command");
+                if (node != null)
                 {
-                    this.ProcessCommand(connection, epp);
+                    this.ProcessCommand(connection, node);
                     return;
                 }
 
-                epp = XmlUtils.GetNodeByName(doc.DocumentElement, "hello");
-                if (epp != null)
+                node = XmlUtils.GetNodeByName(doc.DocumentElement, "hello");
+                if (node != null)
                 {
                     this.HandleGreeting(connection);
                     return;
