@@ -9,7 +9,7 @@ namespace Expand.Net
 
     /// <summary>
     /// Encapsulates the Extensible Provisioning Protocol (EPP) client to communicate with a domain name registry (e.g., '.org'
-    /// DNS registry). See http://www.ietf.org/rfc/rfc4934.txt for technical details,
+    /// DNS registry). See http://www.ietf.org/rfc/rfc4934.txt for technical details.
     /// </summary>
     [ToolboxBitmap(typeof(Epp), "Epp.bmp")]
     public class Epp : TcpClient

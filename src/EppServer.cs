@@ -247,7 +247,7 @@ namespace Expand.Net
 
         /// <summary>
         /// Constructs a new instance of the <see cref="EppAuthenticateEventArgs"/> class with the specified account
-        /// and "authorzation" values.
+        /// and "authorization" values.
         /// </summary>
         /// <param name="connection">The corresponding <see cref="EppCommandConnection"/> object.</param>
         /// <param name="account">The <see cref="UserAccountItem"/> object that specifies the account to check.</param>
@@ -337,7 +337,7 @@ namespace Expand.Net
     }
 
     /// <summary>
-    /// Associates datas to a <see cref="EppServer"/> object connection.
+    /// Associates data to a <see cref="EppServer"/> object connection.
     /// </summary>
     public class EppCommandConnection : UserConnection
     {
@@ -372,7 +372,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// Restart the request buffer with then specified request size.
+        /// Restart the request buffer with the specified request size.
         /// </summary>
         /// <param name="requestLength">Command buffer size to be loaded.</param>
         protected internal void InitRequest(int requestLength)
@@ -464,7 +464,7 @@ namespace Expand.Net
         }
 
         /// <summary>
-        /// The client transaction id sent by the client in the last recevived command.
+        /// The client transaction id sent by the client in the last received command.
         /// </summary>
         public string ClientTransactionId
         {

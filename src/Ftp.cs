@@ -582,7 +582,7 @@ namespace Expand.Net
 		/// Internally sends command to the opened FTP session.
 		/// </summary>
 		/// <param name="command">The command to send.</param>
-		/// <param name="okResponses">Array of responses that indicates successful comlletion of command.</param>
+		/// <param name="okResponses">Array of responses that indicates successful completion of command.</param>
 		protected override void InternalSendCommandSync(string command, int[] okResponses)
 		{
 			int[] preliminaryResponses = new int[okResponses.Length + 1];
@@ -764,10 +764,10 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Checks existance of the specified file.
+		/// Checks existence of the specified file.
 		/// </summary>
-		/// <param name="fileName">The file to check existance.</param>
-		/// <returns>True if the specified file?s existance has been confirmed or False otherwise.</returns>
+		/// <param name="fileName">The file to check existence.</param>
+		/// <returns>True if the specified file's existence has been confirmed or False otherwise.</returns>
 		public bool FileExists(string fileName)
 		{
 			try {
@@ -871,7 +871,7 @@ namespace Expand.Net
 		/// Appends the specified file in the server with the data from specified stream.
 		/// </summary>
 		/// <param name="fileName">File to save the data to.</param>
-		/// <param name="source">Steram to read the data to be written from.</param>
+		/// <param name="source">Stream to read the data to be written from.</param>
 		public void AppendFile(string fileName, Stream source)
 		{
 			resourcePos = 0;
@@ -997,7 +997,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Tests the connection with server. Does nothing but unconditionally returns 200 responce.
+		/// Tests the connection with server. Does nothing but unconditionally returns 200 response.
 		/// </summary>
 		public void Noop()
 		{
