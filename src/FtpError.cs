@@ -35,7 +35,7 @@ namespace Expand.Net
         /// </summary>
         /// <param name="message">The string used for the <see cref="Exception.Message"/> property.</param>
         /// <param name="errorCode">The value used for the <see cref="ErrorCode"/> property.</param>
-        /// <param name="exception">The instance used for the <see cref="TcpClientError.Exception"/> property.</param>
+        /// <param name="exception">The instance used for the <see cref="Exception.InnerException"/> property.</param>
         public FtpError(string message, int errorCode, Exception exception)
             : base(message, errorCode, exception)
         {
