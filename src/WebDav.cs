@@ -533,8 +533,7 @@ namespace Expand.Net
                 Response.Clear();
                 Response.LoadFromStream(body);
                 // The body is decoded with the charset from the response header, and falls back to
-                // ASCII when none is given. For XML bodies the DataXmlCollection load may already
-                // have set the charset from the declaration.
+                // ASCII when none is given.
                 Response.CharSet = ResponseHeader.CharSet;
                 if (StringUtils.IsEmpty(Response.CharSet))
                     Response.CharSet = "ASCII";
