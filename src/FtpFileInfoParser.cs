@@ -357,10 +357,10 @@ namespace Expand.Net
 					if (time.IndexOf(':') >= 0)
 					{
 						year = GetMissingYear( day, mon);
-						string[] newParts = StringUtils.ExtractWords( time, new char[]{':'});
+						string[] timeParts = StringUtils.ExtractWords( time, new char[]{':'});
 
-						hh = StringUtils.StrToIntDef(newParts[0], 0);
-						mm = StringUtils.StrToIntDef(newParts[1], 0);
+						hh = StringUtils.StrToIntDef(timeParts[0], 0);
+						mm = StringUtils.StrToIntDef(timeParts[1], 0);
 					}
 					else
 					{
