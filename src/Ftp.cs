@@ -165,10 +165,10 @@ namespace Expand.Net
 			// The address is taken from between the parentheses, e.g. "227 Entering Passive Mode
 			// (10,0,0,5,4,1)" gives "10,0,0,5,4,1". Without parentheses it falls back to the text
 			// after the last space.
-			int ofs = responseText.IndexOf('(');
-			if (ofs < 0) ofs = responseText.LastIndexOf(' ');
-			int ofs2 = responseText.IndexOf(')', ofs + 1);
-			FtpUtils.ParseFtpHostStr(ofs2 > 0 ? responseText.Substring(ofs + 1, ofs2 - ofs - 1) : responseText.Substring(ofs + 1), ref host, ref dataPort);
+			int start = responseText.IndexOf('(');
+			if (start < 0) start = responseText.LastIndexOf(' ');
+			int end = responseText.IndexOf(')', start + 1);
+			FtpUtils.ParseFtpHostStr(end > 0 ? responseText.Substring(start + 1, end - start - 1) : responseText.Substring(start + 1), ref host, ref dataPort);
 		}
 
 		private int OpenServerConnection(TcpServerConnection dataConnection)
@@ -1034,10 +1034,10 @@ namespace Expand.Net
 				// is current" gives "/pub". With no quotes the result is empty.
 				SendCommandSync("PWD", new int[]{257});
 				string s = Response.ToString();
-				int ofs = s.IndexOf('"');
-				if (ofs >= 0) {
-					int ofs2 = s.IndexOf('"', ofs + 1);
-					if (ofs2 > ofs) return s.Substring(ofs + 1, ofs2 - ofs - 1);
+				int start = s.IndexOf('"');
+				if (start >= 0) {
+					int end = s.IndexOf('"', start + 1);
+					if (end > start) return s.Substring(start + 1, end - start - 1);
 				}
 				return string.Empty;
 			}
