@@ -165,10 +165,10 @@ namespace Expand.Net
 			// The address is taken from between the parentheses, e.g. "227 Entering Passive Mode
 			// (10,0,0,5,4,1)" gives "10,0,0,5,4,1". Without parentheses it falls back to the text
 			// after the last space.
-			int ofs = responseText.IndexOf('(');
-			if (ofs < 0) ofs = responseText.LastIndexOf(' ');
-			int ofs2 = responseText.IndexOf(')', ofs + 1);
-			FtpUtils.ParseFtpHostStr(ofs2 > 0 ? responseText.Substring(ofs + 1, ofs2 - ofs - 1) : responseText.Substring(ofs + 1), ref host, ref dataPort);
+			int start = responseText.IndexOf('(');
+			if (start < 0) start = responseText.LastIndexOf(' ');
+			int end = responseText.IndexOf(')', start + 1);
+			FtpUtils.ParseFtpHostStr(end > 0 ? responseText.Substring(start + 1, end - start - 1) : responseText.Substring(start + 1), ref host, ref dataPort);
 		}
 
 		private int OpenServerConnection(TcpServerConnection dataConnection)
@@ -365,12 +365,12 @@ namespace Expand.Net
 			sourceSite.ClearResponse();
 			sourceSite.SendCommand("RETR " + sourceFile);
 			sourceSite.WaitMultipleResponses(new int[]{125, 150, 154});
-			string s = destinationFile;
+			string command = destinationFile;
 			// STOU is sent without a name when destinationFile is empty, e.g. "STOU". Otherwise
 			// the result is e.g. "STOR a.txt".
-			if (!StringUtils.IsEmpty(s)) s = ' ' + s; s = putMethod + s;
+			if (!StringUtils.IsEmpty(command)) command = ' ' + command; command = putMethod + command;
 			destinationSite.ClearResponse();
-			destinationSite.SendCommand(s);
+			destinationSite.SendCommand(command);
 			destinationSite.WaitMultipleResponses(new int[]{110, 125, 150});
 
 			// Completion replies are read from both sites, the source first, including the extra
@@ -395,7 +395,6 @@ namespace Expand.Net
 				try {
 					return GetFileSize(fileName);
 				} catch (SocketError) {
-					;
 				}
 			}
 			return 0;
@@ -583,7 +582,7 @@ namespace Expand.Net
 		/// Internally sends command to the opened FTP session.
 		/// </summary>
 		/// <param name="command">The command to send.</param>
-		/// <param name="okResponses">Array of responses that indicates successful comlletion of command.</param>
+		/// <param name="okResponses">Array of responses that indicates successful completion of command.</param>
 		protected override void InternalSendCommandSync(string command, int[] okResponses)
 		{
 			int[] preliminaryResponses = new int[okResponses.Length + 1];
@@ -765,10 +764,10 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Checks existance of the specified file.
+		/// Checks existence of the specified file.
 		/// </summary>
-		/// <param name="fileName">The file to check existance.</param>
-		/// <returns>True if the specified file?s existance has been confirmed or False otherwise.</returns>
+		/// <param name="fileName">The file to check existence.</param>
+		/// <returns>True if the specified file's existence has been confirmed or False otherwise.</returns>
 		public bool FileExists(string fileName)
 		{
 			try {
@@ -872,7 +871,7 @@ namespace Expand.Net
 		/// Appends the specified file in the server with the data from specified stream.
 		/// </summary>
 		/// <param name="fileName">File to save the data to.</param>
-		/// <param name="source">Steram to read the data to be written from.</param>
+		/// <param name="source">Stream to read the data to be written from.</param>
 		public void AppendFile(string fileName, Stream source)
 		{
 			resourcePos = 0;
@@ -998,7 +997,7 @@ namespace Expand.Net
 		}
 
 		/// <summary>
-		/// Tests the connection with server. Does nothing but unconditionally returns 200 responce.
+		/// Tests the connection with server. Does nothing but unconditionally returns 200 response.
 		/// </summary>
 		public void Noop()
 		{
@@ -1035,10 +1034,10 @@ namespace Expand.Net
 				// is current" gives "/pub". With no quotes the result is empty.
 				SendCommandSync("PWD", new int[]{257});
 				string s = Response.ToString();
-				int ofs = s.IndexOf('"');
-				if (ofs >= 0) {
-					int ofs2 = s.IndexOf('"', ofs + 1);
-					if (ofs2 > ofs) return s.Substring(ofs + 1, ofs2 - ofs - 1);
+				int start = s.IndexOf('"');
+				if (start >= 0) {
+					int end = s.IndexOf('"', start + 1);
+					if (end > start) return s.Substring(start + 1, end - start - 1);
 				}
 				return string.Empty;
 			}

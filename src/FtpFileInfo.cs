@@ -7,7 +7,7 @@ namespace Expand.Net
 	{
 		#region Fields
 
-		private static System.Collections.ArrayList list;
+		private static System.Collections.ArrayList registeredParsers;
 
 		private string fileName       = String.Empty;
 		private DateTime modifiedDate = DateTime.MinValue;
@@ -31,7 +31,7 @@ namespace Expand.Net
 		{
 			lock (typeof(FtpFileInfo))
 			{
-				list = new System.Collections.ArrayList();
+				registeredParsers = new System.Collections.ArrayList();
 				RegisterParsers();
 			}
 		}
@@ -74,9 +74,9 @@ namespace Expand.Net
 		{
 			if (StringUtils.IsEmpty(source))
 				return null;
-			foreach(FtpFileInfoParser Parser in FtpFileInfo.RegisteredParsers)
-				if ( Parser.Check( source))
-					return Parser;
+			foreach(FtpFileInfoParser parser in FtpFileInfo.RegisteredParsers)
+				if ( parser.Check( source))
+					return parser;
 			return null;
 		}
 		#endregion
@@ -104,9 +104,9 @@ namespace Expand.Net
 			// Fields are cleared before parsing, so when no parser matches the object is left
 			// empty instead of keeping the old entry.
 			Clear();
-			FtpFileInfoParser Parser = GetParser(src);
-			if (Parser != null)
-				Parser.Parse(this, src);
+			FtpFileInfoParser parser = GetParser(src);
+			if (parser != null)
+				parser.Parse(this, src);
 		}
 
 
@@ -181,7 +181,7 @@ namespace Expand.Net
 		/// <include file='Docs/FtpFileInfo.xml' path='docs/property[@name="RegisteredParsers"]/*' />
 		public static System.Collections.ArrayList RegisteredParsers
 		{
-			get { return list; }
+			get { return registeredParsers; }
 		}
 
 

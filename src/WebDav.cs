@@ -1,10 +1,8 @@
 using System;
 using System.ComponentModel;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using System.Xml;
 
 namespace Expand.Net
@@ -463,7 +461,7 @@ namespace Expand.Net
             return String.Empty;
         }
         //-------------
-        private string[] GetExtraFields(string[] extraFields, string[] values)
+        private string[] GetExtraFields(string[] values)
         {
             // The existing fields are thrown away and the given values replace them wholesale.
             // Every request therefore carries only the headers supplied for that call.
@@ -492,7 +490,7 @@ namespace Expand.Net
             // Accept is cleared and the If header for held lock tokens is added, so a PUT to a
             // locked resource can succeed.
             request.Header.Accept = String.Empty;
-            request.Header.ExtraFields = GetExtraFields(request.Header.ExtraFields, GetLockTokenHeader());
+            request.Header.ExtraFields = GetExtraFields(GetLockTokenHeader());
             SendRequest(Method.Put, url, request.HeaderSource, source, out responseHeader, responseBody);
         }
         //-------------
@@ -525,7 +523,7 @@ namespace Expand.Net
                 request.Header.ContentType = "text/xml";
                 request.Header.CharSet = CharSet;
             }
-            request.Header.ExtraFields = GetExtraFields(request.Header.ExtraFields, extraHeader);
+            request.Header.ExtraFields = GetExtraFields(extraHeader);
             using (System.IO.Stream body = new MemoryStream())
             {
                 SendRequest(method, url, request, out responseHeader, body);
@@ -535,8 +533,7 @@ namespace Expand.Net
                 Response.Clear();
                 Response.LoadFromStream(body);
                 // The body is decoded with the charset from the response header, and falls back to
-                // ASCII when none is given. For XML bodies the DataXmlCollection load may already
-                // have set the charset from the declaration.
+                // ASCII when none is given.
                 Response.CharSet = ResponseHeader.CharSet;
                 if (StringUtils.IsEmpty(Response.CharSet))
                     Response.CharSet = "ASCII";
@@ -753,7 +750,7 @@ namespace Expand.Net
 
         //-------------
         /// <summary>
-        /// Retreives the most recent locks. For example take a look at the samples file
+        /// Retrieves the most recent locks. For example take a look at the samples file
         /// </summary>
         public void GetActiveLocks(string url) 
         {
@@ -903,7 +900,7 @@ namespace Expand.Net
         
         //-------------
         /// <summary>
-        /// The server capabilites (via calling GetCapabilities method)
+        /// The server capabilities (via calling GetCapabilities method)
         /// </summary>
         [Browsable(false)]
         public WebDavCapabilities Capabilities
@@ -992,7 +989,7 @@ namespace Expand.Net
 
         //-------------
         /// <summary>
-        /// The namespace determines the say the http request is build and how WebDAV extensions are treated
+        /// The namespace determines the way the http request is built and how WebDAV extensions are treated
         /// </summary>
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
         public WebDavNameSpaceList NameSpaces
