@@ -601,44 +601,44 @@ namespace Expand.Net
 
     protected override void GetCommands()
     {
-      Commands.Add(new FtpCommandInfo("USER", HandleUSER));
-      Commands.Add(new FtpCommandInfo("PASS", HandlePASS));
-      Commands.Add(new FtpCommandInfo("AUTH", HandleAUTH));
-      Commands.Add(new FtpCommandInfo("PBSZ", HandlePBSZ));
-      Commands.Add(new FtpCommandInfo("PROT", HandlePROT));
-      Commands.Add(new FtpCommandInfo("CWD", HandleCWD));
-      Commands.Add(new FtpCommandInfo("CDUP", HandleCDUP));
-      Commands.Add(new FtpCommandInfo("PWD", HandlePWD));
-      Commands.Add(new FtpCommandInfo("MKD", HandleMKD));
-      Commands.Add(new FtpCommandInfo("RMD", HandleRMD));
-      Commands.Add(new FtpCommandInfo("DELE", HandleDELE));
-      Commands.Add(new FtpCommandInfo("RNFR", HandleRNFR));
-      Commands.Add(new FtpCommandInfo("RNTO", HandleRNTO));
-      Commands.Add(new FtpCommandInfo("RETR", HandleRETR));
-      Commands.Add(new FtpCommandInfo("STOR", HandleSTOR));
-      Commands.Add(new FtpCommandInfo("APPE", HandleAPPE));
-      Commands.Add(new FtpCommandInfo("STOU", HandleSTOU));
-      Commands.Add(new FtpCommandInfo("LIST", HandleLIST));
-      Commands.Add(new FtpCommandInfo("NLST", HandleLIST));
-      Commands.Add(new FtpCommandInfo("PORT", HandlePORT));
-      Commands.Add(new FtpCommandInfo("PASV", HandlePASV));
-      Commands.Add(new FtpCommandInfo("TYPE", HandleTYPE));
-      Commands.Add(new FtpCommandInfo("MODE", HandleMODE));
-      Commands.Add(new FtpCommandInfo("STRU", HandleSTRU));
-      Commands.Add(new FtpCommandInfo("REST", HandleREST));
-      Commands.Add(new FtpCommandInfo("SIZE", HandleSIZE));
-      Commands.Add(new FtpCommandInfo("ABOR", HandleABOR, true));
-      Commands.Add(new FtpCommandInfo("STAT", HandleSTAT, true));
-      Commands.Add(new FtpCommandInfo("SITE", HandleSITE));
-      Commands.Add(new FtpCommandInfo("HELP", HandleHELP));
-      Commands.Add(new FtpCommandInfo("NOOP", HandleNOOP));
-      Commands.Add(new FtpCommandInfo("QUIT", HandleQUIT));
-      Commands.Add(new FtpCommandInfo("SYST", HandleSYST));
+      Commands.Add(new FtpCommandInfo("USER", new FtpCommandHandler(HandleUSER)));
+      Commands.Add(new FtpCommandInfo("PASS", new FtpCommandHandler(HandlePASS)));
+      Commands.Add(new FtpCommandInfo("AUTH", new FtpCommandHandler(HandleAUTH)));
+      Commands.Add(new FtpCommandInfo("PBSZ", new FtpCommandHandler(HandlePBSZ)));
+      Commands.Add(new FtpCommandInfo("PROT", new FtpCommandHandler(HandlePROT)));
+      Commands.Add(new FtpCommandInfo("CWD", new FtpCommandHandler(HandleCWD)));
+      Commands.Add(new FtpCommandInfo("CDUP", new FtpCommandHandler(HandleCDUP)));
+      Commands.Add(new FtpCommandInfo("PWD", new FtpCommandHandler(HandlePWD)));
+      Commands.Add(new FtpCommandInfo("MKD", new FtpCommandHandler(HandleMKD)));
+      Commands.Add(new FtpCommandInfo("RMD", new FtpCommandHandler(HandleRMD)));
+      Commands.Add(new FtpCommandInfo("DELE", new FtpCommandHandler(HandleDELE)));
+      Commands.Add(new FtpCommandInfo("RNFR", new FtpCommandHandler(HandleRNFR)));
+      Commands.Add(new FtpCommandInfo("RNTO", new FtpCommandHandler(HandleRNTO)));
+      Commands.Add(new FtpCommandInfo("RETR", new FtpCommandHandler(HandleRETR)));
+      Commands.Add(new FtpCommandInfo("STOR", new FtpCommandHandler(HandleSTOR)));
+      Commands.Add(new FtpCommandInfo("APPE", new FtpCommandHandler(HandleAPPE)));
+      Commands.Add(new FtpCommandInfo("STOU", new FtpCommandHandler(HandleSTOU)));
+      Commands.Add(new FtpCommandInfo("LIST", new FtpCommandHandler(HandleLIST)));
+      Commands.Add(new FtpCommandInfo("NLST", new FtpCommandHandler(HandleLIST)));
+      Commands.Add(new FtpCommandInfo("PORT", new FtpCommandHandler(HandlePORT)));
+      Commands.Add(new FtpCommandInfo("PASV", new FtpCommandHandler(HandlePASV)));
+      Commands.Add(new FtpCommandInfo("TYPE", new FtpCommandHandler(HandleTYPE)));
+      Commands.Add(new FtpCommandInfo("MODE", new FtpCommandHandler(HandleMODE)));
+      Commands.Add(new FtpCommandInfo("STRU", new FtpCommandHandler(HandleSTRU)));
+      Commands.Add(new FtpCommandInfo("REST", new FtpCommandHandler(HandleREST)));
+      Commands.Add(new FtpCommandInfo("SIZE", new FtpCommandHandler(HandleSIZE)));
+      Commands.Add(new FtpCommandInfo("ABOR", new FtpCommandHandler(HandleABOR), true));
+      Commands.Add(new FtpCommandInfo("STAT", new FtpCommandHandler(HandleSTAT), true));
+      Commands.Add(new FtpCommandInfo("SITE", new FtpCommandHandler(HandleSITE)));
+      Commands.Add(new FtpCommandInfo("HELP", new FtpCommandHandler(HandleHELP)));
+      Commands.Add(new FtpCommandInfo("NOOP", new FtpCommandHandler(HandleNOOP)));
+      Commands.Add(new FtpCommandInfo("QUIT", new FtpCommandHandler(HandleQUIT)));
+      Commands.Add(new FtpCommandInfo("SYST", new FtpCommandHandler(HandleSYST)));
     }
 
     protected override TcpCommandInfo GetNullCommand(TcpCommandParams parameters)
     {
-      return new FtpCommandInfo(parameters.Command, HandleNullCommand);
+      return new FtpCommandInfo(parameters.Command, new FtpCommandHandler(HandleNullCommand));
     }
 
     protected virtual void OnAuthenticate(FtpAuthenticateEventArgs e)
