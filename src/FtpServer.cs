@@ -454,7 +454,7 @@ namespace Expand.Net
       if (connection.dataProtection)
       {
         TlsNetworkStream stream = new TlsNetworkStream();
-        stream.GetCertificate += DoGetCertificate;
+        stream.GetCertificate += new GetCertificateEventHandler(DoGetCertificate);
         stream.TlsFlags = TlsFlags;
         dataConnection.NetworkStream = stream;
       }
