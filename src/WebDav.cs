@@ -461,7 +461,7 @@ namespace Expand.Net
             return String.Empty;
         }
         //-------------
-        private string[] GetExtraFields(string[] values)
+        private string[] GetExtraFields(string[] extraFields, string[] values)
         {
             // The existing fields are thrown away and the given values replace them wholesale.
             // Every request therefore carries only the headers supplied for that call.
@@ -490,7 +490,7 @@ namespace Expand.Net
             // Accept is cleared and the If header for held lock tokens is added, so a PUT to a
             // locked resource can succeed.
             request.Header.Accept = String.Empty;
-            request.Header.ExtraFields = GetExtraFields(GetLockTokenHeader());
+            request.Header.ExtraFields = GetExtraFields(request.Header.ExtraFields, GetLockTokenHeader());
             SendRequest(Method.Put, url, request.HeaderSource, source, out responseHeader, responseBody);
         }
         //-------------
@@ -523,7 +523,7 @@ namespace Expand.Net
                 request.Header.ContentType = "text/xml";
                 request.Header.CharSet = CharSet;
             }
-            request.Header.ExtraFields = GetExtraFields(extraHeader);
+            request.Header.ExtraFields = GetExtraFields(request.Header.ExtraFields, extraHeader);
             using (System.IO.Stream body = new MemoryStream())
             {
                 SendRequest(method, url, request, out responseHeader, body);
