@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Expand.Net.ZLib;
-using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 
 namespace Expand.Net
@@ -281,7 +280,7 @@ namespace Expand.Net
             }
 
             // 更新源数据校验值
-            fileCrc.Update(new ArraySegment<byte>(buffer, offset, count));
+            fileCrc.Update(buffer, offset, count);
 
             // 更新源数据大小
             fileSize += count;

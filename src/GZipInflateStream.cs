@@ -1,5 +1,4 @@
 using Expand.Net.ZLib;
-using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using System;
 using System.IO;
@@ -186,7 +185,7 @@ namespace Expand.Net
                     destination.Write(unCmpData, 0, read);
 
                     // 更新校验值
-                    fileCrc.Update(new ArraySegment<byte>(unCmpData, 0, read));
+                    fileCrc.Update(unCmpData, 0, read);
 
                     // 更新文件大小
                     fileSize += read;

@@ -2,7 +2,7 @@ namespace Expand.Net.ZLib
 {
 	/// <summary>
 	/// 数据校验接口
-	/// 由Adler32实现
+	/// 由Adler32和Crc32实现
 	/// </summary>
 	public interface ICheckSum
 	{
