@@ -273,7 +273,7 @@ namespace Expand.Net
           
           writeData.Read(buffer, 0, writeBytes);
           Socket.BeginSend(buffer, 0, writeBytes, System.Net.Sockets.SocketFlags.None,
-            writeCallback, this);
+            new AsyncCallback(writeCallback), this);
         }
       }
     }
