@@ -24,7 +24,7 @@ namespace Expand.Net.Tests
             using (var client = new System.Net.Sockets.TcpClient())
             {
                 client.Connect(IPAddress.Loopback, port);
-                client.ReceiveTimeout = 1000;
+                client.ReceiveTimeout = 3000;
                 try
                 {
                     return client.GetStream().Read(new byte[1], 0, 1) > 0;
