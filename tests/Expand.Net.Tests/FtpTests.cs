@@ -296,8 +296,11 @@ namespace Expand.Net.Tests
             {
                 try
                 {
-                    for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
-                    Thread.Sleep(500);
+                    for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                    {
+                        try { using (new System.Net.Sockets.TcpClient("127.0.0.1", socksPort)) break; }
+                        catch (System.Net.Sockets.SocketException) { }
+                    }
                     string root = NewFolder();
                     FtpServer server = StartServer(root, FtpServerPermissions.All, DirListingStyle.Unix);
                     var ftp = new Ftp { Server = "127.0.0.1", Port = server.Port, UserName = "user", Password = "secret",

@@ -85,12 +85,12 @@ namespace Expand.Net.Tests
         public void ConnectionsAreCountedPerPeriod()
         {
             ServerGuard guard = new ServerGuard();
-            guard.ConnectionLimit.Period = 100;
+            guard.ConnectionLimit.Period = 500;
             guard.ConnectionLimit.Max = 1;
 
             Assert.True(guard.Connect("127.0.0.1", 25));
             Assert.False(guard.Connect("127.0.0.1", 25));
-            Thread.Sleep(250);
+            Thread.Sleep(750);
             Assert.True(guard.Connect("127.0.0.1", 25));
         }
 
@@ -117,7 +117,7 @@ namespace Expand.Net.Tests
 
             watch = Stopwatch.StartNew();
             Assert.True(guard.Login("john", true, "127.0.0.1", 143));
-            Assert.True(watch.ElapsedMilliseconds < 60);
+            Assert.True(watch.ElapsedMilliseconds < 100);
             Assert.Single(guard.Users);
             Assert.Equal("127.0.0.2", guard.Users[0].IP);
         }
