@@ -117,7 +117,7 @@ namespace Expand.Net.Tests
 
             watch = Stopwatch.StartNew();
             Assert.True(guard.Login("john", true, "127.0.0.1", 143));
-            Assert.True(watch.ElapsedMilliseconds < 100);
+            Assert.True(watch.ElapsedMilliseconds < 60);
             Assert.Single(guard.Users);
             Assert.Equal("127.0.0.2", guard.Users[0].IP);
         }
